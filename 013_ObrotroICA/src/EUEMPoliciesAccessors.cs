@@ -1,0 +1,81 @@
+using System;
+using Obrotro.GroupPolicy.Accessors;
+
+namespace Obrotro.ICA
+{
+    public class EUEMPoliciesAccessors : PolicySettingsBase
+    {
+        #region Startup
+
+        public static void Initialize()
+        {
+            Initialize(false);
+        }
+
+        public static void Initialize(bool preload)
+        {
+            // Only one shared instance may exist; a second call throws rather than replacing
+            // Settings, so callers holding the first instance keep a consistent view.
+            if (Settings != null)
+                throw new System.InvalidOperationException("EUEMPoliciesAccessors.Initialize called repeatedly");
+            Settings = new EUEMPoliciesAccessors();
+            // Caching is set before Init so that preloading applies to the first load of the
+            // settings.
+            if (preload)
+                Settings.Caching = CacheSetting.Preload;
+            Settings.Init();
+        }
+
+        public EUEMPoliciesAccessors(int sessionId)
+        {
+            ExplicitSession = sessionId;
+            Init();
+        }
+
+        public EUEMPoliciesAccessors(LockSetting locking, CacheSetting caching)
+        {
+            Locking = locking;
+            Caching = caching;
+
+            Init();
+        }
+
+        /// <summary>
+        /// Used only by Initialize, which sets caching and calls Init itself.
+        /// </summary>
+        private EUEMPoliciesAccessors()
+        {
+        }
+
+        #endregion
+
+        #region Policy Settings Accessors
+
+        public bool IcaRoundTripCheckEnabled
+        {
+            get
+            {
+                // Any nonzero stored value counts as enabled; zero disables the check.
+                return FindSetting<int>("IcaRoundTripCheckEnabled") != 0;
+            }
+        }
+
+        public int IcaRoundTripCheckPeriod
+        {
+            get
+            {
+                return FindSetting<int>("IcaRoundTripCheckPeriod");
+            }
+        }
+
+        public bool IcaRoundTripCheckWhenIdle
+        {
+            get
+            {
+                return FindSetting<int>("IcaRoundTripCheckWhenIdle") != 0;
+            }
+        }
+
+        #endregion
+    }
+}

@@ -1,0 +1,10 @@
+namespace Obrotro.Portica
+{
+	/// <summary>
+	/// Lock class for condition variable.
+	/// </summary>
+	class Lock
+	{
+	}
+
+}
