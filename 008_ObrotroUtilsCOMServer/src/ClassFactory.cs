@@ -32,7 +32,7 @@ namespace Obrotro.Utils.COMServer
 
         public ClassFactory(String progId, Guid clsid, CLSCTX context, REGCLS flags)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose, "ProgId:{0} CLSID:{1} Context:{2} Flags:{3:x}", progId, clsid, context, flags);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full, "ProgId:{0} CLSID:{1} Context:{2} Flags:{3:x}", progId, clsid, context, flags);
             m_ProgId = progId;
             m_ClassId = clsid;
             m_ClassContext = (UInt32)context;
@@ -72,7 +72,7 @@ namespace Obrotro.Utils.COMServer
         /// </summary>
         public bool RegisterClassObject()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose, "CLSID:{0}", m_ClassId);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full, "CLSID:{0}", m_ClassId);
             int hr = Ole32.CoRegisterClassObject(ref m_ClassId,
                                                  this,
                                                  m_ClassContext,
@@ -93,7 +93,7 @@ namespace Obrotro.Utils.COMServer
         /// </summary>
         public bool RevokeClassObject()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose, "CLSID:{0}", m_ClassId);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full, "CLSID:{0}", m_ClassId);
             // Uses the cookie from the last successful RegisterClassObject; if registration never
             // succeeded the cookie is still whatever the constructor left, normally 0.
             int hr = Ole32.CoRevokeClassObject(m_Cookie);
@@ -146,7 +146,7 @@ namespace Obrotro.Utils.COMServer
         /// <param name="AppId">A unique ID identifying the Application within COM</param>
         public void Install(String AppPath, Guid AppId, String appName)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Info, "ProgId:{0} CLSID:{1} AppID:{2}", m_ProgId, m_ClassId.ToString("B"), AppId.ToString("B"));
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary, "ProgId:{0} CLSID:{1} AppID:{2}", m_ProgId, m_ClassId.ToString("B"), AppId.ToString("B"));
             try
             {
                 // Registry key name uses the braced form, for example
@@ -199,7 +199,7 @@ namespace Obrotro.Utils.COMServer
         /// </summary>
         public void Uninstall()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Info, "CLSID:{0}", m_ClassId.ToString("B"));
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary, "CLSID:{0}", m_ClassId.ToString("B"));
             try
             {
                 // The ProgId tree is deleted first; if it is missing the ArgumentException skips
@@ -221,7 +221,7 @@ namespace Obrotro.Utils.COMServer
         /// </summary>
         public void CreateInstance(IntPtr pUnkOuter, ref Guid riid, out IntPtr ppvObject)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Debug, "IID:{0}", riid );
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full, "IID:{0}", riid );
             // Any exception thrown here, such as the E_NOINTERFACE COMException, is returned to
             // the COM caller as its HRESULT by the interop layer.
             FactoryCreateInstance(pUnkOuter, ref riid, out ppvObject);
@@ -233,7 +233,7 @@ namespace Obrotro.Utils.COMServer
         /// </summary>
         public void LockServer(bool bLock)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(),FunctionTraceLevel.Debug, "Lock:{0}", bLock);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(),FunctionTraceLevel.Full, "Lock:{0}", bLock);
             if (bLock)
             {
                 // Locks and unlocks are forwarded to the process-wide Server so the server stays
@@ -279,7 +279,7 @@ namespace Obrotro.Utils.COMServer
                    REGCLS.REGCLS_MULTIPLEUSE | REGCLS.REGCLS_SUSPENDED)
         {
             // The trace is entered but never exited in these constructors.
-            FunctionTrace.Enter(MethodInfo.GetCurrentMethod(),FunctionTraceLevel.Info,"ProgId:{0} ClSID:{1}",ProgId,ClassId);
+            FunctionTrace.Enter(MethodInfo.GetCurrentMethod(),FunctionTraceLevel.Summary,"ProgId:{0} ClSID:{1}",ProgId,ClassId);
         }
 
         /// <summary>
@@ -292,7 +292,7 @@ namespace Obrotro.Utils.COMServer
                     context,
                    REGCLS.REGCLS_MULTIPLEUSE | REGCLS.REGCLS_SUSPENDED)
         {
-            FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Info, "ProgId:{0} ClSID:{1}", ProgId, ClassId);
+            FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary, "ProgId:{0} ClSID:{1}", ProgId, ClassId);
         }
 
         public ClassFactoryImp(CLSCTX context, REGCLS flags)
@@ -301,7 +301,7 @@ namespace Obrotro.Utils.COMServer
                    context,
                    flags)
         {
-            FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Debug, "ProgId:{0} ClSID:{1}", ProgId, ClassId);
+            FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full, "ProgId:{0} ClSID:{1}", ProgId, ClassId);
         }
 
         /// <summary>
@@ -310,7 +310,7 @@ namespace Obrotro.Utils.COMServer
         /// <param name="ppvObject">pointer to the object created</param>
         public override void FactoryCreateInstance(IntPtr pUnkOuter, ref Guid riid, out IntPtr ppvObject)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Debug, "ClSID:{0}",ClassId);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full, "ClSID:{0}",ClassId);
             Type interfaceType = null;
             foreach (Type t in typeof(T).GetInterfaces())
             {

@@ -164,7 +164,7 @@ namespace Obrotro.Utils.COMServer
 
         private void RegisterTypeLibrary()
         {
-            Obrotro.Utils.Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Verbose, "TypelibName={0}", m_TypeLibName);
+            Obrotro.Utils.Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Full, "TypelibName={0}", m_TypeLibName);
             // A null or empty TypeLibName skips type library registration without error.
             if (!string.IsNullOrEmpty(m_TypeLibName))
             {
@@ -207,7 +207,7 @@ namespace Obrotro.Utils.COMServer
 
         private void UnregisterTypeLibrary()
         {
-            Obrotro.Utils.Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Verbose, "TypelibName={0}", m_TypeLibName);
+            Obrotro.Utils.Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Full, "TypelibName={0}", m_TypeLibName);
             if (!string.IsNullOrEmpty(m_TypeLibName))
             {
                 try

@@ -117,7 +117,7 @@ namespace Obrotro.Utils.COMServer
         {
             // Returns the count after adding. A duplicate ID makes Dictionary.Add throw, and the
             // finally still releases the reference from GetIUnknownForObject.
-            Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Object, "objId:{0}", obj.ID);
+            Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Full, "objId:{0}", obj.ID);
             int result = 0;
             IntPtr punk = Marshal.GetIUnknownForObject(obj);
             lock (m_objects)
@@ -143,7 +143,7 @@ namespace Obrotro.Utils.COMServer
         public int DeleteObject(long id)
         {
             // An unknown id is ignored. Returns the number of objects still tracked.
-            Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Object, "objId:{0}", id);
+            Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Full, "objId:{0}", id);
             int result;
             lock (m_objects)
             {
@@ -170,7 +170,7 @@ namespace Obrotro.Utils.COMServer
         // Disconnects all tracked objects.
         void DisconnectObjects()
         {
-            Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Object);
+            Diagnostics.FunctionTrace ft = Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Full);
             long[] keys = null;
             lock (m_objects)
             {
@@ -189,11 +189,11 @@ namespace Obrotro.Utils.COMServer
                     // the copy.
                     if (m_objects.TryGetValue(key, out pUnknown))
                     {
-                        ft.Log(Diagnostics.FunctionTraceLevel.VeryVerbose, "Disconnect object ID:{0} Unknown:{1:x}", key, pUnknown);
+                        ft.Log(Diagnostics.FunctionTraceLevel.Full, "Disconnect object ID:{0} Unknown:{1:x}", key, pUnknown);
                         int hr = Ole32.CoDisconnectObject(pUnknown, 0);
                         if (hr != 0)
                         {
-                            ft.Log(Diagnostics.FunctionTraceLevel.Normal, "Error:{0:x} Interface:{1:x}", hr, pUnknown);
+                            ft.Log(Diagnostics.FunctionTraceLevel.Short, "Error:{0:x} Interface:{1:x}", hr, pUnknown);
                             // A failed disconnect clears the pointer so the release loop below is
                             // skipped.
                             pUnknown = IntPtr.Zero;
@@ -211,14 +211,14 @@ namespace Obrotro.Utils.COMServer
 
         public int Lock()
         {
-            Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Object, "Locks:{0}", m_ServerLocks);
+            Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Full, "Locks:{0}", m_ServerLocks);
             // Returns the count after the change. Stop waits until this count reaches zero.
             return System.Threading.Interlocked.Increment(ref m_ServerLocks);
         }
 
         public int Unlock()
         {
-            Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Object, "Locks:{0}", m_ServerLocks);
+            Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Full, "Locks:{0}", m_ServerLocks);
             int result = System.Threading.Interlocked.Decrement(ref m_ServerLocks);         
             return result;
         }
@@ -331,7 +331,7 @@ namespace Obrotro.Utils.COMServer
                 // servers.
                 while (ServerLockCount > 0)
                 {
-                    ft.Log(Diagnostics.FunctionTraceLevel.Object, "Server lock count={0}, waiting for it to hit 0.", ServerLockCount);
+                    ft.Log(Diagnostics.FunctionTraceLevel.Full, "Server lock count={0}, waiting for it to hit 0.", ServerLockCount);
                     // Polls every 500 ms with no upper bound, so Stop never returns while a lock
                     // is held.
                     System.Threading.Thread.Sleep(500);

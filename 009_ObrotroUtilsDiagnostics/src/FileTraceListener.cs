@@ -59,8 +59,8 @@ namespace Obrotro.Utils.Diagnostics
 
             // The time to the second is in the name, so each run gets a new file. Two listeners
             // created in the same second with the same name would collide.
-            string path = string.Format("{0}{1}_{2:yyyy-MM-dd}_{2:HH-mm-ss}{3}",
-                                        Path.GetTempPath(), logname, DateTime.Now, ext);
+            string path = string.Format("{0}_{1:yyyy-MM-dd}_{1:HH-mm-ss}{2}",
+                                        Path.Combine(Path.GetTempPath(), logname), DateTime.Now, ext);
             var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short,
                                             "Path{0}:", path);
             try

@@ -1,5 +1,5 @@
 using System;
-using Obrotro.Diagnostics.Trace;
+using static Obrotro.Diagnostics.Trace;
 using Obrotro.Diagnostics.Events;
 using Obrotro.Diagnostics.Events.Library;
 using System.Globalization;
