@@ -25,6 +25,7 @@ namespace FileExplorer.Framework
         private static object IconLockObject = new object(); //used to sync icon generation
         private static object LNKIconLockObject = new object(); //used to sync icon generation
         private static object IconLoadIconLockObject = new object(); //used to sync icon generation
+        internal const int ERROR_CANCELLED = 1223; // the user cancelled the operation (e.g. a UAC prompt)
         
 
         /// <summary>

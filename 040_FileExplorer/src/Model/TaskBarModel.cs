@@ -11,7 +11,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using FileExplorer.Framework;
-using FileExplorer.ExceptionLogger;
 using FileExplorer.Taskbar;
 
 namespace FileExplorer.Model

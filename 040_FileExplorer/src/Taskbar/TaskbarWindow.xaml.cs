@@ -65,16 +65,16 @@ namespace FileExplorer.Taskbar
         }
 
         /// <summary>
-        /// Synchronous version of DockChamTaskBar: It keeps trying to dock the task bar
+        /// Synchronous version of DockChamTaskBar: It tries up to 3 times to dock the task bar
         /// until docking is confirmed.
         /// </summary>
-        /// <returns>Returns true once the task bar is docked.</returns>
+        /// <returns>Returns true once the task bar is docked, false after 3 failed attempts.</returns>
         public bool DockChamTaskBarSynch() { 
             Trace.WriteLine("DockChamTaskBarSynch ENTER", AppComponents.TaskbarView, Level.Information);
             bool result = false;
-            // Retries without limit and never returns false; the calling thread is blocked until
-            // Ischamtaskbardocked confirms docking. Each failed attempt re-issues SetAppBar.
-            while (true) { 
+            // The calling (UI) thread is blocked while it tries; each failed attempt re-issues
+            // SetAppBar. After a failure the ResizeToResolution thread docks again on a later pass.
+            for (int attempt = 0; attempt < 3; attempt++) { 
                 //Call DockChamTaskBar to make an attempt
                 DockChamTaskBar();
                 //Make a synchronous call for the result

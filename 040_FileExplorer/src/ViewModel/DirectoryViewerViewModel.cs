@@ -148,8 +148,7 @@ namespace FileExplorer.ViewModel
         /// </summary>
         public void GoToDirectory(DirInfo di)
         {
-			// Throws when di is null, since its Path is read here.
-			if (_dict != null && _dict.ContainsKey(di.Path))
+			if (_dict != null && di != null && _dict.ContainsKey(di.Path))
             {
                 if (_dict[di.Path].Length == 1)
                 {
