@@ -292,6 +292,7 @@ namespace Obrotro.VDA.WelcomeScreen
 
             f.FormClosed += new FormClosedEventHandler(form_FormClosed);
             Application.Idle += new EventHandler(Application_Idle);
+            f.Show();
            
             // The loop has no main form; it ends only through form close or a nonzero curError on
             // idle.

@@ -1,0 +1,19 @@
+namespace Obrotro.VDA.WelcomeScreen.Properties
+{
+    /// <summary>
+    /// Application settings; the user choices themselves are kept in the registry (UserConfigData).
+    /// </summary>
+    [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+    internal sealed partial class Settings : global::System.Configuration.ApplicationSettingsBase
+    {
+        private static Settings defaultInstance = ((Settings)(global::System.Configuration.ApplicationSettingsBase.Synchronized(new Settings())));
+
+        public static Settings Default
+        {
+            get
+            {
+                return defaultInstance;
+            }
+        }
+    }
+}

@@ -1,0 +1,74 @@
+/*
+ * Stand-in for PicaVDIProviders.dll, the ICA stack's VDI provider library (built as
+ * libpicavdiproviders.so). It tells whether this machine is a Xen, VMware or Hyper-V guest,
+ * from what the machine itself reports:
+ *   1. the DMI strings /sys/class/dmi/id/sys_vendor and product_name,
+ *   2. /sys/hypervisor/type (Xen guests),
+ *   3. else the CPUID hypervisor vendor leaf 0x40000000 (x86 only).
+ * A KVM or other guest, or bare metal, is none of the three.
+ * Callers: 045 VDIProvider.IsVM, 033 RestoreConsolePolicy.
+ */
+#include <stdio.h>
+#include <string.h>
+#if defined(__x86_64__) || defined(__i386__)
+#include <cpuid.h>
+#endif
+
+static int read_line(const char *path, char *buf, int size)
+{
+    FILE *f = fopen(path, "r");
+    if (!f)
+        return 0;
+    if (!fgets(buf, size, f))
+        buf[0] = 0;
+    fclose(f);
+    buf[strcspn(buf, "\r\n")] = 0;
+    return buf[0] != 0;
+}
+
+static int dmi_has(const char *file, const char *text)
+{
+    char path[128], buf[256];
+    snprintf(path, sizeof path, "/sys/class/dmi/id/%s", file);
+    return read_line(path, buf, sizeof buf) && strstr(buf, text) != NULL;
+}
+
+/* True when the CPUID hypervisor leaf names the given 12-character vendor. */
+static int cpuid_vendor_is(const char *vendor)
+{
+#if defined(__x86_64__) || defined(__i386__)
+    unsigned int a, b, c, d;
+    char v[13];
+    __cpuid(1, a, b, c, d);
+    if (!(c & (1u << 31)))
+        return 0;
+    __cpuid(0x40000000, a, b, c, d);
+    memcpy(v, &b, 4);
+    memcpy(v + 4, &c, 4);
+    memcpy(v + 8, &d, 4);
+    v[12] = 0;
+    return strcmp(v, vendor) == 0;
+#else
+    return 0;
+#endif
+}
+
+int IsXenHostedVM(void)
+{
+    char buf[32];
+    return dmi_has("sys_vendor", "Xen") || dmi_has("product_name", "HVM domU") ||
+           (read_line("/sys/hypervisor/type", buf, sizeof buf) && strcmp(buf, "xen") == 0) ||
+           cpuid_vendor_is("XenVMMXenVMM");
+}
+
+int IsVMWareHostedVM(void)
+{
+    return dmi_has("sys_vendor", "VMware") || dmi_has("product_name", "VMware") ||
+           cpuid_vendor_is("VMwareVMware");
+}
+
+int IsHyperVHostedVM(void)
+{
+    return (dmi_has("sys_vendor", "Microsoft Corporation") && dmi_has("product_name", "Virtual Machine")) ||
+           cpuid_vendor_is("Microsoft Hv");
+}
