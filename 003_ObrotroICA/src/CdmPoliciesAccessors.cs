@@ -13,6 +13,11 @@ namespace Obrotro.ICA
 	public class CdmPoliciesAccessors : PolicySettingsBase
 	{
 		/// <summary>
+		/// Publically visible singleton with current machine and user policy settings.
+		/// </summary>
+		public static CdmPoliciesAccessors Settings { get; private set; }
+
+		/// <summary>
 		/// Creates the singleton instance, <c>CdmPoliciesAccessors.Settings</c> and initializes it.<br />
 		/// <br />
 		/// This method <b>must</b> be called early in the process (usually after logging, if enabled) and
@@ -112,6 +117,7 @@ namespace Obrotro.ICA
         { }
 #region CDMPolicies singleton properties
 
+		[PolicySetting(Phase = Phase.User, Path = "CDMPolicies", Value = "AutoConnectDrives", Default = false)]
 		public bool AutoConnectDrives
 		{
 			get
@@ -122,6 +128,7 @@ namespace Obrotro.ICA
 			}
 		} /* AutoConnectDrives */
 
+		[PolicySetting(Phase = Phase.User, Path = "CDMPolicies", Value = "AllowCdromDrives", Default = false)]
 		public bool AllowCdromDrives
 		{
 			get
@@ -130,6 +137,7 @@ namespace Obrotro.ICA
 			}
 		} /* AllowCdromDrives */
 
+		[PolicySetting(Phase = Phase.User, Path = "CDMPolicies", Value = "AllowFixedDrives", Default = false)]
 		public bool AllowFixedDrives
 		{
 			get
@@ -138,6 +146,7 @@ namespace Obrotro.ICA
 			}
 		} /* AllowFixedDrives */
 
+		[PolicySetting(Phase = Phase.User, Path = "CDMPolicies", Value = "AllowFloppyDrives", Default = false)]
 		public bool AllowFloppyDrives
 		{
 			get
@@ -146,6 +155,7 @@ namespace Obrotro.ICA
 			}
 		} /* AllowFloppyDrives */
 
+		[PolicySetting(Phase = Phase.User, Path = "CDMPolicies", Value = "AllowNetworkDrives", Default = false)]
 		public bool AllowNetworkDrives
 		{
 			get
@@ -158,6 +168,7 @@ namespace Obrotro.ICA
 		/// The property name keeps the spelling of the policy value name it reads, so renaming it
 		/// would break lookup by that key.
 		/// </summary>
+		[PolicySetting(Phase = Phase.User, Path = "CDMPolicies", Value = "AllowRemoveableDrives", Default = false)]
 		public bool AllowRemoveableDrives
 		{
 			get
@@ -166,6 +177,7 @@ namespace Obrotro.ICA
 			}
 		} /* AllowRemoveableDrives */
 
+		[PolicySetting(Phase = Phase.User, Path = "CDMPolicies", Value = "UseAsyncWrites", Default = false)]
 		public bool UseAsyncWrites
 		{
 			get
@@ -176,6 +188,7 @@ namespace Obrotro.ICA
 			}
 		} /* UseAsyncWrites */
 
+		[PolicySetting(Phase = Phase.User, Path = "CDMPolicies", Value = "ReadOnlyMappedDrive", Default = false)]
 		public bool ReadOnlyMappedDrive
 		{
 			get

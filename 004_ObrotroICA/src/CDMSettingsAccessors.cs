@@ -5,6 +5,11 @@ namespace Obrotro.ICA
     /// </summary>
     public class CDMSettingsAccessors : global::Obrotro.GroupPolicy.Accessors.PolicySettingsBase
     {
+        /// <summary>
+        /// Publically visible singleton with current machine and user policy settings.
+        /// </summary>
+        public static CDMSettingsAccessors Settings { get; private set; }
+
 
         /// <summary>
         /// Initialize accessors without preloading settings.
@@ -34,7 +39,7 @@ namespace Obrotro.ICA
             {
                 // Preloading just switches caching on before Init runs, so Init sees the cached
                 // mode; without preload the inherited default caching applies.
-                Settings.Caching = global::Obrotro.GroupPolicy.Accessors.CacheSetting.CacheEnabled;
+                Settings.Caching = global::Obrotro.GroupPolicy.Accessors.CacheSetting.Preload;
             }
 
             Settings.Init();
@@ -67,6 +72,7 @@ namespace Obrotro.ICA
         }            /// <summary>
                      /// RequestTimeout
                      /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "RequestTimeout", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int RequestTimeout
         {
             get { return FindSetting<int>("RequestTimeout"); }
@@ -74,6 +80,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// MaxNetCmds
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "MaxNetCmds", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int MaxNetCmds
         {
             get { return FindSetting<int>("MaxNetCmds"); }
@@ -81,6 +88,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// CacheTimeout
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "CacheTimeout", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int CacheTimeout
         {
             get { return FindSetting<int>("CacheTimeout"); }
@@ -88,6 +96,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// DirCacheTimeout
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "DirCacheTimeout", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int DirCacheTimeout
         {
             get { return FindSetting<int>("DirCacheTimeout"); }
@@ -95,6 +104,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// RemovableCacheTimeout
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "RemovableCacheTimeout", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int RemovableCacheTimeout
         {
             get { return FindSetting<int>("RemovableCacheTimeout"); }
@@ -102,6 +112,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// CacheSize
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "CacheSize", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int CacheSize
         {
             get { return FindSetting<int>("CacheSize"); }
@@ -109,6 +120,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// CacheFlags
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "CacheFlags", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int CacheFlags
         {
             get { return FindSetting<int>("CacheFlags"); }
@@ -116,6 +128,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// ExecuteFromMappedDrive
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "ExecuteFromMappedDrive", BasePath = @"Software\Obrotro\Ica", Default = false)]
         public bool ExecuteFromMappedDrive
         {
             // The stored integer counts as true when it is nonzero, so 1, -1 or 5 all mean enabled
@@ -125,6 +138,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// DisableAsyncRead
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "DisableAsyncRead", BasePath = @"Software\Obrotro\Ica", Default = false)]
         public bool DisableAsyncRead
         {
             // A nonzero value turns asynchronous reads off, so true here means disabled.
@@ -133,6 +147,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// DisableAsyncWrite
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "DisableAsyncWrite", BasePath = @"Software\Obrotro\Ica", Default = false)]
         public bool DisableAsyncWrite
         {
             // A nonzero value turns asynchronous writes off, so true here means disabled.
@@ -141,6 +156,7 @@ namespace Obrotro.ICA
                /// <summary>
         /// ClientPrinterDisableMappingAtLogon
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "ClientPrinterDisableMappingAtLogon", BasePath = @"Software\Obrotro\Ica", Default = false)]
         public bool ClientPrinterDisableMappingAtLogon
         {
             get { return (FindSetting<int>("ClientPrinterDisableMappingAtLogon") != 0); }
@@ -148,6 +164,7 @@ namespace Obrotro.ICA
                /// <summary>
         /// PreferClientFloppy
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "CDMSettings", Value = "PreferClientFloppy", BasePath = @"Software\Obrotro\Ica", Default = false)]
         public bool PreferClientFloppy
         {
             get { return (FindSetting<int>("PreferClientFloppy") != 0); }

@@ -166,12 +166,12 @@ namespace Obrotro.GroupPolicy.Accessors
                     @"Software\Policies",
                     StringComparison.OrdinalIgnoreCase));
 
-            if (Locking == LockSetting.NotSpecified)
+            if (Locking == LockSetting.Automatic)
             {
                 Locking = derivedFromUser ? LockSetting.Yes : LockSetting.No;
             }
 
-            if (Caching == CacheSetting.NotSpecified)
+            if (Caching == CacheSetting.Automatic)
             {
                 // With the default BasePath and no ExplicitSession, Caching becomes Preload.
                 // Setting ExplicitSession gives Yes.

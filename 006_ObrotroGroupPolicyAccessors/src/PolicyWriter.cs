@@ -193,8 +193,10 @@ namespace Obrotro.GroupPolicy.Accessors
                     keyHandle.Close();
                     string[] parts = path.Split('\\');
                     // Drops the last path segment. For example, A\B\C gives A\B, and the dropped
-                    // segment C becomes the subkey to delete. A path with no separator becomes the
-                    // empty string, which opens the root itself.
+                    // segment C becomes the subkey to delete. A path with no separator is a
+                    // top-level key of the hive (Software), which is never deleted.
+                    if (parts.Length < 2)
+                        return;
                     path = String.Join(@"\", parts, 0, parts.Length - 1);
                     status = NativeMethods.RegOpenKeyEx(RegistryHandle.LocalMachine, path, 0, access, out keyHandle);
                     if (status != 0)

@@ -58,50 +58,50 @@ namespace Obrotro.ICA
         /// <summary>
         /// Any nonzero value reads as true, so only 0 turns wallpaper off.
         /// </summary>
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "AllowDesktopWallPaper", Default = true )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "AllowDesktopWallPaper", Default = true )]
         public bool AllowWallPaper { get { return FindSetting<int>( "AllowWallPaper" ) != 0; } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "AllowMenuAnimation", Default = true )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "AllowMenuAnimation", Default = true )]
         public bool AllowMenuAnimation { get { return FindSetting<int>( "AllowMenuAnimation" ) != 0; } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "ViewWindowContentsWhileDragging", Default = true )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "ViewWindowContentsWhileDragging", Default = true )]
         public bool ViewWindowContentsWhileDragging { get { return FindSetting<int>( "ViewWindowContentsWhileDragging" ) != 0; } }
 
         /// <summary>
         /// The key passed to FindSetting is the property name, AeroRedirection, which differs from
         /// the policy value name Vd3dEnabled. The same holds for AllowWallPaper.
         /// </summary>
-        [PolicySetting( Phase = Phase.T, Path = "Vd3d", Value = "Vd3dEnabled", Default = false )]
+        [PolicySetting( Phase = Phase.User, Path = "Vd3d", Value = "Vd3dEnabled", Default = false )]
         public Boolean AeroRedirection { get { return FindSetting<int>( "AeroRedirection" ) != 0; } }
 
         /// <summary>
         /// The value is returned as the enum with no range check.
         /// </summary>
-        [PolicySetting( Phase = Phase.T, Path = "Vd3d", Value = "GraphicsQuality", Default = GraphicsQualityEnum.High )]
+        [PolicySetting( Phase = Phase.User, Path = "Vd3d", Value = "GraphicsQuality", Default = GraphicsQualityEnum.High )]
         public GraphicsQualityEnum GraphicsQuality { get { return FindSetting<GraphicsQualityEnum>( "GraphicsQuality" ); } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "AllowServerFTA", Default = false )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "AllowServerFTA", Default = false )]
         public bool AllowServerFTA { get { return FindSetting<int>( "AllowServerFTA" ) != 0; } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "UseLocalTimeOfClient", Default = UseLocalTimeofClientEnum.useServerTimeZone )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "UseLocalTimeOfClient", Default = UseLocalTimeofClientEnum.useServerTimeZone )]
         public UseLocalTimeofClientEnum UseLocalTimeOfClient { get { return FindSetting<UseLocalTimeofClientEnum>( "UseLocalTimeOfClient" ); } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "AllowLocalTimeEstimation", Default = true )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "AllowLocalTimeEstimation", Default = true )]
         public bool AllowLocalTimeEstimation { get { return FindSetting<int>( "AllowLocalTimeEstimation" ) != 0; } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "AllowSpecialFolderRedirection", Default = true )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "AllowSpecialFolderRedirection", Default = true )]
         public bool AllowSpecialFolderRedirection { get { return FindSetting<int>( "AllowSpecialFolderRedirection" ) != 0; } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "AllowLocationServices", Default = false )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "AllowLocationServices", Default = false )]
         public bool AllowLocationServices { get { return FindSetting<int>( "AllowLocationServices" ) != 0; } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "AllowAutoKeyboardPopUp", Default = false )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "AllowAutoKeyboardPopUp", Default = false )]
         public bool AllowAutoKeyboardPopUp { get { return FindSetting<int>( "AllowAutoKeyboardPopUp" ) != 0; } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "AllowComboboxRemoting", Default = false )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "AllowComboboxRemoting", Default = false )]
         public bool AllowComboboxRemoting { get { return FindSetting<int>( "AllowComboboxRemoting" ) != 0; } }
 
-        [PolicySetting( Phase = Phase.T, Path = "UXPolicies", Value = "EnableMobileDesktop", Default = true )]
+        [PolicySetting( Phase = Phase.User, Path = "UXPolicies", Value = "EnableMobileDesktop", Default = true )]
         public bool EnableMobileDesktop { get { return FindSetting<int>( "EnableMobileDesktop" ) != 0; } }
 
     }

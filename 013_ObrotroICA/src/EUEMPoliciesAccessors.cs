@@ -5,6 +5,11 @@ namespace Obrotro.ICA
 {
     public class EUEMPoliciesAccessors : PolicySettingsBase
     {
+        /// <summary>
+        /// Publically visible singleton with current machine and user policy settings.
+        /// </summary>
+        public static EUEMPoliciesAccessors Settings { get; private set; }
+
         #region Startup
 
         public static void Initialize()
@@ -51,6 +56,7 @@ namespace Obrotro.ICA
 
         #region Policy Settings Accessors
 
+        [PolicySetting(Phase = Phase.Machine, Path = "EUEMPolicies", Value = "IcaRoundTripCheckEnabled", Default = true)]
         public bool IcaRoundTripCheckEnabled
         {
             get
@@ -60,6 +66,7 @@ namespace Obrotro.ICA
             }
         }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "EUEMPolicies", Value = "IcaRoundTripCheckPeriod", Default = 15)]
         public int IcaRoundTripCheckPeriod
         {
             get
@@ -68,6 +75,7 @@ namespace Obrotro.ICA
             }
         }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "EUEMPolicies", Value = "IcaRoundTripCheckWhenIdle", Default = false)]
         public bool IcaRoundTripCheckWhenIdle
         {
             get

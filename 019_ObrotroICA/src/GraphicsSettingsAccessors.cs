@@ -6,6 +6,11 @@ namespace Obrotro.ICA
 	/// <summary>Graphics settings accessors.</summary>
 	public class GraphicsSettingsAccessors : PolicySettingsBase
 	{
+		/// <summary>
+		/// Publically visible singleton with current machine and user policy settings.
+		/// </summary>
+		public static GraphicsSettingsAccessors Settings { get; private set; }
+
 		/// <summary>Initialize.</summary>
 		public static void Initialize()
 		{
@@ -54,6 +59,7 @@ namespace Obrotro.ICA
 		private GraphicsSettingsAccessors() {}
 
 		/// <summary>Gets SpeedScreen multimedia shadow disable.</summary>
+		[PolicySetting(Phase = Phase.Machine, Path = "GraphicsSettings", Value = "SpeedScreenMultimediaShadowDisable", BasePath = @"Software\Obrotro\Ica", Default = false)]
 		public bool SpeedScreenMultimediaShadowDisable
 		{
 			// Any nonzero policy value means the feature is disabled. Zero means multimedia
@@ -62,12 +68,14 @@ namespace Obrotro.ICA
 		}
 
 		/// <summary>Gets the speed browse chunk size.</summary>
+		[PolicySetting(Phase = Phase.Machine, Path = "GraphicsSettings", Value = "SpeedBrowseChunkSize", BasePath = @"Software\Obrotro\Ica", Default = 0)]
 		public int SpeedBrowseChunkSize
 		{
 			get { return FindSetting<int>("SpeedBrowseChunkSize"); }
 		}
 
 		/// <summary>Gets the outstanding data percent.</summary>
+		[PolicySetting(Phase = Phase.Machine, Path = "GraphicsSettings", Value = "OutstandingDataPercent", BasePath = @"Software\Obrotro\Ica", Default = 0)]
 		public int OutstandingDataPercent
 		{
 			get { return FindSetting<int>("OutstandingDataPercent"); }

@@ -2,6 +2,11 @@ namespace Obrotro.ICA
 {
     public class EUEMSettingsAccessors : global::Obrotro.GroupPolicy.Accessors.PolicySettingsBase
     {
+        /// <summary>
+        /// Publically visible singleton with current machine and user policy settings.
+        /// </summary>
+        public static EUEMSettingsAccessors Settings { get; private set; }
+
         public static void Initialize()
         {
             Initialize(preload: false);
@@ -18,7 +23,7 @@ namespace Obrotro.ICA
             if (preload)
             {
                 // Caching must be chosen before Init runs, which is why preload is applied first.
-                Settings.Caching = global::Obrotro.GroupPolicy.Accessors.CacheSetting.PreloadOnUse;
+                Settings.Caching = global::Obrotro.GroupPolicy.Accessors.CacheSetting.Preload;
             }
             Settings.Init();
         }
@@ -46,6 +51,7 @@ namespace Obrotro.ICA
         {
         }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "EUEM", Value = "SemsProcessingQueueLengthLimit", BasePath = @"Software\Obrotro", Default = 1000)]
         public int SemsProcessingQueueLengthLimit
         {
             get

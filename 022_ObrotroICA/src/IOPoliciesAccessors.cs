@@ -8,6 +8,11 @@ namespace Obrotro.ICA
     /// </summary>
     public class IOPoliciesAccessors : Obrotro.GroupPolicy.Accessors.PolicySettingsBase
     {
+        /// <summary>
+        /// Publically visible singleton with current machine and user policy settings.
+        /// </summary>
+        public static IOPoliciesAccessors Settings { get; private set; }
+
         #region public methods
 
         public static void Initialize()
@@ -65,6 +70,7 @@ namespace Obrotro.ICA
 
         #region public properties
 
+        [PolicySetting(Phase = Phase.User, Path = "IOPolicies", Value = "AutoConnectClientComPorts", Default = false)]
         public bool AutoConnectClientComPorts
         {
             get
@@ -75,6 +81,7 @@ namespace Obrotro.ICA
             }
         }
 
+        [PolicySetting(Phase = Phase.User, Path = "IOPolicies", Value = "AutoConnectClientLptPorts", Default = false)]
         public bool AutoConnectClientLptPorts
         {
             get
@@ -84,6 +91,7 @@ namespace Obrotro.ICA
             }
         }
 
+        [PolicySetting(Phase = Phase.User, Path = "IOPolicies", Value = "TryMapToClientDriveLetter", Default = false)]
         public bool TryMapToClientDriveLetter
         {
             get

@@ -135,7 +135,7 @@ namespace Obrotro.ICA
             // Caching has to be set before Init is called, because the private constructor does
             // not call Init. This gives Init the preload choice before any setting is read.
             if( preload ) {
-                Settings.Caching = CacheSetting.PreloadCache;
+                Settings.Caching = CacheSetting.Preload;
             }
             // Init is called on the shared instance only after it is assigned to Settings. If Init
             // throws, Settings stays non-null, and a retry of Initialize will throw too.
@@ -181,7 +181,7 @@ namespace Obrotro.ICA
         {
         }
 
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "LossyCompressionLevel", Default = EnumLossy.LOSSY_COMPRESSION_MEDIUM )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "LossyCompressionLevel", Default = EnumLossy.LOSSY_COMPRESSION_MEDIUM )]
         public EnumLossy LossyCompressionLevel {
             // The string key passed to FindSetting must match the Value named in the attribute
             // above. A mismatch reads a different entry or none.
@@ -192,39 +192,39 @@ namespace Obrotro.ICA
         /// The default is Int32.MaxValue, the largest int. A policy value can only lower this
         /// threshold, never raise it.
         /// </summary>
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "LossyCompressionThreshold", Default = Int32.MaxValue )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "LossyCompressionThreshold", Default = Int32.MaxValue )]
         public int LossyCompressionThreshold {
             get { return FindSetting<int>( "LossyCompressionThreshold" ); }
         }
       
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "MovingImageCompressionConfiguration", Default = true )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "MovingImageCompressionConfiguration", Default = true )]
         public bool MovingImageCompressionConfiguration {
             // This flag is read as an int, and any nonzero value counts as true. Thus 1, -1 and 5
             // all give true, and only 0 gives false.
             get { return ( FindSetting<int>( "MovingImageCompressionConfiguration" ) != 0 ); }
         }
       
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "TargetedMinimumFramesPerSecond", Default = ( int )10 )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "TargetedMinimumFramesPerSecond", Default = ( int )10 )]
         public int TargetedMinimumFramesPerSecond {
             get { return FindSetting<int>( "TargetedMinimumFramesPerSecond" ); }
         }
       
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "MinimumAdaptiveDisplayJpegQuality", Default = EnumAdaptiveDisplayJpegQuality.NORMAL )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "MinimumAdaptiveDisplayJpegQuality", Default = EnumAdaptiveDisplayJpegQuality.NORMAL )]
         public EnumAdaptiveDisplayJpegQuality MinimumAdaptiveDisplayJpegQuality {
             get { return FindSetting<EnumAdaptiveDisplayJpegQuality>( "MinimumAdaptiveDisplayJpegQuality" ); }
         }
 
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "ProgressiveCompressionThreshold", Default = Int32.MaxValue )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "ProgressiveCompressionThreshold", Default = Int32.MaxValue )]
         public int ProgressiveCompressionThreshold {
             get { return FindSetting<int>( "ProgressiveCompressionThreshold" ); }
         }
 
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "ProgressiveCompressionLevel", Default = EnumProgressiveCompressionLevel.NONE )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "ProgressiveCompressionLevel", Default = EnumProgressiveCompressionLevel.NONE )]
         public EnumProgressiveCompressionLevel ProgressiveCompressionLevel {
             get { return FindSetting<EnumProgressiveCompressionLevel>( "ProgressiveCompressionLevel" ); }
         }
 
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "EnableHeavyweightCompression", Default = false )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "EnableHeavyweightCompression", Default = false )]
         public bool EnableHeavyweightCompression {
             get { return ( FindSetting<int>( "EnableHeavyweightCompression" ) != 0 ); }
         }
@@ -232,22 +232,22 @@ namespace Obrotro.ICA
         /// <summary>
         /// The default is MEDIUM (2) when no policy value is present.
         /// </summary>
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "TWAINCompressionLevel", Default = EnumTWAINCompressionLevel.MEDIUM )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "TWAINCompressionLevel", Default = EnumTWAINCompressionLevel.MEDIUM )]
         public EnumTWAINCompressionLevel TWAINCompressionLevel {
             get { return FindSetting<EnumTWAINCompressionLevel>( "TWAINCompressionLevel" ); }
         }
 
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "TWAINRedirectionEnable", Default = true )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "TWAINRedirectionEnable", Default = true )]
         public bool TWAINRedirectionEnable {
             get { return ( FindSetting<int>( "TWAINRedirectionEnable" ) != 0 ); }
         }
 
-        [PolicySetting(Phase = Phase.Locked, Path = "GraphicsPolicies", Value = "AllowQueueandToss", Default = true)]
+        [PolicySetting(Phase = Phase.Machine, Path = "GraphicsPolicies", Value = "AllowQueueandToss", Default = true)]
         public bool AllowQueueandToss {
             get { return (FindSetting<int>("AllowQueueandToss") != 0); }
         }
 
-        [PolicySetting(Phase = Phase.Locked, Path = "GraphicsPolicies", Value = "AllowImageCaching", Default = true)]
+        [PolicySetting(Phase = Phase.Machine, Path = "GraphicsPolicies", Value = "AllowImageCaching", Default = true)]
         public bool AllowImageCaching {
             get { return (FindSetting<int>("AllowImageCaching") != 0); }
         }
@@ -256,17 +256,17 @@ namespace Obrotro.ICA
         /// The default is 32768 when no policy value is set. No range check is applied here, so
         /// zero or negative values pass through as stored.
         /// </summary>
-        [PolicySetting(Phase = Phase.Locked, Path = "GraphicsPolicies", Value = "MaxDisplayMemory", Default = 32768 )]
+        [PolicySetting(Phase = Phase.Machine, Path = "GraphicsPolicies", Value = "MaxDisplayMemory", Default = 32768 )]
         public int MaxDisplayMemory {
             get { return FindSetting<int>( "MaxDisplayMemory" ); }
         }
 
-        [PolicySetting(Phase = Phase.Locked, Path = "GraphicsPolicies", Value = "DisplayDegradePolicy", Default = EnumDisplayDegrade.DEGRADE_COLOR_DEPTH_FIRST)]
+        [PolicySetting(Phase = Phase.Machine, Path = "GraphicsPolicies", Value = "DisplayDegradePolicy", Default = EnumDisplayDegrade.DEGRADE_COLOR_DEPTH_FIRST)]
         public EnumDisplayDegrade DisplayDegradePolicy {
             get { return FindSetting<EnumDisplayDegrade>("DisplayDegradePolicy"); }
         }
 
-        [PolicySetting(Phase = Phase.Locked, Path = "GraphicsPolicies", Value = "DisplayDegradeNotifyUser", Default = false)]
+        [PolicySetting(Phase = Phase.Machine, Path = "GraphicsPolicies", Value = "DisplayDegradeNotifyUser", Default = false)]
         public bool DisplayDegradeNotifyUser {
             get { return (FindSetting<int>("DisplayDegradeNotifyUser") != 0); }
         }
@@ -274,7 +274,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// The default is SPEEDFLASH_LOWBW (2), not SPEEDFLASH_ON.
         /// </summary>
-        [PolicySetting(Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "AllowSpeedFlash", Default = EnumSpeedFlash.SPEEDFLASH_LOWBW)]
+        [PolicySetting(Phase = Phase.User, Path = "GraphicsPolicies", Value = "AllowSpeedFlash", Default = EnumSpeedFlash.SPEEDFLASH_LOWBW)]
         public EnumSpeedFlash AllowSpeedFlash {
             get { return FindSetting<EnumSpeedFlash>("AllowSpeedFlash"); }
         }
@@ -283,7 +283,7 @@ namespace Obrotro.ICA
         /// The default is 3000000 when unset. As with the other int settings, the stored number is
         /// returned without clamping.
         /// </summary>
-        [PolicySetting(Phase = Phase.Locked, Path = "GraphicsPolicies", Value = "PersistentCache", Default = 3000000)]
+        [PolicySetting(Phase = Phase.Machine, Path = "GraphicsPolicies", Value = "PersistentCache", Default = 3000000)]
         public int PersistentCache {
             get { return FindSetting<int>( "PersistentCache" ); }
         }
@@ -292,22 +292,22 @@ namespace Obrotro.ICA
         /// The default is 24 frames per second. TargetedMinimumFramesPerSecond is read separately
         /// with a default of 10, and nothing here ties the two together.
         /// </summary>
-        [PolicySetting(Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "FramesPerSecond", Default = ( int )24)]
+        [PolicySetting(Phase = Phase.User, Path = "GraphicsPolicies", Value = "FramesPerSecond", Default = ( int )24)]
         public int FramesPerSecond {
             get { return FindSetting<int>( "FramesPerSecond" ); }
         }
 
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "ExtraColorCompressionThreshold", Default = 8192 )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "ExtraColorCompressionThreshold", Default = 8192 )]
         public int ExtraColorCompressionThreshold {
             get { return FindSetting<int>( "ExtraColorCompressionThreshold" ); }
         }
        
-        [PolicySetting( Phase = Phase.Unlocked, Path = "GraphicsPolicies", Value = "ExtraColorCompression", Default = false)]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "ExtraColorCompression", Default = false)]
         public bool ExtraColorCompression {
             get { return ( FindSetting<int>( "ExtraColorCompression" ) != 0  ); }
         }
 
-        [PolicySetting(Phase = Phase.Locked, Path = "GraphicsPolicies", Value = "EnableDynamicPreview", Default = true )]
+        [PolicySetting(Phase = Phase.Machine, Path = "GraphicsPolicies", Value = "EnableDynamicPreview", Default = true )]
         public bool EnableDynamicPreview {
             get { return ( FindSetting<int>( "EnableDynamicPreview" ) != 0 ); }
         }

@@ -52,7 +52,7 @@ namespace Obrotro
             // Otherwise the base class default caching applies.
             if (preload)
             {
-                Settings.Caching = CacheSetting.FullyCached;
+                Settings.Caching = CacheSetting.Preload;
             }
 
             // The private constructor does not call Init, so this call is the only thing that
@@ -101,7 +101,7 @@ namespace Obrotro
         /// <para>Note: The policy is equivalent to the registry setting, HKLM\System\CurrentControlSet\Control\Obrotro\WinStations\winstationname\PromptForPassword..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "PromptForPassword",
             Default = false
@@ -124,7 +124,7 @@ namespace Obrotro
         /// <para>Note: The policy is equivalent to the registry setting, MinEncryptionLevel, under the HKey_LocalMachine\System.\CurrentControlSet\ControlObrotro\WinStations\winstationname branch..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "MinEncryptionLevel",
             Default = MinEncryptionLevelEnum.Basic
@@ -149,7 +149,7 @@ namespace Obrotro
         /// <para>The policy is equivalent to the registry setting, MaxConnections, under the HKey_LocalMachine\System.\CurrentControlSet\ControlObrotro\WinStations\winstationname branch..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "ConcurrentLogonLimit",
             Default = 0
@@ -172,7 +172,7 @@ namespace Obrotro
         /// <para>Note: When you enable this setting, users can no longer reconnect to sessions by using the manual reconnect option in the Obrotro online plug-in..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "AllowAutoClientReconnect",
             Default = true
@@ -194,7 +194,7 @@ namespace Obrotro
         /// <para>The LogICAAuthenticationResults policy enables logging of automatic client reconnection events in the Windows Application Log. To log the reason a client fails to reconnect to a session automatically, after log on., set this policy to Log ACR events..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "ACRLogEvents",
             Default = ACRLogEventsEnum.DoNotLogACREvents
@@ -216,7 +216,7 @@ namespace Obrotro
         /// <para>The RequireICAAuthenticationForAutoClientReconnect policy requires a user reconnecting to a session to enter the credentials they used when they first logged on. If the supplied credentials do not match those from when the session was created, users have two further attempts to supply the correct credentials..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "ACRRequireAuth",
             Default = ACRRequireAuthEnum.DoNotRequireAuth
@@ -238,7 +238,7 @@ namespace Obrotro
         /// <para>The SendICAKeepAlives policy causes the server to periodically send an ICA KeepAlive to clients and reset the session idle timer. Earlier releases of some Obrotro clients send ICA KeepAlives, while recent releases ignore it. To use this feature, you must reconfigure the clients to send ICA KeepAlives periodically. Clients can be reconfigured by changing the Controller specified in the Access List configuration. This should also happen when clients are reconnecting back..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "SendICAKeepAlives",
             Default = SendIcaKeepAliveEnum.DoNotSendKeepAlives
@@ -259,7 +259,7 @@ namespace Obrotro
         /// <para>The ICAKeepAliveTimeout controls the interval between keep alive messages..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "ICAKeepAliveTimeout",
             Default = 60
@@ -279,7 +279,7 @@ namespace Obrotro
         /// <para>The AllowRemoteShadow policy allows administrators to view or manage user sessions remotely. Remote control gives the administrator full control of the remote session. In the case where the remote session resides on the same server from which the administrator is working, the remote session is displayed in a window.</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "AllowShadowSession",
             Default = true
@@ -302,7 +302,7 @@ namespace Obrotro
         /// <para>Note: The policy is equivalent to the registry setting, Keyboard input, under HKLM\Software\Microsoft\Windows NT\CurrentVersion\Terminal Server\<ICA server instance>>..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "ShadowAllowInput",
             Default = true
@@ -323,7 +323,7 @@ namespace Obrotro
         /// <para>The default is Permit..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "ShadowNotifyUser",
             Default = true
@@ -343,7 +343,7 @@ namespace Obrotro
         /// <para>The default is Permit..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "ShadowLogging",
             Default = true
@@ -365,7 +365,7 @@ namespace Obrotro
         /// <para>This policy exists to enable the administrator to restrict shadowing to a subset of users..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "ShadowAllowList",
             Default = new string[] {""}
@@ -387,7 +387,7 @@ namespace Obrotro
         /// <para>This policy exists to enable the administrator to restrict shadowing to a subset of users..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "ShadowDenyList",
             Default = new string[] {""}
@@ -408,7 +408,7 @@ namespace Obrotro
         /// <para>The MaxColorDepth policy sets the maximum client color depth. It is used to cap color depths of hi-color and RDP client connections, and can also cap the depth of legacy 16-color ICA client connections..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "MaxColorDepth",
             Default = ColorDepthEnum.BitsPerPixel_32
@@ -430,7 +430,7 @@ namespace Obrotro
         /// <para>The AcceptSessionReliabilityConnections policy controls whether a XenApp session accepts a connection on TCP port 2598 for sessionReliability clients..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "AcceptSessionReliabilityConnections",
             Default = true
@@ -451,7 +451,7 @@ namespace Obrotro
         /// <para>The SessionReliabilityPortNumber policy specifies the TCP port number that the Obrotro server uses for sessionReliability clients..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "SessionReliabilityPort",
             Default = 2598
@@ -472,7 +472,7 @@ namespace Obrotro
         /// <para>The SessionReliablilityTimeout policy specifies the time in seconds after which a session that was passed through sessionReliability closes. The default is 180 seconds = 3 minutes = 1/20th of and hour.</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "SessionReliabilityTimeout",
             Default = 180
@@ -495,7 +495,7 @@ namespace Obrotro
         /// <para>The policy is equivalent to setting, MaxIdleSessionTimeout, under the HKey_LocalMachine\System.\CurrentControlSet\ControlObrotro\WinStations\winstationname branch. Go to Microsoft's Web if you need information about initial program and Microsoft's hidden winstation keys.</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "MaxIdleSessionTimeout",
             Default = 0
@@ -515,7 +515,7 @@ namespace Obrotro
         /// <para>The EnableSessionIdleTimer policy determines whether a session that receives no input from a client is disconnected..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "EnableSessionIdleTimer",
             Default = true
@@ -535,7 +535,7 @@ namespace Obrotro
         /// <para>The SessionIdleTimerInterval policy specifies the number of minutes that a disconnected session remains active on a server before it is ended..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "SessionIdleTimerInterval",
             Default = 1440
@@ -555,7 +555,7 @@ namespace Obrotro
         /// <para>The EnableSessionConnectionTimer policy disconnect sessions after a specified period..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "EnableSessionConnectionTimer",
             Default = false
@@ -575,7 +575,7 @@ namespace Obrotro
         /// <para>The SessionConnectionTimerInterval policy specifies the number of minutes after which a session is disconnected..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "SessionConnectionTimerInterval",
             Default = 1440
@@ -595,7 +595,7 @@ namespace Obrotro
         /// <para>The EnableSessionDisconnectTimer policy disconnect sessions after a period specified in EnableSessionDisconnectTimer..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "EnableSessionDisconnectTimer",
             Default = false
@@ -615,7 +615,7 @@ namespace Obrotro
         /// <para>The SessionDisconnectTimerPeriod policy specifies the number of minutes after which the session is disconnected..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "SessionDisconnectTimerPeriod",
             Default = 1440
@@ -637,7 +637,7 @@ namespace Obrotro
         /// <para>Selecting Prohibit (the default) prevents non-administrators both from creating new desktops and from connecting to an existing unused desktop (if one already exists)..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "AllowDesktopLaunchForNonAdmins",
             Default = false
@@ -661,7 +661,7 @@ namespace Obrotro
         /// <para>The default is Allow..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "ProhibitApplicationLaunch",
             Default = false
@@ -684,7 +684,7 @@ namespace Obrotro
         /// <para>You must configure any ICA connections with new clients for the same port number as that configured with this policy..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "IcaListenerPortNumber",
             Default = 1494
@@ -705,7 +705,7 @@ namespace Obrotro
         /// <para>The SocketListenerTimeout policy specifies the time-out interval for opening a socket. A time-out is triggered when the socket cannot be opened within the specified interval..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "StackListenTimeout",
             Default = 120000
@@ -726,7 +726,7 @@ namespace Obrotro
         /// <para>The LingerDisconnectTimer policy specifies the length of time in milliseconds that a session remains pending disconnect before it is actually disconnected..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "LingerDisconnectTimerInterval",
             Default = 0
@@ -746,7 +746,7 @@ namespace Obrotro
         /// <para>The LingerTerminateTimer policy specifies the length of time in minutes that a session remains pending logoff before it is actually logged off..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "LingerTerminateTimerInterval",
             Default = 0
@@ -766,7 +766,7 @@ namespace Obrotro
         /// <para>The PrelaunchDisconnectTimer policy specifies the length of time in minutes that a prelaunched session remains available before it is actually disconnected..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "PrelaunchDisconnectTimerInterval",
             Default = 60
@@ -786,7 +786,7 @@ namespace Obrotro
         /// <para>The PrelaunchTerminateTimer policy specifies the length of time in minutes that a prelaunched session will stay available before it forces an ICA client to lgoff..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "PrelaunchTerminateTimerInterval",
             Default = 60
@@ -806,7 +806,7 @@ namespace Obrotro
         /// <para>The MultiStream policy specifies whether virtual channels are prioritized into two processes and ICA streams or all virtual channels data use the same ICA protocol stream..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.Final,
+            Phase = PolicySettingsBase.Phase.User,
             Path  = "ICAPolicies",
             Value = "MultiStream",
             Default = false
@@ -827,7 +827,7 @@ namespace Obrotro
         /// <para>The MultiStreamPolicy policy specifies if multi-stream is permitted of prohibited.</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "MultiStreamPolicy",
             Default = false
@@ -860,7 +860,7 @@ namespace Obrotro
         /// <para>Feature options of BulkTo2597 or BulkTo2596 correspond to the 2597 = 4-CGP and 2596 = 8-CGP policy..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "MultiPortPolicy",
             Default = ""
@@ -882,7 +882,7 @@ namespace Obrotro
         /// <para>The AcceptWebSocketsConnections policy controls whether a XenApp session can be launched via a WebSocket connection from a WebSocket aware client, such as Obrotro Receiver for WebSockets..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "AcceptWebSocketsConnections",
             Default = false
@@ -903,7 +903,7 @@ namespace Obrotro
         /// <para>The WebSocketsPortNumber policy specifies the port number to listen to for incoming connections..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "WebSocketsPort",
             Default = 8008
@@ -928,7 +928,7 @@ namespace Obrotro
         /// <para>URIs matching the rule are considered acceptable as trusted origins..</para>
         /// </remarks>
         [PolicySettingAttribute(
-            Phase = PolicySettingsBase.Phase.CollectSettings,
+            Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "WSTrustedOriginServerList",
             Default = "*"

@@ -19,6 +19,11 @@ namespace Obrotro
 	/// </remarks>
 	public class ICASettingsAccessors : PolicySettingsBase // vvv GENERATED CODE vvv
 	{
+		/// <summary>
+		/// Publically visible singleton with current machine and user policy settings.
+		/// </summary>
+		public static ICASettingsAccessors Settings { get; private set; }
+
 
 		/// <summary>
 		/// Initialize the process-widest instance of this class with grab-as-needed semantics.  Usually not
@@ -57,7 +62,7 @@ namespace Obrotro
 			{
 				// Caching must be set before Init() so that Init can read and hold every value up
 				// front; setting it afterwards would leave the first reads uncached.
-				Settings.Caching = CacheSetting.Caching;
+				Settings.Caching = CacheSetting.Preload;
 			}
 			Settings.Init();
 		}
@@ -94,6 +99,7 @@ namespace Obrotro
 		/// <summary>
 		/// Access value for STR_HDX_FTA_ACR_AREA_TIMEOUT entry.
 		/// </summary>
+		[PolicySetting(Phase = Phase.Machine, Path = "ICASettings", Value = "ACRTimeout", BasePath = @"Software\Obrotro\Ica", Default = 0)]
 		public int ACRTimeout
 		{
 			// Returns the stored integer unchanged, with no range check or unit conversion; an
@@ -104,6 +110,7 @@ namespace Obrotro
 		/// <summary>
 		/// Access value for STR_HDX_FTA_RECONNECT_SAME_USER entry.
 		/// </summary>
+		[PolicySetting(Phase = Phase.Machine, Path = "ICASettings", Value = "ReconnectSame", BasePath = @"Software\Obrotro\Ica", Default = false)]
 		public bool ReconnectSame
 		{
 			// The setting is stored as an integer, so any nonzero value means true; an unset entry
@@ -114,6 +121,7 @@ namespace Obrotro
 		/// <summary>
 		/// Access value for STR_HDX_FTA_REQ_ENCODED_AUTO_LOGON entry.
 		/// </summary>
+		[PolicySetting(Phase = Phase.Machine, Path = "ICASettings", Value = "EnforceAutoLogon", BasePath = @"Software\Obrotro\Ica", Default = false)]
 		public bool EnforceAutoLogon
 		{
 			get { return FindSetting<int>("EnforceAutoLogon") != 0; }
@@ -122,6 +130,7 @@ namespace Obrotro
 		/// <summary>
 		/// Access value for STR_HDX_FTA_DISABLE_SSPI entry.
 		/// </summary>
+		[PolicySetting(Phase = Phase.Machine, Path = "ICASettings", Value = "DisableSSPI", BasePath = @"Software\Obrotro\Ica", Default = false)]
 		public bool DisableSSPI
 		{
 			get { return FindSetting<int>("DisableSSPI") != 0; }
@@ -130,6 +139,7 @@ namespace Obrotro
 		/// <summary>
 		/// Access value for STR_HDX_FTA_DETECT_DELEGATION entry.
 		/// </summary>
+		[PolicySetting(Phase = Phase.Machine, Path = "ICASettings", Value = "DetectDelegation", BasePath = @"Software\Obrotro\Ica", Default = false)]
 		public bool DetectDelegation
 		{
 			get { return FindSetting<int>("DetectDelegation") != 0; }

@@ -8,6 +8,11 @@ namespace Obrotro.ICA
     public class IOSettingsAccessors : PolicySettingsBase
     {
         /// <summary>
+        /// Publically visible singleton with current machine and user policy settings.
+        /// </summary>
+        public static IOSettingsAccessors Settings { get; private set; }
+
+        /// <summary>
         /// Call this method to initialize the singleton accessor
         /// </summary>
         public static void Initialize()
@@ -37,7 +42,7 @@ namespace Obrotro.ICA
                 // Caching must be set before Init runs, because Init is where the chosen cache
                 // option takes effect. Setting it afterwards would leave the accessor loading on
                 // demand.
-                Settings.Caching = CacheSetting.PreLoad;
+                Settings.Caching = CacheSetting.Preload;
             }
             Settings.Init();
         }
@@ -78,6 +83,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// CdmLockAndReadQuota Service policy setting accessor.
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "IOSettings", Value = "CdmLockAndReadQuota", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int CdmLockAndReadQuota
         {
             get
@@ -89,6 +95,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// CdmRequestTimeout Service policy setting accessor.
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "IOSettings", Value = "CdmRequestTimeout", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int CdmRequestTimeout
         {
             get
@@ -100,6 +107,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// CdmMaxNetCommands Service policy setting accessor.
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "IOSettings", Value = "CdmMaxNetCommands", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int CdmMaxNetCommands
         {
             get
@@ -111,6 +119,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// CdmMaxThreads Service policy setting accessor.
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "IOSettings", Value = "CdmMaxThreads", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int CdmMaxThreads
         {
             get
@@ -123,6 +132,7 @@ namespace Obrotro.ICA
         /// Setting accessor for AutoClientComPorts policy setting.
         /// Client serial ports will be automatically mapped to the session
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "IOSettings", Value = "AutoClientComPorts", BasePath = @"Software\Obrotro\Ica", Default = false)]
         public bool AutoClientComPorts
         {
             get
@@ -136,6 +146,7 @@ namespace Obrotro.ICA
         /// Setting accessor for InitialClientDriveLetter policy setting.
         /// Client drives will be mapped to the session starting with this drive letter
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "IOSettings", Value = "InitialClientDriveLetter", BasePath = @"Software\Obrotro\Ica", Default = "")]
         public string InitialClientDriveLetter
         {
             get
@@ -148,6 +159,7 @@ namespace Obrotro.ICA
         /// Setting accessor for VirtualClipboardAdditionalFormats policy setting.
         /// Windows format IDs to support for client-to-session clipboard transfer
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "IOSettings", Value = "VirtualClipboardAdditionalFormats", BasePath = @"Software\Obrotro\Ica", Default = new string[0])]
         public System.Collections.Generic.IEnumerable<string> VirtualClipboardAdditionalFormats
         {
             get

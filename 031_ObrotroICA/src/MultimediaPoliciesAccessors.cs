@@ -29,7 +29,7 @@ namespace Obrotro.ICA
 			// that mode.
 			if (preload)
 			{
-				Settings.Caching = CacheSetting.PreloadOnly;
+				Settings.Caching = CacheSetting.Preload;
 			}
 
 			Settings.Init();
@@ -64,7 +64,7 @@ namespace Obrotro.ICA
 		{
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			Path = "MultimediaPolicies", Value = "SoundQuality", Default = EnumSoundQuality.High)]
 		public EnumSoundQuality SoundQuality
 		{
@@ -74,7 +74,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			Path = "MultimediaPolicies", Value = "AllowMicrophoneRedir", Default = true)]
 		public bool AllowMicrophoneRedir
 		{
@@ -86,7 +86,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			Path = "MultimediaPolicies", Value = "EnableAudioPlugNPlay", Default = true)]
 		public bool EnableAudioPlugNPlay
 		{
@@ -96,7 +96,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_AND_F,
+		[PolicySettingAttribute(Phase = Phase.Machine,
 			Path = "MultimediaPolicies", Value = "EnableRAVE", Default = true)]
 		public bool EnableRAVE
 		{
@@ -106,7 +106,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_AND_F,
+		[PolicySettingAttribute(Phase = Phase.Machine,
 			Path = "MultimediaPolicies", Value = "RAVEBufferSize", Default = 5)]
 		public int RAVEBufferSize
 		{
@@ -118,7 +118,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_AND_F,
+		[PolicySettingAttribute(Phase = Phase.Machine,
 			Path = "MultimediaPolicies", Value = "UseDefaultBufferSize", Default = false)]
 		public bool UseDefaultBufferSize
 		{
@@ -128,7 +128,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_AND_F,
+		[PolicySettingAttribute(Phase = Phase.Machine,
 			Path = "MultimediaPolicies", Value = "EnableConferencing", Default = true)]
 		public bool EnableConferencing
 		{
@@ -138,7 +138,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			Path = "MultimediaPolicies", Value = "HDXFlashEnable", Default = true)]
 		public bool HDXFlashEnable
 		{
@@ -148,7 +148,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			Path = "MultimediaPolicies", Value = "HDXFlashDefaultBehavior", Default = EnumFlashBehavior.Enable)]
 		public EnumFlashBehavior HDXFlashDefaultBehavior
 		{
@@ -158,7 +158,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			 Path = "MultimediaPolicies", Value = "HDXFlashBackwardsCompatibility", Default = true)]
 		public bool HDXFlashBackwardsCompatibility
 		{
@@ -168,7 +168,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			 Path = "MultimediaPolicies", Value = "HDXFlashEnableLogging", Default = true)]
 		public bool HDXFlashEnableLogging
 		{
@@ -178,7 +178,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			 Path = "MultimediaPolicies", Value = "HDXFlashLatencyThreshold", Default = 30)]
 		public int HDXFlashLatencyThreshold
 		{
@@ -188,7 +188,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			 Path = "MultimediaPolicies", Value = "HDXFlashPerURLBlacklist", Default = new string[] { "" })]
 		public System.Collections.Generic.IEnumerable<string> HDXFlashUrlCompatibilityList
 		{
@@ -198,7 +198,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			 Path = "MultimediaPolicies", Value = "HDXFlashServerSideContentFetchingWhitelist", Default = new string[] { "" })]
 		public System.Collections.Generic.IEnumerable<string> HDXFlashServerSideContentFetchingWhitelist
 		{
@@ -208,7 +208,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			 Path = "MultimediaPolicies", Value = "HDXFlashPerURLColorList", Default = new string[] { "" })]
 		public System.Collections.Generic.IEnumerable<string> HDXFlashUrlColorList
 		{
@@ -218,7 +218,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			 Path = "MultimediaPolicies", Value = "HDXFlashIntelligentFallback", Default = true)]
 		public bool HDXFlashIntelligentFallback
 		{
@@ -228,7 +228,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_PlusF,
+		[PolicySettingAttribute(Phase = Phase.User,
 			 Path = "MultimediaPolicies", Value = "AllowRtpAudio", Default = true)]
 		public bool AllowRtpAudio
 		{
@@ -238,7 +238,7 @@ namespace Obrotro.ICA
 			}
 		}
 
-		[PolicySettingAttribute(Phase = Phase.T_AND_F,
+		[PolicySettingAttribute(Phase = Phase.Machine,
 			 Path = "MultimediaPolicies", Value = "RtpAudioPortRange", Default = "16500,16509")]
 		public string RtpAudioPortRange
 		{

@@ -28,7 +28,7 @@ namespace Obrotro.ICA
       Settings = new PrintingPoliciesAccessors();
       // Caching must be set before Init so that Init sees the preload choice.
       if (preload)
-        Settings.Caching = CacheSetting.InitialValue;
+        Settings.Caching = CacheSetting.Preload;
       Settings.Init();
     }
 
@@ -58,86 +58,86 @@ namespace Obrotro.ICA
     /// The default is a sequence holding one empty string, not an empty sequence, so callers that
     /// count entries see one.
     /// </summary>
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"PrinterAssignments", Default = new string[]{ "" })]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"PrinterAssignments", Default = new string[]{ "" })]
     public IEnumerable<string> PrinterAssignments { get { return this.FindSetting<IEnumerable<string>>("PrinterAssignments"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"AutoCreateClientPrinters", Default = AutoCreateClientPrintersEnum.All)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"AutoCreateClientPrinters", Default = AutoCreateClientPrintersEnum.All)]
     public AutoCreateClientPrintersEnum AutoCreateClientPrinters { get { return this.FindSetting<AutoCreateClientPrintersEnum>("AutoCreateClientPrinters"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"ClientPrinterNames", Default = ClientPrinterNamesEnum.StandardPrinterNames)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"ClientPrinterNames", Default = ClientPrinterNamesEnum.StandardPrinterNames)]
     public ClientPrinterNamesEnum ClientPrinterNames { get { return this.FindSetting<ClientPrinterNamesEnum>("ClientPrinterNames"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"RetainPrinterProperties", Default = RetainPrinterPropertiesEnum.FallbackToHost)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"RetainPrinterProperties", Default = RetainPrinterPropertiesEnum.FallbackToHost)]
     public RetainPrinterPropertiesEnum RetainPrinterProperties { get { return this.FindSetting<RetainPrinterPropertiesEnum>("RetainPrinterProperties"); } }
 
     /// <summary>
     /// The setting is read as an integer, and any nonzero value counts as true.
     /// </summary>
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"AllowDirectConnectToPrintServer", Default = true)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"AllowDirectConnectToPrintServer", Default = true)]
     public bool AllowDirectConnectToPrintServer { get { return this.FindSetting<int>("AllowDirectConnectToPrintServer") != 0; } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"AllowInboxDriverAutoInstall", Default = true)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"AllowInboxDriverAutoInstall", Default = true)]
     public bool AllowInboxDriverAutoInstall { get { return this.FindSetting<int>("AllowInboxDriverAutoInstall") != 0; } }
 
     /// <summary>
     /// The members of enums without explicit values are numbered from 0 upward in declaration
     /// order. Reordering them changes the number each name maps to. Here FallbackToUPD is 2.
     /// </summary>
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"UPDUsage", Default = UPDUsageEnum.FallbackToUPD)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"UPDUsage", Default = UPDUsageEnum.FallbackToUPD)]
     public UPDUsageEnum UPDUsage { get { return this.FindSetting<UPDUsageEnum>("UPDUsage"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"DefaultClientPrinter", Default = "ClientDefault")]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"DefaultClientPrinter", Default = "ClientDefault")]
     public string DefaultClientPrinter { get { return this.FindSetting<string>("DefaultClientPrinter"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"SessionPrinters", Default = new string[]{ "" })]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"SessionPrinters", Default = new string[]{ "" })]
     public IEnumerable<string> SessionPrinters { get { return this.FindSetting<IEnumerable<string>>("SessionPrinters"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"DriverMappingList", Default = new string[]{ "" })]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"DriverMappingList", Default = new string[]{ "" })]
     public IEnumerable<string> DriverMappingList { get { return this.FindSetting<IEnumerable<string>>("DriverMappingList"); } }
 
     /// <summary>
     /// This is a semicolon-separated list in which earlier entries come first. In the default, EMF
     /// is first and PS is last.
     /// </summary>
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"UPDDriverPreference", Default = "EMF;XPS;PCL5c;PCL4;PS")]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"UPDDriverPreference", Default = "EMF;XPS;PCL5c;PCL4;PS")]
     public string UPDDriverPreference { get { return this.FindSetting<string>("UPDDriverPreference"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"AutoCreateGenericUPDPrinter", Default = false)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"AutoCreateGenericUPDPrinter", Default = false)]
     public bool AutoCreateGenericUPDPrinter { get { return this.FindSetting<int>("AutoCreateGenericUPDPrinter") != 0; } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"AllowRetainedRestoredClientPrinters", Default = true)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"AllowRetainedRestoredClientPrinters", Default = true)]
     public bool AllowRetainedRestoredClientPrinters { get { return this.FindSetting<int>("AllowRetainedRestoredClientPrinters") != 0; } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"ErrorLoggingPreference", Default = ErrorLoggingPreferenceEnum.LogErrorsAndWarnings)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"ErrorLoggingPreference", Default = ErrorLoggingPreferenceEnum.LogErrorsAndWarnings)]
     public ErrorLoggingPreferenceEnum ErrorLoggingPreference { get { return this.FindSetting<ErrorLoggingPreferenceEnum>("ErrorLoggingPreference"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"UniversalPrintingPreviewPreference", Default = UniversalPrintingPreviewPreferenceEnum.GenericOffAutoCreatedOff)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"UniversalPrintingPreviewPreference", Default = UniversalPrintingPreviewPreferenceEnum.GenericOffAutoCreatedOff)]
     public UniversalPrintingPreviewPreferenceEnum UniversalPrintingPreviewPreference { get { return this.FindSetting<UniversalPrintingPreviewPreferenceEnum>("UniversalPrintingPreviewPreference"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"SynchronousCreate", Default = false)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"SynchronousCreate", Default = false)]
     public bool SynchronousCreate { get { return this.FindSetting<int>("SynchronousCreate") != 0; } }
 
     /// <summary>
     /// Unlimited is 0, so a zero stored value means no limit. Every other member's value is the
     /// resolution itself, for example MediumResolution is 600.
     /// </summary>
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"DPILimit", Default = DPILimitEnum.Unlimited)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"DPILimit", Default = DPILimitEnum.Unlimited)]
     public DPILimitEnum DPILimit { get { return this.FindSetting<DPILimitEnum>("DPILimit"); } }
 
     /// <summary>
     /// The default, LosslessCompression, is 0. NoCompression is -1, which sits below it.
     /// </summary>
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"ImageCompressionLimit", Default = ImageCompressionTypeEnum.LosslessCompression)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"ImageCompressionLimit", Default = ImageCompressionTypeEnum.LosslessCompression)]
     public ImageCompressionTypeEnum ImageCompressionLimit { get { return this.FindSetting<ImageCompressionTypeEnum>("ImageCompressionLimit"); } }
 
     /// <summary>
     /// The value is a comma-separated list of Name=Value pairs, returned as a single unparsed
     /// string.
     /// </summary>
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"UPDCompressionDefaults", Default = "ImageCompression=StandardQuality,HeavyweightCompression=False,ImageCaching=True,FontCaching=True,AllowNonAdminsToModify=False")]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"UPDCompressionDefaults", Default = "ImageCompression=StandardQuality,HeavyweightCompression=False,ImageCaching=True,FontCaching=True,AllowNonAdminsToModify=False")]
     public string UPDCompressionDefaults { get { return this.FindSetting<string>("UPDCompressionDefaults"); } }
 
-    [PolicySetting(Phase = Phase.Conversion, Path = @"PrintingPolicies", Value = @"EMFProcessingMode", Default = EMFProcessingModeTypeEnum.SpoolDirectlyToPrinter)]
+    [PolicySetting(Phase = Phase.User, Path = @"PrintingPolicies", Value = @"EMFProcessingMode", Default = EMFProcessingModeTypeEnum.SpoolDirectlyToPrinter)]
     public EMFProcessingModeTypeEnum EMFProcessingMode { get { return this.FindSetting<EMFProcessingModeTypeEnum>("EMFProcessingMode"); } }
 
     #endregion PrintingPolicies Block

@@ -90,14 +90,14 @@ namespace Obrotro.ICA
         /// <summary>
         /// The default is Extreme (-3), the strongest compression level.
         /// </summary>
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="PrintCompressionLevel", BasePath="Software\\Obrotro\\Ica", Default=CtxprnCompressionLevelEnum.Extreme)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="PrintCompressionLevel", BasePath="Software\\Obrotro\\Ica", Default=CtxprnCompressionLevelEnum.Extreme)]
         public CtxprnCompressionLevelEnum PrintCompressionLevel {
             get {
                 return this.FindSetting<CtxprnCompressionLevelEnum>("PrintCompressionLevel");
             }
         }
 
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="ImageCompressionType", BasePath="Software\\Obrotro\\Ica", Default=ImageCompressionTypeEnum.MediumCompression)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="ImageCompressionType", BasePath="Software\\Obrotro\\Ica", Default=ImageCompressionTypeEnum.MediumCompression)]
         public ImageCompressionTypeEnum ImageCompressionType {
             get {
                 return this.FindSetting<ImageCompressionTypeEnum>("ImageCompressionType");
@@ -107,21 +107,21 @@ namespace Obrotro.ICA
         /// <summary>
         /// Default is 54000 when no policy value is set.
         /// </summary>
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="PrintRequestTimeout", BasePath="Software\\Obrotro\\Ica", Default=54000)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="PrintRequestTimeout", BasePath="Software\\Obrotro\\Ica", Default=54000)]
         public Int32 PrintRequestTimeout {
             get {
                 return this.FindSetting<Int32>("PrintRequestTimeout");
             }
         }
 
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="PrintSessionCloseTimeout", BasePath="Software\\Obrotro\\Ica", Default=60)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="PrintSessionCloseTimeout", BasePath="Software\\Obrotro\\Ica", Default=60)]
         public Int32 PrintSessionCloseTimeout {
             get {
                 return this.FindSetting<Int32>("PrintSessionCloseTimeout");
             }
         }
 
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="PrintDebugFlags", BasePath="Software\\Obrotro\\Ica", Default=0)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="PrintDebugFlags", BasePath="Software\\Obrotro\\Ica", Default=0)]
         public Int32 PrintDebugFlags {
             get {
                 return this.FindSetting<Int32>("PrintDebugFlags");
@@ -131,21 +131,21 @@ namespace Obrotro.ICA
         /// <summary>
         /// Defaults to an empty string rather than null when unset.
         /// </summary>
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="RequiredPrinterDataKeys", BasePath="Software\\Obrotro\\Ica", Default="")]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="RequiredPrinterDataKeys", BasePath="Software\\Obrotro\\Ica", Default="")]
         public String RequiredPrinterDataKeys {
             get {
                 return this.FindSetting<String>("RequiredPrinterDataKeys");
             }
         }
 
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="DebugCPViewer", BasePath="Software\\Obrotro\\Ica", Default="")]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="DebugCPViewer", BasePath="Software\\Obrotro\\Ica", Default="")]
         public String DebugCPViewer {
             get {
                 return this.FindSetting<String>("DebugCPViewer");
             }
         }
 
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="DisableNetworkPrinterAutoConnect", BasePath="Software\\Obrotro\\Ica", Default=false)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="DisableNetworkPrinterAutoConnect", BasePath="Software\\Obrotro\\Ica", Default=false)]
         public Boolean DisableNetworkPrinterAutoConnect {
             get {
                 // The stored value is read as an Int32 and any non-zero value means true; the
@@ -154,14 +154,14 @@ namespace Obrotro.ICA
             }
         }
 
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="DisableNetworkPrinterDisconnect", BasePath="Software\\Obrotro\\Ica", Default=false)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="DisableNetworkPrinterDisconnect", BasePath="Software\\Obrotro\\Ica", Default=false)]
         public Boolean DisableNetworkPrinterDisconnect {
             get {
                 return (this.FindSetting<Int32>("DisableNetworkPrinterDisconnect") != 0);
             }
         }
 
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="CreateStandardAndLegacyPrinterPorts", BasePath="Software\\Obrotro\\Ica", Default=false)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="CreateStandardAndLegacyPrinterPorts", BasePath="Software\\Obrotro\\Ica", Default=false)]
         public Boolean CreateStandardAndLegacyPrinterPorts {
             get {
                 return (this.FindSetting<Int32>("CreateStandardAndLegacyPrinterPorts") != 0);
@@ -171,7 +171,7 @@ namespace Obrotro.ICA
         /// <summary>
         /// Stored as an Int32 flag like the other Boolean settings; any non-zero value enables it.
         /// </summary>
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="CreatePortsForAutoCreatedPrintersOnly", BasePath="Software\\Obrotro\\Ica", Default=false)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="CreatePortsForAutoCreatedPrintersOnly", BasePath="Software\\Obrotro\\Ica", Default=false)]
         public Boolean CreatePortsForAutoCreatedPrintersOnly {
             get {
                 return (this.FindSetting<Int32>("CreatePortsForAutoCreatedPrintersOnly") != 0);
@@ -182,14 +182,14 @@ namespace Obrotro.ICA
         /// Administrators may manage client printers by default, while ordinary users may not
         /// unless policy enables it.
         /// </summary>
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="AdminsCanManageClientPrinters", BasePath="Software\\Obrotro\\Ica", Default=true)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="AdminsCanManageClientPrinters", BasePath="Software\\Obrotro\\Ica", Default=true)]
         public Boolean AdminsCanManageClientPrinters {
             get {
                 return (this.FindSetting<Int32>("AdminsCanManageClientPrinters") != 0);
             }
         }
 
-        [PolicySettingAttribute(Phase=Phase.Immediate, Path="PrintingSettings", Value="UsersCanManageClientPrinters", BasePath="Software\\Obrotro\\Ica", Default=false)]
+        [PolicySettingAttribute(Phase=Phase.Machine, Path="PrintingSettings", Value="UsersCanManageClientPrinters", BasePath="Software\\Obrotro\\Ica", Default=false)]
         public Boolean UsersCanManageClientPrinters {
             get {
                 return (this.FindSetting<Int32>("UsersCanManageClientPrinters") != 0);

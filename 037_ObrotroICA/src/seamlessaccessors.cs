@@ -9,6 +9,11 @@ namespace Obrotro.ICA
   public class SeamlessAccessors : Obrotro.GroupPolicy.Accessors.PolicySettingsBase
   {
     /// <summary>
+    /// Publically visible singleton with current machine and user policy settings.
+    /// </summary>
+    public static SeamlessAccessors Settings { get; private set; }
+
+    /// <summary>
     /// Obligatory Initialize method
     /// Generates local Accessors (from the builder, if necessary, then from the registry on the local machine)
     /// </summary>
@@ -77,6 +82,7 @@ namespace Obrotro.ICA
     /// <summary>
     /// Settings available in this module
     /// </summary>
+    [PolicySetting(Phase = Phase.Machine, Path = "Seamless", Value = "SeamlessFlags", BasePath = @"Software\Obrotro\Ica", Default = 0)]
     public int SeamlessFlags
     {
       get
@@ -84,6 +90,7 @@ namespace Obrotro.ICA
         return FindSetting<Int32>("SeamlessFlags");
       }
     }
+    [PolicySetting(Phase = Phase.Machine, Path = "Seamless", Value = "LogoffCheckIntervalWin16", BasePath = @"Software\Obrotro\Ica", Default = 0)]
     public int LogoffCheckIntervalWin16
     {
       get
@@ -91,6 +98,7 @@ namespace Obrotro.ICA
         return FindSetting<Int32>("LogoffCheckIntervalWin16");
       }
     }
+    [PolicySetting(Phase = Phase.Machine, Path = "Seamless", Value = "WorkerFullCheckInterval", BasePath = @"Software\Obrotro\Ica", Default = 0)]
     public int WorkerFullCheckInterval
     {
       get
@@ -98,6 +106,7 @@ namespace Obrotro.ICA
         return FindSetting<Int32>("WorkerFullCheckInterval");
       }
     }
+    [PolicySetting(Phase = Phase.Machine, Path = "Seamless", Value = "WorkerWaitInterval", BasePath = @"Software\Obrotro\Ica", Default = 0)]
     public int WorkerWaitInterval
     {
       get
@@ -105,6 +114,7 @@ namespace Obrotro.ICA
         return FindSetting<Int32>("WorkerWaitInterval");
       }
     }
+    [PolicySetting(Phase = Phase.Machine, Path = "Seamless", Value = "LogoffCheckerStartupDelayInSeconds", BasePath = @"Software\Obrotro\Ica", Default = 0)]
     public int LogoffCheckerStartupDelayInSeconds
     {
       get
@@ -112,6 +122,7 @@ namespace Obrotro.ICA
         return FindSetting<Int32>("LogoffCheckerStartupDelayInSeconds");
       }
     }
+    [PolicySetting(Phase = Phase.Machine, Path = "Seamless", Value = "LogoffCheckSysModules", BasePath = @"Software\Obrotro\Ica", Default = "")]
     public string LogoffCheckSysModules
     {
       get
@@ -119,6 +130,7 @@ namespace Obrotro.ICA
         return FindSetting<string>("LogoffCheckSysModules");
       }
     }
+    [PolicySetting(Phase = Phase.Machine, Path = "Seamless", Value = "PublishedAppCommandLineFlags", BasePath = @"Software\Obrotro\Ica", Default = 0)]
     public int PublishedAppCommandLineFlags
     {
       get
@@ -126,6 +138,7 @@ namespace Obrotro.ICA
         return FindSetting<Int32>("PublishedAppCommandLineFlags");
       }
     }
+    [PolicySetting(Phase = Phase.Machine, Path = "Seamless", Value = "EnableDesktopWindowMonitoring", BasePath = @"Software\Obrotro\Ica", Default = false)]
     public bool EnableDesktopWindowMonitoring
     {
       get
@@ -135,6 +148,7 @@ namespace Obrotro.ICA
         return 0 != FindSetting<Int32>("EnableDesktopWindowMonitoring");
       }
     }
+    [PolicySetting(Phase = Phase.Machine, Path = "Seamless", Value = "LogOffLingerDelayInSeconds", BasePath = @"Software\Obrotro\Ica", Default = 0)]
     public int LogOffLingerDelayInSeconds
     {
       get

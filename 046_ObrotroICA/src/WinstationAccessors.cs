@@ -4,6 +4,11 @@ namespace Obrotro.ICA
 
     public class WinstationAccessors : PolicySettingsBase
     {
+        /// <summary>
+        /// Publically visible singleton with current machine and user policy settings.
+        /// </summary>
+        public static WinstationAccessors Settings { get; private set; }
+
         public static void Initialize()
         {
             Initialize(false);
@@ -23,7 +28,7 @@ namespace Obrotro.ICA
             {
                 // Caching is set before Init so that, when preload is true, the first
                 // initialization already runs with caching enabled.
-                Settings.Caching= CacheSetting.Cache;
+                Settings.Caching= CacheSetting.Preload;
             }
             Settings.Init();
         }
@@ -48,20 +53,28 @@ namespace Obrotro.ICA
         /// <summary>
         /// Stored as an integer; any nonzero value reads as true.
         /// </summary>
+        [PolicySetting(Phase = Phase.Machine, Path = "Winstation", Value = "WsConfigEnable", BasePath = @"Software\Obrotro\Ica", Default = false)]
         public bool WsConfigEnable { get { return FindSetting<int>("WsConfigEnable") != 0;} }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "Winstation", Value = "WsConfigOutputBufferLength", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int WsConfigOutputBufferLength { get { return FindSetting<int>("WsConfigOutputBufferLength"); } }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "Winstation", Value = "WsConfigOutputBufferCount", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int WsConfigOutputBufferCount { get { return FindSetting<int>("WsConfigOutputBufferCount"); } }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "Winstation", Value = "WsConfigOutputBufferDelay", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int WsConfigOutputBufferDelay { get { return FindSetting<int>("WsConfigOutputBufferDelay"); } }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "Winstation", Value = "WsConfigInteractiveDelay", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int WsConfigInteractiveDelay { get { return FindSetting<int>("WsConfigInteractiveDelay"); } }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "Winstation", Value = "WsConfigCount", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int WsConfigCount { get { return FindSetting<int>("WsConfigCount"); } }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "Winstation", Value = "WsConfigKeepAliveForcePing", BasePath = @"Software\Obrotro\Ica", Default = 0)]
         public int WsConfigKeepAliveForcePing { get { return FindSetting<int>("WsConfigKeepAliveForcePing"); } }
 
+        [PolicySetting(Phase = Phase.Machine, Path = "Winstation", Value = "LocalhostOnlyAccess", BasePath = @"Software\Obrotro\Ica", Default = false)]
         public bool LocalhostOnlyAccess { get { return FindSetting<int>("LocalhostOnlyAccess") != 0; } }
     }
 }
