@@ -28,3 +28,38 @@ namespace Obrotro.Utils.Kernel32
         READ_WRITE = READ | WRITE,
     };
 }
+
+namespace Obrotro.Utils.Kernel32
+{
+    /// <summary>
+    /// Open modes of a named pipe server (CreateNamedPipe dwOpenMode).
+    /// </summary>
+    [System.Flags]
+    public enum OPEN_MODE : uint
+    {
+        PIPE_ACCESS_DUPLEX = 0x00000003,
+        FILE_FLAG_FIRST_PIPE_INSTANCE = 0x00080000,
+        FILE_FLAG_OVERLAPPED = 0x40000000,
+    };
+
+    /// <summary>
+    /// Pipe modes (CreateNamedPipe dwPipeMode); NONE is byte type, byte read mode, blocking.
+    /// </summary>
+    [System.Flags]
+    public enum PIPE_MODE : uint
+    {
+        NONE = 0x00000000,
+        PIPE_WAIT = 0x00000000,
+        PIPE_READMODE_MESSAGE = 0x00000002,
+        PIPE_TYPE_MESSAGE = 0x00000004,
+    };
+
+    /// <summary>
+    /// File flags passed to CreateFile.
+    /// </summary>
+    [System.Flags]
+    public enum FILE_FLAGS : uint
+    {
+        FILE_FLAG_OVERLAPPED = 0x40000000,
+    };
+}

@@ -76,7 +76,7 @@ namespace Obrotro.Utils.Kernel32
         /// <param name="source">the class that is creating this allocation</param>
         public UnmanagedBuffer(uint size, MethodBase source)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Debug,
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full,
                 "Size={0}, threadID={1}",
                 size,
                 Thread.CurrentThread.ManagedThreadId);
@@ -175,7 +175,7 @@ namespace Obrotro.Utils.Kernel32
         public bool ToStructure<T>(uint index, ref T msg)
             where T : struct
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Debug);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             bool bResult = false;
             msg = new T();
             uint nSize = (uint)Marshal.SizeOf(msg);
@@ -186,7 +186,7 @@ namespace Obrotro.Utils.Kernel32
             uint nSpace = index < m_length ? m_length - index : 0;
             if (nSize > nSpace)
             {
-                trace.Log(FunctionTraceLevel.Event, "Error, Allocate buffer too small - size={0}, space={1}, source={2}",
+                trace.Log(FunctionTraceLevel.Summary, "Error, Allocate buffer too small - size={0}, space={1}, source={2}",
                     nSize,
                     nSpace,
                     m_source);
@@ -218,7 +218,7 @@ namespace Obrotro.Utils.Kernel32
         public bool ToPtr<T>(T msg, uint index)
             where T : struct
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Debug);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             bool bResult = false;
             uint nSize = (uint)Marshal.SizeOf(msg);
 
@@ -288,7 +288,7 @@ namespace Obrotro.Utils.Kernel32
 
         protected override void SafeDisposeObj(bool disposing)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Debug,
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full,
                 "ThreadID={0}, disposing={1}, pointer={2:X}, size={3}",
                 Thread.CurrentThread.ManagedThreadId, disposing, ((IntPtr)m_frontGuardPtr).ToInt64(), m_size);
 
@@ -311,7 +311,7 @@ namespace Obrotro.Utils.Kernel32
                 }
                 catch (COMException expCOM)
                 {
-                    trace.Log(FunctionTraceLevel.Edges, "COMException: ThreadID={0}, zero mem={1}, pointer={2:X}, size={3}, source={4}, message={5}",
+                    trace.Log(FunctionTraceLevel.Short, "COMException: ThreadID={0}, zero mem={1}, pointer={2:X}, size={3}, source={4}, message={5}",
                         Thread.CurrentThread.ManagedThreadId, m_bSecureZeroMem, ((IntPtr)m_frontGuardPtr).ToInt64(), m_size, m_source, expCOM.Message);
                     // Logged with the source and rethrown so the caller still sees the failure.
                     throw;
@@ -319,7 +319,7 @@ namespace Obrotro.Utils.Kernel32
                 catch (Exception e)
                 {
                     trace.Except(e);
-                    trace.Log(FunctionTraceLevel.Edges, "ThreadID={0}, zero mem={1}, pointer={2:X}, size={3}, message={4}",
+                    trace.Log(FunctionTraceLevel.Short, "ThreadID={0}, zero mem={1}, pointer={2:X}, size={3}, message={4}",
                         Thread.CurrentThread.ManagedThreadId, m_bSecureZeroMem, ((IntPtr)m_frontGuardPtr).ToInt64(), m_size, e.Message);
                     throw;
                 }

@@ -19,3 +19,145 @@ int QueryPerformanceFrequency(int64_t *frequency)
     *frequency = 1000000000LL;
     return 1;
 }
+
+/* DWORD QueryDosDevice(LPCSTR lpDeviceName, LPSTR lpTargetPath, DWORD ucchMax), the ANSI call
+   (QueryDosDeviceA; Mono looks it up under the imported name), for drive names
+   ("C:"): drive C: is this machine's root file system (the drive that Mono's path mapping gives
+   "C:\..." paths), named \Device\<its device from /proc/mounts>; no other drive letter exists.
+   Writes the device name followed by the list's terminating null and returns the characters
+   stored; 0 on failure. */
+#include <stdio.h>
+#include <string.h>
+#include <errno.h>
+
+uint32_t QueryDosDevice(const char *lpDeviceName, char *lpTargetPath, uint32_t ucchMax)
+{
+    char device[256], mountPoint[256], line[1024];
+    const char *name = NULL, *slash;
+    FILE *mounts;
+    size_t length;
+    if (!lpDeviceName || !lpTargetPath || (lpDeviceName[0] != 'C' && lpDeviceName[0] != 'c') || strcmp(lpDeviceName + 1, ":") != 0) {
+        errno = ENOENT;
+        return 0;
+    }
+    mounts = fopen("/proc/mounts", "r");
+    if (!mounts)
+        return 0;
+    while (fgets(line, sizeof line, mounts)) {
+        if (sscanf(line, "%255s %255s", device, mountPoint) == 2 && strcmp(mountPoint, "/") == 0)
+            name = device;
+    }
+    fclose(mounts);
+    if (!name) {
+        errno = ENOENT;
+        return 0;
+    }
+    slash = strrchr(name, '/');
+    if (slash)
+        name = slash + 1;
+    length = strlen("\\Device\\") + strlen(name);
+    if (length + 2 > ucchMax) {
+        errno = ENOBUFS;
+        return 0;
+    }
+    strcpy(lpTargetPath, "\\Device\\");
+    strcat(lpTargetPath, name);
+    lpTargetPath[length + 1] = '\0';
+    return (uint32_t)(length + 2);
+}
+
+/* ---- Named shared memory, device handles (007 HDX WMI provider, through 010's Kernel32) ----
+   A handle is a file descriptor. A named file mapping "Global\<name>" (or "Local\<name>", or
+   plain "<name>") is the file /dev/shm/<name>, written by the component (or a test) that owns
+   it. A device (e.g. a virtual channel opened by picawsapi.c) is a file whose contents are the
+   driver's answer to a control request. */
+#include <fcntl.h>
+#include <sys/mman.h>
+#include <sys/stat.h>
+#include <unistd.h>
+
+#define FILE_MAP_WRITE_ 0x0002
+#define ERROR_FILE_NOT_FOUND_ 2
+#define ERROR_INVALID_HANDLE_ 6
+#define ERROR_NOT_SUPPORTED_ 50
+
+/* HANDLE OpenFileMappingW(DWORD dwDesiredAccess, BOOL bInheritHandle, LPCWSTR lpName): NULL when
+   the section does not exist. */
+intptr_t OpenFileMappingW(uint32_t desiredAccess, int inheritHandle, const uint16_t *name)
+{
+    char path[300] = "/dev/shm/";
+    size_t at = strlen(path), i = 0;
+    int fd;
+    if (!name) {
+        errno = ERROR_FILE_NOT_FOUND_;
+        return 0;
+    }
+    for (i = 0; name[i]; i++) {
+        if (name[i] == '\\')
+            at = strlen("/dev/shm/"); /* drop the Global\ or Local\ prefix */
+        else if (at < sizeof path - 1)
+            path[at++] = name[i] < 128 ? (char)name[i] : '_';
+    }
+    path[at] = '\0';
+    fd = open(path, (desiredAccess & FILE_MAP_WRITE_) ? O_RDWR : O_RDONLY);
+    if (fd < 0) {
+        errno = ERROR_FILE_NOT_FOUND_;
+        return 0;
+    }
+    return fd;
+}
+
+/* LPVOID MapViewOfFile(HANDLE hFileMappingObject, DWORD dwDesiredAccess, DWORD dwFileOffsetHigh,
+   DWORD dwFileOffsetLow, SIZE_T dwNumberOfBytesToMap): 0 bytes maps to the end of the section. */
+void *MapViewOfFile(intptr_t mapping, uint32_t desiredAccess, uint32_t offsetHigh, uint32_t offsetLow, uint32_t bytes)
+{
+    struct stat st;
+    off_t offset = ((off_t)offsetHigh << 32) | offsetLow;
+    void *view;
+    if (fstat((int)mapping, &st) != 0 || offset > st.st_size) {
+        errno = ERROR_INVALID_HANDLE_;
+        return NULL;
+    }
+    if (bytes == 0)
+        bytes = (uint32_t)(st.st_size - offset);
+    if (bytes == 0) {
+        errno = ERROR_INVALID_HANDLE_;
+        return NULL;
+    }
+    view = mmap(NULL, bytes, (desiredAccess & FILE_MAP_WRITE_) ? PROT_READ | PROT_WRITE : PROT_READ, MAP_SHARED, (int)mapping, offset);
+    return view == MAP_FAILED ? NULL : view;
+}
+
+/* BOOL CloseHandle(HANDLE hObject) */
+int CloseHandle(intptr_t handle)
+{
+    if (handle <= 0 || close((int)handle) != 0) {
+        errno = ERROR_INVALID_HANDLE_;
+        return 0;
+    }
+    return 1;
+}
+
+/* BOOL DeviceIoControl(HANDLE hDevice, DWORD dwIoControlCode, LPVOID lpInBuffer, DWORD nInBufferSize,
+   LPVOID lpOutBuffer, DWORD nOutBufferSize, LPDWORD lpBytesReturned, LPOVERLAPPED lpOverlapped):
+   the output is the start of the device file; a request with an output buffer fails when the
+   device has no answer. */
+int DeviceIoControl(intptr_t device, uint32_t code, void *in, uint32_t inSize, void *out, uint32_t outSize,
+                    uint32_t *bytesReturned, void *overlapped)
+{
+    ssize_t got = 0;
+    if (device <= 0) {
+        errno = ERROR_INVALID_HANDLE_;
+        return 0;
+    }
+    if (out && outSize > 0) {
+        got = pread((int)device, out, outSize, 0);
+        if (got <= 0) {
+            errno = got < 0 ? ERROR_INVALID_HANDLE_ : ERROR_NOT_SUPPORTED_;
+            return 0;
+        }
+    }
+    if (bytesReturned)
+        *bytesReturned = (uint32_t)got;
+    return 1;
+}

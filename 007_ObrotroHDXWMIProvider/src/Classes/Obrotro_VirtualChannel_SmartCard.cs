@@ -22,7 +22,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
         {
             get
             {
-                if (_smartCard.ReaderInfo == null)
+                if (_smartCard == null || _smartCard.ReaderInfo == null)
                 {
                     return null;
                 }
@@ -35,7 +35,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
         {
             get
             {
-                if (_smartCard.ReaderInfo == null)
+                if (_smartCard == null || _smartCard.ReaderInfo == null)
                 {
                     return 0;
                 }
@@ -48,7 +48,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
         {
             get
             {
-                if (_smartCard.ReaderInfo == null)
+                if (_smartCard == null || _smartCard.ReaderInfo == null)
                 {
                     return 0;
                 }
@@ -61,7 +61,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
         {
             get
             {
-                if (_smartCard.ReaderInfo == null)
+                if (_smartCard == null || _smartCard.ReaderInfo == null)
                 {
                     return null;
                 }
@@ -74,7 +74,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
         {
             get
             {
-                if (_smartCard.SessionInfo == null)
+                if (_smartCard == null || _smartCard.SessionInfo == null)
                 {
                     return 0;
                 }
@@ -87,7 +87,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
         {
             get
             {
-                if (_smartCard.SessionInfo == null)
+                if (_smartCard == null || _smartCard.SessionInfo == null)
                 {
                     return 0;
                 }
@@ -100,7 +100,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
         {
             get
             {
-                if (_smartCard.SessionInfo == null)
+                if (_smartCard == null || _smartCard.SessionInfo == null)
                 {
                     return 0;
                 }
@@ -113,7 +113,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
         {
             get
             {
-                if (_smartCard.SessionInfo == null)
+                if (_smartCard == null || _smartCard.SessionInfo == null)
                 {
                     return 0;
                 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Obrotro.Utils.Kernel32;
 using Microsoft.Win32;
+using Obrotro.HDX.WMI.Provider.Utilities;
 // ReSharper disable InconsistentNaming
 
 namespace Obrotro.HDX.WMI.Provider.VC

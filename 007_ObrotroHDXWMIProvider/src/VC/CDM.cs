@@ -63,7 +63,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             {
                 // If this throws part way, settings assigned before the failure keep their values
                 // and the rest stay at defaults.
-                CDMSettingsAccessors cdm = new CDMSettingsAccessors(LockSetting.ConfigTool,CacheSetting.ConfigTool);
+                CDMSettingsAccessors cdm = new CDMSettingsAccessors(LockSetting.No,CacheSetting.No);
 
                 CacheFlags = cdm.CacheFlags;
                 CacheSize = cdm.CacheSize;

@@ -97,7 +97,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             if (_pvData.nEntries > 0)
             {
                 // pointer to session area
-                Int32 p_session = p_buff.ToInt32() + Marshal.SizeOf(_pvData);
+                Int64 p_session = p_buff.ToInt64() + Marshal.SizeOf(_pvData);
 
                 // nEntries comes from the mapping and is not checked against the mapping's size.
                 // For example, 3 entries are read at offsets 12, 52 and 92.

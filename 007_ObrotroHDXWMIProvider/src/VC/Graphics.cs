@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Obrotro.HDX.WMI.Provider.x32;
+using Obrotro.HDX.WMI.Provider.Wfapi;
 using Obrotro.ICA;
 
 namespace Obrotro.HDX.WMI.Provider.VC
