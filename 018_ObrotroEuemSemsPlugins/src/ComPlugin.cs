@@ -107,14 +107,14 @@ namespace Obrotro.Euem.Sems.Plugins
             // Only these exact runtime types are forwarded, because the lookup uses GetType(). A
             // subclass of a listed type is ignored, like any other unlisted event.
             eventTypeMap = new Dictionary<Type, SemsPublishedDataType>();
-            eventTypeMap.Add(typeof(SemsRoundtripEventArgs), SemsPublishedDataType.RoundTripMeasurements);
-            eventTypeMap.Add(typeof(SemsAutoreconnectEventArgs), SemsPublishedDataType.AutoReconnect);
-            eventTypeMap.Add(typeof(SemsServerStartupTimesEventArgs), SemsPublishedDataType.ServerStartupTimes);
+            eventTypeMap.Add(typeof(SemsRoundtripEventArgs), SemsPublishedDataType.IcaRoundtripResult);
+            eventTypeMap.Add(typeof(SemsAutoreconnectEventArgs), SemsPublishedDataType.Autoreconnect);
+            eventTypeMap.Add(typeof(SemsServerStartupTimesEventArgs), SemsPublishedDataType.ServerStartup);
             eventTypeMap.Add(typeof(SemsApplicationLaunchEventArgs), SemsPublishedDataType.ApplicationLaunch);
-            eventTypeMap.Add(typeof(SemsClientConnectionEventArgs), SemsPublishedDataType.ClientConnection);
-            eventTypeMap.Add(typeof(SemsClientDisconnectionEventArgs), SemsPublishedDataType.ClientDisconnection);
-            eventTypeMap.Add(typeof(SemsClientStartupTimesEventArgs), SemsPublishedDataType.ClientStartupTimes);
-            eventTypeMap.Add(typeof(SemsSessionTerminationEventArgs), SemsPublishedDataType.SessionTermiation);
+            eventTypeMap.Add(typeof(SemsClientConnectionEventArgs), SemsPublishedDataType.ClientConnect);
+            eventTypeMap.Add(typeof(SemsClientDisconnectionEventArgs), SemsPublishedDataType.ClientDisconnect);
+            eventTypeMap.Add(typeof(SemsClientStartupTimesEventArgs), SemsPublishedDataType.ClientStartup);
+            eventTypeMap.Add(typeof(SemsSessionTerminationEventArgs), SemsPublishedDataType.SessionTerminate);
             eventTypeMap.Add(typeof(SemsUnresponsiveApplicationEventArgs), SemsPublishedDataType.UnresponsiveApplication);
 
             this.trace.Trace("COM Plugin started");
@@ -291,7 +291,7 @@ namespace Obrotro.Euem.Sems.Plugins
                         // zero uint in any other case is sent.
                         if ((uint)rawValue == 0)
                         {
-                            if (dataType == SemsPublishedDataType.RoundTripMeasurements)
+                            if (dataType == SemsPublishedDataType.IcaRoundtripResult)
                             {
                                 if (parameterName == "outputBandwidthAvailable" ||
                                     parameterName == "inputBandwidthAvailable")

@@ -651,14 +651,14 @@ namespace Obrotro.Euem.Sems.Library
             checkCorrectSessionId(sessionIdParam);
 
             // check state within bounds
-            if (0 > unresponsiveState || (Int32)SemsUnresponsiveApplicationEventArgs.UnresponsiveState.InvalidState <= unresponsiveState)
+            if (0 > unresponsiveState || (Int32)SemsUnresponsiveApplicationEventArgs.UnresponsiveState.ContinueBlocked < unresponsiveState)
             {
                 throw new ArgumentOutOfRangeException("unresponsiveState");
             }
             SemsUnresponsiveApplicationEventArgs.UnresponsiveState state = (SemsUnresponsiveApplicationEventArgs.UnresponsiveState)unresponsiveState;
-            // Only HealthyResponsive may arrive with a null title. Every other state needs the
+            // Only Unblocked may arrive with a null title. Every other state needs the
             // window title for the published event.
-            if (SemsUnresponsiveApplicationEventArgs.UnresponsiveState.HealthyResponsive != state && null == windowTitle)
+            if (SemsUnresponsiveApplicationEventArgs.UnresponsiveState.Unblocked != state && null == windowTitle)
             {
                 throw new ArgumentNullException("windowTitle");
             }

@@ -3,7 +3,7 @@ using Microsoft.Win32;
 
 namespace Obrotro.Euem.Sems.Library
 {
-    public enum ProductType { Unknown = 0, XenApp = 1, XenDesktop = 2 };
+    public enum ProductType { Unknown = 0, XenApp = 1, XenDesktop = 2, Netscaler = 3 };
     
     public class ProductInformation
     {

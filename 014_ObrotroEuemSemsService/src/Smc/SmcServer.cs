@@ -67,7 +67,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
             // dllVersion is kept for every session, while featuresSupported is discarded.
             SmcErrorCode errorCode = (SmcErrorCode)NativeMethods.CtxSmcGetVersionSupported(out this.dllVersion, out featuresSupported);
 
-            if (errorCode != SmcErrorCode.Success)
+            if (errorCode != SmcErrorCode.ERROR_SUCCESS)
             {
                 throw new SmcException("GetVersionSupported", errorCode);
             }

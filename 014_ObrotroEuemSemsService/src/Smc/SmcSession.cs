@@ -127,7 +127,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                     Marshal.StructureToPtr(_constructorVcMemPtrWrite, constructorVcMemPtr, false);
                     // Each step moves forward by exactly one marshalled record size, so slot x
                     // starts at x * SizeOf bytes from the start of the buffer.
-                    constructorVcMemPtr = (IntPtr)((int)constructorVcMemPtr + (int)CtxSmcSessionVcName.SizeOf);
+                    constructorVcMemPtr = (IntPtr)((long)constructorVcMemPtr + (int)CtxSmcSessionVcName.SizeOf);
                 }
 
                 // Call the API
@@ -177,7 +177,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                         // fDeleteOld is false because freshly allocated memory holds no valid
                         // structure to destroy.
                         Marshal.StructureToPtr(_vcMemoryPtrWrite, initVcMemoryPtr, false);
-                        initVcMemoryPtr = (IntPtr)((int)initVcMemoryPtr + (int)CtxSmcSessionVcData.SizeOf);
+                        initVcMemoryPtr = (IntPtr)((long)initVcMemoryPtr + (int)CtxSmcSessionVcData.SizeOf);
                     }
                     trace.TraceMsg("SmcSession obtained VC mem ptr {0}", vcMemoryPtr);
                 }
@@ -212,7 +212,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                         // Each record is pre-stamped with version 2 before the native call sees
                         // the block.
                         Marshal.StructureToPtr(_vcMemoryPtrWrite, initVcMemoryPtr, false);
-                        initVcMemoryPtr = (IntPtr)((int)initVcMemoryPtr + (int)CtxSmcSessionDataV2.SizeOf);
+                        initVcMemoryPtr = (IntPtr)((long)initVcMemoryPtr + (int)CtxSmcSessionDataV2.SizeOf);
                     }
                     trace.TraceMsg("SmcSession obtained metric mem ptr {0}", latestMetricValuesV2);
                 }
@@ -242,7 +242,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                     for (int i = 0; i < numVcs; ++i)
                     {
                         Marshal.StructureToPtr(_vcMemoryPtrWrite, initVcMemoryPtr, false);
-                        initVcMemoryPtr = (IntPtr)((int)initVcMemoryPtr + (int)CtxSmcSessionVcDataV2.SizeOf);
+                        initVcMemoryPtr = (IntPtr)((long)initVcMemoryPtr + (int)CtxSmcSessionVcDataV2.SizeOf);
                     }
                     trace.TraceMsg("SmcSession obtained VC mem ptr {0}", vcMemoryPtrV2);
                 }
@@ -361,7 +361,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                 if (memValue2.IsConnectionActive != 0)
                     actInst_connections++;
 
-                LatestMetricValuesV2_ = (IntPtr)((int)LatestMetricValuesV2_ + (int)CtxSmcSessionDataV2.SizeOf);
+                LatestMetricValuesV2_ = (IntPtr)((long)LatestMetricValuesV2_ + (int)CtxSmcSessionDataV2.SizeOf);
             }
             // Multi-stream means at least two active connections. Zero or one active connection
             // counts as single-stream.
@@ -386,7 +386,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                 if (_latestMetricValuesV2.IsPrimaryStream != 0)
                     return i;
 
-                LatestMetricValuesV2_ = (IntPtr)((int)LatestMetricValuesV2_ + (int)CtxSmcSessionDataV2.SizeOf);
+                LatestMetricValuesV2_ = (IntPtr)((long)LatestMetricValuesV2_ + (int)CtxSmcSessionDataV2.SizeOf);
             }
             // If no record carries the primary flag, index 1 is returned. The caller then reads
             // the second record.
@@ -407,7 +407,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                 int pos = GetPrimaryConnection();
                 // The pointer is offset by pos whole records. For example, pos 1 reads the record
                 // that starts one SizeOf past the block start.
-                LatestMetricValuesV2_ = (IntPtr)((int)LatestMetricValuesV2_ + CtxSmcSessionDataV2.SizeOf * pos);
+                LatestMetricValuesV2_ = (IntPtr)((long)LatestMetricValuesV2_ + CtxSmcSessionDataV2.SizeOf * pos);
                 CtxSmcSessionDataV2 _latestMetricValuesV2 = new CtxSmcSessionDataV2(2);
                 _latestMetricValuesV2 = (CtxSmcSessionDataV2)Marshal.PtrToStructure(LatestMetricValuesV2_, typeof(CtxSmcSessionDataV2));
 
@@ -471,7 +471,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
 
                     // The pointer is advanced before the fields are summed. This is safe because
                     // the current record was already copied into the local structure.
-                    LatestMetricValuesV2_ = (IntPtr)((int)LatestMetricValuesV2_ + (int)CtxSmcSessionDataV2.SizeOf);
+                    LatestMetricValuesV2_ = (IntPtr)((long)LatestMetricValuesV2_ + (int)CtxSmcSessionDataV2.SizeOf);
 
                     latestMetricValues.BandwidthSentBitsPerSecond += _latestMetricValuesV2.BandwidthSentBitsPerSecond;
                     // Byte counters and compression numerators and denominators are summed but
@@ -534,8 +534,8 @@ namespace Obrotro.Euem.Sems.Service.Smc
             {
                 _vcData = (CtxSmcSessionVcData)Marshal.PtrToStructure(vcDataPtr, typeof(CtxSmcSessionVcData));
                 _vcDataV2 = (CtxSmcSessionVcDataV2)Marshal.PtrToStructure(vcDataPtrV2, typeof(CtxSmcSessionVcDataV2));
-                vcDataPtr = (IntPtr)((int)vcDataPtr + (int)CtxSmcSessionVcData.SizeOf);
-                vcDataPtrV2 = (IntPtr)((int)vcDataPtrV2 + (int)CtxSmcSessionVcDataV2.SizeOf);
+                vcDataPtr = (IntPtr)((long)vcDataPtr + (int)CtxSmcSessionVcData.SizeOf);
+                vcDataPtrV2 = (IntPtr)((long)vcDataPtrV2 + (int)CtxSmcSessionVcDataV2.SizeOf);
             }
         }
 
@@ -562,7 +562,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                 // fDeleteOld is true here because the memory already holds a structure written
                 // when the block was allocated.
                 Marshal.StructureToPtr(_vcMemoryPtrWriteV2, _initVcMemoryPtr, true);
-                _initVcMemoryPtr = (IntPtr)((int)_initVcMemoryPtr + (int)CtxSmcSessionVcDataV2.SizeOf);
+                _initVcMemoryPtr = (IntPtr)((long)_initVcMemoryPtr + (int)CtxSmcSessionVcDataV2.SizeOf);
             }
 
             // numberVCs is passed by reference as the capacity, and the call overwrites it with
@@ -577,7 +577,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                 // Zeroing all four records means a connection the call does not report reads as
                 // inactive, with no stale values from the previous refresh.
                 Marshal.StructureToPtr(_latestMetricValuesV2, _initVcMemoryPtr, true);
-                _initVcMemoryPtr = (IntPtr)((int)_initVcMemoryPtr + (int)CtxSmcSessionDataV2.SizeOf);
+                _initVcMemoryPtr = (IntPtr)((long)_initVcMemoryPtr + (int)CtxSmcSessionDataV2.SizeOf);
             }
             // Both byte sizes are computed from the same record counts used to allocate the two
             // blocks, so the native side never writes beyond either buffer.

@@ -93,6 +93,10 @@ namespace Obrotro.Euem.Sems.Library.Logging
         {
             // open the key for LogSuppressionSubkey and delete all its contents
             var eumKey = this.extRegistry.OpenHklmRegistry("Software\\Obrotro\\EUEM");
+            if (eumKey == null)
+            {
+                return;
+            }
 
             // open the key
             var suppressionKey = eumKey.OpenSubKey(SemsLog.LogSuppressionSubkey, 
@@ -113,7 +117,12 @@ namespace Obrotro.Euem.Sems.Library.Logging
                 suppressionKey.Close();
             }
 
-            eumKey.Close();
+            // Mono shares one handle between all open keys of a path, so closing this key there would
+            // also close the registry accessor's open EUEM key; on Mono it is left to the collector.
+            if (Type.GetType("Mono.Runtime") == null)
+            {
+                eumKey.Close();
+            }
         }
     }
 }

@@ -91,9 +91,12 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
             // determine if the method the message is for is declared on the type we want to queue
             // for
             var type = methodCallMsg.MethodBase.DeclaringType;
-            // Only methods whose declaring type is exactly queueType are candidates for queueing.
+            // Only methods declared on queueType are candidates for queueing.
             // Inherited members and members of other interfaces are invoked directly.
-            var methodIsDeclaredOnInterface = (type == queueType);
+            // Mono reports the class's method for a call made through the interface; such a method
+            // counts as declared on queueType when it implements one of queueType's members.
+            var methodIsDeclaredOnInterface = (type == queueType) || (queueType.IsAssignableFrom(type) &&
+                Array.Exists(type.GetInterfaceMap(queueType).TargetMethods, m => m.MethodHandle == methodCallMsg.MethodBase.MethodHandle));
 
             this.trace.WriteLine(SemsTraceComponent.MethodRedirection, SemsTraceMetric.NotMetricRelated,
                 "Method '{0}' is declared on type '{1}'.", methodCallMsg.MethodName, type);
