@@ -14,7 +14,7 @@ namespace Obrotro.Fenvavel.ADSupport
     using DNSName = System.String;
 
     using ForestToDomains = System.Collections.Generic.Dictionary<System.String, System.Collections.Generic.List<System.DirectoryServices.ActiveDirectory.Domain>>;
-    using SidToDomainInfo = System.Collections.Generic.Dictionary<System.Security.Principal.SecurityIdentifier, ADSupport.DomainInfo>;
+    using SidToDomainInfo = System.Collections.Generic.Dictionary<System.Security.Principal.SecurityIdentifier, Obrotro.Fenvavel.ADSupport.DomainInfo>;
 
     /// <summary>
     /// Maps a domain SID to its NetBIOS name and forest. The static members keep a process-wide map

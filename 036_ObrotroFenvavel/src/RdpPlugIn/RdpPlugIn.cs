@@ -106,7 +106,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                         hklmRegistryKey = VistaRdpRegistryKey;
                     }
                     // Opened writable because SetRdpListeningStatus writes to this key.
-                    s_rdpPlugIn.m_rdpRegistryEntry = s_registry.LocalMachine.OpenSubKey(hklmRegistryKey, true);
+                    s_rdpPlugIn.m_rdpRegistryEntry = s_registry.LocalMachine.OpenSubkey(hklmRegistryKey, true);
 
                     s_rdpPlugIn.m_rdpPortList = RdpPortNumbers();
                     s_rdpPlugIn.m_rdpIpAddresses = BuildRdpIPAddressList();
@@ -520,7 +520,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
             int[] returnList = new int[1];
 
             int port = RdpPortDefault;
-            using( IRegistryKey regentrykey = s_registry.LocalMachine.OpenSubKey( RdpRegistryKey ) )
+            using( IRegistryKey regentrykey = s_registry.LocalMachine.OpenSubkey( RdpRegistryKey ) )
             {
                 // The cast expects a DWORD. A missing value falls back to 3389. Only one port is
                 // returned, so the array always has length 1.

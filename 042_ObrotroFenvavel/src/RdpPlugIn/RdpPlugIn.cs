@@ -474,7 +474,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
         {
             try
             {
-                NotifyNewState(IcaStackStateEnum.Init);
+                NotifyNewState(IcaStackStateEnum.Offline);
             }
             catch (Exception e)
             {
@@ -600,7 +600,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                 Log.TraceEntryExit("RdpStackController.PresentPrelogonData requested");
 
                 retVal = new PrelogonResult();
-                retVal.TicketResult = PrelogonResult.TicketingResult.Denied;            // Assume the worst
+                retVal.TicketResult = PrelogonResult.TicketingResult.InvalidAuthNTicket;            // Assume the worst
 
                 // With neither a ticket nor a launch reference, the result stays Denied and the
                 // stack manager is not called.
@@ -648,11 +648,11 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                     m_IsLicensed = (ValidateResult != null) && ("Allow" == ValidateResult.ValidateResult);
                     if ((ValidateResult == null) || (ValidateResult.ValidateResult == "Deny"))
                     {
-                        retVal.TicketResult = PrelogonResult.TicketingResult.Denied;
+                        retVal.TicketResult = PrelogonResult.TicketingResult.InvalidAuthNTicket;
                     }
                     else if (ValidateResult.Credentials != null)
                     {
-                        retVal.TicketResult = PrelogonResult.TicketingResult.Success;
+                        retVal.TicketResult = PrelogonResult.TicketingResult.ValidAuthNTicket;
                         retVal.UserName = ValidateResult.Credentials.Name;
                         retVal.DomainName = ValidateResult.Credentials.Domain;
                         retVal.Pass = ValidateResult.Credentials.Password.ToCharArray();
@@ -663,7 +663,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                     }
                     else
                     {
-                        retVal.TicketResult = PrelogonResult.TicketingResult.Invalid;
+                        retVal.TicketResult = PrelogonResult.TicketingResult.DontCare;
                     }
                 }
 
@@ -1130,7 +1130,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                 Log.TraceMsg("RdlPlugIn: PicaSvc WCF Connection Closed. Scheduled next reconnection attempt");
                 // Init is reported before the reconnection is scheduled, so the manager sees the
                 // stack as uninitialised while no channel exists.
-                _callback.NotifyNewState(IcaStackStateEnum.Init);
+                _callback.NotifyNewState(IcaStackStateEnum.Offline);
 
                 lock (_connectedStateSyncObject)
                 {

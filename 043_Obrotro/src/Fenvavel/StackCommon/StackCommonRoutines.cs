@@ -50,6 +50,7 @@ namespace Obrotro.Fenvavel.StackCommon
                 case Portica.Sdk.IcaStackStateEnum.Disconnected:
                 case Portica.Sdk.IcaStackStateEnum.ConsoleLoggedIn:
                 case Portica.Sdk.IcaStackStateEnum.Active:
+                case Portica.Sdk.IcaStackStateEnum.ForensicLogonAcceptInput:
                     return StackStateNotListening;
                 case Portica.Sdk.IcaStackStateEnum.Listening:
                 case Portica.Sdk.IcaStackStateEnum.Reconnecting:
@@ -65,9 +66,9 @@ namespace Obrotro.Fenvavel.StackCommon
         {
             // Indexes by the enum's numeric value, so array order must follow IcaStackStateEnum:
             // Offline (0) maps to "Unknown", Listening (2) to PreparingNewSession, Reconnecting
-            // (7) to Reconnecting. A value outside 0..7 throws IndexOutOfRangeException, not
-            // ArgumentOutOfRangeException.
-            return new[] { "Unknown", SessionStateAvailable, SessionStatePreparingNewSession, SessionStateConnected, SessionStateDisconnected, SessionStateConsoleLoggedIn, SessionStateActive, SessionStateReconnecting }[(int)picaState];
+            // (7) to Reconnecting, ForensicLogonAcceptInput (8) to Active. A value outside 0..8
+            // throws IndexOutOfRangeException, not ArgumentOutOfRangeException.
+            return new[] { "Unknown", SessionStateAvailable, SessionStatePreparingNewSession, SessionStateConnected, SessionStateDisconnected, SessionStateConsoleLoggedIn, SessionStateActive, SessionStateReconnecting, SessionStateActive }[(int)picaState];
         }
 
         public static Portica.Sdk.MessageDetails.IconType ConvertMessageStyleToPicaMessageIconType(string style)

@@ -81,6 +81,8 @@ namespace Obrotro.Portica.Sdk {
         Active = 6,
         
         Reconnecting = 7,
+        
+        ForensicLogonAcceptInput = 8,
     }
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "3.0.0.0")]

@@ -11,7 +11,7 @@ namespace Obrotro.Fenvavel.DorraZo
     /// traced as well.
     /// </summary>
     /// This is a singleton class. 
-    public class NTEventLog : EventLog, INTEventLog
+    public class NTEventLog : System.Diagnostics.EventLog, INTEventLog
     {
         private const string EVENT_SOURCE = "Obrotro Broker Service";
 

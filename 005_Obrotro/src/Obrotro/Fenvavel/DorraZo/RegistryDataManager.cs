@@ -187,7 +187,7 @@ namespace Obrotro.Fenvavel.DorraZo
 
                 // Added to the list under the lock so Dispose can find it and call AbortWait while
                 // this thread blocks below.
-                monitorKey = m_registryKey.OpenSubKey(registryPath);
+                monitorKey = m_registryKey.OpenSubkey(registryPath);
 
                 m_monitorKeys.Add(monitorKey);
             }
@@ -235,7 +235,7 @@ namespace Obrotro.Fenvavel.DorraZo
 
             try
             {
-                key = m_registryKey.OpenSubKey(registryKeyPath);
+                key = m_registryKey.OpenSubkey(registryKeyPath);
 
                 if (key == null)
                 {

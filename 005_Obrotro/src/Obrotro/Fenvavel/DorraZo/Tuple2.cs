@@ -153,5 +153,13 @@ namespace Obrotro.Fenvavel.DorraZo
         #endregion
     }
 
+    public static class Tuple2
+    {
+        public static Tuple2<TFirst, TSecond, TThird> Create<TFirst, TSecond, TThird>(TFirst first, TSecond second, TThird third)
+        {
+            return new Tuple2<TFirst, TSecond, TThird>(first, second, third);
+        }
+    }
+
     #endregion
 }

@@ -27,6 +27,10 @@ namespace Obrotro.Fenvavel.DorraZo.EventLogManagement
         /// <summary>
         /// Compare the event id and the event arguments.
         /// </summary>
-        All = EventId | EventArgs
+        All = EventId | EventArgs,
+        /// <summary>
+        /// Compare the message text: the event id and the arguments as text.
+        /// </summary>
+        Message = 4
     }
 }

@@ -17,6 +17,10 @@ namespace Obrotro.Fenvavel.DorraZo.EventLogManagement
         /// <summary>
         /// Use the same argument as the suppressed event.
         /// </summary>
-        SameAsSuppressedEvent
+        SameAsSuppressedEvent,
+        /// <summary>
+        /// Use only the first argument of the suppressed event.
+        /// </summary>
+        FirstArgument
     }
 }

@@ -5,7 +5,7 @@ using System.Globalization;
 namespace Obrotro.Fenvavel.DorraZo.EventLogManagement
 {
     /// <summary>
-    /// Suppresses an event that matches the last logged one by id and/or arguments; the first event
+    /// Suppresses an event that matches the last logged one by id, arguments and/or message text; the first event
     /// and every differing event are logged.
     /// </summary>
     public class SuppressRepeatedMessage : IThrottlingBehaviour
@@ -94,6 +94,10 @@ namespace Obrotro.Fenvavel.DorraZo.EventLogManagement
             {
                 isDifferent = true;
             }
+            else if ((m_criteria & EventComparisonCriteria.Message) != 0 && MessageText(m_previouslyLoggedEvent) != MessageText(detectedEvent))
+            {
+                isDifferent = true;
+            }
             else if ((m_criteria & EventComparisonCriteria.EventArgs) != 0)
             {
                 // A null Args array on either event throws NullReferenceException here.
@@ -128,6 +132,10 @@ namespace Obrotro.Fenvavel.DorraZo.EventLogManagement
                 {
                     manager.LogEvent(EventLogEntryType.Warning, m_suppressEventId, detectedEvent.Args);
                 }
+                else if (flag == SuppressEventArg.FirstArgument)
+                {
+                    manager.LogEvent(EventLogEntryType.Warning, m_suppressEventId, detectedEvent.Args.Length > 0 ? new object[] { detectedEvent.Args[0] } : new object[0]);
+                }
                 else
                 {
                     manager.LogEvent(EventLogEntryType.Warning, m_suppressEventId);
@@ -136,6 +144,20 @@ namespace Obrotro.Fenvavel.DorraZo.EventLogManagement
             }
 
             return isDifferent;
+        }
+
+        /// <summary>
+        /// The message an event reads as: its id and its arguments as text.
+        /// </summary>
+        static string MessageText(EventDetails details)
+        {
+            string[] parts = new string[details.Args == null ? 1 : details.Args.Length + 1];
+            parts[0] = details.Id.ToString(CultureInfo.InvariantCulture);
+            for (int i = 1; i < parts.Length; ++i)
+            {
+                parts[i] = Convert.ToString(details.Args[i - 1], CultureInfo.InvariantCulture);
+            }
+            return string.Join("\0", parts);
         }
 
         static bool Same(object o1, object o2)
