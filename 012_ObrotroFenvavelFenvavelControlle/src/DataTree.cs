@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Obrotro.Fenvavel.FenvavelController.Common;
 
 namespace Obrotro.Fenvavel.FenvavelController.DynamicDataStore
 {

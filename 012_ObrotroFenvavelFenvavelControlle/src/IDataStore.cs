@@ -135,7 +135,7 @@ namespace Obrotro.Fenvavel.FenvavelController.DynamicDataStore
 
 
         /// <summary>
-        /// Removes a worker event.  Only one listener may be used for a single worker event registration query
+        /// Removes a listener of a worker event registration query; other listeners of the query stay
         /// </summary>
         /// <param name="query">The wildcard query that matches the worker event being deregistered</param>
         /// <param name="handler">The event handler that was registered</param>

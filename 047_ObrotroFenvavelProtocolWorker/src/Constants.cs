@@ -6,6 +6,6 @@ namespace Obrotro.Fenvavel.Protocol.Worker
         /// Every contract in this library uses this namespace; changing it breaks compatibility
         /// with deployed peers.
         /// </summary>
-        internal const string TRINITY_NAMESPACE = "http://schemas.vendor.example/CBP";
+        internal const string TRINITY_NAMESPACE = "http://schemas.obrotro.com/CBP";
     }
 }

@@ -9,6 +9,10 @@ namespace Obrotro.Fenvavel.Protocol.Worker
     public enum ErrorType
     {
         [EnumMember]
-        InvalidArgument
+        InvalidArgument,
+        [EnumMember]
+        ParseError,
+        [EnumMember]
+        InvalidParameter
     }
 }

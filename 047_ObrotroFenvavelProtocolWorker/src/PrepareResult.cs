@@ -15,6 +15,8 @@ namespace Obrotro.Fenvavel.Protocol.Worker
         [EnumMember]
         Overloaded,                 // RETRY
         [EnumMember]
-        ReservationMismatch         // The provided reservation didn't match anything
+        ReservationMismatch,        // The provided reservation didn't match anything
+        [EnumMember]
+        TemporaryProblem            // RETRY later: the worker cannot prepare a session now
     }
 }

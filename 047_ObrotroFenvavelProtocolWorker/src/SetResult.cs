@@ -16,5 +16,9 @@ namespace Obrotro.Fenvavel.Protocol.Worker
         DeniedByLocalPolicy,// Not allowed due to some local policy setting
         [EnumMember]
         Rejected,           // Not allowed due to some external policy setting (also applies to service accounts)
+        [EnumMember]
+        Failure,            // The change(s) could not be applied
+        [EnumMember]
+        Retryable,          // The change(s) could not be applied now; send them again later
     }
 }

@@ -5,6 +5,7 @@
  * Callers: 007 (Session), 033, 036/042 (session lists and client data).
  */
 #include <errno.h>
+#include <stdio.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -12,12 +13,17 @@
 
 #define CONSOLE_SESSION 1
 #define WTSActive 0
+#define WTSConnected 1
+#define WTSDisconnected 4
 #define ERROR_INVALID_PARAMETER_ 87
 
 enum { WTSInitialProgram, WTSApplicationName, WTSWorkingDirectory, WTSOEMId, WTSSessionId, WTSUserName,
        WTSWinStationName, WTSDomainName, WTSConnectState, WTSClientBuildNumber, WTSClientName,
        WTSClientDirectory, WTSClientProductId, WTSClientHardwareId, WTSClientAddress, WTSClientDisplay,
        WTSClientProtocolType, WTSClientInfo = 23 };
+
+/* The console session's connect state, changed by WTSDisconnectSession and WTSLogoffSession. */
+static int32_t console_state = WTSActive;
 
 typedef struct { uint32_t SessionId; uint16_t *pWinStationName; int32_t State; } WTS_SESSION_INFOW;
 
@@ -69,7 +75,7 @@ int WTSEnumerateSessionsW(void *server, uint32_t reserved, uint32_t version, WTS
     info->SessionId = CONSOLE_SESSION;
     info->pWinStationName = (uint16_t *)(info + 1);
     widen(info->pWinStationName, station, strlen(station) + 1);
-    info->State = WTSActive;
+    info->State = console_state;
     *sessions = info;
     *count = 1;
     return 1;
@@ -94,7 +100,7 @@ int WTSQuerySessionInformationW(void *server, uint32_t sessionId, int infoClass,
     case WTSClientHardwareId:
         out = calloc(1, size = 4);
         if (out)
-            *(uint32_t *)out = infoClass == WTSSessionId ? CONSOLE_SESSION : 0;
+            *(uint32_t *)out = infoClass == WTSSessionId ? CONSOLE_SESSION : infoClass == WTSConnectState ? (uint32_t)console_state : 0;
         break;
     case WTSClientProductId:
     case WTSClientProtocolType:
@@ -149,4 +155,56 @@ int WTSQuerySessionInformationW(void *server, uint32_t sessionId, int infoClass,
 void WTSFreeMemory(void *memory)
 {
     free(memory);
+}
+
+static int is_console(int32_t sessionId)
+{
+    return sessionId == -1 || sessionId == CONSOLE_SESSION;
+}
+
+/* BOOL WTSDisconnectSession(HANDLE hServer, DWORD SessionId, BOOL bWait) */
+int WTSDisconnectSession(void *server, int32_t sessionId, int wait)
+{
+    if (!is_console(sessionId)) {
+        errno = ERROR_INVALID_PARAMETER_;
+        return 0;
+    }
+    console_state = WTSDisconnected;
+    return 1;
+}
+
+/* BOOL WTSLogoffSession(HANDLE hServer, DWORD SessionId, BOOL bWait): the console stays, with no user. */
+int WTSLogoffSession(void *server, int32_t sessionId, int wait)
+{
+    if (!is_console(sessionId)) {
+        errno = ERROR_INVALID_PARAMETER_;
+        return 0;
+    }
+    console_state = WTSConnected;
+    return 1;
+}
+
+/* Prints UTF-16 text of len bytes as ASCII. */
+static void print_wide(const uint16_t *text, uint32_t len)
+{
+    uint32_t i;
+    for (i = 0; text && i < len / 2 && text[i]; i++)
+        fputc(text[i] < 128 ? (int)text[i] : '?', stderr);
+}
+
+/* BOOL WTSSendMessageW(...): the message is shown on this machine's console (standard error). */
+int WTSSendMessageW(void *server, int32_t sessionId, uint16_t *title, uint32_t titleLength, uint16_t *message,
+                    uint32_t messageLength, uint32_t style, uint32_t timeout, uint32_t *response, int wait)
+{
+    if (!is_console(sessionId) || !response) {
+        errno = ERROR_INVALID_PARAMETER_;
+        return 0;
+    }
+    fprintf(stderr, "wtsapi32: message to session %d: ", CONSOLE_SESSION);
+    print_wide(title, titleLength);
+    fputs(": ", stderr);
+    print_wide(message, messageLength);
+    fputc('\n', stderr);
+    *response = wait ? 1 /* IDOK */ : 32001 /* IDASYNC */;
+    return 1;
 }

@@ -840,23 +840,20 @@ namespace Obrotro.Fenvavel.RdpPlugIn
 
                     // Create a connection to the Stack Manager
                     s_RdpPlugIn.m_StackManagerProxy = new StackManager.StackManagerClient(
-                        new NetNamedPipeBinding(),
+                        new NetTcpBinding(SecurityMode.None),
                         new EndpointAddress(stackManagerAddress));
                     Log.TraceMsg("RdpPlugIn - m_StackManagerProxy = {0}", s_RdpPlugIn.m_StackManagerProxy);
 
                     // Prepare to listen for calls from the ICA Virtual Channel
                     // Note: see <client>.config for service and endpoint definitions
                     s_RdpPlugIn.m_rdpProtocolService = new ServiceHost(s_RdpPlugIn);
-                    NetNamedPipeBinding endpointBinding = new NetNamedPipeBinding();
+                    NetTcpBinding endpointBinding = new NetTcpBinding(SecurityMode.None);
                     endpointBinding.CloseTimeout = new TimeSpan(0, 0, 2);
                     endpointBinding.OpenTimeout = new TimeSpan(0, 0, 20);
                     endpointBinding.SendTimeout = new TimeSpan(0, 0, 20);
                     // An unlimited receive timeout stops WCF from closing the service session when
                     // the stack manager sends nothing for a long time.
                     endpointBinding.ReceiveTimeout = TimeSpan.MaxValue;
-                    // Messages on this pipe are encrypted and signed at the transport level.
-                    endpointBinding.Security.Mode = NetNamedPipeSecurityMode.Transport;
-                    endpointBinding.Security.Transport.ProtectionLevel = System.Net.Security.ProtectionLevel.EncryptAndSign;
 
                     // AddServiceEndpoint
                     s_RdpPlugIn.m_rdpProtocolService.AddServiceEndpoint(typeof(IProtocolStack), endpointBinding, thisProtocolsAddress);

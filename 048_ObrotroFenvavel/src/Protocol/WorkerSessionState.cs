@@ -21,6 +21,10 @@ namespace Obrotro.Fenvavel.Protocol
         Reconnecting,
 
         ConsoleLoggedIn,
+        /// <summary>
+        /// WTS idle state.
+        /// </summary>
+        Idle,
 
         /// <summary>
         /// Must stay last so the WTS-aligned values before it keep their numbers.

@@ -604,7 +604,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 // When the service runs under any identity other than NetworkService, it logs an
                 // error and stops before any startup thread or WCF host is created. CleanUp then
                 // runs with startupThread still null.
-                if (!windowsIdentity.User.Equals(networkServiceSid))
+                // Mono has no WindowsIdentity.User (NotImplementedException), so the check runs on .NET only.
+                if (Type.GetType("Mono.Runtime") == null && !windowsIdentity.User.Equals(networkServiceSid))
                 {
                     // Worker service should runs on NetworkService.
                     m_eventLogManager.DetectedError(
@@ -983,7 +984,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 m_eventLogManager.AddEventGroup("AgentStartUpErrors", 
                                                 new SuppressRepeatedMessage(
                                                                             EventComparisonCriteria.Message |
-                                                                            EventComparisonCriteria.EventID,
+                                                                            EventComparisonCriteria.EventId,
                                                                             MessageEnum.SuppressRepeatedMessageWithArgument,
                                                                             SuppressEventArg.FirstArgument /* the first argument is the retry timeout */));
 

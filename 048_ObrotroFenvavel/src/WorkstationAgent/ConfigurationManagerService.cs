@@ -12,6 +12,7 @@ using Obrotro.Fenvavel.DorraZo;
 using Obrotro.Fenvavel.Protocol.Controller;
 using Obrotro.Fenvavel.Protocol.Worker;
 using Obrotro.GroupPolicy.Accessors;
+using CacheSetting = Obrotro.GroupPolicy.Accessors.CacheSetting;
 using Obrotro.ICA;
 using Obrotro.Portica.Sdk;
 
@@ -80,8 +81,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     // The session parameters are written only after ProcessWorkerSettings returns;
                     // an exception there skips both BrokerVersion and FullArmorFarm.
                     PicaSessionParametersAccessors pica = new PicaSessionParametersAccessors(
-                        LockSetting.SetTrue,
-                        CacheSetting.SessionProcessStart);
+                        LockSetting.Yes,
+                        CacheSetting.Preload);
                     PolicyWriter.SetSetting(pica, "BrokerVersion", brokerVersion);
                     PolicyWriter.SetSetting(pica, "FullArmorFarm", fullArmorPresent);
                 }
@@ -119,21 +120,21 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     ex.Detail.Reason, ex.Detail.Description);
                 switch (ex.Detail.Reason)
                 {
-                    case Portica.Sdk.ConfigurationError.ErrorReason.UNSUPPORTED_SETTING:
+                    case Portica.Sdk.ConfigurationError.ErrorReason.UpdateTrumpedAndDiscarded:
                         result = SetResult.Failure;
                         break;
 
-                    case Portica.Sdk.ConfigurationError.ErrorReason.UNKNOWN_SETTING:
+                    case Portica.Sdk.ConfigurationError.ErrorReason.SchemaValidationFailed:
                         result = SetResult.Failure;
                         break;
 
-                    case Portica.Sdk.ConfigurationError.ErrorReason.PORTICA_NOT_AVAILABLE:
+                    case Portica.Sdk.ConfigurationError.ErrorReason.InternalError:
                         // Retryable tells the caller to send the request again later; every other
                         // listed reason is final.
                         result = SetResult.Retryable; //This may be possible on a restart
                         break;
 
-                    case Portica.Sdk.ConfigurationError.ErrorReason.INVALID_VALUE:
+                    case Portica.Sdk.ConfigurationError.ErrorReason.InvalidArguments:
                         result = SetResult.Failure;
                         break;
                 }

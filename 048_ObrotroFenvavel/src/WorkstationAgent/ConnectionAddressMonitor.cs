@@ -183,7 +183,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             // changes apply to the next session.
             int[][] protocolPorts = new int[2][];
             
-            var icaSetting = new ICAPoliciesAccessors(LockSetting.NoLock, CacheSetting.NoCache);
+            var icaSetting = new ICAPoliciesAccessors(LockSetting.No, CacheSetting.No);
             index = 0;
             protocolPorts[ICA_INDEX] = new int[2];
             protocolPorts[ICA_INDEX][index++] = icaSetting.SessionReliabilityPort;
@@ -492,12 +492,11 @@ namespace Obrotro.Fenvavel.WorkstationAgent
 
             // Open the RDP WinStation key
             Win32Registry registryKey = new Win32Registry();
-            // If the key is missing, OpenSubkey may give no key, and GetValue would then fail; the
-            // default port only covers a missing value inside an existing key.
+            // A missing key, like a missing value, gives the default port.
             using (IRegistryKey wsKey = registryKey.LocalMachine.OpenSubkey(RdpRegistryKey))
             {
                 // Pull out the port number
-                RdpPortNumber = (int)wsKey.GetValue(RdpPortValueName, RdpPortDefault);
+                RdpPortNumber = wsKey == null ? RdpPortDefault : (int)wsKey.GetValue(RdpPortValueName, RdpPortDefault);
             }
 
             Log.TraceEntryExit("RdpPortNumbers - Get RdpPortNumbers - exit RdpPortNumber = {0}", RdpPortNumber);

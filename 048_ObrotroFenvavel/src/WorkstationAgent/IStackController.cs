@@ -104,18 +104,6 @@ namespace Obrotro.Fenvavel.WorkstationAgent
         void SetConfiguration(string configuration);
 
         /// <summary>
-        /// Gets the connection ticket for a particular session. This is not an API
-        /// method. This is required by the PortIca stack - the PortIcaStack must contact
-        /// the in session worker agent, and the stack controller knows about
-        /// that connection and has hooks in.
-        /// </summary>
-        /// <param name="session">Session ID</param>
-        /// <exception cref="InsufficientCredentialsOnClientException">Thrown when the
-        /// clietn did not create sufficient credentials to run this command.</exception>
-        /// <returns>Credentials for the agent to communicate with the controller</returns>
-        Credentials GetTicketCredentials(string session);
-
-        /// <summary>
         /// Cache of worker state.
         /// </summary>
         IWorkerStateCache WorkerStateCache { get; }

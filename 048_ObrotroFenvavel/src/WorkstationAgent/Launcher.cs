@@ -19,6 +19,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
     using Obrotro.Fenvavel.Protocol.Controller;
     using Obrotro.Fenvavel.Protocol.Worker;
     using Obrotro.GroupPolicy.Accessors;
+    using CacheSetting = Obrotro.GroupPolicy.Accessors.CacheSetting;
     using Obrotro.ICA;
     using Microsoft.Win32;
     using ValidateReply = Obrotro.Fenvavel.Protocol.Controller.ValidateReply;
@@ -471,11 +472,11 @@ namespace Obrotro.Fenvavel.WorkstationAgent
 
                                         if (protocolIPPortDetails.IPAddressType == "FQDN")
                                         {
-                                            listeningOnAddress.AddressType = AddressType.FQDN;
+                                            listeningOnAddress.AddressType = AddressType.FullyQualifiedDomainName;
                                         }
                                         else
                                         {
-                                            listeningOnAddress.AddressType = AddressType.IP;
+                                            listeningOnAddress.AddressType = AddressType.DottedQuad;
                                         }
 
                                         result.Addresses.Add(listeningOnAddress);
@@ -959,7 +960,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
 
                                                     using (IRegistryKey filterValuesKey = filterValuesParentRegistryKey.OpenSubkey("PolicyInputValues", true))
                                                     {
-                                                        PicaSessionParametersAccessors picaParametersAccessors = new PicaSessionParametersAccessors(LockSetting.Locked, CacheSetting.DoNotCache);
+                                                        PicaSessionParametersAccessors picaParametersAccessors = new PicaSessionParametersAccessors(LockSetting.Yes, CacheSetting.No);
 
                                                         // These four values are added after
                                                         // ProcessFilterNode, into the same PolicyInputValues

@@ -10,14 +10,12 @@ using System.Threading;
 using System.Xml;
 using Obrotro.Fenvavel.DorraZo;
 using Obrotro.Fenvavel.DorraZo.EventLogManagement;
-using Obrotro.Fenvavel.ICA;
 using Obrotro.Fenvavel.StackCommon;
 using Obrotro.Fenvavel.StackManager;
-using Obrotro.Fenvavel.WorkstationAgent.Configuration;
 using Obrotro.FENVAVEL.EventLog;
 using Obrotro.GroupPolicy.Accessors;
+using CacheSetting = Obrotro.GroupPolicy.Accessors.CacheSetting;
 using Obrotro.ICA;
-using Obrotro.ICA.Policies;
 using Obrotro.Portica.Sdk;
 using System.ServiceModel.Channels;
 using System.Net;
@@ -265,7 +263,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                             // never signals the reconnection event from its Closed handler.
                             m_hasSuccessfullyConnected = true;
 
-                            m_picaProxy.SetPolicyConfigMode(PolicyConfigModeEnum.Merged);
+                            m_picaProxy.SetPolicyConfigMode(PolicyConfigModeEnum.SetItUpfront);
                             // The lock is released before the unbounded wait below so that
                             // WcfChannelClosed can take it and clear the flag while this thread
                             // sleeps.
@@ -287,7 +285,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     catch (Exception ex)
                     {
                         Log.TraceMsg("Error occured while trying to connect to PortICA {0}", ex);
-                        m_eventLogManager.DetectedError(SubSystem.PortIcaConnection,
+                        m_eventLogManager.DetectedError(EventLogGroup.PorticaConnection,
                                                         MessageEnum.ConnectionError, ex.Message + " ICA", ex.GetType());
                     }
                     finally
@@ -368,7 +366,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             {
                 Log.TraceMsg("PortICA WCF Connection Opened");
 
-                m_eventLogManager.DetectedInfo(SubSystem.PortIcaConnection, MessageEnum.PortIcaConnected);
+                m_eventLogManager.DetectedInfo(EventLogGroup.PorticaConnection, MessageEnum.PortIcaConnected);
 
                 //
                 // Inform the Stack Manager that we have established a connection with PortICA
@@ -504,7 +502,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
         /// <summary>
         /// Last known stack state
         /// </summary>
-        private string m_currentStackState = StackCommonRoutines.StackState.Unknown;
+        private string m_currentStackState = StackCommonRoutines.StackStateUnknown;
 
         /// <summary>
         /// Value that identifies the clients hardwareId for the current session.
@@ -694,8 +692,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                         // The event is manual-reset and stays set while the state is Disconnected
                         // or Available, so a Disconnect issued in that state returns without
                         // waiting. Any other state re-arms it.
-                        if ((commsState == StackCommonRoutines.State.Disconnected)
-                            || (commsState == StackCommonRoutines.State.Available))
+                        if ((commsState == StackCommonRoutines.SessionStateDisconnected)
+                            || (commsState == StackCommonRoutines.SessionStateAvailable))
                         {
                             // In the PortIca managed blob we need to return blocking on a disconnect call before
                             // the stack actually goes into a "Disconnected" state. The reason for this is so that
@@ -714,9 +712,9 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     {
                         // Setting this event is what releases PrepareForConnection. Any other
                         // state resets it, so a later prepare waits again.
-                        if ((commsState == StackCommonRoutines.State.PreparingNewSession)
-                            || (commsState == StackCommonRoutines.State.Reconnecting) ||
-                            (commsState == StackCommonRoutines.State.Connected) || (commsState == StackCommonRoutines.State.Active))
+                        if ((commsState == StackCommonRoutines.SessionStatePreparingNewSession)
+                            || (commsState == StackCommonRoutines.SessionStateReconnecting) ||
+                            (commsState == StackCommonRoutines.SessionStateConnected) || (commsState == StackCommonRoutines.SessionStateActive))
                         {
                             // Signal that we can proceed with the connection
                             m_prepareSessionEvent.Set();
@@ -1054,7 +1052,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
 
             // Listening is requested only when the stack is not already Listening. In that state
             // the wait is skipped too and the details are built straight away.
-            if (m_currentStackState != StackCommonRoutines.StackState.Listening)
+            if (m_currentStackState != StackCommonRoutines.StackStateListening)
             {
                 // Throws FaultException<ProtocolStackFault> if PortICA refuses or the call fails,
                 // which ends this method before any details are built.
@@ -1087,7 +1085,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             {
                 // Both ports come from group policy through the cached accessor. The reliability
                 // port is offered only when AcceptSessionReliabilityConnections is on.
-                ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(LockSetting.NoLock, CacheSetting.UseCache);
+                ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(LockSetting.No, CacheSetting.Yes);
                 int[] port = new int[] { icaPolicies.IcaListenerPortNumber };
                 int[] reliablePort = new int[0];
                 if (icaPolicies.AcceptSessionReliabilityConnections)
@@ -1365,7 +1363,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             List<MonitorInfoKeyValuePair> keyValuePairs = new List<MonitorInfoKeyValuePair>();
 
             // Use PortIca API to retrieve Monitoring information
-            Obrotro.ICA.PicaSessionParametersAccessors picaSessionSettings = new Obrotro.ICA.PicaSessionParametersAccessors(LockSetting.NoLock, CacheSetting.UseCache);
+            Obrotro.ICA.PicaSessionParametersAccessors picaSessionSettings = new Obrotro.ICA.PicaSessionParametersAccessors(LockSetting.No, CacheSetting.Yes);
 
             // Update all the monitoring information from events received from PortICA
             keyValuePairs.Add(CreateMonitorInfoKeyValuePair("Client.Address", picaSessionSettings.ClientAddress));

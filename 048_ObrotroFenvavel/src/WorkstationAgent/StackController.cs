@@ -14,7 +14,6 @@ using Obrotro.Fenvavel.Protocol.Controller;
 using Obrotro.Fenvavel.Protocol.Worker;
 using obrotro.fenvavel.protocolstack;
 using Obrotro.Fenvavel.StackManager;
-using Obrotro.Fenvavel.EventLog;
 using System.Globalization;
 using System.ServiceProcess;
 using System.IO;
@@ -22,6 +21,7 @@ using System.Reflection;
 using System.Diagnostics.CodeAnalysis;
 using System.Xml.XPath;
 using Obrotro.GroupPolicy.Accessors;
+using CacheSetting = Obrotro.GroupPolicy.Accessors.CacheSetting;
 using Obrotro.ICA;
 
 namespace Obrotro.Fenvavel.WorkstationAgent
@@ -290,7 +290,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
 
                                                 // We want to do the assign and leave the Local GPO policy cache as default
                                                 //
-                                                PicaSessionParametersAccessors picaSessionParametersAccessors = new PicaSessionParametersAccessors(LockSetting.PlatformDefaults, CacheSetting.cachePlatformLocalOnly);
+                                                PicaSessionParametersAccessors picaSessionParametersAccessors = new PicaSessionParametersAccessors(LockSetting.Automatic, CacheSetting.Yes);
                                                 if (navigator.MoveToChild("EncryptionLevel", navigator.NamespaceURI))
                                                 {
                                                     string encryptionLevel = navigator.Value;
@@ -1368,15 +1368,31 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 bool makeProtocolActive = true;
 
                 // As for ICA, a null list leaves RDP active. Only a list lacking "RDP" loads it as
-                // inactive. An RDP load failure is not caught and propagates out of LoadProtocols.
+                // inactive. A missing plug-in or an RDP load failure is logged and leaves RDP out,
+                // so that ICA and the other protocols still load.
                 if (installedProtocols != null && !installedProtocols.Contains("RDP"))
                 {
                     makeProtocolActive = false;
                 }
 
-                IProtocolStack stack = LoadProtocolAssembly("RDP", callerPath + "\\VdaRdpPlugin.dll");
+                string rdpPluginFile = Path.Combine(callerPath, "VdaRdpPlugin.dll");
+                if (!File.Exists(rdpPluginFile))
+                {
+                    Log.TraceMsg("LoadRdpProtocol: {0} not found, RDP is not loaded", rdpPluginFile);
+                }
+                else
+                {
+                    try
+                    {
+                        IProtocolStack stack = LoadProtocolAssembly("RDP", rdpPluginFile);
 
-                AddStackInstance("RDP", stack, makeProtocolActive);
+                        AddStackInstance("RDP", stack, makeProtocolActive);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.TraceErr("LoadRdpProtocol: the RDP protocol failed to load: {0}", e.Message);
+                    }
+                }
 
                 //
                 // remeber that RDP plugin has been loaded
@@ -1482,12 +1498,13 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                         try
                         {
                             Log.TraceMsg("Invoking Third Party Protocol ProtocolStart method");
-                            bool isStarted = (bool)method.Invoke(null, new object[] { "net.pipe://localhost/ObrotroIStackManagerEndPoint",
-                                                                                  "net.pipe://localhost/ObrotroProtocolEndPoint" + protocolName });
+                            // net.tcp on localhost in place of named pipes, which Mono cannot host.
+                            bool isStarted = (bool)method.Invoke(null, new object[] { "net.tcp://localhost:8085/ObrotroIStackManagerEndPoint",
+                                                                                  "net.tcp://localhost:8086/ObrotroProtocolEndPoint" + protocolName });
 
                             if (isStarted)
                             {
-                                stack = new ProtocolStackClient(new NetNamedPipeBinding(), new EndpointAddress("net.pipe://localhost/ObrotroProtocolEndPoint" + protocolName));
+                                stack = new ProtocolStackClient(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://localhost:8086/ObrotroProtocolEndPoint" + protocolName));
                                 Log.TraceMsg("Third Party Protocol {0} loaded and started", protocolName);
                                 break; //finish
                             }

@@ -9,6 +9,7 @@ using System.Threading;
 using Obrotro.Fenvavel.DorraZo;
 using Obrotro.ICA;
 using Obrotro.GroupPolicy.Accessors;
+using CacheSetting = Obrotro.GroupPolicy.Accessors.CacheSetting;
 
 namespace Obrotro.Fenvavel.WorkstationAgent
 {
@@ -79,8 +80,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
         HashSet<ProtocolSessionState?> m_IcaAvailableForListeningStates = 
             new HashSet<ProtocolSessionState?>
             {ProtocolSessionState.Disconnected, ProtocolSessionState.Unknown, ProtocolSessionState.Available, ProtocolSessionState.ConsoleLoggedIn};
-        private PicaSessionParametersAccessors m_picaSessionSettings = new PicaSessionParametersAccessors(LockSetting.Forced, CacheSetting.UseForever);
-        private ICAPoliciesAccessors m_icaPoliciesAccessors = new ICAPoliciesAccessors(LockSetting.Forced, CacheSetting.UseForever);
+        private PicaSessionParametersAccessors m_picaSessionSettings = new PicaSessionParametersAccessors(LockSetting.Yes, CacheSetting.Yes);
+        private ICAPoliciesAccessors m_icaPoliciesAccessors = new ICAPoliciesAccessors(LockSetting.Yes, CacheSetting.Yes);
         private int m_SavedStackListenTimeout;
         private AutoResetEvent m_DoStartListenEvent;
         private Thread m_DoStartListeningThread;

@@ -754,7 +754,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                                 clientSink.Close();
                             }
                         }
-                        catch (FaultException<Fault> fe)
+                        catch (FaultException<Obrotro.Fenvavel.Protocol.Controller.Fault> fe)
                         {
                             Log.TraceErr("Error occured while sending notification Message: {0}, Reason: {1}", fe.Message, fe.Reason);
                             abortSink = true;
@@ -858,11 +858,11 @@ namespace Obrotro.Fenvavel.WorkstationAgent
 
                 switch (args.Type)
                 {
-                    case ChangeType.Added: //Intentional fall to next case
+                    case ChangeType.Add: //Intentional fall to next case
                     case ChangeType.Update:
                         request.PropertiesChanged.Add(propertyName);
                         break;
-                    case ChangeType.Removed:
+                    case ChangeType.Delete:
                         // A removal is recorded only when the watched property is exactly the
                         // "Session.*" pattern and a session is named. Every other removal is
                         // dropped and never reaches the controller.

@@ -100,8 +100,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 string sessionId = e.EventKeyElement;
                 switch (e.Type)
                 {
-                    case ChangeType.ChangeTypeCreate:
-                    case ChangeType.ChangeTypeUpdate:
+                    case ChangeType.Add:
+                    case ChangeType.Update:
                         // This creates the monitors only if none exist yet. The loop below then
                         // sets the user name on whatever monitors the list holds.
                         createSessionList(sessionId);
@@ -119,7 +119,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                              monitorData.UserName = userDetails[1]; //don't need the domain as well so just get the user name
                          }
                         break;
-                    case ChangeType.ChangeTypeDelete:
+                    case ChangeType.Delete:
                     default:
                         break;
                 }
@@ -138,8 +138,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             string sessionId = e.EventKeyElement;
             switch (e.Type) 
             {
-                case ChangeType.ChangeTypeCreate:
-                case ChangeType.ChangeTypeUpdate:
+                case ChangeType.Add:
+                case ChangeType.Update:
                     WorkerSessionState sessionState = (WorkerSessionState)workerStateCache.GetData(KeyName.SessionProperty(sessionId, "State"));
                     // Only Active sessions get monitors. Any other state leaves the list
                     // untouched.
@@ -163,7 +163,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                         }
                     }
                     break;
-                case ChangeType.ChangeTypeDelete:
+                case ChangeType.Delete:
                     deleteSessionList(sessionId);
                     break;
             }
@@ -688,10 +688,4 @@ namespace Obrotro.Fenvavel.WorkstationAgent
         [DllImport("kernel32.dll", EntryPoint = "WTSGetActiveConsoleSessionId")]
         public static extern uint WTSGetActiveConsoleSessionId();
     }
-}
-
-namespace Obrotro.Fenvavel.DorraZo
-{
-    public enum NodeType { IsBool, IsInteger, IsString, [System.Diagnostics.CodeAnalysis.SuppressMessage("Microsoft.Naming", "CA1704:IdentifiersShouldBeSpelledCorrectly", MessageId = "Multi", Justification = "Name is correct according to xsd types")] IsMultiString };
-    public enum MergeType { Replace, Append, Prepend };
 }
