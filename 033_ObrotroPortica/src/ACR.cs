@@ -11,8 +11,6 @@ using Obrotro.Portica.Configuration;
 using Obrotro.Utils.Kernel32;
 using Obrotro.Portica.ICA;
 using Obrotro.Portica.EventLogger;
-using Obrotro.Int;
-using Obrotro.Utils.EventLogger;
 using Microsoft.Win32;
 
 namespace Obrotro.Portica
@@ -74,7 +72,7 @@ namespace Obrotro.Portica
             lock (m_acrLock)
             {
                 // we can't cache this policy because it could change while service is running.
-                ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.Local, Obrotro.GroupPolicy.Accessors.CacheSetting.NoCache);
+                ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.No, Obrotro.GroupPolicy.Accessors.CacheSetting.No);
                 // Reread on each call so a policy change takes effect without restarting the
                 // service.
                 m_acrEnabled = icaPolicies.AllowAutoClientReconnect;
@@ -114,11 +112,11 @@ namespace Obrotro.Portica
             // Called only while SetupAcrForUser holds m_acrLock, because it writes m_acrCookie.
             if (Pica.PICAGenerateCookie(ref m_acrCookie) != (uint)Errors.PICA_SUCCESS)
             {
-                trace.Log(FunctionTraceLevel.Info, "PICAGenerateCookie failed.");
+                trace.Log(FunctionTraceLevel.Summary, "PICAGenerateCookie failed.");
             }
             else
             {
-                trace.Log(FunctionTraceLevel.Verbose, "PICAGenerateCookie succeeded.");
+                trace.Log(FunctionTraceLevel.Full, "PICAGenerateCookie succeeded.");
                 // With no session item the new cookie is kept locally but never handed to the
                 // session, and false is returned.
                 using (LockedItem<IcaSession> item = Single<LockedContainer<IcaSession>>.instance.GetLockedItem())
@@ -128,7 +126,7 @@ namespace Obrotro.Portica
                         setCookie = item.Item.SetCookie(ref m_acrCookie);
                     }
                 }
-                trace.Log(FunctionTraceLevel.Verbose, "IcaSession.SetCookie returned.");
+                trace.Log(FunctionTraceLevel.Full, "IcaSession.SetCookie returned.");
             }
 
             trace.Exit();
@@ -161,17 +159,17 @@ namespace Obrotro.Portica
                 // Cleared first. It is set again below only when ACR is enabled, and then it
                 // follows the log-events policy whether or not the cookie matched.
                 m_acrSuccessEventToLog = false;
-                ACRRequireAuthEnum acrAuth = ACRRequireAuthEnum.Enabled;
-                ACRLogEventsEnum acrLog = ACRLogEventsEnum.Enabled;
+                ACRRequireAuthEnum acrAuth = ACRRequireAuthEnum.RequireAuth;
+                ACRLogEventsEnum acrLog = ACRLogEventsEnum.LogACREvents;
 
                 // we can't cache this policy because it could change while service is running.
-                ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.Local, Obrotro.GroupPolicy.Accessors.CacheSetting.NoCache);
+                ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.No, Obrotro.GroupPolicy.Accessors.CacheSetting.No);
 
                 m_acrEnabled = icaPolicies.AllowAutoClientReconnect;
 
                 acrAuth = icaPolicies.ACRRequireAuth;
                 // Any policy value other than Enabled turns reauthentication off.
-                if (acrAuth == ACRRequireAuthEnum.Enabled)
+                if (acrAuth == ACRRequireAuthEnum.RequireAuth)
                 {
                     m_acrRequiresReauthentication = true;
                 }
@@ -181,7 +179,7 @@ namespace Obrotro.Portica
                 }
 
                 acrLog = icaPolicies.ACRLogEvents;
-                if (acrLog == ACRLogEventsEnum.Enabled)
+                if (acrLog == ACRLogEventsEnum.LogACREvents)
                 {
                     acrLogEvent = true;
                 }
@@ -252,7 +250,7 @@ namespace Obrotro.Portica
                     bool sessionRelEnabled = false;
 
                     // don't cache the policies as the registry values could change while service is running
-                    ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.Local, Obrotro.GroupPolicy.Accessors.CacheSetting.NoCache);
+                    ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.No, Obrotro.GroupPolicy.Accessors.CacheSetting.No);
 
                     m_acrEnabled = icaPolicies.AllowAutoClientReconnect;
                     sessionRelEnabled = icaPolicies.AcceptSessionReliabilityConnections;
@@ -278,7 +276,7 @@ namespace Obrotro.Portica
                                     // days; the uint cast maps it onto 0..UInt32.MaxValue.
                                     uint curTime = (uint)Environment.TickCount;
 
-                                    trace.Log(FunctionTraceLevel.Verbose, "CGP Service LastUnexpectedDisconnectTime {0} currentTime {1}", cgpLastUnexpectedDis, curTime);
+                                    trace.Log(FunctionTraceLevel.Full, "CGP Service LastUnexpectedDisconnectTime {0} currentTime {1}", cgpLastUnexpectedDis, curTime);
 
                                     uint disconnectInterval = 0;
                                     if (curTime >= cgpLastUnexpectedDis)
@@ -306,13 +304,13 @@ namespace Obrotro.Portica
                                 else
                                 {
                                     // there was no unexpected disconnect reported by the CGP service
-                                    trace.Log(FunctionTraceLevel.Verbose, "CGP Service LastUnexpectedDisconnectTime HKCU registry value does not exist.");
+                                    trace.Log(FunctionTraceLevel.Full, "CGP Service LastUnexpectedDisconnectTime HKCU registry value does not exist.");
                                 }
                             }
                             else
                             {
                                 // there was no unexpected disconnect reported by the CGP service
-                                trace.Log(FunctionTraceLevel.Verbose, "Obrotro CGP Service HKCU registry subkey does not exist.");
+                                trace.Log(FunctionTraceLevel.Full, "Obrotro CGP Service HKCU registry subkey does not exist.");
                             }
                         }
                         catch (Exception ex)
@@ -322,7 +320,7 @@ namespace Obrotro.Portica
                         }
                     }
 
-                    trace.Log(FunctionTraceLevel.Verbose, "AcrEnabled {0} CgpEnabled {1} brokenReason {2} cgpUnexpectedDisconnect {3}",
+                    trace.Log(FunctionTraceLevel.Full, "AcrEnabled {0} CgpEnabled {1} brokenReason {2} cgpUnexpectedDisconnect {3}",
                                  m_acrEnabled, sessionRelEnabled, brokenReason, cgpUnexpectedDisconnect);
 
                     if (m_acrEnabled)

@@ -86,19 +86,19 @@ namespace Obrotro.Portica
             }
             catch (ArgumentException e)
             {
-                trace.Log(FunctionTraceLevel.Info, "Exception:{0}", e.ToString());
+                trace.Log(FunctionTraceLevel.Summary, "Exception:{0}", e.ToString());
                 // The service isn't available.
             }
             catch (System.ComponentModel.Win32Exception e)
             {
-                trace.Log(FunctionTraceLevel.Info, "Exception:{0}", e.ToString());
+                trace.Log(FunctionTraceLevel.Summary, "Exception:{0}", e.ToString());
                 // The service isn't available.
             }
             catch (InvalidOperationException)
             {
                 // The service control manager throws InvalidOperationException for an unknown
                 // service name.
-                trace.Log(FunctionTraceLevel.Verbose, "AudioRedirector not installed");
+                trace.Log(FunctionTraceLevel.Full, "AudioRedirector not installed");
             }
 
             trace.Exit("Result:{0}", available);
@@ -191,7 +191,7 @@ namespace Obrotro.Portica
 
             // Message mode delivers the whole command as a single message. A null client means the
             // pipe could not be opened and counts as failure.
-            using (NamedPipeClient pipeClient = NamedPipeClient.Open(AudioPipeName, PIPE_MODE.MESSAGE | PIPE_MODE.READMODE_MESSAGE | PIPE_MODE.WAIT, FILE_FLAGS.FLAG_OVERLAPPED, PipeTimeout))
+            using (NamedPipeClient pipeClient = NamedPipeClient.Open(AudioPipeName, PIPE_MODE.PIPE_TYPE_MESSAGE | PIPE_MODE.PIPE_READMODE_MESSAGE | PIPE_MODE.PIPE_WAIT, FILE_FLAGS.FILE_FLAG_OVERLAPPED, PipeTimeout))
             {
                 if (pipeClient != null)
                 {
@@ -199,7 +199,7 @@ namespace Obrotro.Portica
                     if (pipeClient.Write( audioCommand, PipeTimeout ))
                         operationSucceeded = true;
                     else
-                        trace.Log(FunctionTraceLevel.Info, "Send AudioCommand failed");
+                        trace.Log(FunctionTraceLevel.Summary, "Send AudioCommand failed");
                 }
             }
             trace.Exit( "Result:{0}", operationSucceeded );

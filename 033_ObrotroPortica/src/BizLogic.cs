@@ -7,10 +7,8 @@ using System.Reflection;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.DirectoryServices;
-using Obrotro.RunspaceSdk;
 using Obrotro.Utils.Kernel32;
 using Obrotro.ICA;
-using ICAPolicies;
 
 using Obrotro.Ica;
 using Obrotro.Portica.Configuration;
@@ -185,9 +183,9 @@ namespace Obrotro.Portica
             // Check our arguments
             FsmIcaConnectArg ica_args = (FsmIcaConnectArg)arg;
 
-            ft.Log(FunctionTraceLevel.Verbose, "Session Checkpoint: Creating session");
+            ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: Creating session");
 
-            ft.Log(FunctionTraceLevel.Verbose, "Session Checkpoint: Locking screen prior to connection.");
+            ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: Locking screen prior to connection.");
 
             // The console is locked before the stack is built, so the local screen is never
             // unlocked while the remote session comes up. If the lock fails, no session is created
@@ -451,9 +449,9 @@ namespace Obrotro.Portica
 
             // Check our arguments
             FsmIcaConnectArg ica_args = (FsmIcaConnectArg)arg;
-            ft.Log(FunctionTraceLevel.Verbose, "Session Checkpoint: Creating session");
+            ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: Creating session");
 
-            ft.Log(FunctionTraceLevel.Verbose, "Session Checkpoint: Locking screen prior to connection.");
+            ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: Locking screen prior to connection.");
 
             if (false == owner.GinaServer.SendLockMessage())
             {
@@ -539,7 +537,7 @@ namespace Obrotro.Portica
                     {
                         icaLockX.Item.SetClientDetails(userName, userDomain);
                     }
-                    ft.Log(FunctionTraceLevel.Verbose, "Session Checkpoint: session.SetClientDetails completed ok.");
+                    ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: session.SetClientDetails completed ok.");
                 }
             }
             // Check send status
@@ -691,9 +689,9 @@ namespace Obrotro.Portica
             
             // Check our arguments
             FsmIcaConnectArg ica_args = (FsmIcaConnectArg)arg;
-            ft.Log(FunctionTraceLevel.Verbose, "Session Checkpoint: Creating session");
+            ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: Creating session");
 
-            ft.Log(FunctionTraceLevel.Verbose, "Session Checkpoint: Locking screen prior to connection.");
+            ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: Locking screen prior to connection.");
 
             if (false == owner.GinaServer.SendLockMessage())
             {
@@ -778,7 +776,7 @@ namespace Obrotro.Portica
                     {
                         icaLockX.Item.SetClientDetails(userName, userDomain);
                     }
-                    ft.Log(FunctionTraceLevel.Verbose, "Session Checkpoint: session.SetClientDetails completed ok.");
+                    ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: session.SetClientDetails completed ok.");
                 }
             }
             // Check send status
@@ -1009,7 +1007,7 @@ namespace Obrotro.Portica
                 if (false == bIsLicensed)
                 {
                     error = GinaServer.ShellLaunchErrors.NoLicenseAvailable;
-                    ft.Log(FunctionTraceLevel.Info, "Licensing check failed. Session will be forcibly logged off.");
+                    ft.Log(FunctionTraceLevel.Summary, "Licensing check failed. Session will be forcibly logged off.");
                     Single<SdkServer>.instance.Callback.NotifyError(new StackControlError(StackControlError.ErrorReason.LicensingRequestFailed));
 
                     String[] strArgs = new String[1];
@@ -1119,7 +1117,7 @@ namespace Obrotro.Portica
 
                         using (LockedItem<IcaSession> icaLock = Single<LockedContainer<IcaSession>>.instance.GetLockedItem())
                         {
-                            ft.Log(FunctionTraceLevel.Trivial, "Session Checkpoint: Initialize Connection Timers.  SessionID = {0}", owner.SessionId);
+                            ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: Initialize Connection Timers.  SessionID = {0}", owner.SessionId);
                             icaLock.Item.InitializeConnectionTimers((int)logon_args.SessionId);
                         }
                     }
@@ -1304,11 +1302,11 @@ namespace Obrotro.Portica
                 
                 if (false == shellLockEvent.Set())
                 {
-                    ft.Log(FunctionTraceLevel.Verbose, "Failed to signal the shell about lock");
+                    ft.Log(FunctionTraceLevel.Full, "Failed to signal the shell about lock");
                 }
                 else
                 {
-                    ft.Log(FunctionTraceLevel.Trivial, "Set cascade lock event ok.");
+                    ft.Log(FunctionTraceLevel.Full, "Set cascade lock event ok.");
                     bRetVal = true;
                 }
             }
@@ -1326,7 +1324,7 @@ namespace Obrotro.Portica
             }
             catch (WaitHandleCannotBeOpenedException)
             {
-                ft.Log(FunctionTraceLevel.Verbose, "Shell event does not exist");
+                ft.Log(FunctionTraceLevel.Full, "Shell event does not exist");
             }
 
             // Ask PICO to pull up its logon dialog.
@@ -1523,7 +1521,7 @@ namespace Obrotro.Portica
                 if (false == bIsLicensed)
                 {
                     error = GinaServer.ShellLaunchErrors.NoLicenseAvailable;
-                    ft.Log(FunctionTraceLevel.Info, "Licensing check failed. Session will be forcibly logged off.");
+                    ft.Log(FunctionTraceLevel.Summary, "Licensing check failed. Session will be forcibly logged off.");
                     Single<SdkServer>.instance.Callback.NotifyError(new StackControlError(StackControlError.ErrorReason.LicensingRequestFailed));
                     String[] strArgs = new String[1];
                     StringBuilder resNoLicense = new StringBuilder();
@@ -1627,7 +1625,7 @@ namespace Obrotro.Portica
 
                         using (LockedItem<IcaSession> icaLock = Single<LockedContainer<IcaSession>>.instance.GetLockedItem())
                         {
-                            ft.Log(FunctionTraceLevel.Trivial, "Session Checkpoint: Initialize Connection Timers.  SessionID = {0}", owner.SessionId);
+                            ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: Initialize Connection Timers.  SessionID = {0}", owner.SessionId);
                             icaLock.Item.InitializeConnectionTimers((int)logon_args.SessionId);
                         }
                     }
@@ -1891,7 +1889,7 @@ namespace Obrotro.Portica
         /// </summary>
         private void IcaDoLogon(IBizLogicOwner owner, FsmTransitionArg arg, bool bIcaReconnect)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose, "bIcaReconnect={0}.", bIcaReconnect);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full, "bIcaReconnect={0}.", bIcaReconnect);
 
             FsmLogonArg logon_args = (FsmLogonArg)arg;
 
@@ -1924,7 +1922,7 @@ namespace Obrotro.Portica
             // true into the policy gate.
             if (bIcaReconnect)
             {
-                ft.Log(FunctionTraceLevel.Trivial, "Checking license.");
+                ft.Log(FunctionTraceLevel.Full, "Checking license.");
 
                 bool bIsLicensed = false;
 
@@ -1942,12 +1940,12 @@ namespace Obrotro.Portica
 
                 bSuccess = bIsLicensed;
                 
-                ft.Log(FunctionTraceLevel.Trivial, "bIsLicensed={0}, bSuccess={1}.", bIsLicensed, bSuccess);
+                ft.Log(FunctionTraceLevel.Full, "bIsLicensed={0}, bSuccess={1}.", bIsLicensed, bSuccess);
 
                 if (false == bIsLicensed)
                 {
                     error = GinaServer.ShellLaunchErrors.NoLicenseAvailable;
-                    ft.Log(FunctionTraceLevel.Info, "Licensing check failed. Session will be forcibly logged off.");
+                    ft.Log(FunctionTraceLevel.Summary, "Licensing check failed. Session will be forcibly logged off.");
                     Single<SdkServer>.instance.Callback.NotifyError(new StackControlError(StackControlError.ErrorReason.LicensingRequestFailed));
                     String[] strArgs = new String[1];
                     StringBuilder resNoLicense = new StringBuilder();
@@ -2054,7 +2052,7 @@ namespace Obrotro.Portica
 
                     using (LockedItem<IcaSession> icaLock = Single<LockedContainer<IcaSession>>.instance.GetLockedItem())
                     {
-                        ft.Log(FunctionTraceLevel.Trivial, "Session Checkpoint: Initialize Connection Timers.  SessionID = {0}", owner.SessionId);
+                        ft.Log(FunctionTraceLevel.Full, "Session Checkpoint: Initialize Connection Timers.  SessionID = {0}", owner.SessionId);
                         icaLock.Item.InitializeConnectionTimers((int)logon_args.SessionId);
                     }
                 }
@@ -2404,7 +2402,7 @@ namespace Obrotro.Portica
                 
                 if (false == bRetVal)
                 {
-                    ft.Log(FunctionTraceLevel.Info, "Licensing check failed. Session will be forcibly logged off.");
+                    ft.Log(FunctionTraceLevel.Summary, "Licensing check failed. Session will be forcibly logged off.");
                     Single<SdkServer>.instance.RdpCallback.NotifyError(new StackControlError(StackControlError.ErrorReason.LicensingRequestFailed));
                     String[] strArgs = new String[1];
                     StringBuilder resNoLicense = new StringBuilder();
@@ -2965,7 +2963,7 @@ namespace Obrotro.Portica
 
                 if (false == bLicensing)
                 {
-                    ft.Log(FunctionTraceLevel.Info, "Licensing check failed. Session will be forcibly logged off.");
+                    ft.Log(FunctionTraceLevel.Summary, "Licensing check failed. Session will be forcibly logged off.");
                     Single<SdkServer>.instance.RdpCallback.NotifyError(new StackControlError(StackControlError.ErrorReason.LicensingRequestFailed));
                     String[] strArgs = new String[1];
                     StringBuilder resNoLicense = new StringBuilder();
@@ -3258,7 +3256,7 @@ namespace Obrotro.Portica
         /// </summary>
         private void CleanupSession(IBizLogicOwner owner, EndSessionCaps caps, bool restoreConsole)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose, "Caps={0}", (UInt32)caps);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full, "Caps={0}", (UInt32)caps);
 
             // The hot cache is told no ICA session is running (session id -1) and smart card use
             // is cleared before anything else. Any reader of the cache during teardown therefore
@@ -3313,7 +3311,7 @@ namespace Obrotro.Portica
             if ((int)EndSessionCaps.IssueCtrlAltDel == ((int)caps & (int)EndSessionCaps.IssueCtrlAltDel)
                 && (int)EndSessionCaps.IssueGinaLock == ((int)caps & (int)EndSessionCaps.IssueGinaLock))
             {
-                ft.Log(FunctionTraceLevel.Info, "Sending SaS command");
+                ft.Log(FunctionTraceLevel.Summary, "Sending SaS command");
                 bool bIsSuccess = owner.GinaServer.SendCtrlAltDelMessage();
                 if (false == bIsSuccess)
                 {
@@ -3362,7 +3360,7 @@ namespace Obrotro.Portica
                     // locked desktop.
                     if ("IcaLocked" == currentStateName || "IcaReconLocked" == currentStateName)
                     {
-                        ft.Log(FunctionTraceLevel.Info,
+                        ft.Log(FunctionTraceLevel.Summary,
                             "Current state: {0} => force ACR reauthentication upon ACR reconnection if any", 
                             currentStateName);
                         enableAcr = false;
@@ -3394,7 +3392,7 @@ namespace Obrotro.Portica
         /// <returns>The new sequence ID.</returns>
         private uint IncrementSequenceId()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Trivial);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             uint newSequenceId = 0;
 
@@ -3404,7 +3402,7 @@ namespace Obrotro.Portica
             m_sequenceId++;
             newSequenceId = m_sequenceId;
 
-            ft.Log(FunctionTraceLevel.Verbose, "New master sequence ID={0}", m_sequenceId);
+            ft.Log(FunctionTraceLevel.Full, "New master sequence ID={0}", m_sequenceId);
             // Every new id is published to the hot cache so code outside this class sees the same
             // master sequence number.
             Single<HotCache>.instance.SetSequenceId(m_sequenceId);
@@ -3441,7 +3439,7 @@ namespace Obrotro.Portica
                     if (PorticaService.DisablePicaShellStopTimeout)
                     {
                         ShellCompleteTimeout = Int32.MaxValue;
-                        ft.Log(FunctionTraceLevel.Info, "ShellCompleteTimeout = {0}", ShellCompleteTimeout);
+                        ft.Log(FunctionTraceLevel.Summary, "ShellCompleteTimeout = {0}", ShellCompleteTimeout);
                     }
                     shellFinishEvent = EventWaitHandle.OpenExisting("Global\\PICASHELL_FINISHED", EventWaitHandleRights.Synchronize);
 
@@ -3478,7 +3476,7 @@ namespace Obrotro.Portica
             {
                 // A shell that never created its events is treated as already gone, so this counts
                 // as success and is not reported as a close failure.
-                ft.Log(FunctionTraceLevel.Verbose, "Shell event does not exist");
+                ft.Log(FunctionTraceLevel.Full, "Shell event does not exist");
                 bRetVal = true;
             }
             finally
@@ -3532,23 +3530,23 @@ namespace Obrotro.Portica
         /// 
         private bool ProcessPolicyConfig(string domain, string username)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Trivial);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             bool bRetVal = true;
 
             // Check FullArmor farm status
             var ag = new Obrotro.ICA.PicaSessionParametersAccessors(
-                LockSetting.Ignore, CacheSetting.SeeChangeBeforeRead);
+                LockSetting.No, CacheSetting.No);
 
 
             // In a FullArmor farm no policy XML is fetched and the result is always true.
             if (false == ag.FullArmorFarm)
             {
-                ft.Log(FunctionTraceLevel.Info, "NOT in FullArmor farm; DO fetch policy XML.");
+                ft.Log(FunctionTraceLevel.Summary, "NOT in FullArmor farm; DO fetch policy XML.");
 
-                // Policy is fetched through the SDK only in UseSessionIdOnly mode; in any other
+                // Policy is fetched through the SDK only in QueryWhenUserLogsOn mode; in any other
                 // mode this returns true without a call.
-                if (PolicyConfigMode.UseSessionIdOnly == Single<SdkServer>.instance.PolicyConfigMode)
+                if (PolicyConfigModeEnum.QueryWhenUserLogsOn == Single<SdkServer>.instance.PolicyConfigMode)
                 {
                     // Read the policy config
                     string clientAddress = String.Empty;
@@ -3584,13 +3582,13 @@ namespace Obrotro.Portica
                     else
                     {
                         bRetVal = false;
-                        ft.Log(FunctionTraceLevel.Info, "Failed to call out via SDK to get the config.");
+                        ft.Log(FunctionTraceLevel.Summary, "Failed to call out via SDK to get the config.");
                     }
                 }
             }
             else
             {
-                ft.Log(FunctionTraceLevel.Info, "In FullArmor farm; do not fetch policy XML.");
+                ft.Log(FunctionTraceLevel.Summary, "In FullArmor farm; do not fetch policy XML.");
             }
 
             ft.Exit();
@@ -3633,7 +3631,7 @@ namespace Obrotro.Portica
         /// </summary>
         private bool IsEncryptionLevelOk(UInt32 SessionID)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Trivial);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             ConfigurationManager cfg = Single<ConfigurationManager>.instance;
             bool ret = true;
@@ -3643,7 +3641,7 @@ namespace Obrotro.Portica
             ft.Log("Attempting to obtain AD policy settings");
 
             var pa = new Obrotro.ICA.PicaSessionParametersAccessors(
-            LockSetting.Ignore, CacheSetting.SeeChangeBeforeRead);
+            LockSetting.No, CacheSetting.No);
 
             value = (UInt32)pa.PicaMinEncryptionLevel;
 
@@ -3652,7 +3650,7 @@ namespace Obrotro.Portica
             // the check passes.
             if (PolicyEL.PN_ENCRYPTIONLEVEL_NONE == policyLevel)
             {
-                ft.Log(FunctionTraceLevel.Trivial, "Encryption level check: Policy encryption level set to zero");
+                ft.Log(FunctionTraceLevel.Full, "Encryption level check: Policy encryption level set to zero");
             }
             else
             {
@@ -3661,7 +3659,7 @@ namespace Obrotro.Portica
                 stat = cfg.GetNumberValue(ConfigClient.EncryptionLevel, ref value);
                 // If the client level cannot be read, the check logs an error but ret stays true,
                 // so the logon goes on.
-                if (Status.Ok != stat)
+                if (Status.Success != stat)
                 {
                     ft.Log(FunctionTraceLevel.Error, "Encryption level check: Could not retrieve client encryption level");
                 }
@@ -3676,7 +3674,7 @@ namespace Obrotro.Portica
                     // RC5_40 (20) fails and one at RC5_128 (40) passes.
                     if (clientLevel >= policyClientLevel)
                     {
-                        ft.Log(FunctionTraceLevel.Verbose, "Encryption level check: passed");
+                        ft.Log(FunctionTraceLevel.Full, "Encryption level check: passed");
                     }
                     else
                     {
@@ -3695,7 +3693,7 @@ namespace Obrotro.Portica
 
         private ClientEL ConvertToClientEL(PolicyEL PolicyEncryptionLevel)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Trivial);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             ClientEL Level = ClientEL.CRYPT_LEVEL_NONE;
 
@@ -3918,7 +3916,7 @@ namespace Obrotro.Portica
             // Both fields are cleared before the policy is read. This method has no catch, so an
             // exception from the policy accessors leaves the timer disabled and reaches the logon
             // handler that called it.
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Trivial);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             int sessionID = 0;
             m_enableSessionDisconnectTimer = false;
@@ -3949,10 +3947,10 @@ namespace Obrotro.Portica
             try
             {
                 var paSettings = new Obrotro.ICA.PicaSessionParametersAccessors(
-                   LockSetting.Ignore, CacheSetting.SeeChangeBeforeRead);
+                   LockSetting.No, CacheSetting.No);
 
                 var sessionSettings = new Obrotro.Ica.SessionParametersAccessors(
-                     LockSetting.Ignore, CacheSetting.SeeChangeBeforeRead);
+                     LockSetting.No, CacheSetting.No);
 
                 Type settingsType = typeof(Obrotro.Ica.SessionParametersAccessors);
 
@@ -4033,7 +4031,7 @@ namespace Obrotro.Portica
                 {
                     if (null != lockedIca)
                     {
-                        ft.Log(FunctionTraceLevel.Info, "Session Created Send MSI user policy to ICA Stack");
+                        ft.Log(FunctionTraceLevel.Summary, "Session Created Send MSI user policy to ICA Stack");
                         lockedIca.Item.EnableMultiStream();
                     }
                 }

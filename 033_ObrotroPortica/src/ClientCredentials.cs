@@ -142,12 +142,12 @@ namespace Obrotro.Portica
 
             if (pass==null || pass.Length == 0)
             {
-                trace.Log(FunctionTraceLevel.Warning, "No password data was supplied.");
+                trace.Log(FunctionTraceLevel.Summary, "No password data was supplied.");
                 return false;
             }
             if (pass.Length > PlainTextLength)
             {
-                trace.Log(FunctionTraceLevel.Warning, "Supplied password data is too long.");
+                trace.Log(FunctionTraceLevel.Summary, "Supplied password data is too long.");
                 return false;
             }
 
@@ -189,7 +189,7 @@ namespace Obrotro.Portica
                 }
                 else
                 {
-                    trace.Log(FunctionTraceLevel.Warning, "Memory encryption failed with NTSTATUS={0}", stat);
+                    trace.Log(FunctionTraceLevel.Summary, "Memory encryption failed with NTSTATUS={0}", stat);
                     return false;
                 }
             }

@@ -32,7 +32,7 @@ namespace Obrotro.Portica
 
             // Settings are read uncached and without promoting the lock, so each new
             // DisplayManager picks up the current pipe timeouts.
-            PicaSessionParametersAccessors psp = new PicaSessionParametersAccessors(GroupPolicy.Accessors.LockSetting.LockNoPromote, GroupPolicy.Accessors.CacheSetting.Uncached);
+            PicaSessionParametersAccessors psp = new PicaSessionParametersAccessors(GroupPolicy.Accessors.LockSetting.No, GroupPolicy.Accessors.CacheSetting.No);
 
             // The policy values are reinterpreted as uint without a range check; a negative
             // setting becomes a very large timeout.
@@ -215,7 +215,7 @@ namespace Obrotro.Portica
         /// </summary>
         private bool UpdateDisplay(UnmanagedBuffer data, bool control, bool blockForReply)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Verbose);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             bool status = true;
 
             lock (m_displayLock)
@@ -280,7 +280,7 @@ namespace Obrotro.Portica
                 }
                 else
                 {
-                    ft.Log(FunctionTraceLevel.Information, "SessionManager dumping IOCTL.");
+                    ft.Log(FunctionTraceLevel.Summary, "SessionManager dumping IOCTL.");
                 }
             }
 

@@ -89,7 +89,7 @@ namespace Obrotro.Portica
 
 
             //Get Group Policy Timeout Values
-            Obrotro.ICA.PicaSessionParametersAccessors CurPicaSessionParameters = new Obrotro.ICA.PicaSessionParametersAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.None, Obrotro.GroupPolicy.Accessors.CacheSetting.Refresh);
+            Obrotro.ICA.PicaSessionParametersAccessors CurPicaSessionParameters = new Obrotro.ICA.PicaSessionParametersAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.No, Obrotro.GroupPolicy.Accessors.CacheSetting.No);
 
             // The policy values replace the 60 second defaults set above; a negative policy value
             // wraps to a very large uint.

@@ -77,7 +77,7 @@ namespace Obrotro.Portica
 
         public void Reset()
         {
-            FunctionTrace t = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Debug);
+            FunctionTrace t = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             lock (m_lock)
             {
                 if (m_active)

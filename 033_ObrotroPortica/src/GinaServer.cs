@@ -458,8 +458,8 @@ using Obrotro.Utils.Diagnostics;
             ThreadTimeout = 5000;
 
             // Set up the policies.
-            ICA.PicaSessionParametersAccessors picaSessParam = new ICA.PicaSessionParametersAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.Locked,
-                                                                                                       Obrotro.GroupPolicy.Accessors.CacheSetting.Cached);
+            Obrotro.ICA.PicaSessionParametersAccessors picaSessParam = new Obrotro.ICA.PicaSessionParametersAccessors(Obrotro.GroupPolicy.Accessors.LockSetting.Yes,
+                                                                                                       Obrotro.GroupPolicy.Accessors.CacheSetting.Yes);
             // The hard-coded values above are replaced here straight away by the policy values.
             ConnectTimeout = (uint)picaSessParam.PipeConnectTimeout;
             IOTimeout = (uint)picaSessParam.PipeIOTimeout;
@@ -681,7 +681,7 @@ using Obrotro.Utils.Diagnostics;
                 }
                 else
                 {
-                    trace.Log(FunctionTraceLevel.Private, "Reply message flags for Lock {0}", replyFlags);
+                    trace.Log(FunctionTraceLevel.Short, "Reply message flags for Lock {0}", replyFlags);
                 }
             }
 
@@ -963,7 +963,7 @@ using Obrotro.Utils.Diagnostics;
             }
             else
             {
-                trace.Log(FunctionTraceLevel.Private, "Not publishing credentials to gina as there were none available.");
+                trace.Log(FunctionTraceLevel.Short, "Not publishing credentials to gina as there were none available.");
             }
 
             if (returnValue)
@@ -1320,7 +1320,7 @@ using Obrotro.Utils.Diagnostics;
         /// <param name="workItem">The event to store.</param>
         void QueueWorkItem(ThreadWorkItem workItem)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Private, "WorkItem:{0}", workItem.Method.Name);
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Short, "WorkItem:{0}", workItem.Method.Name);
 
             lock (m_workQueue)
             {
@@ -1416,13 +1416,13 @@ using Obrotro.Utils.Diagnostics;
                     {
                         workItem = m_workQueue.First.Value;
                         m_workQueue.RemoveFirst();
-                        trace.Log(FunctionTraceLevel.Private, "Dequeue WorkItem:{0}", workItem.Method.Name);
+                        trace.Log(FunctionTraceLevel.Short, "Dequeue WorkItem:{0}", workItem.Method.Name);
                     }
                 }
                 if (workItem != null)
                 { 
                     // Perform the work item.
-                    trace.Log(FunctionTraceLevel.Private, "Process WorkItem:{0}", workItem.Method.Name);
+                    trace.Log(FunctionTraceLevel.Short, "Process WorkItem:{0}", workItem.Method.Name);
                     // The work item runs outside the lock so that QueueWorkItem is never blocked
                     // by it. ThreadShutdown throws from here to end the server loop.
                     workItem();
@@ -1475,7 +1475,7 @@ using Obrotro.Utils.Diagnostics;
                         CDE.IcaStressEvent.LogoffUserEvent(m_sessionId);
 
                         // Logoff is asynchronous.
-                        SessionManager.instance.NotifyLogoff(msg.SessionId, msg.SequenceId);
+                        Single<SessionManager>.instance.NotifyLogoff(msg.SessionId, msg.SequenceId);
                         Reply();
                         break;
 
@@ -1493,7 +1493,7 @@ using Obrotro.Utils.Diagnostics;
                         // SendLockMessageWaitTimeout resets it first.
                         m_eventLocked.Set();
                         // Lock is asynchronous, this sets our internal lock state.
-                        SessionManager.instance.SessionLock(lockSessionId);
+                        Single<SessionManager>.instance.SessionLock(lockSessionId);
                         break;
 
                     case IncomingMessageTypes.NotifyUnlock:
@@ -1501,51 +1501,51 @@ using Obrotro.Utils.Diagnostics;
                         uint unlockSessionId = msg.SessionId;
                         Reply();
                         // Unlock is asynchronous, this sets the new active session.
-                        SessionManager.instance.SessionUnlock(unlockSessionId);
+                        Single<SessionManager>.instance.SessionUnlock(unlockSessionId);
                         break;
 
                     case IncomingMessageTypes.ShellLaunchFailed:
                         uint shellLaunchSessionId = msg.SessionId;
                         Reply();
-                        SessionManager.instance.ShellLaunchFailed(shellLaunchSessionId);
+                        Single<SessionManager>.instance.ShellLaunchFailed(shellLaunchSessionId);
                         break;
 
                     case IncomingMessageTypes.CancelIcaConnection:
-                        SessionManager.instance.CancelIcaConnection(msg.SessionId);
+                        Single<SessionManager>.instance.CancelIcaConnection(msg.SessionId);
                         Reply();
                         break;
 
                     case IncomingMessageTypes.NotifyShutdown:
-                        SessionManager.instance.MachineShutdown(msg.SessionId);
+                        Single<SessionManager>.instance.MachineShutdown(msg.SessionId);
                         Reply();
                         break;
 
                     case IncomingMessageTypes.NotifyHibernate:
-                        SessionManager.instance.MachineHibernate(msg.SessionId);
+                        Single<SessionManager>.instance.MachineHibernate(msg.SessionId);
                         Reply();
                         break;
 
                     case IncomingMessageTypes.NotifyStandby:
-                        SessionManager.instance.MachineStandby(msg.SessionId);
+                        Single<SessionManager>.instance.MachineStandby(msg.SessionId);
                         Reply();
                         break;
 
                     case IncomingMessageTypes.NotifyRestart:
-                        SessionManager.instance.MachineRestart(msg.SessionId);
+                        Single<SessionManager>.instance.MachineRestart(msg.SessionId);
                         Reply();
                         break;
 
                     case IncomingMessageTypes.NotifyRdpDisconnect:
                         uint rdpDisconnectSessionId = msg.SessionId;
                         Reply();
-                        SessionManager.instance.NotifyRdpDisconnect(rdpDisconnectSessionId);
+                        Single<SessionManager>.instance.NotifyRdpDisconnect(rdpDisconnectSessionId);
                         break;
 
                     case IncomingMessageTypes.TriggerRdpAutoLogon:
 
                         // Validate ticket sent from gina
                         ClientCredentials creds = null;
-                        bool isTicketValid = SessionManager.instance.ExchangeTicketForRdp(msg.UserName, msg.Domain, out creds);
+                        bool isTicketValid = Single<SessionManager>.instance.ExchangeTicketForRdp(msg.UserName, msg.Domain, out creds);
 
                         if (isTicketValid)
                         {
@@ -1564,21 +1564,21 @@ using Obrotro.Utils.Diagnostics;
                         if (isTicketValid)
                         {
                             // Logon the user and don't wait for a reply from GINA since it may be waiting for its creds, and it's handling its reply.
-                            SendAutoLogonMessage(BizLogic.instance.GetSequenceId() + 1, creds);
+                            SendAutoLogonMessage(Single<BizLogic>.instance.GetSequenceId() + 1, creds);
                         }
 
 
                         break;
 
                     case IncomingMessageTypes.NotifyVistaPreLogon:
-                        SessionManager.instance.NotifyVistaPreLogon(msg.SessionId, msg.UserName, msg.Domain);
+                        Single<SessionManager>.instance.NotifyVistaPreLogon(msg.SessionId, msg.UserName, msg.Domain);
                         Reply();
                         break;
 
                     case IncomingMessageTypes.NotifyWinstationConnect:
                         uint winstationConnectSessionId = msg.SessionId;
                         Reply();
-                        SessionManager.instance.NotifyWinstationConnect(winstationConnectSessionId);
+                        Single<SessionManager>.instance.NotifyWinstationConnect(winstationConnectSessionId);
                         break;
 
                     default:
@@ -1614,7 +1614,7 @@ using Obrotro.Utils.Diagnostics;
             // Notify the session manager of the logon.
             bool bIsRdpAdmin = ((flags & IncomingMsgFlags.UserInRdpAdminGroup) == IncomingMsgFlags.UserInRdpAdminGroup);
             bool bContinueAutoLogon;
-            SessionManager.instance.NotifyLogon(sessionId, username, domain, seqNum, bIsRdpAdmin, out bContinueAutoLogon);
+            Single<SessionManager>.instance.NotifyLogon(sessionId, username, domain, seqNum, bIsRdpAdmin, out bContinueAutoLogon);
 
             bool bFirstTimeLogon = ((flags & IncomingMsgFlags.WaitingForPicaShellLaunch) == IncomingMsgFlags.WaitingForPicaShellLaunch);
 

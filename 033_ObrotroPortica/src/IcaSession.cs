@@ -161,7 +161,7 @@ namespace Obrotro.Portica
 
             m_initState = SetupState.Constructed;
             m_eventLogger = new EventLogger.Win32EventLogger("Obrotro ICA Service");
-            Configuration.ConfigurationManager config = Configuration.ConfigurationManager.instance;
+            Configuration.ConfigurationManager config = Single<Configuration.ConfigurationManager>.instance;
             // The configured value replaces the 2000 ms default only when the setting is present.
             config.GetNumberValue(ConfigPortica.ThreadShutdownTimeout, ref m_ShutdownTimeout);
 
@@ -342,9 +342,9 @@ namespace Obrotro.Portica
             // Open Command channel
             //
 
-            ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Open Command Channel");
+            ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Open Command Channel");
 
-            SessionManager.instance.SetIcaDisplayManager(display);
+            Single<SessionManager>.instance.SetIcaDisplayManager(display);
 
             result = m_vcCommand.Open(m_connection);
             if (!result)
@@ -354,7 +354,7 @@ namespace Obrotro.Portica
 
             if (result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Connection Accept Complete");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Connection Accept Complete");
 
                 result = m_stack.ConnectionAcceptComplete();
                 if (!result)
@@ -371,7 +371,7 @@ namespace Obrotro.Portica
 
             if (result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Set the SessionID in Stack");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Set the SessionID in Stack");
 
                 //we haven't set the m_SessionID in the c'tor as we use this in initialize
 
@@ -385,7 +385,7 @@ namespace Obrotro.Portica
 
             if (result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Initialize Thinwire");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Initialize Thinwire");
 
                 result = InitializeThinwire();
                 if (!result)
@@ -396,7 +396,7 @@ namespace Obrotro.Portica
 
             if (result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Initialize Client Data");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Initialize Client Data");
 
                 // The keyboard type is saved before InitClientData replaces m_clientConfig, so a
                 // change can be sent to the keyboard channel.
@@ -404,7 +404,7 @@ namespace Obrotro.Portica
                 uint oldKeyboardSubType = m_clientConfig.KeyboardSubType;
                 result = InitClientData();
 
-                ft.Log(FunctionTraceLevel.Diag, "Keyboard Type:{0} Previous:{1}, Subtype {2}, Previous {3}", 
+                ft.Log(FunctionTraceLevel.Short, "Keyboard Type:{0} Previous:{1}, Subtype {2}, Previous {3}", 
                     oldKeyboardType,m_clientConfig.KeyboardType,oldKeyboardSubType,m_clientConfig.KeyboardSubType);
 
 
@@ -419,7 +419,7 @@ namespace Obrotro.Portica
                     typeInfo.keyboardSubType = m_clientConfig.KeyboardSubType;
                     typeInfo.keyboardFunctionKey = m_clientConfig.KeyboardFunctionKey;
 
-                    ft.Log(FunctionTraceLevel.Diag, "Keyboard Type has changed.Ned to notify the keyboard channel of ICA_KEYBOARD_TYPEINFO: with kbdType :{0} SubType:{1}", typeInfo.keyboardType, typeInfo.keyboardSubType);
+                    ft.Log(FunctionTraceLevel.Short, "Keyboard Type has changed.Ned to notify the keyboard channel of ICA_KEYBOARD_TYPEINFO: with kbdType :{0} SubType:{1}", typeInfo.keyboardType, typeInfo.keyboardSubType);
 
 
                     using (VirtualChannel vcKeyboard = new VirtualChannel(ICA.CHANNELCLASS.KEYBOARD, null, CommandBufferSize))
@@ -428,7 +428,7 @@ namespace Obrotro.Portica
                         {
                             using (Win32.UnmanagedBuffer keyboardTypeInfo = Win32.UnmanagedBuffer.AllocCopy(typeInfo, MethodInfo.GetCurrentMethod()))
                             {
-                                ft.Log(FunctionTraceLevel.Diag, "Sending ICA_KEYBOARD_TYPEINFO with kbdType :{0} SubType:{1}", typeInfo.keyboardType, typeInfo.keyboardSubType);
+                                ft.Log(FunctionTraceLevel.Short, "Sending ICA_KEYBOARD_TYPEINFO with kbdType :{0} SubType:{1}", typeInfo.keyboardType, typeInfo.keyboardSubType);
                                 vcKeyboard.DeviceIoControl(ICA.Ioctl.IOCTL.ICA_KEYBOARD_TYPEINFO, keyboardTypeInfo, null);
                             }
                         }
@@ -444,13 +444,13 @@ namespace Obrotro.Portica
             {
                 try
                 {
-                    Obrotro.ICA.PicaSessionParametersAccessors sessParams = new Obrotro.ICA.PicaSessionParametersAccessors();
+                    Obrotro.ICA.PicaSessionParametersAccessors sessParams = new Obrotro.ICA.PicaSessionParametersAccessors(LockSetting.No, CacheSetting.No);
                     // The seamless check runs only when the stored UI flags include seamless,
                     // which InitClientData sets from the client's IsSeamless.
                     if ((sessParams.UIModuleFlags & (int)UiModuleFlags.UI_C2H_SEAMLESS) == (int)UiModuleFlags.UI_C2H_SEAMLESS)
                     {
                         //check for the seamless capability
-                        ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Verifing seamless component capability");
+                        ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Verifing seamless component capability");
                         try
                         {
                             uint res = Interop.Seamls20.TWIVerifyBasicFunctionality();
@@ -477,13 +477,13 @@ namespace Obrotro.Portica
 
             if (result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Checking Thinwire version to use");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Checking Thinwire version to use");
 
                 // Only ThinWire 2 clients are accepted. Any other version ends Initialize with an
                 // informational event.
                 if (!m_clientConfig.WantThinwire2)
                 {
-                    ft.Log(FunctionTraceLevel.Info, "Client wants unsupported Thinwire version.");
+                    ft.Log(FunctionTraceLevel.Summary, "Client wants unsupported Thinwire version.");
                     m_eventLogger.WriteEvent(9037L, null, EventLogEntryType.Information);
                     result = false;
                 }
@@ -492,7 +492,7 @@ namespace Obrotro.Portica
 
             if (result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Checking for connection to self");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Checking for connection to self");
 
                 if (IsClientSameAsServer())
                 {
@@ -504,13 +504,13 @@ namespace Obrotro.Portica
 
             if (result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Setting keep alive timer.");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Setting keep alive timer.");
                 result = SetKeepAliveTimer();
             }
 
             if (result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Create monitor thread");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Create monitor thread");
 
                 // The monitor thread starts before the display switch, so command-channel reads
                 // are already running when the screen goes remote.
@@ -520,14 +520,14 @@ namespace Obrotro.Portica
 
             if(result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Update Configuration HotCache");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Update Configuration HotCache");
 
                 UpdateHotCache();
             }
 
             if (result)
             {
-                ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Switching screens");
+                ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Switching screens");
 
                 m_enabledGraphics = true;
                 result = SetThinwire(display);
@@ -542,7 +542,7 @@ namespace Obrotro.Portica
                 // manager accepts it. Otherwise it is ActiveNormal.
                 if (GetCookie(out cookie))
                 {
-                    haveCookie = StackManager.instance.Acr.CheckForAcrConnection(ref cookie);
+                    haveCookie = Single<StackManager>.instance.Acr.CheckForAcrConnection(ref cookie);
                 }
 
                 if (haveCookie)
@@ -572,14 +572,14 @@ namespace Obrotro.Portica
             {
                 string logonUser;
                 string logonDomain;
-                SessionManager.instance.GetUser(out logonUser, out logonDomain);
+                Single<SessionManager>.instance.GetUser(out logonUser, out logonDomain);
 
                 // The same-user check runs only when a user is logged on locally with a domain and
-                // the client supplied a user name. Only an explicit Failure rejects the session.
+                // the client supplied a user name. Only DIFFERENT_USER rejects the session.
                 if (!string.IsNullOrEmpty(logonDomain) && !string.IsNullOrEmpty(m_credentials.UserName))
                 {
                     BizLogic.UserIdentityResult sameUserResult = BizLogic.IsSameUser(logonDomain, logonUser, m_credentials.UserName, m_credentials.DomainName);
-                    if (sameUserResult == BizLogic.UserIdentityResult.Failure)
+                    if (sameUserResult == BizLogic.UserIdentityResult.DIFFERENT_USER)
                     {
                         result = false;
                     }
@@ -597,7 +597,7 @@ namespace Obrotro.Portica
             if (!result)
             {
                 display.SwitchDisplayToLocal();
-                SessionManager.instance.SetIcaDisplayManager(null);
+                Single<SessionManager>.instance.SetIcaDisplayManager(null);
             }
 
             ft.Exit("Return:{0}", result);
@@ -608,7 +608,7 @@ namespace Obrotro.Portica
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
 
-            Utils.CtxThreadPool.instance.QueueUserWorkItem(AsyncBindVCD, SessionId);
+            Single<Utils.CtxThreadPool>.instance.QueueUserWorkItem(AsyncBindVCD, SessionId);
             ft.Exit();
             return true;
         }
@@ -617,12 +617,12 @@ namespace Obrotro.Portica
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
             uint SessionId = (uint)state;
-            ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Configuring virtual channel drivers");
-            VCDManager.instance.Configure();
+            ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Configuring virtual channel drivers");
+            Single<VCDManager>.instance.Configure();
 
 
-            ft.Log(FunctionTraceLevel.Diag, "Session Checkpoint: Binding virtual channel drivers");
-            if (!VCDManager.instance.Bind(SessionId))
+            ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Binding virtual channel drivers");
+            if (!Single<VCDManager>.instance.Bind(SessionId))
             {
                 ft.Log(FunctionTraceLevel.Error, "Bind failed");                
             }
@@ -662,17 +662,17 @@ namespace Obrotro.Portica
         /// </summary>
         public void UpdateHotCache()
         {
-            HotCache.instance.UpdateClientAudioQuality();
-            HotCache.instance.UpdateClientAudioQualityPolicy();
-            HotCache.instance.UpdatePolicyDisableClientAudioMapping();
-            HotCache.instance.UpdatePolicyTurnOnClientAudioMicrophone();
-            HotCache.instance.UpdatePolicyTurnOffWallpaper();
-            HotCache.instance.UpdatePolicyTurnOffMenuWindowAnimation();
-            HotCache.instance.UpdatePolicyDoNotShowWindowContentsWhileDragging();
-            HotCache.instance.UpdateSpeedScreenMultimediaEnabled();
-            HotCache.instance.UpdateSpeedScreenMultimediaShadowDisable();
-            HotCache.instance.UpdateSpeedScreenMultimediaUseDefaultBufferSize();
-            HotCache.instance.UpdateSpeedScreenMultimediaUserBufferSize();
+            Single<HotCache>.instance.UpdateClientAudioQuality();
+            Single<HotCache>.instance.UpdateClientAudioQualityPolicy();
+            Single<HotCache>.instance.UpdatePolicyDisableClientAudioMapping();
+            Single<HotCache>.instance.UpdatePolicyTurnOnClientAudioMicrophone();
+            Single<HotCache>.instance.UpdatePolicyTurnOffWallpaper();
+            Single<HotCache>.instance.UpdatePolicyTurnOffMenuWindowAnimation();
+            Single<HotCache>.instance.UpdatePolicyDoNotShowWindowContentsWhileDragging();
+            Single<HotCache>.instance.UpdateSpeedScreenMultimediaEnabled();
+            Single<HotCache>.instance.UpdateSpeedScreenMultimediaShadowDisable();
+            Single<HotCache>.instance.UpdateSpeedScreenMultimediaUseDefaultBufferSize();
+            Single<HotCache>.instance.UpdateSpeedScreenMultimediaUserBufferSize();
         }
 
         /// <summary>
@@ -984,7 +984,7 @@ namespace Obrotro.Portica
                     if (vcThinwire.DeviceIoControl(ICA.Ioctl.IOCTL.ICA_VIRTUAL_BOUND, null, null))
                     {
                         result = true;
-                        Configuration.ConfigurationManager config = Configuration.ConfigurationManager.instance;
+                        Configuration.ConfigurationManager config = Single<Configuration.ConfigurationManager>.instance;
 
                         /////////////////
                         // Setup ThinWire registry settings.
@@ -1013,7 +1013,7 @@ namespace Obrotro.Portica
                             {
                                 config.GetNumberValue(m_twParams[i].configName, ref twRegData.TwRegSettings[i]);
                             }
-                            ft.Log(FunctionTraceLevel.Diag, "{0}={1}", m_twParams[i].configName,
+                            ft.Log(FunctionTraceLevel.Short, "{0}={1}", m_twParams[i].configName,
                                 twRegData.TwRegSettings[i]);
                         }
 
@@ -1021,7 +1021,7 @@ namespace Obrotro.Portica
                         // Slot 13 is MaxFramesPerSecond in m_twParams. The graphics policy value
                         // overrides whatever the loop read.
                         twRegData.TwRegSettings[13] = 24; // Default value
-                        Obrotro.ICA.GraphicsPoliciesAccessors gpolicy = new Obrotro.ICA.GraphicsPoliciesAccessors();
+                        Obrotro.ICA.GraphicsPoliciesAccessors gpolicy = new Obrotro.ICA.GraphicsPoliciesAccessors(LockSetting.No, CacheSetting.No);
                         twRegData.TwRegSettings[13] = (uint)gpolicy.FramesPerSecond;
                         ft.Log("MaxFramesPerSecond re-set to: {0}", twRegData.TwRegSettings[13]);
                         // Configure Persistent caching bandwidth threshold
@@ -1101,14 +1101,14 @@ namespace Obrotro.Portica
             if (m_stack.GetClientData(ref m_clientConfig))
             {
                 Configuration.ConfigurationDocument config = new Configuration.ConfigurationDocument();
-                ft.Log(FunctionTraceLevel.Diag, "ClientName {0} SerialNumber {1}", m_clientConfig.ClientName, m_clientConfig.SerialNumber);
+                ft.Log(FunctionTraceLevel.Short, "ClientName {0} SerialNumber {1}", m_clientConfig.ClientName, m_clientConfig.SerialNumber);
 
                 //
                 // Push client configuration into registry.
                 // 
                 try
                 {
-                    Obrotro.ICA.PicaSessionParametersAccessors picaSessionParamsAccessor = new Obrotro.ICA.PicaSessionParametersAccessors();
+                    Obrotro.ICA.PicaSessionParametersAccessors picaSessionParamsAccessor = new Obrotro.ICA.PicaSessionParametersAccessors(LockSetting.No, CacheSetting.No);
 
 		            int EncryptionLevel = m_clientConfig.ClientEncryptionLevel;
 
@@ -1135,7 +1135,7 @@ namespace Obrotro.Portica
 
                     PolicyWriter.SetSetting(picaSessionParamsAccessor, "LicensingModel", GetLicensingModel());
 
-                    ft.Log(FunctionTraceLevel.Diag, "HRes {0} VRes {1}", m_clientConfig.HorizontalRes.ToString(), m_clientConfig.VerticalRes.ToString());
+                    ft.Log(FunctionTraceLevel.Short, "HRes {0} VRes {1}", m_clientConfig.HorizontalRes.ToString(), m_clientConfig.VerticalRes.ToString());
 
                     int uiModuleFlags = 0;
                     if (m_clientConfig.IsSeamless)
@@ -1148,7 +1148,7 @@ namespace Obrotro.Portica
                 }
                 catch (Exception e)
                 {
-                    ft.Log(FunctionTraceLevel.Diag, "{0}", e.ToString());
+                    ft.Log(FunctionTraceLevel.Short, "{0}", e.ToString());
                 }
 
 
@@ -1212,7 +1212,7 @@ namespace Obrotro.Portica
 
                 try
                 {
-                    Configuration.ConfigurationManager configMgr = Configuration.ConfigurationManager.instance;
+                    Configuration.ConfigurationManager configMgr = Single<Configuration.ConfigurationManager>.instance;
                     configMgr.Update(config.CreateXml("Config", "Portica.xsd"));
 
                     ClientCredentials tempCredentials;
@@ -1282,7 +1282,7 @@ namespace Obrotro.Portica
                 clientData = new Sdk.ClientData(m_clientConfig.ClientAddress,
                             m_clientConfig.ClientName, m_clientConfig.SerialNumber, Environment.MachineName);
 
-                ft.Log(FunctionTraceLevel.Diag, "ClientName {0} SerialNumber {1}", m_clientConfig.ClientName, m_clientConfig.SerialNumber);
+                ft.Log(FunctionTraceLevel.Short, "ClientName {0} SerialNumber {1}", m_clientConfig.ClientName, m_clientConfig.SerialNumber);
 
                 result = true;
             }
@@ -1305,7 +1305,7 @@ namespace Obrotro.Portica
                         m_credentials.Ticket);
                 CDE.IcaStressEvent.ExchangeTicketToCredential(m_SessionID);
                 Sdk.PrelogonResult prelogonResult;
-                result = Sdk.SdkServer.instance.Callback.PresentPrelogonData(clientData,
+                result = Single<Sdk.SdkServer>.instance.Callback.PresentPrelogonData(clientData,
                                 sessionTicket,
                                 m_clientConfig.LaunchRef,
                                 out prelogonResult);
@@ -1317,7 +1317,7 @@ namespace Obrotro.Portica
                     if (prelogonResult.TicketResult == Sdk.PrelogonResult.TicketingResult.InvalidAuthNTicket)
                     {
                         ft.Log("The ticket we supplied was invalid");
-                        Sdk.SdkServer.instance.Callback.NotifyError(new Sdk.StackControlError(Sdk.StackControlError.ErrorReason.TicketValidationRequestFailed));
+                        Single<Sdk.SdkServer>.instance.Callback.NotifyError(new Sdk.StackControlError(Sdk.StackControlError.ErrorReason.TicketValidationRequestFailed));
                         result = false; //bail!
                     }
                     else if (prelogonResult.TicketResult == Sdk.PrelogonResult.TicketingResult.ValidAuthNTicket)
@@ -1334,7 +1334,7 @@ namespace Obrotro.Portica
                         }
                         else
                         {
-                            Sdk.SdkServer.instance.Callback.NotifyError(new Sdk.StackControlError(Sdk.StackControlError.ErrorReason.RedeemedPasswordProcessingError));
+                            Single<Sdk.SdkServer>.instance.Callback.NotifyError(new Sdk.StackControlError(Sdk.StackControlError.ErrorReason.RedeemedPasswordProcessingError));
                             ft.Log("Redeemed credentials not set as the password could not be processed.");
                             result = false;
                         }
@@ -1547,7 +1547,7 @@ namespace Obrotro.Portica
             if (!result)
             {
                 m_eventLogger.WriteEvent(9032L, null, EventLogEntryType.Error);
-                Sdk.SdkServer.instance.Callback.NotifyError(new Sdk.StackControlError(Sdk.StackControlError.ErrorReason.FailedToEnableRemoteIcaDisplay));
+                Single<Sdk.SdkServer>.instance.Callback.NotifyError(new Sdk.StackControlError(Sdk.StackControlError.ErrorReason.FailedToEnableRemoteIcaDisplay));
                 ft.Log(FunctionTraceLevel.Error, "Unable to enable remote ICA display.");
             }
             else
@@ -1567,7 +1567,7 @@ namespace Obrotro.Portica
         public ICA.ICA_REDRAW_SCREEN AllocateIcaRedrawScreenMsg()
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
-            Configuration.ConfigurationManager config = Configuration.ConfigurationManager.instance;
+            Configuration.ConfigurationManager config = Single<Configuration.ConfigurationManager>.instance;
 
             ICA.ICA_REDRAW_SCREEN clientScreen = new ICA.ICA_REDRAW_SCREEN();
             clientScreen.Cmd = ICA.ICA_CHANNEL_COMMAND.REDRAW_SCREEN;
@@ -1635,14 +1635,14 @@ namespace Obrotro.Portica
                     if (cookieCapability.Version == 0)
                     {
                         result = false;
-                        ft.Log(FunctionTraceLevel.Verbose, "Cookies are not supported. Version {0}, MaxCookieSize {1}",
+                        ft.Log(FunctionTraceLevel.Full, "Cookies are not supported. Version {0}, MaxCookieSize {1}",
                              cookieCapability.Version,
                             cookieCapability.MaxCookieSize);
                     }
                     else
                     {
                         cookieSize = cookieCapability.MaxCookieSize;
-                        ft.Log(FunctionTraceLevel.Verbose, "Cookies are supported. Version {0}, MaxCookieSize {1}",
+                        ft.Log(FunctionTraceLevel.Full, "Cookies are supported. Version {0}, MaxCookieSize {1}",
                             cookieCapability.Version,
                           cookieSize);
                     }
@@ -1682,7 +1682,7 @@ namespace Obrotro.Portica
                         }
                         else
                         {
-                            ft.Log(FunctionTraceLevel.Verbose, "{0} no cookie available.", MethodInfo.GetCurrentMethod());
+                            ft.Log(FunctionTraceLevel.Full, "{0} no cookie available.", MethodInfo.GetCurrentMethod());
                             result = false;
                         }
                     }
@@ -1737,12 +1737,12 @@ namespace Obrotro.Portica
                             case EventType.ConnectionTimeOut:
                                 ft.Log("Connection Timer has expired");
                                 m_shutdown = true;
-                                SessionManager.instance.DisconnectIcaUser();
+                                Single<SessionManager>.instance.DisconnectIcaUser();
                                 break;
                             case EventType.IdleTimeOut:
                                 ft.Log("Idle Timer has expired");
                                 m_shutdown = true;
-                                SessionManager.instance.DisconnectIcaUser();
+                                Single<SessionManager>.instance.DisconnectIcaUser();
                                 break;
                             case EventType.Disconnect:
                                 ft.Log("User initiated disconnect");
@@ -1753,11 +1753,11 @@ namespace Obrotro.Portica
                                 break;
                             case EventType.KeyboardAttached:
                                 ft.Log("Keyboard attached in the middle of an ICA session.");
-                                KVMControl.instance.SetKeyboardToRemote();
+                                Single<KVMControl>.instance.SetKeyboardToRemote();
                                 break;
                             case EventType.MouseAttached:
                                 ft.Log("Mouse attached in the middle of an ICA session.");
-                                KVMControl.instance.SetMouseToRemote();
+                                Single<KVMControl>.instance.SetMouseToRemote();
                                 break;
                             default:
                                 ft.Log("Invalid wait index:{0}", result);
@@ -1806,7 +1806,7 @@ namespace Obrotro.Portica
         private bool OnCommand(Win32.UnmanagedBuffer data)
         {
             ICA.ICA_CHANNEL_COMMAND command   = (ICA.ICA_CHANNEL_COMMAND)Marshal.ReadByte(data.Address);
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Diag, "Command:{0}", command.ToString());
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Short, "Command:{0}", command.ToString());
             switch (command)
             {
                 case ICA.ICA_CHANNEL_COMMAND.BROKEN_CONNECTION:
@@ -1821,7 +1821,7 @@ namespace Obrotro.Portica
                     if (!m_shutdown)
                     {
                         data.Length = (uint)Marshal.SizeOf(typeof(ICA.ICA_REDRAW_RECTANGLE));
-                        DisplayManager display = SessionManager.instance.GetIcaDisplayManager();
+                        DisplayManager display = Single<SessionManager>.instance.GetIcaDisplayManager();
                         if (display != null)
                         {
                             display.RedrawExtendedRectangle(data);
@@ -1858,7 +1858,7 @@ namespace Obrotro.Portica
                         // The buffer is trimmed to exactly header plus declared payload before it
                         // is forwarded.
                         data.Length = (uint)displayIoctlLength;
-                        DisplayManager display = SessionManager.instance.GetIcaDisplayManager();
+                        DisplayManager display = Single<SessionManager>.instance.GetIcaDisplayManager();
                         if (display != null)
                         {
                             display.FowardDisplayIoctl(data);
@@ -1888,8 +1888,8 @@ namespace Obrotro.Portica
         private void SetBrokenReason(Win32.UnmanagedBuffer data)
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
-            HotCache.instance.SetIsIcaSessionRunning(false, -1);
-            HotCache.instance.IsSmartCard = false;
+            Single<HotCache>.instance.SetIsIcaSessionRunning(false, -1);
+            Single<HotCache>.instance.IsSmartCard = false;
             // The disconnect stress event is raised before the reason is read, and the
             // broken-connection event is raised after.
             CDE.IcaStressEvent.IcaDisconnect(0xFFFFFFFF); //send the ICA_DISCONNECT event first
@@ -1897,9 +1897,9 @@ namespace Obrotro.Portica
             ICA.ICA_BROKEN_CONNECTION broken = new ICA.ICA_BROKEN_CONNECTION();
             data.ToStructure(0, ref broken);
             m_brokenReason = broken.Reason;
-            ft.Log(FunctionTraceLevel.Verbose, "BrokenReason is {0}", m_brokenReason);
+            ft.Log(FunctionTraceLevel.Full, "BrokenReason is {0}", m_brokenReason);
 
-            if (m_brokenReason == ICA.BROKENCLASS.Unexpected || m_brokenReason == ICA.BROKENCLASS.Unconfigured)
+            if (m_brokenReason == ICA.BROKENCLASS.Unexpected || m_brokenReason == ICA.BROKENCLASS.Unknown)
             {
                 CDE.IcaStressEvent.BrokenConnection(0xFFFFFFFF);
             }
@@ -1952,7 +1952,7 @@ namespace Obrotro.Portica
                 m_sessionTimer = null;
             }
 
-            ft.Log(FunctionTraceLevel.Info, "Disconnect printers for session:{0}", m_SessionID);
+            ft.Log(FunctionTraceLevel.Summary, "Disconnect printers for session:{0}", m_SessionID);
 
             CtxPrn.DisconnectSession(m_SessionID);
            
@@ -1960,7 +1960,7 @@ namespace Obrotro.Portica
             if (m_Bound == true)
             {
                 ft.Log("Unbinding virtual channels for session {0}", m_SessionID);
-                VCDManager.instance.Unbind(m_SessionID);
+                Single<VCDManager>.instance.Unbind(m_SessionID);
                 m_Bound = false;
             }
 
@@ -2039,10 +2039,10 @@ namespace Obrotro.Portica
             if (remoteIPaddress != null || IPAddress.TryParse(m_clientConfig.ClientAddress, out clientIPAddress))
             {
                 if (clientIPAddress != null )
-                    ft.Log(FunctionTraceLevel.Verbose, "Client IP Address {0}", clientIPAddress.ToString() );
+                    ft.Log(FunctionTraceLevel.Full, "Client IP Address {0}", clientIPAddress.ToString() );
 
                 if (remoteIPaddress != null )
-                    ft.Log(FunctionTraceLevel.Verbose, "Remote IP Address {0}", remoteIPaddress.ToString() );
+                    ft.Log(FunctionTraceLevel.Full, "Remote IP Address {0}", remoteIPaddress.ToString() );
 
 
                 // IsAddressLocal treats null as local. So a connection counts as self-connected
@@ -2052,19 +2052,19 @@ namespace Obrotro.Portica
                 {
                     string hostName = Dns.GetHostName();
                     string clientName = m_clientConfig.ClientName;
-                    ft.Log(FunctionTraceLevel.Verbose, "Hostname {0} Clientname {1}", hostName, clientName);
+                    ft.Log(FunctionTraceLevel.Full, "Hostname {0} Clientname {1}", hostName, clientName);
 
                     //the client name and hostname can have different casing.  The clients name should be set to the hostname
                     //however if its not it could be either cases.
                     if ( string.Compare(clientName, hostName, true) == 0 )
                     {
-                        ft.Log(FunctionTraceLevel.Verbose, "Client and TD IP addresses are local. HostName == ClientName.");
+                        ft.Log(FunctionTraceLevel.Full, "Client and TD IP addresses are local. HostName == ClientName.");
                         returnValue = true;
                     }
                 }
                 else
                 {
-                    ft.Log(FunctionTraceLevel.Verbose, "Address not local");
+                    ft.Log(FunctionTraceLevel.Full, "Address not local");
                 }
             }
 
@@ -2085,29 +2085,29 @@ namespace Obrotro.Portica
             // self-connection check.
             if (Address == null)
             {
-                ft.Log(FunctionTraceLevel.Verbose, "Address is null");
+                ft.Log(FunctionTraceLevel.Full, "Address is null");
                 returnValue = true;
             }
             else
             {
                 if (IPAddress.IsLoopback(Address))
                 {
-                    ft.Log(FunctionTraceLevel.Verbose, "Address {0} is a loopback address", Address.ToString());
+                    ft.Log(FunctionTraceLevel.Full, "Address {0} is a loopback address", Address.ToString());
                     returnValue = true;
                 }
                 else
                 {
 
                     String hostName = Dns.GetHostName();
-                    ft.Log(FunctionTraceLevel.Diag, "Hostname {0}", hostName);
+                    ft.Log(FunctionTraceLevel.Short, "Hostname {0}", hostName);
                     IPAddress[] addresses = Dns.GetHostAddresses(hostName);
 
                     foreach (IPAddress currentAddress in addresses)
                     {
-                        ft.Log(FunctionTraceLevel.Diag, "Host IPAddress {0}", currentAddress.ToString());
+                        ft.Log(FunctionTraceLevel.Short, "Host IPAddress {0}", currentAddress.ToString());
                         if (currentAddress.Equals(Address))
                         {
-                            ft.Log(FunctionTraceLevel.Verbose, "Address {0} matches Host IPAddress {1}", Address.ToString(), currentAddress.ToString());
+                            ft.Log(FunctionTraceLevel.Full, "Address {0} matches Host IPAddress {1}", Address.ToString(), currentAddress.ToString());
                             returnValue = true;
                             break;
                         }
@@ -2125,8 +2125,8 @@ namespace Obrotro.Portica
             bool result = false;
             ICA.KEEP_ALIVE_INFO keepAliveInfo = new ICA.KEEP_ALIVE_INFO();
             bool bSendKeepAliveSettings = false;
-            Configuration.ConfigurationManager configMgr = Configuration.ConfigurationManager.instance;
-            ICAPoliciesAccessors icaPoliciesAccessor = new ICAPoliciesAccessors();
+            Configuration.ConfigurationManager configMgr = Single<Configuration.ConfigurationManager>.instance;
+            ICAPoliciesAccessors icaPoliciesAccessor = new ICAPoliciesAccessors(LockSetting.No, CacheSetting.No);
 
             // Keep-alives are sent only when the policy value is above zero. The timeout is in
             // seconds and the driver gets milliseconds, for example 60 becomes 60000.
@@ -2134,7 +2134,7 @@ namespace Obrotro.Portica
 
             if (bSendKeepAliveSettings)
             {
-                Obrotro.ICA.WinstationAccessors winstationAccessor = new Obrotro.ICA.WinstationAccessors();
+                Obrotro.ICA.WinstationAccessors winstationAccessor = new Obrotro.ICA.WinstationAccessors(LockSetting.No, CacheSetting.No);
 
                 keepAliveInfo.KeepAliveDelay = (uint) icaPoliciesAccessor.ICAKeepAliveTimeout;
                 keepAliveInfo.ForcePing = (uint) winstationAccessor.WsConfigKeepAliveForcePing;
@@ -2143,7 +2143,7 @@ namespace Obrotro.Portica
                 keepAliveInfo.LastTick = 0;
 
 
-                ft.Log(FunctionTraceLevel.Diag, "Sending keep alive settings. KeepAliveDelay = {0}, ForcePing = {1}", keepAliveInfo.KeepAliveDelay, keepAliveInfo.ForcePing);
+                ft.Log(FunctionTraceLevel.Short, "Sending keep alive settings. KeepAliveDelay = {0}, ForcePing = {1}", keepAliveInfo.KeepAliveDelay, keepAliveInfo.ForcePing);
                 using (Win32.UnmanagedBuffer iData = Win32.UnmanagedBuffer.AllocCopy(keepAliveInfo, MethodInfo.GetCurrentMethod()))
                 {
                     result = m_stack.DeviceIoControl(ICA.Ioctl.IOCTL.ICA_STACK_SEND_KEEPALIVE_PDU, iData, null);
@@ -2175,7 +2175,7 @@ namespace Obrotro.Portica
         /// <returns>True if stated successfully, otherwise false.</returns>
         public bool SetTerminationReason(ICA.EXTENDED_TERMINATE_REASONS reason)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Verbose, "Reason:{0}", reason);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full, "Reason:{0}", reason);
 
             bool result = false;
 
@@ -2235,7 +2235,7 @@ namespace Obrotro.Portica
                 ft.Log("SetSessionID failed");
             }
 
-            HotCache.instance.SessionId = (int)SessionId;
+            Single<HotCache>.instance.SessionId = (int)SessionId;
 
             ft.Exit();
         }
@@ -2323,8 +2323,8 @@ namespace Obrotro.Portica
         private bool ShimGetNumberValue(string name, ref uint value)
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod());
-            Obrotro.ICA.WDSettingsAccessors wdSettingsAccessors = new Obrotro.ICA.WDSettingsAccessors();
-			Obrotro.ICA.GraphicsPoliciesAccessors gpolicyAccessor = new Obrotro.ICA.GraphicsPoliciesAccessors();
+            Obrotro.ICA.WDSettingsAccessors wdSettingsAccessors = new Obrotro.ICA.WDSettingsAccessors(LockSetting.No, CacheSetting.No);
+			Obrotro.ICA.GraphicsPoliciesAccessors gpolicyAccessor = new Obrotro.ICA.GraphicsPoliciesAccessors(LockSetting.No, CacheSetting.No);
             // ThinWire flags are built from the policy: queue-and-toss adds 1, image caching adds
             // 2, display degrade adds 32, and notify-user adds 64. For example, all enabled gives
             // 99, the table default.
@@ -2349,11 +2349,11 @@ namespace Obrotro.Portica
                     flags += 2;
                 }
 
-				if(gpolicyAccessor.DisplayDegradePolicy ==  Obrotro.ICA.EnumDisplayDegrade.Off)
+				if(gpolicyAccessor.DisplayDegradePolicy ==  Obrotro.ICA.EnumDisplayDegrade.DEGRADE_COLOR_DEPTH_FIRST)
 				{
 					bDisplayPolicyOn = false;
 				}
-				else if (gpolicyAccessor.DisplayDegradePolicy == Obrotro.ICA.EnumDisplayDegrade.On)
+				else if (gpolicyAccessor.DisplayDegradePolicy == Obrotro.ICA.EnumDisplayDegrade.DEGRADE_RESOLUTION_FIRST)
 				{
 					bDisplayPolicyOn = true;
 				}

@@ -134,7 +134,7 @@ namespace Obrotro.Portica
                 out bool created)
         {
             FunctionTrace trace = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod(),
-                                                      Obrotro.Utils.Diagnostics.FunctionTraceLevel.Normal,
+                                                      Obrotro.Utils.Diagnostics.FunctionTraceLevel.Summary,
                                                       "Event:{0}, Rights:{1}, Mode:{2}",
                                                       name, security.GetSecurityDescriptorSddlForm(AccessControlSections.Access),
                                                       mode);
@@ -284,7 +284,7 @@ namespace Obrotro.Portica
             }
             else
             {
-                trace.Log(Obrotro.Utils.Diagnostics.FunctionTraceLevel.Normal, "Unable to open mouse filter!");
+                trace.Log(Obrotro.Utils.Diagnostics.FunctionTraceLevel.Summary, "Unable to open mouse filter!");
             }
 
             trace.Exit();

@@ -8,7 +8,6 @@ using Obrotro.Utils.COMServer;
 using Interop.PicaRuntime;
 using Obrotro.Portica.Configuration;
 using Obrotro.Portica.EventLogger;
-using Obrotro.Portica.EventLogCategories;
 using Obrotro.Utils.Diagnostics;
 using FunctionTrace = Obrotro.Utils.Diagnostics.FunctionTrace;
 using FunctionTraceLevel = Obrotro.Utils.Diagnostics.FunctionTraceLevel;
@@ -58,7 +57,7 @@ namespace Obrotro.Portica
         /// </summary>
         public PicaConfig()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short);
 
             // get the singleton instance
             m_configMgr = Single<ConfigurationManager>.instance;
@@ -83,7 +82,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetValueSize (string name, out uint size)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
 
             try
             {
@@ -109,7 +108,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetValueType (string name, out uint type)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
 
             try
             {
@@ -132,7 +131,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetBoolValue (string name, out bool value)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
 
             try
             {
@@ -155,7 +154,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetNumberValue (string name, out uint value)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
 
             try
             {
@@ -176,7 +175,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetStringValue (string name, out string value)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
 
             try
             {
@@ -197,7 +196,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetMultiStringValue (string name, out string value)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
 
             try
             {
@@ -220,7 +219,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetBinaryValue (string name, ref byte[] value)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
 
             try
             {
@@ -241,7 +240,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetPolicyState (string name, out uint state)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
 
             try
             {
@@ -268,7 +267,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetDynamicNumber64Value (string name, out ulong value)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
             
             try
             {
@@ -291,7 +290,7 @@ namespace Obrotro.Portica
         /// </summary>
         public void GetChildNames (string name, out string childNames)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace, "Name:{0}", name);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Name:{0}", name);
 
             try
             {
@@ -411,7 +410,7 @@ namespace Obrotro.Portica
 
             FunctionTrace ft = FunctionTrace.Enter(
                                         MethodBase.GetCurrentMethod(),
-                                        FunctionTraceLevel.Trace);
+                                        FunctionTraceLevel.Short);
             try
             {
                 // A missing key or value leaves bIsRestoreConsoleEnabled false. A value whose type

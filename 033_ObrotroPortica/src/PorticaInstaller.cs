@@ -116,7 +116,7 @@ namespace Obrotro.Portica
             //
             // COM+
             // 
-            comInstaller.AuthnLevel = RPC_C_AUTHN_LEVEL.PKT_PRIVACY;
+            comInstaller.AuthnLevel = RPC_C_AUTHN_LEVEL.RPC_C_AUTHN_LEVEL_PKT_PRIVACY;
             comInstaller.LaunchPermission = securityBlob;
             comInstaller.AccessPermission = localBlob;
 
@@ -228,7 +228,7 @@ namespace Obrotro.Portica
             // 
             // comInstaller
             // 
-            this.comInstaller.AppId = null;
+            this.comInstaller.AppId = Guid.Empty;
             this.comInstaller.AppName = null;
             this.comInstaller.AccessPermission = null;
             this.comInstaller.AppPath = null;

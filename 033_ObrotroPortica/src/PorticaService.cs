@@ -107,7 +107,7 @@ namespace Obrotro.Portica
 
                 // Now configure tracing, since this relies on the loaded store configuration
                 ConfigureTracing();
-                trace.Log(FunctionTraceLevel.Info, "Trace options configured.");
+                trace.Log(FunctionTraceLevel.Summary, "Trace options configured.");
 
                 // Now initialize the DisablePicaSvcGinaTimeouts setting from registry
                 InitializeDisableTimeoutsFromRegistry();
@@ -119,20 +119,20 @@ namespace Obrotro.Portica
                 // Locking the server keeps it alive while no COM clients are connected.
                 // StopService undoes this with Unlock before Stop.
                 Server.instance.Lock();
-                trace.Log(FunctionTraceLevel.Info, "COM server started");
+                trace.Log(FunctionTraceLevel.Summary, "COM server started");
 
                 RequestAdditionalTime(2000); // 2 sec
 
                 // Create the SDK Server so that SDK Applications may connect (via PortICASDK.exe)
                 SdkServer sdkServer = Single<SdkServer>.instance;
-                trace.Log(FunctionTraceLevel.Info, "SDK server created");
+                trace.Log(FunctionTraceLevel.Summary, "SDK server created");
 
                 RequestAdditionalTime(2000); // 2 sec
 
                 // Create SessionManager singleton
                 if (Single<SessionManager>.instance.Initialize())
                 {
-                    trace.Log(FunctionTraceLevel.Info, "SessionManager initialized");
+                    trace.Log(FunctionTraceLevel.Summary, "SessionManager initialized");
                 }
                 else
                 {
@@ -143,10 +143,10 @@ namespace Obrotro.Portica
 
                 // Start the SDK server
                 Single<CtxThreadPool>.instance.QueueUserWorkItem(new WaitCallback(StartSdk));
-                trace.Log(FunctionTraceLevel.Info, "StartSdk queued");
+                trace.Log(FunctionTraceLevel.Summary, "StartSdk queued");
 
                 HotCache hotCache = Single<HotCache>.instance;
-                trace.Log(FunctionTraceLevel.Info, "HotCache created");
+                trace.Log(FunctionTraceLevel.Summary, "HotCache created");
 
                 TraceCredentialProviderWhitelist();
 
@@ -170,7 +170,7 @@ namespace Obrotro.Portica
             try
             {
                 Single<SdkServer>.instance.Start();
-                trace.Log(FunctionTraceLevel.Info, "SDK server started");
+                trace.Log(FunctionTraceLevel.Summary, "SDK server started");
                 trace.Exit();
             }
             catch (ArgumentNullException e)
@@ -451,7 +451,7 @@ namespace Obrotro.Portica
 
 
             // Check Active Directory
-            PicaSessionParametersAccessors psp = new PicaSessionParametersAccessors(LockSetting.AllowLocalLock, CacheSetting.UseExisting | CacheSetting.WriteReg);
+            PicaSessionParametersAccessors psp = new PicaSessionParametersAccessors(LockSetting.Automatic, CacheSetting.Yes);
 
             traceLevel = psp.FunctionTraceLevel;
             fileLogLevel = psp.FileLogLevel;
@@ -534,9 +534,9 @@ namespace Obrotro.Portica
                 trace.Except(e);
             }
 
-            trace.Log(FunctionTraceLevel.Info, "DisablePicaSvcGinaTimeouts is {0}", disablePicaSvcGinaTimeouts);
-            trace.Log(FunctionTraceLevel.Info, "DisablePicaSvcDisplayManagerTimeouts is {0}", disablePicaSvcDisplayManagerTimeouts);
-            trace.Log(FunctionTraceLevel.Info, "DisablePicaShellStopTimeout is {0}", disablePicaShellStopTimeout);
+            trace.Log(FunctionTraceLevel.Summary, "DisablePicaSvcGinaTimeouts is {0}", disablePicaSvcGinaTimeouts);
+            trace.Log(FunctionTraceLevel.Summary, "DisablePicaSvcDisplayManagerTimeouts is {0}", disablePicaSvcDisplayManagerTimeouts);
+            trace.Log(FunctionTraceLevel.Summary, "DisablePicaShellStopTimeout is {0}", disablePicaShellStopTimeout);
 
             trace.Exit();
         }
@@ -577,11 +577,11 @@ namespace Obrotro.Portica
                 // failure. This method only traces and never changes startup.
                 if (error2 != 0)
                 {
-                    trace.Log(FunctionTraceLevel.Info, "Credential provider whitelist not found (expected if not set in registry): RegOpenKeyEx returned: {0}", error2);
+                    trace.Log(FunctionTraceLevel.Summary, "Credential provider whitelist not found (expected if not set in registry): RegOpenKeyEx returned: {0}", error2);
                 }
                 else
                 {
-                    trace.Log(FunctionTraceLevel.Info, "Credential provider whitelist found => 3rd party credential provider(s) might be installed and used");
+                    trace.Log(FunctionTraceLevel.Summary, "Credential provider whitelist found => 3rd party credential provider(s) might be installed and used");
                 }
 
                 // The handle is released here whether or not the open succeeded, as long as it is

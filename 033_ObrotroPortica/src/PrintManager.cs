@@ -162,14 +162,14 @@ namespace Obrotro.Portica {
 
         private FunctionTrace Enter(MethodBase method) {
 
-            return FunctionTrace.Enter(method, FunctionTraceLevel.Verbose,
+            return FunctionTrace.Enter(method, FunctionTraceLevel.Full,
                                        "Printers={0}, Stack={1}",
                                        m_sessionState, m_stackState);
         }
 
         private FunctionTrace Enter(MethodBase method, StackManager.StackState newStackState) {
 
-            return FunctionTrace.Enter(method, FunctionTraceLevel.Verbose,
+            return FunctionTrace.Enter(method, FunctionTraceLevel.Full,
                                        "Printers={0}, Stack={1}, NewStack={2}",
                                        m_sessionState, m_stackState, newStackState);
         }

@@ -11,30 +11,7 @@ using System.ServiceModel.Description;
 
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Utils.COMServer;
-using ICAPolicies;
-using CSSessionParameters;
 using Obrotro.Portica.UnmanagedUtils;
-using IcaCdeStressAssembly;
-using WinstationSettings;
-using PicaSessionParameters;
-
-using CSUXPolicies;
-using EndUserMonitoringPolicies;
-using VCPolicies;
-using MultiMediaPolicies;
-using GraphicsPolicies;
-using IOPolicies;
-using CDMPolicies;
-using PrintingPolicies;
-
-using ICASettings;
-using IOSettings;
-using CDMSettings;
-using GraphicsSettings;
-using PrintingSettings;
-using EndUserMonitoringSettings;
-using SeamlessSettings;
-using WDsettings;
 
 namespace Obrotro.Portica
 {
@@ -51,7 +28,7 @@ namespace Obrotro.Portica
         /// </summary>
         private static int Main(string[] args)
         {
-            FunctionTrace.MaxLevel = FunctionTraceLevel.CFT_VERYVERBOSE;
+            FunctionTrace.MaxLevel = FunctionTraceLevel.Full;
             FunctionTrace.InitCDF(typeof(PorticaCDFModule), 9u);
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
 

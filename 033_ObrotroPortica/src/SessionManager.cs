@@ -10,7 +10,6 @@ using Obrotro.Utils.Diagnostics;
 using Obrotro.Portica.FiniteStateMachine;
 using Obrotro.Portica.Interop;
 using Obrotro.Portica.Utils;
-using CDE = IcaCdeStressAssembly.IcaCdeStress;  // CDE needed for ICA stress
 
 namespace Obrotro.Portica
 {
@@ -409,7 +408,7 @@ namespace Obrotro.Portica
                 // control manager's timeout. The thread is aborted if it has not exited by then.
                 if (!m_sasThread.Join(2000))
                 {
-                    trace.Log(FunctionTraceLevel.Warning, "Session shutdown timed out - Aborting thread");
+                    trace.Log(FunctionTraceLevel.Summary, "Session shutdown timed out - Aborting thread");
                     m_sasThread.Abort();
                 }
                 m_sasThread = null;
@@ -943,7 +942,7 @@ namespace Obrotro.Portica
                 {
                     client = new Sdk.ClientData(config.ClientAddress,
                         config.ClientName, config.SerialNumber, Environment.MachineName);
-                    trace.Log(FunctionTraceLevel.Verbose, "ClientName {0} SerialNumber {1}", config.ClientName, config.SerialNumber);
+                    trace.Log(FunctionTraceLevel.Full, "ClientName {0} SerialNumber {1}", config.ClientName, config.SerialNumber);
                     // bReturn here only records that the client data was built. It is overwritten
                     // by the PresentPrelogonData result below.
                     bReturn = true;
@@ -1063,7 +1062,7 @@ namespace Obrotro.Portica
             if (!String.IsNullOrEmpty(m_username) && !String.IsNullOrEmpty(userName))
             {
                 BizLogic.UserIdentityResult result = BizLogic.IsSameUser(m_username, m_domain, userName, domain);
-                if (result == BizLogic.UserIdentityResult.Failure)
+                if (result == BizLogic.UserIdentityResult.DIFFERENT_USER)
                 {
                     trace.Log("Multiple user logon detected.  Current user = {0}, domain = {1}", m_username, m_domain);
                     trace.Log("Multiple user logon detected.  Logging in user = {0}, domain = {1}", userName, domain);
@@ -1084,7 +1083,7 @@ namespace Obrotro.Portica
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
             }
 
-            fsm.Fsm.ProcessEvent(this, Events.Instance.VistaPreLogon);
+            fsm.Fsm.ProcessEvent(this, Events.Instance.VistaPreLogon, null);
             trace.Exit();
         } // NotifyVistaPreLogon
 
@@ -1120,7 +1119,7 @@ namespace Obrotro.Portica
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
             }
 
-            fsm.Fsm.ProcessEvent(this, Events.Instance.WinstationConnect);
+            fsm.Fsm.ProcessEvent(this, Events.Instance.WinstationConnect, null);
             trace.Exit();
         } // NotifyWinstationConnect
 
@@ -1278,7 +1277,7 @@ namespace Obrotro.Portica
                         }
 
 
-                        trace.Log(FunctionTraceLevel.Info, "Session already exists. Close pending connection.");
+                        trace.Log(FunctionTraceLevel.Summary, "Session already exists. Close pending connection.");
 
                         return false;
                     }
@@ -1299,11 +1298,11 @@ namespace Obrotro.Portica
                             // then stays null in the FSM argument.
                             if (endpoint.ToIPAddress(out remoteIPAddr))
                             {
-                                trace.Log(FunctionTraceLevel.Info, "Incoming session request from {0}", remoteIPAddr.ToString());
+                                trace.Log(FunctionTraceLevel.Summary, "Incoming session request from {0}", remoteIPAddr.ToString());
                             }
                             else
                             {
-                                trace.Log(FunctionTraceLevel.Warning, "Unable to parse remote address from Transport driver");
+                                trace.Log(FunctionTraceLevel.Summary, "Unable to parse remote address from Transport driver");
                             }
 
                             bReturn = true;
@@ -1335,7 +1334,7 @@ namespace Obrotro.Portica
                 if (!bReturn || !fsmParam.bInitResult)
                 {   // Only one new session is allowed
                     // We are going to close this connection because it failed to connect
-                    trace.Log(FunctionTraceLevel.Info, "Session creation failed");
+                    trace.Log(FunctionTraceLevel.Summary, "Session creation failed");
                     if (stack != null)
                     {
                         stack.Dispose();
@@ -1568,7 +1567,7 @@ namespace Obrotro.Portica
                         foreach (IPorticaFsm fsm in fsms)
                         {
                             trace.Log("LogoffUser called from DDC");
-                            fsm.Fsm.ProcessEvent(this, Events.Instance.LogoffUserCmd);
+                            fsm.Fsm.ProcessEvent(this, Events.Instance.LogoffUserCmd, null);
                         }
                     }
                 }
@@ -1631,7 +1630,7 @@ namespace Obrotro.Portica
                     foreach (IPorticaFsm fsm in fsms)
                     {
                         trace.Log("DisconnectUser called from DDC");
-                        fsm.Fsm.ProcessEvent(this, Events.Instance.DisconnectUserCmd);
+                        fsm.Fsm.ProcessEvent(this, Events.Instance.DisconnectUserCmd, null);
                     }
                 }
             }

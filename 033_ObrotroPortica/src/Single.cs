@@ -18,7 +18,7 @@ namespace Obrotro.Portica
 		{
 			get
 			{
-				FunctionTrace funcLog = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.verbose);
+				FunctionTrace funcLog = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 				
 				// The check outside the lock lets every access after creation return without
 				// taking the lock.
@@ -48,7 +48,7 @@ namespace Obrotro.Portica
 		/// </summary>
 		public static void release()
 		{
-		    FunctionTrace funcLog = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.verbose);
+		    FunctionTrace funcLog = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
 			// Taking the same lock as the getter keeps release from interleaving with
 			// construction.

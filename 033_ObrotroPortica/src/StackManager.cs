@@ -271,8 +271,8 @@ namespace Obrotro.Portica
             FunctionTrace ft = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod());
 
             // Read in the time-out from the registry.
-            Obrotro.ICA.PicaSessionParametersAccessors picaSessionSettings = new Obrotro.ICA.PicaSessionParametersAccessors(LockSetting.OverridesGPO,
-                                                                                                                          CacheSetting.UseCache);
+            Obrotro.ICA.PicaSessionParametersAccessors picaSessionSettings = new Obrotro.ICA.PicaSessionParametersAccessors(LockSetting.Automatic,
+                                                                                                                          CacheSetting.Yes);
             // The policy value replaces the 2-second default used when joining the listener
             // thread.
             ShutdownTimeout = (uint)picaSessionSettings.ThreadShutdownTimeout;
@@ -467,7 +467,7 @@ namespace Obrotro.Portica
                 bool cgpEnabled = false;
                 int cgpPort = 0;
 
-                ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(LockSetting.OverridesGPO, CacheSetting.UseCache);
+                ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(LockSetting.Automatic, CacheSetting.Yes);
 
                 cgpEnabled = icaPolicies.AcceptSessionReliabilityConnections;
                 if (cgpEnabled)
@@ -487,7 +487,7 @@ namespace Obrotro.Portica
                 WSCONFIGW config = CreateConfig();
                 IcaListener lst = null;
 
-                WinstationAccessors winsettings = new WinstationAccessors(LockSetting.OverridesGPO, CacheSetting.UseCache);
+                WinstationAccessors winsettings = new WinstationAccessors(LockSetting.Automatic, CacheSetting.Yes);
                 // Listen for IPv4 connections only on the main stack
                 listenForLocalhostConnections = winsettings.LocalhostOnlyAccess;
                 // When localhost-only access is set, no main listener is opened and only CGP and
@@ -681,7 +681,7 @@ namespace Obrotro.Portica
         public void Start()
         {
             FunctionTrace ft = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod());
-            Obrotro.Portica.CDE.IcaStressEvent.StartListening(0);
+            CDE.IcaStressEvent.StartListening(0);
             m_events[(int)EventType.Start].Set();
             ft.Exit();
         }
@@ -695,7 +695,7 @@ namespace Obrotro.Portica
             uint acrTimeout = DefaultAcrTimeout;
 
             ft.Log("Attempting to obtain AD policy settings");
-            ICASettingsAccessors icaSettings = new ICASettingsAccessors(LockSetting.OverridesGPO, CacheSetting.UseCache);
+            ICASettingsAccessors icaSettings = new ICASettingsAccessors(LockSetting.Automatic, CacheSetting.Yes);
             // The policy ACR timeout replaces the five-minute default. It takes effect on the next
             // listen, for one listen only.
             acrTimeout = (uint) icaSettings.ACRTimeout;
@@ -717,7 +717,7 @@ namespace Obrotro.Portica
             FunctionTrace ft = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod());
             StackState state = this.State;
             ft.Log("State:{0}", state);
-            Obrotro.Portica.CDE.IcaStressEvent.StopListening(0);
+            CDE.IcaStressEvent.StopListening(0);
 
             // Cancel the listen
             CancelListener();
@@ -796,7 +796,7 @@ namespace Obrotro.Portica
 
                     // Wait for an event to happen
                     EventType evt = (EventType)WaitHandle.WaitAny(m_events);
-                    ft.Log(FunctionTraceLevel.Info3, "Event:{0}", evt.ToString());
+                    ft.Log(FunctionTraceLevel.Short, "Event:{0}", evt.ToString());
                     switch (evt)
                     {
                         case EventType.Shutdown:
@@ -826,7 +826,7 @@ namespace Obrotro.Portica
                 }
                 catch (ThreadAbortException)
                 {
-                    ft.Log(FunctionTraceLevel.Info3, "ThreadAbort");
+                    ft.Log(FunctionTraceLevel.Short, "ThreadAbort");
 
                     UpdateState(StackState.Shutdown);
                 }
@@ -892,7 +892,7 @@ namespace Obrotro.Portica
                     m_stack.ConnectionCancel();
                 }
             }
-            Obrotro.Portica.CDE.IcaStressEvent.StopListeningComplete(0);
+            CDE.IcaStressEvent.StopListeningComplete(0);
             ft.Exit();
         }
 
@@ -977,7 +977,7 @@ namespace Obrotro.Portica
                     // The policy timeout replaces the default, and an ACR listen then replaces
                     // that with the ACR wait.
                     uint listenTimeout = ListenWait;
-                    ICAPoliciesAccessors setting = new ICAPoliciesAccessors(LockSetting.OverridesGPO, CacheSetting.UseCache);
+                    ICAPoliciesAccessors setting = new ICAPoliciesAccessors(LockSetting.Automatic, CacheSetting.Yes);
                     listenTimeout = (uint)setting.StackListenTimeout;
                     ft.Log("StackListenTimeout = {0}", listenTimeout);
 
@@ -997,7 +997,7 @@ namespace Obrotro.Portica
                             m_listenTimer.Change((long)listenTimeout, Timeout.Infinite);
                         }
 
-                        Obrotro.Portica.CDE.IcaStressEvent.StartListeningComplete(0);
+                        CDE.IcaStressEvent.StartListeningComplete(0);
                         UpdateState(StackState.Listening);
 
                         // The listeners are given this event; it is set only after the state is
@@ -1042,7 +1042,7 @@ namespace Obrotro.Portica
                     // parse the endpoint address into the remoteIPAddress
                     if (ep.ToIPAddress(out remoteIPAddr))
                     {
-                        ft.Log(FunctionTraceLevel.Info2,
+                        ft.Log(FunctionTraceLevel.Short,
                                "Incoming session request from {0}",
                                remoteIPAddr);
                     }
@@ -1054,10 +1054,10 @@ namespace Obrotro.Portica
                     if (Accept(ep, endpointLength, out connection, out outStack))
                     {
                         // We accepted the connection and will now start the session
-                        ft.Log(FunctionTraceLevel.Info3, "Session Checkpoint: Accepted connection and starting session");
+                        ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Accepted connection and starting session");
                         nextState = StackState.Connected;
 
-                        Obrotro.Portica.CDE.IcaStressEvent.IcaConnect(0xFFFFFFFF);
+                        CDE.IcaStressEvent.IcaConnect(0xFFFFFFFF);
                         // The state stays Connected only if the session manager takes the
                         // connection.
                         if (!Single<SessionManager>.instance.StackMgrIcaConnect(connection, outStack, remoteIPAddr))
@@ -1124,7 +1124,7 @@ namespace Obrotro.Portica
                 session = new IcaSession(connection, stack, remoteIPAddr);
                 session.ConnectionBroke += new IcaSession.BrokenConnection(Session_ConnectionBroke);
 
-                ft.Log(FunctionTraceLevel.Info, "Session Checkpoint: Initializing session");
+                ft.Log(FunctionTraceLevel.Summary, "Session Checkpoint: Initializing session");
                 try
                 {
                     // Put the reference to the session in objects that will need it.
@@ -1133,7 +1133,7 @@ namespace Obrotro.Portica
                     rslt = session.Initialize(display, sessionId);
                     if (rslt)
                     {
-                        ft.Log(FunctionTraceLevel.Info, "Session Checkpoint: session.Initialize completed ok.");
+                        ft.Log(FunctionTraceLevel.Summary, "Session Checkpoint: session.Initialize completed ok.");
                     }
                     else
                     {
@@ -1204,7 +1204,7 @@ namespace Obrotro.Portica
         {
             FunctionTrace ft = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod());
 
-            ft.Log(FunctionTraceLevel.Info2, "Ending Session.");
+            ft.Log(FunctionTraceLevel.Short, "Ending Session.");
             Close();
 
             ft.Exit();
@@ -1238,7 +1238,7 @@ namespace Obrotro.Portica
             if (null != conn)
             {
                 uint listenTimeout = ListenWait;
-                ICAPoliciesAccessors setting = new ICAPoliciesAccessors(LockSetting.OverridesGPO, CacheSetting.UseCache);
+                ICAPoliciesAccessors setting = new ICAPoliciesAccessors(LockSetting.Automatic, CacheSetting.Yes);
                 listenTimeout = (uint)setting.StackListenTimeout;
                 ft.Log("StackListenTimeout = {0}", listenTimeout);
 
@@ -1272,7 +1272,7 @@ namespace Obrotro.Portica
                         }
 
                         rslt = ls.CreateListener(m_config, out ep, out epl);
-                        Obrotro.Portica.CDE.IcaStressEvent.StartListeningComplete(0);
+                        CDE.IcaStressEvent.StartListeningComplete(0);
                         if (rslt)
                         {
                             UpdateState(StackState.Listening);
@@ -1344,13 +1344,13 @@ namespace Obrotro.Portica
             //Turn Off the listen timer
             m_listenTimer.Change(Timeout.Infinite, Timeout.Infinite);
             bool success = false;
-            Obrotro.Portica.CDE.IcaStressEvent.IcaConnect(0xFFFFFFFF);
+            CDE.IcaStressEvent.IcaConnect(0xFFFFFFFF);
             success = Single<SessionManager>.instance.SessionIcaConnect(config, endpoint, endpointLength);
 
             if (success)
             {
                 UpdateState(StackState.Connected);
-                ft.Log(FunctionTraceLevel.Info2, "Session Created. Update StackState Connected");
+                ft.Log(FunctionTraceLevel.Short, "Session Created. Update StackState Connected");
                 // This tells WaitConnnectionAborted that the wait ended in an accept, so it must
                 // not reset the state to Idle.
                 m_bConnectionAccepted = true;
@@ -1371,7 +1371,7 @@ namespace Obrotro.Portica
             success = Single<SessionManager>.instance.SessionIcaConnect(config, endpoint, endpointLength);
             if (success)
             {
-                ft.Log(FunctionTraceLevel.Info2, "MSI Session Created.");
+                ft.Log(FunctionTraceLevel.Short, "MSI Session Created.");
             }
             ft.Exit();
         }
@@ -1405,10 +1405,10 @@ namespace Obrotro.Portica
         {
             FunctionTrace ft = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod());
             ft.Log("Attempting to obtain AD policy settings");
-            WDSettingsAccessors settings = new WDSettingsAccessors(LockSetting.OverridesGPO, CacheSetting.UseCache);
-            WinstationAccessors winsettings = new WinstationAccessors(LockSetting.OverridesGPO, CacheSetting.UseCache);
-            PicaSessionParametersAccessors sessionsettings = new PicaSessionParametersAccessors(LockSetting.OverridesGPO, CacheSetting.UseCache);
-            ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(LockSetting.OverridesGPO, CacheSetting.UseCache);
+            WDSettingsAccessors settings = new WDSettingsAccessors(LockSetting.Automatic, CacheSetting.Yes);
+            WinstationAccessors winsettings = new WinstationAccessors(LockSetting.Automatic, CacheSetting.Yes);
+            PicaSessionParametersAccessors sessionsettings = new PicaSessionParametersAccessors(LockSetting.Automatic, CacheSetting.Yes);
+            ICAPoliciesAccessors icaPolicies = new ICAPoliciesAccessors(LockSetting.Automatic, CacheSetting.Yes);
 
             WSCONFIGW config = new WSCONFIGW();
             // Ten protocol driver slots are allocated, but only Pd[0] is filled in here.
@@ -1630,7 +1630,7 @@ namespace Obrotro.Portica
         private void UpdateState(StackState newState)
         {
             FunctionTrace ft = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod(),
-                                                     FunctionTraceLevel.Info,
+                                                     FunctionTraceLevel.Summary,
                                                      "state: {0}",
                                                      newState);
 

@@ -34,7 +34,7 @@ namespace Obrotro.Portica
         //// If_policy_says_Allow, then set the bit to "1"
         //// and if policy_says_Deny, then therir value will remain to "0"
         ////-------------------------------------------------------------------
-        UInt32 GetCdmPolicies(UInt32 SessionID)
+        internal static UInt32 GetCdmPolicies(UInt32 SessionID)
         {
             // Starts at 0 and each flag is XORed in at most once, so XOR acts as a plain bit set
             // here. Toggling a flag twice, or starting from a non-zero value, would clear the bit

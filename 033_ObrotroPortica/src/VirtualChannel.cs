@@ -6,7 +6,7 @@ using Obrotro.Utils;
 using Obrotro.Utils.Kernel32;
 using Obrotro.Utils.Diagnostics;
 using Obrotro.Portica.ICA;
-using Obrotro.Portica.ICA.Ioctl;
+using static Obrotro.Portica.ICA.Ioctl;
 
 namespace Obrotro.Portica
 {
@@ -73,7 +73,7 @@ namespace Obrotro.Portica
 
         public void QueueRead()
         {
-            FunctionTrace funct = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Debug5);
+            FunctionTrace funct = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             UInt32 actual = 0;
             if (! Kernel32.ReadPtr(m_channel.Handle, m_buffer.Address, m_buffer.Size, ref actual, m_overlapped.Native))
@@ -93,7 +93,7 @@ namespace Obrotro.Portica
 
         public void OnReadComplete()
         {
-            FunctionTrace funct = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Debug5);
+            FunctionTrace funct = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             UInt32 actual = 0;
             // On failure nothing is re-queued, so reading on this channel stops until QueueRead is
@@ -148,7 +148,7 @@ namespace Obrotro.Portica
 
             if (disposing)
             {
-                funct.Log(FunctionTraceLevel.Info, "VirtualChannel.Dispose {0}{1}", m_channelClass, m_channelName);
+                funct.Log(FunctionTraceLevel.Summary, "VirtualChannel.Dispose {0}{1}", m_channelClass, m_channelName);
 
                 m_channelName = null;
                 m_readDelegate = null;

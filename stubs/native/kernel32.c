@@ -161,3 +161,127 @@ int DeviceIoControl(intptr_t device, uint32_t code, void *in, uint32_t inSize, v
         *bytesReturned = (uint32_t)got;
     return 1;
 }
+
+/* ---- 010 Obrotro.Utils.Kernel32 (PicaSvc 033): memory, files, devices, pipes ----
+   Files and devices are file descriptors as above: "\\.\<name>" is the device file
+   /dev/shm/<name>. I/O is synchronous: a call given an OVERLAPPED completes before it returns and
+   leaves the byte count in OVERLAPPED.InternalHigh for GetOverlappedResult. Named pipes are not
+   supported here (no Windows logon side exists to talk to), so no pipe server ever exists. */
+#include <stddef.h>
+
+typedef struct { uintptr_t Internal; uintptr_t InternalHigh; uint32_t Offset; uint32_t OffsetHigh; intptr_t hEvent; } OVERLAPPED_;
+#define ERROR_PIPE_NOT_SUPPORTED_ 50
+#define GENERIC_WRITE_ 0x40000000u
+
+/* VOID RtlMoveMemory(PVOID Destination, const VOID *Source, SIZE_T Length) (CopyMemory) */
+void RtlMoveMemory(void *destination, const void *source, size_t length)
+{
+    memmove(destination, source, length);
+}
+
+/* BOOL IsWow64Process(HANDLE hProcess, PBOOL Wow64Process): this process is never a 32-bit
+   process on a 64-bit Windows. */
+int IsWow64Process(intptr_t process, int *wow64Process)
+{
+    *wow64Process = 0;
+    return 1;
+}
+
+/* HANDLE CreateFileW(LPCWSTR lpFileName, DWORD dwDesiredAccess, DWORD dwShareMode, LPSECURITY_ATTRIBUTES,
+   DWORD dwCreationDisposition, DWORD dwFlagsAndAttributes, HANDLE hTemplateFile): opens an existing
+   device or file; INVALID_HANDLE_VALUE (-1) when it does not exist. */
+intptr_t CreateFileW(const uint16_t *name, uint32_t desiredAccess, uint32_t shareMode, void *securityAttributes,
+                     uint32_t creationDisposition, uint32_t flags, intptr_t templateFile)
+{
+    char path[300];
+    size_t at = 0, i = 0;
+    int fd;
+    if (!name) {
+        errno = ERROR_FILE_NOT_FOUND_;
+        return -1;
+    }
+    if (name[0] == '\\' && name[1] == '\\' && name[2] == '.' && name[3] == '\\') {
+        if ((name[4] == 'p' || name[4] == 'P') && name[8] == '\\') {
+            errno = ERROR_FILE_NOT_FOUND_; /* \\.\pipe\...: no pipe server exists */
+            return -1;
+        }
+        strcpy(path, "/dev/shm/");
+        at = strlen(path);
+        i = 4;
+    }
+    for (; name[i] && at < sizeof path - 1; i++)
+        path[at++] = name[i] == '\\' ? '/' : (name[i] < 128 ? (char)name[i] : '_');
+    path[at] = '\0';
+    fd = open(path, (desiredAccess & GENERIC_WRITE_) ? O_RDWR : O_RDONLY);
+    if (fd < 0) {
+        errno = ERROR_FILE_NOT_FOUND_;
+        return -1;
+    }
+    return fd;
+}
+
+/* BOOL ReadFile(HANDLE hFile, LPVOID lpBuffer, DWORD nNumberOfBytesToRead, LPDWORD lpNumberOfBytesRead,
+   LPOVERLAPPED lpOverlapped) */
+int ReadFile(intptr_t file, void *buffer, uint32_t toRead, uint32_t *read_, OVERLAPPED_ *overlapped)
+{
+    ssize_t got = read((int)file, buffer, toRead);
+    if (got < 0) {
+        errno = ERROR_INVALID_HANDLE_;
+        return 0;
+    }
+    if (read_)
+        *read_ = (uint32_t)got;
+    if (overlapped) {
+        overlapped->Internal = 0;
+        overlapped->InternalHigh = (uintptr_t)got;
+    }
+    return 1;
+}
+
+/* BOOL WriteFile(HANDLE hFile, LPCVOID lpBuffer, DWORD nNumberOfBytesToWrite, LPDWORD lpNumberOfBytesWritten,
+   LPOVERLAPPED lpOverlapped) */
+int WriteFile(intptr_t file, const void *buffer, uint32_t toWrite, uint32_t *written, OVERLAPPED_ *overlapped)
+{
+    ssize_t put = write((int)file, buffer, toWrite);
+    if (put < 0) {
+        errno = ERROR_INVALID_HANDLE_;
+        return 0;
+    }
+    if (written)
+        *written = (uint32_t)put;
+    if (overlapped) {
+        overlapped->Internal = 0;
+        overlapped->InternalHigh = (uintptr_t)put;
+    }
+    return 1;
+}
+
+/* BOOL GetOverlappedResult(HANDLE hFile, LPOVERLAPPED lpOverlapped, LPDWORD lpNumberOfBytesTransferred,
+   BOOL bWait): every operation has completed already. */
+int GetOverlappedResult(intptr_t file, OVERLAPPED_ *overlapped, uint32_t *transferred, int wait)
+{
+    if (transferred)
+        *transferred = (uint32_t)overlapped->InternalHigh;
+    return overlapped->Internal == 0;
+}
+
+/* BOOL CancelIo(HANDLE hFile): nothing is ever pending. */
+int CancelIo(intptr_t file)
+{
+    return 1;
+}
+
+/* HANDLE CreateNamedPipeW(...): not supported here; INVALID_HANDLE_VALUE. */
+intptr_t CreateNamedPipeW(const uint16_t *name, uint32_t openMode, uint32_t pipeMode, uint32_t maxInstances,
+                          uint32_t outBufferSize, uint32_t inBufferSize, uint32_t defaultTimeOut, void *securityAttributes)
+{
+    errno = ERROR_PIPE_NOT_SUPPORTED_;
+    return -1;
+}
+
+/* BOOL WaitNamedPipeW(LPCWSTR lpNamedPipeName, DWORD nTimeOut): no pipe server exists. */
+int WaitNamedPipeW(const uint16_t *name, uint32_t timeOut)
+{
+    errno = ERROR_FILE_NOT_FOUND_;
+    return 0;
+}

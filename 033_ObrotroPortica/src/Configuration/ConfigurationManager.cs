@@ -79,7 +79,7 @@ namespace Obrotro.Portica.Configuration
         {
             // Builds the reader settings for unvalidated XML and works out where the on-disk
             // override file lives. It does not load any configuration; Initialize does that.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             m_rwLock = new ReaderWriterLock();
             m_sequence = 0;
@@ -194,7 +194,7 @@ namespace Obrotro.Portica.Configuration
         {
             // Returns null, not an exception, when the resource is absent or cannot be loaded.
             // Callers pass the null on to XmlReader.Create, which throws ArgumentNullException.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             Stream resourceStream = null;
 
             try
@@ -229,7 +229,7 @@ namespace Obrotro.Portica.Configuration
 
         private Stream GetDefaultConfig()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             Stream configStream = GetStreamFromResource(DefaultXmlResourceName);
             trace.Exit();
             return configStream;
@@ -237,7 +237,7 @@ namespace Obrotro.Portica.Configuration
 
         private Stream GetSchema()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             Stream schemaStream = GetStreamFromResource(SchemaResourceName);
             trace.Exit();
             return schemaStream;
@@ -318,7 +318,7 @@ namespace Obrotro.Portica.Configuration
             // Round-trips the stream through an XmlDocument to drop comments and whitespace before
             // returning the text. The reader is created with CloseInput, so disposing it closes
             // the stream.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -437,7 +437,7 @@ namespace Obrotro.Portica.Configuration
             // Parses the update text for well-formedness only. Schema validation happens after it
             // is merged with the current configuration, so a fragment holding just the changed
             // elements is accepted.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9, "UpdateXml:{0}", updateXml);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full, "UpdateXml:{0}", updateXml);
 
             // An empty update is rejected as not well-formed and logged as an invalid-config
             // event.
@@ -562,7 +562,7 @@ namespace Obrotro.Portica.Configuration
             // Looks up a setting and returns it as an object suited to its schema type. Numbers
             // and booleans come back as strings (e.g. "42", "True"), multistrings as string[], and
             // policy states as the enum member name.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             Status status = Status.Error;
             // Defaults that hold when the lookup fails: an empty string typed as PVT_STRING, so
             // the exit trace and callers never see null.
@@ -686,7 +686,7 @@ namespace Obrotro.Portica.Configuration
         {
             // Reports the numeric ValueType of a setting. type is left unchanged unless Success is
             // returned.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -723,7 +723,7 @@ namespace Obrotro.Portica.Configuration
         {
             // Reports the buffer size in bytes a caller needs for the value. Booleans, numbers and
             // policy states are 4-byte values, and strings are counted as UTF-16.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -796,7 +796,7 @@ namespace Obrotro.Portica.Configuration
         {
             // value is written only when the setting is a valid boolean. Every other status leaves
             // it as the caller passed it.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -833,7 +833,7 @@ namespace Obrotro.Portica.Configuration
 
         public Status GetNumberValue(string name, ref uint value)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -874,7 +874,7 @@ namespace Obrotro.Portica.Configuration
 
         public Status GetStringValue(string name, ref string value)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -910,7 +910,7 @@ namespace Obrotro.Portica.Configuration
         {
             // Joins the entries with "\0" after each one, e.g. {"a","b"} gives "a\0b\0". No extra
             // final terminator is added, unlike the count from GetValueSize.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -950,7 +950,7 @@ namespace Obrotro.Portica.Configuration
 
         public Status GetBinaryValue(string name, ref byte[] value)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -984,7 +984,7 @@ namespace Obrotro.Portica.Configuration
 
         public Status GetPolicyState(string name, ref PolicyState state)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -1030,24 +1030,24 @@ namespace Obrotro.Portica.Configuration
         {
             // This value is not read from the XML. It is queried live from the session, so no
             // configuration lock is taken. Any other name returns ValueNotFound.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             value = 0;
 
             try
             {
                 if (ConfigSession.DynamicTimeSinceLastUserInputMsec == name)
                 {
-                    trace.Log(FunctionTraceLevel.Level9, "Query for '{0}'.", name);
+                    trace.Log(FunctionTraceLevel.Full, "Query for '{0}'.", name);
 
                     // Holds the session container's lock only for the duration of the query.
                     using (LockedItem<IcaSession> session = Single<LockedContainer<IcaSession>>.instance.GetLockedItem())
                     {
                         if (!session.Item.GetElapsedInputTimeInMilliSeconds(out value))
                         {
-                            trace.Log(FunctionTraceLevel.Level0, "GetElapsedInputTimeInMilliSeconds failed.");
+                            trace.Log(FunctionTraceLevel.Summary, "GetElapsedInputTimeInMilliSeconds failed.");
                             return Status.Error;
                         }
-                        trace.Log(FunctionTraceLevel.Level9, "Query for '{0}' success. Value: {1}", name, value);
+                        trace.Log(FunctionTraceLevel.Full, "Query for '{0}' success. Value: {1}", name, value);
                     }
                     return Status.Success;
                 }
@@ -1070,7 +1070,7 @@ namespace Obrotro.Portica.Configuration
         {
             // Returns the element names directly under the setting, each followed by "\0". A node
             // with no element children gives an empty string and Success.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -1107,7 +1107,7 @@ namespace Obrotro.Portica.Configuration
         {
             // Must be called with the reader lock held, because it reads m_xpath. It returns null
             // when the path is absent or not a valid XPath expression.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             XPathNavigator result = null;
 
             try
@@ -1181,7 +1181,7 @@ namespace Obrotro.Portica.Configuration
         {
             // Converts the node to T through its schema type. Any conversion failure returns false
             // and leaves value untouched.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -1209,7 +1209,7 @@ namespace Obrotro.Portica.Configuration
         {
             // Writes the live configuration to a file, indented. It holds the reader lock for the
             // whole write so the document cannot be replaced mid-write.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level5, "File:{0}", filename);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "File:{0}", filename);
 
             try
             {
@@ -1247,7 +1247,7 @@ namespace Obrotro.Portica.Configuration
             // Replaces the live configuration wholesale with a schema-validated document. Unlike
             // Update, nothing is merged. Every failure is rethrown as ConfigurationException with
             // a reason code.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level5);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short);
 
             try
             {
@@ -1285,7 +1285,7 @@ namespace Obrotro.Portica.Configuration
             // Installs a document and rebuilds the navigator and namespace manager that Find
             // depends on. All three are swapped under the writer lock, so readers never see a mix
             // of old and new.
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level5, "Sequence:{0}", sequence);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Sequence:{0}", sequence);
 
             try
             {
@@ -1588,7 +1588,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapRegistryValue(FullArmorPushEntry thisEntry )
         {
-            FunctionTrace trace = FunctionTrace.Enter( MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter( MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             
             try
             {
@@ -1600,12 +1600,12 @@ namespace Obrotro.Portica.Configuration
                 if (thisEntry.registryRootKey == "HKCU")
                 {
                     localKey = Registry.CurrentUser;
-                    trace.Log( FunctionTraceLevel.Level9, @"HKCU\{0}\{1}", thisEntry.registrySubKey, thisEntry.registryValue );
+                    trace.Log( FunctionTraceLevel.Full, @"HKCU\{0}\{1}", thisEntry.registrySubKey, thisEntry.registryValue );
                 }
                 else
                 {
                     localKey = Registry.LocalMachine;
-                    trace.Log( FunctionTraceLevel.Level9, @"HKLM\{0}\{1}", thisEntry.registrySubKey, thisEntry.registryValue );
+                    trace.Log( FunctionTraceLevel.Full, @"HKLM\{0}\{1}", thisEntry.registrySubKey, thisEntry.registryValue );
                 }
                                
                 // Open the specified sub key
@@ -1620,7 +1620,7 @@ namespace Obrotro.Portica.Configuration
                     {
                         PolicySettingsBase fullArmorConfig = thisEntry.classType;
 
-                        trace.Log( FunctionTraceLevel.Level9, @"Setting value {0} as value type {1}", regValue, thisEntry.valueType );
+                        trace.Log( FunctionTraceLevel.Full, @"Setting value {0} as value type {1}", regValue, thisEntry.valueType );
 
                         switch (thisEntry.valueType)
                         {
@@ -1665,13 +1665,13 @@ namespace Obrotro.Portica.Configuration
                                 if (thisEntry.multiplier > 0)
                                 {
                                     setValue = setValue * thisEntry.multiplier;
-                                    trace.Log( FunctionTraceLevel.Level9, @"Conversion factor applied: Setting value {0}", setValue );
+                                    trace.Log( FunctionTraceLevel.Full, @"Conversion factor applied: Setting value {0}", setValue );
 
                                 }
                                 if (thisEntry.divisor > 0)
                                 {
                                     setValue = setValue / thisEntry.divisor;
-                                    trace.Log( FunctionTraceLevel.Level9, @"Conversion factor applied: Setting value {0}", setValue );
+                                    trace.Log( FunctionTraceLevel.Full, @"Conversion factor applied: Setting value {0}", setValue );
                                 }
                                 Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, thisEntry.fullArmorId, setValue);
                                 break;
@@ -1690,12 +1690,12 @@ namespace Obrotro.Portica.Configuration
                     }
                     else
                     {
-                        trace.Log( FunctionTraceLevel.Level9, @"Value not found", thisEntry.registryValue );
+                        trace.Log( FunctionTraceLevel.Full, @"Value not found", thisEntry.registryValue );
                     }
                 }
                 else
                 {
-                    trace.Log( FunctionTraceLevel.Level9, @"Key not found", thisEntry.registrySubKey );
+                    trace.Log( FunctionTraceLevel.Full, @"Key not found", thisEntry.registrySubKey );
                 }
 
             }
@@ -1711,7 +1711,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapValue(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             try
             {
                 object strObject;
@@ -1890,7 +1890,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapThinWireFlagsValue(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -1913,7 +1913,7 @@ namespace Obrotro.Portica.Configuration
                     }
                     if ((thinWireFlags & ThinWireFlagValues.DisplayDegradePolicy) == ThinWireFlagValues.DisplayDegradePolicy)
                     {
-                        Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "DisplayDegradePolicy", Obrotro.ICA.EnumDisplayDegrade.DONT_DEGRADE_COLORS);
+                        Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "DisplayDegradePolicy", Obrotro.ICA.EnumDisplayDegrade.DEGRADE_RESOLUTION_FIRST);
                     }
                     if ((thinWireFlags & ThinWireFlagValues.DisplayDegradeNotifyUser) == ThinWireFlagValues.DisplayDegradeNotifyUser)
                     {
@@ -1933,7 +1933,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapAutoCreateClientPrinters(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter( MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9 );
+            FunctionTrace trace = FunctionTrace.Enter( MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full );
 
             try
             {
@@ -1979,22 +1979,22 @@ namespace Obrotro.Portica.Configuration
                         {
                             case 128:
                             {
-                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "AutoCreateClientPrinters", AutoCreateClientPrintersEnum.ICA_PRINTER_AUTOCREATE_ALLDEFAULT);
+                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "AutoCreateClientPrinters", AutoCreateClientPrintersEnum.All);
                                 break;
                             }
                             case 130:
                             {
-                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "AutoCreateClientPrinters", AutoCreateClientPrintersEnum.ICA_PRINTER_AUTOCREATE_LOCALONLY);
+                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "AutoCreateClientPrinters", AutoCreateClientPrintersEnum.LocalOnly);
                                 break;
                             }
                             case 129:
                             {
-                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "AutoCreateClientPrinters", AutoCreateClientPrintersEnum.ICA_PRINTER_AUTOCREATE_DEFAULTONLY);
+                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "AutoCreateClientPrinters", AutoCreateClientPrintersEnum.DefaultOnly);
                                 break;
                             }
                             case 132:
                             {
-                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "AutoCreateClientPrinters", AutoCreateClientPrintersEnum.ICA_PRINTER_AUTOCREATE_NONE);
+                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "AutoCreateClientPrinters", AutoCreateClientPrintersEnum.None);
                                 break;
                             }
                         }
@@ -2014,7 +2014,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapLossyCompressionThresholds(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -2070,15 +2070,15 @@ namespace Obrotro.Portica.Configuration
                         if (thisEntry.multiplier > 0)
                         {
                             intValue = intValue * thisEntry.multiplier;
-                            trace.Log(FunctionTraceLevel.Level9, @"Units conversion required: multiplying value by {0}...", thisEntry.multiplier);
+                            trace.Log(FunctionTraceLevel.Full, @"Units conversion required: multiplying value by {0}...", thisEntry.multiplier);
                         }
                         if (thisEntry.divisor > 0)
                         {
                             intValue = intValue / thisEntry.divisor;
-                            trace.Log(FunctionTraceLevel.Level9, @"Units conversion required: dividing value by {0}...", thisEntry.divisor);
+                            trace.Log(FunctionTraceLevel.Full, @"Units conversion required: dividing value by {0}...", thisEntry.divisor);
 
                         }
-                        trace.Log(FunctionTraceLevel.Level9, @"Setting threshold = {0}", intValue);
+                        trace.Log(FunctionTraceLevel.Full, @"Setting threshold = {0}", intValue);
                         Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, thisEntry.fullArmorId, intValue);
                     }
                 }
@@ -2094,7 +2094,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapClientPrintDriverToUseValue(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -2141,17 +2141,17 @@ namespace Obrotro.Portica.Configuration
                         {
                             case 0:
                             {
-                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UPDUsage", UPDUsageEnum.UPD_USE_LOCAL_PREFERRED);                        
+                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UPDUsage", UPDUsageEnum.FallbackToUPD);                        
                                 break;
                             }
                             case 1:
                             {
-                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UPDUsage", UPDUsageEnum.UPD_USE_NATIVE_ONLY);                        
+                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UPDUsage", UPDUsageEnum.NoUPD);                        
                                 break;
                             }
                             case 2:
                             {
-                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UPDUsage", UPDUsageEnum.UPD_USE_UNIVERSAL_ONLY);
+                                Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UPDUsage", UPDUsageEnum.UPDOnly);
                                 break;
                             }
                         }
@@ -2171,7 +2171,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapUseLocalTimeOfClient(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -2186,16 +2186,16 @@ namespace Obrotro.Portica.Configuration
 
                     if ((string)strObject == PolicyState.enabled.ToString())
                     {
-                        Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UseLocalTimeOfClient", UseLocalTimeofClientEnum.usedefClientsTimeZone);
+                        Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UseLocalTimeOfClient", UseLocalTimeofClientEnum.useServerTimeZone);
                     }
                     else
                     {
-                        trace.Log(FunctionTraceLevel.Level9, @"{0} is not enabled.  Value={1}.", thisEntry.configXpath, (string)strObject); 
+                        trace.Log(FunctionTraceLevel.Full, @"{0} is not enabled.  Value={1}.", thisEntry.configXpath, (string)strObject); 
 
                         // Set to the legacy (pre-Rhone) default value. This only gets applied if something else doesn't already set the value.
-                        trace.Log(FunctionTraceLevel.Level9, @"Applying the pre-Rhone default which is to useClientTimeZone"); 
+                        trace.Log(FunctionTraceLevel.Full, @"Applying the pre-Rhone default which is to useClientTimeZone"); 
 
-                        Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UseLocalTimeOfClient", UseLocalTimeofClientEnum.usedefaultTimeZoneInformation);
+                        Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(fullArmorConfig, "UseLocalTimeOfClient", UseLocalTimeofClientEnum.useClientTimeZone);
                     }
                 }
             }
@@ -2212,7 +2212,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapLogoffCheckSysModules(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -2242,7 +2242,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapPicaShellModules(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             //initializing status of operation to be success
             bool status = true;
@@ -2349,7 +2349,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapDefaultPrinterValues(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter( MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter( MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             try
             {
                 // Cleared first so a UID from an earlier run never matches when this run finds no
@@ -2453,7 +2453,7 @@ namespace Obrotro.Portica.Configuration
 
         private bool MapSessionPrintersValue(FullArmorPushEntry thisEntry)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
 
             try
@@ -2805,7 +2805,7 @@ namespace Obrotro.Portica.Configuration
             // local defaults, building the table on first use. Rows run in table order, so when
             // two rows write the same id, the later one wins. Failures in one handler are traced
             // inside the handler and do not stop the rest.
-            FunctionTrace trace = FunctionTrace.Enter( MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter( MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             
             try
             {
@@ -2871,7 +2871,7 @@ namespace Obrotro.Portica.Configuration
 
         private void BuildMappingTable()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Level9);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             try
             {
@@ -2880,26 +2880,26 @@ namespace Obrotro.Portica.Configuration
                 // First, create actual config accessors
 
     
-                CdmPoliciesAccessors                c_ObrotroPolicyCdmPolicies                   = new CdmPoliciesAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                CDMSettingsAccessors                c_ObrotroPolicyCdmSettings                   = new CDMSettingsAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                EUEMPoliciesAccessors               c_ObrotroPolicyEuemPolicies                  = new EUEMPoliciesAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                EUEMSettingsAccessors               c_ObrotroPolicyEuemSettings                  = new EUEMSettingsAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                GraphicsPoliciesAccessors           c_ObrotroPolicyGraphicsPolicies              = new GraphicsPoliciesAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                GraphicsSettingsAccessors           c_ObrotroPolicyGraphicsSettings              = new GraphicsSettingsAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                ICAPoliciesAccessors                c_ObrotroPolicyIcaPolicies                   = new ICAPoliciesAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                ICASettingsAccessors                c_ObrotroPolicyIcaSettings                   = new ICASettingsAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                IOPoliciesAccessors                 c_ObrotroPolicyIoPolicies                    = new IOPoliciesAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                IOSettingsAccessors                 c_ObrotroPolicyIoSettings                    = new IOSettingsAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                MultimediaPoliciesAccessors         c_ObrotroPolicyMultimediaPolicies            = new MultimediaPoliciesAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                PicaSessionParametersAccessors      c_ObrotroPolicyPicaSettings                  = new PicaSessionParametersAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                PrintingPoliciesAccessors           c_ObrotroPolicyPrintingPolicies              = new PrintingPoliciesAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                PrintingSettingsAccessors           c_ObrotroPolicyPrintingSettings              = new PrintingSettingsAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                SeamlessAccessors                   c_ObrotroPolicySeamlessSettings              = new SeamlessAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                Obrotro.Ica.SessionParametersAccessors              c_ObrotroPolicyServerSettings                = new Obrotro.Ica.SessionParametersAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                UXPoliciesAccessors                 c_ObrotroPolicyUxPolicies                    = new UXPoliciesAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                VCPoliciesAccessors                 c_ObrotroPolicyVcPolicies                    = new VCPoliciesAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                WDSettingsAccessors                 c_ObrotroPolicyWdSettings                    = new WDSettingsAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
-                WinstationAccessors                 c_ObrotroPolicyWinstationSettings            = new WinstationAccessors(LockSetting.kPolicyLocked, CacheSetting.kReadFromSecondaryStorage);
+                CdmPoliciesAccessors                c_ObrotroPolicyCdmPolicies                   = new CdmPoliciesAccessors(LockSetting.Yes, CacheSetting.No);
+                CDMSettingsAccessors                c_ObrotroPolicyCdmSettings                   = new CDMSettingsAccessors(LockSetting.Yes, CacheSetting.No);
+                EUEMPoliciesAccessors               c_ObrotroPolicyEuemPolicies                  = new EUEMPoliciesAccessors(LockSetting.Yes, CacheSetting.No);
+                EUEMSettingsAccessors               c_ObrotroPolicyEuemSettings                  = new EUEMSettingsAccessors(LockSetting.Yes, CacheSetting.No);
+                GraphicsPoliciesAccessors           c_ObrotroPolicyGraphicsPolicies              = new GraphicsPoliciesAccessors(LockSetting.Yes, CacheSetting.No);
+                GraphicsSettingsAccessors           c_ObrotroPolicyGraphicsSettings              = new GraphicsSettingsAccessors(LockSetting.Yes, CacheSetting.No);
+                ICAPoliciesAccessors                c_ObrotroPolicyIcaPolicies                   = new ICAPoliciesAccessors(LockSetting.Yes, CacheSetting.No);
+                ICASettingsAccessors                c_ObrotroPolicyIcaSettings                   = new ICASettingsAccessors(LockSetting.Yes, CacheSetting.No);
+                IOPoliciesAccessors                 c_ObrotroPolicyIoPolicies                    = new IOPoliciesAccessors(LockSetting.Yes, CacheSetting.No);
+                IOSettingsAccessors                 c_ObrotroPolicyIoSettings                    = new IOSettingsAccessors(LockSetting.Yes, CacheSetting.No);
+                MultimediaPoliciesAccessors         c_ObrotroPolicyMultimediaPolicies            = new MultimediaPoliciesAccessors(LockSetting.Yes, CacheSetting.No);
+                PicaSessionParametersAccessors      c_ObrotroPolicyPicaSettings                  = new PicaSessionParametersAccessors(LockSetting.Yes, CacheSetting.No);
+                PrintingPoliciesAccessors           c_ObrotroPolicyPrintingPolicies              = new PrintingPoliciesAccessors(LockSetting.Yes, CacheSetting.No);
+                PrintingSettingsAccessors           c_ObrotroPolicyPrintingSettings              = new PrintingSettingsAccessors(LockSetting.Yes, CacheSetting.No);
+                SeamlessAccessors                   c_ObrotroPolicySeamlessSettings              = new SeamlessAccessors(LockSetting.Yes, CacheSetting.No);
+                Obrotro.Ica.SessionParametersAccessors              c_ObrotroPolicyServerSettings                = new Obrotro.Ica.SessionParametersAccessors(LockSetting.Yes, CacheSetting.No);
+                UXPoliciesAccessors                 c_ObrotroPolicyUxPolicies                    = new UXPoliciesAccessors(LockSetting.Yes, CacheSetting.No);
+                VCPoliciesAccessors                 c_ObrotroPolicyVcPolicies                    = new VCPoliciesAccessors(LockSetting.Yes, CacheSetting.No);
+                WDSettingsAccessors                 c_ObrotroPolicyWdSettings                    = new WDSettingsAccessors(LockSetting.Yes, CacheSetting.No);
+                WinstationAccessors                 c_ObrotroPolicyWinstationSettings            = new WinstationAccessors(LockSetting.Yes, CacheSetting.No);
 
 
                 // Now, add the mapping config policies

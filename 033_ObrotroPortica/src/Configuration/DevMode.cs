@@ -84,3 +84,20 @@ namespace Obrotro.Portica.Configuration
         public DEVMODEW MyDevMode;
     }
 }
+
+namespace Obrotro.Portica.Configuration
+{
+    /// <summary>
+    /// DEVMODE dmFields bits that say which members hold a value.
+    /// </summary>
+    static class DEVMODE_Fields
+    {
+        public const uint DM_ORIENTATION = 0x00000001;
+        public const uint DM_PAPERSIZE = 0x00000002;
+        public const uint DM_PAPERLENGTH = 0x00000004;
+        public const uint DM_PAPERWIDTH = 0x00000008;
+        public const uint DM_COPIES = 0x00000100;
+        public const uint DM_PRINTQUALITY = 0x00000400;
+        public const uint DM_COLLATE = 0x00008000;
+    }
+}

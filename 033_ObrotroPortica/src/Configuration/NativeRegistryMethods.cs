@@ -129,7 +129,7 @@ namespace Obrotro.Portica.Configuration
         /// <param name="path"></param>
         public static int RemoveRegKeyPath(string path)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Debug);
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             // following is true if this process is running on 64 bit
             bool is64bit = false;
@@ -155,7 +155,7 @@ namespace Obrotro.Portica.Configuration
 		/// <param name="path">Registry key to remove</param>
 		public static int RemoveRegKeyPath32(string path)
 		{
-			FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Debug);
+			FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
 			trace.Log("Removing key path: {0}", path);
 
 			RegistryAccess ra = RegistryAccess.QueryValue | RegistryAccess.SetValue | RegistryAccess.EnumerateSubKey | RegistryAccess.Wow64_64Key;
@@ -195,7 +195,7 @@ namespace Obrotro.Portica.Configuration
         /// <param name="path"></param>
         public static int RecursivelyDeleteKey64(string path)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Debug);
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
             trace.Log("path = {0}", path);
 
             //  Open Key x64

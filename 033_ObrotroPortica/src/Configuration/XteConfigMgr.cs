@@ -91,7 +91,7 @@ namespace Obrotro.Portica.Configuration
 
             // Both values must be read successfully. A partial update would leave the port and the
             // timeout out of step.
-            if ((Status.Ok == portStatus) && (Status.Ok == timeoutStatus))
+            if ((Status.Success == portStatus) && (Status.Success == timeoutStatus))
             {
                 // The cast keeps only the low 16 bits, so a stored port of 65536 arrives as 0 and
                 // is rejected by SetConfig. A value of 70000 arrives as 4464 and is accepted.

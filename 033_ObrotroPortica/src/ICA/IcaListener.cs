@@ -305,13 +305,13 @@ namespace Obrotro.Portica.ICA
             if (bStackAddressSpecified)
             {
                 trace.Log("Attempting to obtain AD policy settings");
-                WinstationAccessors winstationPolicies = new WinstationAccessors(LockSetting.None, CacheSetting.Refresh);
+                WinstationAccessors winstationPolicies = new WinstationAccessors(LockSetting.No, CacheSetting.No);
                 bLocalhostOnlyAccess = winstationPolicies.LocalhostOnlyAccess;
             }
 
             if (bStackAddressSpecified && bLocalhostOnlyAccess)
             {
-                trace.Log(FunctionTraceLevel.Note, "Binding to local adapter only.");
+                trace.Log(FunctionTraceLevel.Summary, "Binding to local adapter only.");
                 // Bind only to localhost interface
                 //set the last 6 bytes of the 16-byte address
                 address.Address[10] = 0xFF;
@@ -324,7 +324,7 @@ namespace Obrotro.Portica.ICA
             }
             else
             {
-                trace.Log(FunctionTraceLevel.Note, "Binding to all adapters.");
+                trace.Log(FunctionTraceLevel.Summary, "Binding to all adapters.");
 
                 // An all-zero address listens on every adapter.
                 Array.Clear(address.Address, 0, address.Address.Length);

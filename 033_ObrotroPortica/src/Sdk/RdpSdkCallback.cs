@@ -88,7 +88,7 @@ namespace Obrotro.Portica.Sdk
 
         public bool PresentPrelogonData(ClientData clientData, Ticket ticket, string launchRef, out PrelogonResult result)
         {
-            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Very_High);
+            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             bool successfulSend = false;
             // Result starts as a new PrelogonResult and keeps that value unless the call
             // completes.
@@ -104,7 +104,7 @@ namespace Obrotro.Portica.Sdk
                     // Need to check that the client hasn't just disconnected.
                     if (csClient.IsRunning == true)
                     {
-                        FTL.Log(FunctionTraceLevel.High, "RDP: About to present prelogon info using SDK client={0}, ticket={1}, launchRef={2}",
+                        FTL.Log(FunctionTraceLevel.Summary, "RDP: About to present prelogon info using SDK client={0}, ticket={1}, launchRef={2}",
                             csClient.SessionId,
                             String.IsNullOrEmpty(ticket.TicketPayload) ? "empty" : "present",
                             String.IsNullOrEmpty(launchRef) ? "empty" : launchRef);
@@ -115,30 +115,30 @@ namespace Obrotro.Portica.Sdk
                     }
                     else
                     {
-                        FTL.Log(FunctionTraceLevel.High, "RDP: Selected SDK client={0} is no longer running so the prelogon call cannot be performed.", csClient.SessionId);
+                        FTL.Log(FunctionTraceLevel.Summary, "RDP: Selected SDK client={0} is no longer running so the prelogon call cannot be performed.", csClient.SessionId);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", csClient.SessionId, e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", csClient.SessionId, e.Message);
                 }
                 catch (CommunicationException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Comms error when calling client {0}. Error type {1}, detail: {2}", csClient.SessionId, e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Comms error when calling client {0}. Error type {1}, detail: {2}", csClient.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Timeout when calling client {0}.", csClient.SessionId);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Timeout when calling client {0}.", csClient.SessionId);
                 }
                 catch (Exception e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     throw;
                 }
             }
             else
             {
-                FTL.Log(FunctionTraceLevel.High, "RDP: There were no connected clients that could satisfy the request.");
+                FTL.Log(FunctionTraceLevel.Summary, "RDP: There were no connected clients that could satisfy the request.");
             }
 
             FTL.Exit();
@@ -147,7 +147,7 @@ namespace Obrotro.Portica.Sdk
 
         public bool GetLicense(string domain, string user, uint clientHardwareId, out bool isLicensed)
         {
-            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Very_High);
+            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             bool successfulSend = false;
             // isLicensed stays false unless the client answers and reports a license.
             isLicensed = false;
@@ -160,7 +160,7 @@ namespace Obrotro.Portica.Sdk
                     // Need to check that the client hasn't just disconnected.
                     if (csClient.IsRunning == true)
                     {
-                        FTL.Log(FunctionTraceLevel.High, "RDP: About to check license using SDK client={0}", csClient.SessionId);
+                        FTL.Log(FunctionTraceLevel.Summary, "RDP: About to check license using SDK client={0}", csClient.SessionId);
                         CDE.IcaStressEvent.GetLicense(UInt32.MaxValue);
                         LicensingResult result = csClient.Callback.GetLicense(new User(domain, user), clientHardwareId);
                         successfulSend = true;
@@ -174,30 +174,30 @@ namespace Obrotro.Portica.Sdk
                     }
                     else
                     {
-                        FTL.Log(FunctionTraceLevel.High, "RDP: Selected SDK client={0} is no longer running so the license check cannot be performed.", csClient.SessionId);
+                        FTL.Log(FunctionTraceLevel.Summary, "RDP: Selected SDK client={0} is no longer running so the license check cannot be performed.", csClient.SessionId);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", csClient.SessionId, e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", csClient.SessionId, e.Message);
                 }
                 catch (CommunicationException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Comms error when calling client {0}. Error type {1}, detail: {2}", csClient.SessionId, e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Comms error when calling client {0}. Error type {1}, detail: {2}", csClient.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Timeout when calling client {0}.", csClient.SessionId);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Timeout when calling client {0}.", csClient.SessionId);
                 }
                 catch (Exception e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     throw;
                 }
             }
             else
             {
-                FTL.Log(FunctionTraceLevel.High, "RDP: There were no connected clients that could satisfy the request.");
+                FTL.Log(FunctionTraceLevel.Summary, "RDP: There were no connected clients that could satisfy the request.");
             }
 
             FTL.Exit();
@@ -206,7 +206,7 @@ namespace Obrotro.Portica.Sdk
 
         void OnNotifyNewState(object state)
         {
-            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Very_High, "Private state: {0}", state);
+            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary, "Private state: {0}", state);
             // The queued state must be an IcaStackStateEnum, otherwise this cast throws on the
             // pool thread.
             IcaStackStateEnum newState = (IcaStackStateEnum)state;
@@ -220,26 +220,26 @@ namespace Obrotro.Portica.Sdk
                     // Need to check that the client hasn't just disconnected.
                     if (rdpClient.IsRunning == true)
                     {
-                        FTL.Log(FunctionTraceLevel.High, "RDP: About to issue state notification to client {0}, with state {1}", rdpClient.SessionId,
+                        FTL.Log(FunctionTraceLevel.Summary, "RDP: About to issue state notification to client {0}, with state {1}", rdpClient.SessionId,
                             newState);
                         rdpClient.Callback.NotifyNewState(newState);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", rdpClient.SessionId, e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", rdpClient.SessionId, e.Message);
                 }
                 catch (CommunicationException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", rdpClient.SessionId, e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", rdpClient.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Timeout when issuing notification for client {0}.", rdpClient.SessionId);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Timeout when issuing notification for client {0}.", rdpClient.SessionId);
                 }
                 catch (Exception e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     throw;
                 }
             }
@@ -249,7 +249,7 @@ namespace Obrotro.Portica.Sdk
         void OnNotifyNewUser(object apcArgs)
         {
             User user = (User) apcArgs;
-            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Very_High, "User: {0}", user.UserName);
+            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary, "User: {0}", user.UserName);
 
             ICollection<RdpSdkImplementation> rdpClients = m_server.RdpGetClients();
             foreach (RdpSdkImplementation rdpClient in rdpClients)
@@ -260,26 +260,26 @@ namespace Obrotro.Portica.Sdk
                     if (rdpClient.IsRunning == true)
                     {
                         // Private is used because domain and user name identify a person.
-                        FTL.Private(FunctionTraceLevel.High, "RDP: About to issue user changed notification to client {0}, with user {1}\\{2}", rdpClient.SessionId,
+                        FTL.Private(FunctionTraceLevel.Summary, "RDP: About to issue user changed notification to client {0}, with user {1}\\{2}", rdpClient.SessionId,
                             user.Domain, user.UserName);
                         rdpClient.Callback.NotifyUserChanged(user);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", rdpClient.SessionId, e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", rdpClient.SessionId, e.Message);
                 }
                 catch (CommunicationException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", rdpClient.SessionId, e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", rdpClient.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Timeout when issuing notification for client {0}.", rdpClient.SessionId);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Timeout when issuing notification for client {0}.", rdpClient.SessionId);
                 }
                 catch (Exception e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     throw;
                 }
             }
@@ -290,7 +290,7 @@ namespace Obrotro.Portica.Sdk
         {
             // Throws InvalidCastException if the queued object is not a StackControlError.
             StackControlError errorData = (StackControlError) apcArgs;
-            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Very_High, "Error: {0}", errorData.Error);
+            FunctionTrace FTL = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary, "Error: {0}", errorData.Error);
             ICollection<RdpSdkImplementation> rdpClients = m_server.RdpGetClients();
             foreach (RdpSdkImplementation rdpClient in rdpClients)
             {
@@ -299,26 +299,26 @@ namespace Obrotro.Portica.Sdk
                     // Need to check that the client hasn't just disconnected.
                     if (rdpClient.IsRunning == true)
                     {
-                        FTL.Log(FunctionTraceLevel.High, "RDP: About to issue error notification to client {0}, with error {1}", rdpClient.SessionId,
+                        FTL.Log(FunctionTraceLevel.Summary, "RDP: About to issue error notification to client {0}, with error {1}", rdpClient.SessionId,
                             errorData.Error);
                         rdpClient.Callback.NotifyError(errorData);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", rdpClient.SessionId, e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", rdpClient.SessionId, e.Message);
                 }
                 catch (CommunicationException e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", rdpClient.SessionId, e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", rdpClient.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Timeout when issuing notification for client {0}.", rdpClient.SessionId);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Timeout when issuing notification for client {0}.", rdpClient.SessionId);
                 }
                 catch (Exception e)
                 {
-                    FTL.Log(FunctionTraceLevel.Very_High, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    FTL.Log(FunctionTraceLevel.Summary, "RDP: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     throw;
                 }
             }

@@ -5,9 +5,9 @@ using System.ServiceModel;
 using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
-using StackState = Obrotro.Portica.Sdk.StackManager.StackState;
+using StackState = Obrotro.Portica.StackManager.StackState;
 using Obrotro.Utils.Diagnostics;
-using ListenSubstate = Obrotro.Portica.Sdk.StackManager.ListenSubstate;
+using ListenSubstate = Obrotro.Portica.StackManager.ListenSubstate;
 
 namespace Obrotro.Portica.Sdk
 {
@@ -47,7 +47,7 @@ namespace Obrotro.Portica.Sdk
         /// </summary>
         public RdpSdkImplementation()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Terse);
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
             m_sessionId = OperationContext.Current.SessionId;
             m_callback = OperationContext.Current.GetCallbackChannel<IStackControlCallback>();
             m_channel = OperationContext.Current.Channel;
@@ -60,19 +60,19 @@ namespace Obrotro.Portica.Sdk
 
             // Registration fails while the server is shutting down, and the new client's channel
             // is then aborted.
-            if (!SdkServer.instance.RdpRegisterConnection(m_sessionId, this))
+            if (!Single<SdkServer>.instance.RdpRegisterConnection(m_sessionId, this))
             {
-                trace.Log(FunctionTraceLevel.Terse, "Rdp: Server closing, so aborting the new client connection {0}", m_sessionId);
+                trace.Log(FunctionTraceLevel.Summary, "Rdp: Server closing, so aborting the new client connection {0}", m_sessionId);
                 m_channel.Abort();
             }
 
-            SdkServer.instance.RdpStateManager.SetStackState(StackState.Idle, ListenSubstate.Normal);
+            Single<SdkServer>.instance.RdpStateManager.SetStackState(StackState.Idle, ListenSubstate.Normal);
             trace.Exit();
         }
 
         private void Channel_Closed(object sender, EventArgs e)
         {
-            FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Terse, "Session ID: {0}", m_sessionId).Exit();
+            FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary, "Session ID: {0}", m_sessionId).Exit();
         }
 
         private void Channel_Closing(object sender, EventArgs e)
@@ -80,20 +80,20 @@ namespace Obrotro.Portica.Sdk
             Trace.WriteLine(String.Format("RDP: Channel closing: {0}", m_sessionId), "Trace5");
             // Both a clean close and a fault unregister this session, so the server's entry goes
             // away either way.
-            SdkServer.instance.UnregisterConnection(m_sessionId);
+            Single<SdkServer>.instance.UnregisterConnection(m_sessionId);
         }
 
         void Channel_Faulted(object sender, EventArgs e)
         {
             Trace.WriteLine(String.Format("RDP: Channel to client session {0} faulted.", m_sessionId), "Trace1");
-            SdkServer.instance.UnregisterConnection(m_sessionId);
+            Single<SdkServer>.instance.UnregisterConnection(m_sessionId);
         }
 
         internal bool IsRunning
         {
             get
             {
-                FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Chatty);
+                FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Full);
                 bool isRunning = false;
                 // A disposed channel counts as not running rather than throwing to the caller.
                 try
@@ -133,7 +133,7 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public bool SetListening(bool isListening)
         {
-            FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Terse, "Enable listener={0}", isListening);
+            FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary, "Enable listener={0}", isListening);
             StackState newState;
 
             if (isListening)
@@ -146,7 +146,7 @@ namespace Obrotro.Portica.Sdk
             }
 
             // The substate is always reset to Normal, whichever way listening is switched.
-            SdkServer.instance.RdpStateManager.SetStackState(newState, ListenSubstate.Normal);
+            Single<SdkServer>.instance.RdpStateManager.SetStackState(newState, ListenSubstate.Normal);
 
             /*
              * We always return 'true', meaning that the state has been successfully
@@ -159,12 +159,12 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public void LogoffUser()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Terse);
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
                 // A failed logoff reaches the client as a typed LogoffError fault. trace.Exit in
                 // the finally block still logs the exit.
-                if (!SessionManager.instance.LogoffUser())
+                if (!Single<SessionManager>.instance.LogoffUser())
                 {
                     LogoffError error = new LogoffError();
                     throw new FaultException<LogoffError>(error);
@@ -179,10 +179,10 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public void DisconnectIcaUser()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Terse);
+            FunctionTrace ft = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
-                SessionManager.instance.DisconnectRdpUser();
+                Single<SessionManager>.instance.DisconnectRdpUser();
 
                 // Wait for Disconnected state
                 int retryCount = 10;
@@ -200,10 +200,10 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public IcaStackStateEnum GetCurrentStackState()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Terse);
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
-                IcaStackStateEnum state = SdkServer.instance.RdpStateManager.State;
+                IcaStackStateEnum state = Single<SdkServer>.instance.RdpStateManager.State;
                 trace.Exit("RDP: Return={0}", state);
                 return state;
             }
@@ -218,13 +218,13 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public User GetCurrentUser()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Terse);
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
                 // Fetch the user name and domain from the SessionManager object
                 string domain;
                 string userName;
-                SessionManager.instance.GetUser(out domain, out userName);
+                Single<SessionManager>.instance.GetUser(out domain, out userName);
 
                 trace.Exit(@"Return={0}\{1}", domain, userName);
                 return new User(domain, userName);
@@ -233,6 +233,184 @@ namespace Obrotro.Portica.Sdk
             {
                 trace.Exit("Unexpected exception, type: {0}, message: {1}", exception.GetType(), exception.Message);
                 throw;
+            }
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
+        public void SetIcaConfig(IcaConfig icaConfig)
+        {
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
+            try
+            {
+                Obrotro.ICA.PicaSessionParametersAccessors pspAccessors = new Obrotro.ICA.PicaSessionParametersAccessors(GroupPolicy.Accessors.LockSetting.Automatic, GroupPolicy.Accessors.CacheSetting.No);
+
+                // As for the ICA stack: a FullArmor farm pushes its own settings, so only the
+                // frame rate default is written.
+                if (pspAccessors.FullArmorFarm == false)
+                {
+                    Single<Configuration.ConfigurationManager>.instance.Update(icaConfig.Xml);
+                    Single<Configuration.ConfigurationManager>.instance.MapConfiguration();
+                }
+                else
+                {
+                    Obrotro.ICA.GraphicsPoliciesAccessors graphicsPoliciesAccessors = new Obrotro.ICA.GraphicsPoliciesAccessors(GroupPolicy.Accessors.LockSetting.Automatic, GroupPolicy.Accessors.CacheSetting.No);
+                    GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(graphicsPoliciesAccessors, "FramesPerSecond", 24);
+                }
+            }
+            catch (Portica.Configuration.ConfigurationException ce)
+            {
+                throw new FaultException<ConfigurationError>(ce.ConvertToConfigError());
+            }
+            finally
+            {
+                trace.Exit();
+            }
+        }
+
+        [CLSCompliant(false)]
+        [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
+        public void SendMessage(MessageDetails message)
+        {
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
+            try
+            {
+                // Messages go to the running ICA session only, as from the ICA stack's SDK.
+                if (!Single<HotCache>.instance.GetIsIcaSessionRunning())
+                {
+                    SendMessageError error = new SendMessageError();
+                    error.Reason = SendMessageError.ErrorReason.NoActiveIcaSession;
+                    throw new FaultException<SendMessageError>(error);
+                }
+
+                uint styleFlags = 0;
+                switch (message.Icon)
+                {
+                    case MessageDetails.IconType.Error:
+                        styleFlags = MessageBoxStyles.MB_ICONERROR;
+                        break;
+                    case MessageDetails.IconType.Information:
+                        styleFlags = MessageBoxStyles.MB_ICONINFORMATION;
+                        break;
+                    case MessageDetails.IconType.Question:
+                        styleFlags = MessageBoxStyles.MB_ICONQUESTION;
+                        break;
+                    case MessageDetails.IconType.Warning:
+                        styleFlags = MessageBoxStyles.MB_ICONWARNING;
+                        break;
+                }
+
+                UInt32 response = 0;
+                if (PicaWsAPI.PICASendMessage(IntPtr.Zero, (uint)Single<HotCache>.instance.GetIcaSessionId(),
+                    message.MessageTitle, 0, message.MessageText, 0, styleFlags, message.Timeout,
+                    ref response, false) != 0)
+                {
+                    SendMessageError error = new SendMessageError();
+                    error.Reason = SendMessageError.ErrorReason.GenericFailure;
+                    throw new FaultException<SendMessageError>(error);
+                }
+            }
+            finally
+            {
+                trace.Exit();
+            }
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
+        public void ResetIcaStack()
+        {
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
+            try
+            {
+                Single<StackManager>.instance.Reset();
+            }
+            finally
+            {
+                trace.Exit();
+            }
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
+        public void RestoreDefaultIcaConfig()
+        {
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
+            try
+            {
+                Single<Configuration.ConfigurationManager>.instance.RestoreDefaultIcaConfig();
+            }
+            catch (Portica.Configuration.ConfigurationException ce)
+            {
+                throw new FaultException<ConfigurationError>(ce.ConvertToConfigError());
+            }
+            finally
+            {
+                trace.Exit();
+            }
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
+        public void SetPolicyConfigMode(PolicyConfigModeEnum mode)
+        {
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary, "Mode={0}", mode);
+            try
+            {
+                Single<SdkServer>.instance.PolicyConfigMode = mode;
+            }
+            finally
+            {
+                trace.Exit();
+            }
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
+        public string GetIcaClientName()
+        {
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
+            string retval = string.Empty;
+            using (LockedItem<IcaSession> activeSession = Single<LockedContainer<IcaSession>>.instance.GetLockedItem())
+            {
+                if (activeSession != null)
+                {
+                    retval = activeSession.Item.ClientConfig.ClientName;
+                }
+            }
+            trace.Exit("Return={0}", retval);
+            return retval;
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
+        public string GetConfigSchema()
+        {
+            return ConfigCall(() => Single<Configuration.ConfigurationManager>.instance.GetConfigSchema());
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
+        public string GetDefaultConfiguration()
+        {
+            return ConfigCall(() => Single<Configuration.ConfigurationManager>.instance.GetDefaultConfiguration());
+        }
+
+        [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
+        public string GetCurrentConfiguration()
+        {
+            return ConfigCall(() => Single<Configuration.ConfigurationManager>.instance.GetCurrentConfiguration());
+        }
+
+        /// <summary>
+        /// Runs a configuration read; a ConfigurationException reaches the client as a ConfigurationError fault.
+        /// </summary>
+        private static string ConfigCall(Func<string> read)
+        {
+            FunctionTrace trace = FunctionTrace.Enter(MethodInfo.GetCurrentMethod(), FunctionTraceLevel.Summary);
+            try
+            {
+                string retval = read();
+                trace.Exit("Return of length={0}", retval.Length);
+                return retval;
+            }
+            catch (Portica.Configuration.ConfigurationException ce)
+            {
+                trace.Exit("Expected config exception, reason: {0}, message: {1}", ce.Reason, ce.Message);
+                throw new FaultException<ConfigurationError>(ce.ConvertToConfigError());
             }
         }
 

@@ -108,7 +108,7 @@ namespace Obrotro.Portica.Sdk
         /// an error occurred during the call.</returns>
         public bool PresentPrelogonData(ClientData clientData, Ticket ticket, string launchRef, out PrelogonResult result)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Detection);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short);
 
             bool entitled = false;
             // The out value is set before any call so that every failure path returns a usable
@@ -125,7 +125,7 @@ namespace Obrotro.Portica.Sdk
                     {
                         // Only the presence of the ticket payload is logged, never its content.
                         // The launch reference is written out as given.
-                        trace.Log(FunctionTraceLevel.Production, "ICA: About to present prelogon info using SDK client={0}, ticket={1}, launchRef={2}", client.SessionId, string.IsNullOrEmpty(ticket.TicketPayload) ? "empty" : "present", string.IsNullOrEmpty(launchRef) ? "empty" : launchRef);
+                        trace.Log(FunctionTraceLevel.Summary, "ICA: About to present prelogon info using SDK client={0}, ticket={1}, launchRef={2}", client.SessionId, string.IsNullOrEmpty(ticket.TicketPayload) ? "empty" : "present", string.IsNullOrEmpty(launchRef) ? "empty" : launchRef);
                         result = client.Callback.PresentPrelogonData(clientData, ticket, launchRef);
                         // Here true means only that the client call completed. It does not
                         // describe what the client returned in the result.
@@ -133,32 +133,32 @@ namespace Obrotro.Portica.Sdk
                     }
                     else
                     {
-                        trace.Log(FunctionTraceLevel.Production, "ICA:Selected SDK client={0} is no longer running so the prelogon call cannot be performed.", client.SessionId);
+                        trace.Log(FunctionTraceLevel.Summary, "ICA:Selected SDK client={0} is no longer running so the prelogon call cannot be performed.", client.SessionId);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "ICA: ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "ICA: ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
                 }
 
                 catch(CommunicationException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "ICA: Comms error when calling client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "ICA: Comms error when calling client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "ICA: Timeout when calling client {0}.", client.SessionId);
+                    trace.Log(FunctionTraceLevel.Short, "ICA: Timeout when calling client {0}.", client.SessionId);
                 }
                 catch (Exception e)
                 {
                     // Unlike the license and policy calls, this method swallows every exception,
                     // so prelogon failures only ever come back as false.
-                    trace.Log(FunctionTraceLevel.Detection, "ICA: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "ICA: Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                 }
             }
             else
             {
-                trace.Log(FunctionTraceLevel.Production, "There were no connected clients that could satisfy the request.");
+                trace.Log(FunctionTraceLevel.Summary, "There were no connected clients that could satisfy the request.");
             }
 
             trace.Exit();
@@ -177,7 +177,7 @@ namespace Obrotro.Portica.Sdk
         /// an error occurred during the call.</returns>
         public bool GetLicense(string domain, string user, uint clientHardwareId, out bool isLicensed)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Detection);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short);
 
             bool entitled = false;
             isLicensed = false;
@@ -190,7 +190,7 @@ namespace Obrotro.Portica.Sdk
                 {
                     if (client.IsRunning)
                     {
-                        trace.Log(FunctionTraceLevel.Production, "About to check license using SDK client={0}", client.SessionId);
+                        trace.Log(FunctionTraceLevel.Summary, "About to check license using SDK client={0}", client.SessionId);
 
                         CDE.IcaStressEvent.GetLicense(uint.MaxValue);
                         LicensingResult clientResult = client.Callback.GetLicense(new User(domain, user), clientHardwareId);
@@ -209,29 +209,29 @@ namespace Obrotro.Portica.Sdk
                     }
                     else
                     {
-                        trace.Log(FunctionTraceLevel.Production, "Selected SDK client={0} is no longer running so the license check cannot be performed.", client.SessionId);
+                        trace.Log(FunctionTraceLevel.Summary, "Selected SDK client={0} is no longer running so the license check cannot be performed.", client.SessionId);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
                     // This keeps isLicensed false on every failure path, so a caller that ignores
                     // the return value never sees a grant.
                     isLicensed = false;
                 }
                 catch (CommunicationException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Comms error when calling client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Comms error when calling client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
                     isLicensed = false;
                 }
                 catch (TimeoutException)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Timeout when calling client {0}.", client.SessionId);
+                    trace.Log(FunctionTraceLevel.Short, "Timeout when calling client {0}.", client.SessionId);
                     isLicensed = false;
                 }
                 catch (Exception e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     isLicensed = false;
                     // Unexpected exceptions are logged and rethrown to the caller, with isLicensed
                     // already false.
@@ -240,7 +240,7 @@ namespace Obrotro.Portica.Sdk
             }
             else
             {
-                trace.Log(FunctionTraceLevel.Production, "There were no connected clients that could satisfy the request.");
+                trace.Log(FunctionTraceLevel.Summary, "There were no connected clients that could satisfy the request.");
             }
 
             trace.Exit();
@@ -257,7 +257,7 @@ namespace Obrotro.Portica.Sdk
         /// an error occurred during the call.</returns>
         public bool GetIcaPolicyConfig(PolicyArguments policyArgs, out bool configSetSuccessfully)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Detection);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short);
 
             bool entitled = false;
             configSetSuccessfully = false;
@@ -270,7 +270,7 @@ namespace Obrotro.Portica.Sdk
                 {
                     if (client.IsRunning)
                     {
-                        trace.Log(FunctionTraceLevel.Production, "About to get policy config from SDK client={0}", client.SessionId);
+                        trace.Log(FunctionTraceLevel.Summary, "About to get policy config from SDK client={0}", client.SessionId);
 
                         IcaConfig policyResult = client.Callback.GetIcaPolicyConfig(policyArgs);
                         // This is set before the configuration is applied. If the XML is rejected,
@@ -290,7 +290,7 @@ namespace Obrotro.Portica.Sdk
                     }
                     else
                     {
-                        trace.Log(FunctionTraceLevel.Production, "Selected SDK client={0} is no longer running so policy config cannot be retrieved.", client.SessionId);
+                        trace.Log(FunctionTraceLevel.Summary, "Selected SDK client={0} is no longer running so policy config cannot be retrieved.", client.SessionId);
                     }
                 }
                 catch (ConfigurationException e)
@@ -298,23 +298,23 @@ namespace Obrotro.Portica.Sdk
                     // An invalid policy is logged and not rethrown. The settings in force before
                     // this call remain mapped only if Update rejected the XML before changing
                     // anything.
-                    trace.Log(FunctionTraceLevel.Detection, "The supplied policy config was invalid, reason={0}, detail={1}", e.Reason, e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "The supplied policy config was invalid, reason={0}, detail={1}", e.Reason, e.Message);
                 }
                 catch (ObjectDisposedException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "ObjectDisposedException for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
                 }
                 catch (CommunicationException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Comms error when calling client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Comms error when calling client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Timeout when calling client {0}.", client.SessionId);
+                    trace.Log(FunctionTraceLevel.Short, "Timeout when calling client {0}.", client.SessionId);
                 }
                 catch (Exception e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     // Unexpected exceptions are rethrown after logging, leaving
                     // configSetSuccessfully false.
                     throw;
@@ -322,7 +322,7 @@ namespace Obrotro.Portica.Sdk
             }
             else
             {
-                trace.Log(FunctionTraceLevel.Production, "There were no connected clients that could satisfy the request.");
+                trace.Log(FunctionTraceLevel.Summary, "There were no connected clients that could satisfy the request.");
             }
 
             trace.Exit();
@@ -336,7 +336,7 @@ namespace Obrotro.Portica.Sdk
         /// <param name="state">The new state.</param>
         private void OnNotifyNewState(object state)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Detection, "Private state: {0}", state);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Private state: {0}", state);
 
             // This unboxing cast requires the queued state to be a boxed IcaStackStateEnum. Any
             // other type throws InvalidCastException on the pool thread.
@@ -353,25 +353,25 @@ namespace Obrotro.Portica.Sdk
                     // entry.
                     if (client.IsRunning)
                     {
-                        trace.Log(FunctionTraceLevel.Production, "About to issue state notification to client {0}, with state {1}", client.SessionId, stackState);
+                        trace.Log(FunctionTraceLevel.Summary, "About to issue state notification to client {0}, with state {1}", client.SessionId, stackState);
                         client.Callback.NotifyNewState(stackState);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
                 }
                 catch(CommunicationException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Timeout when issuing notification for client {0}.", client.SessionId);
+                    trace.Log(FunctionTraceLevel.Short, "Timeout when issuing notification for client {0}.", client.SessionId);
                 }
                 catch (Exception e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     // An unexpected exception stops the loop, so the remaining clients do not get
                     // this state, and the exception leaves the dispatch thread.
                     throw;
@@ -389,7 +389,7 @@ namespace Obrotro.Portica.Sdk
         {
             // The queued argument must be a User, as pushed by NotifyNewUser.
             User user = ((User)apcArgs);
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Detection, "User: {0}", user.UserName);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "User: {0}", user.UserName);
 
             ICollection<SdkImplementation> clients = m_server.GetClients();
             foreach (SdkImplementation client in clients)
@@ -400,25 +400,25 @@ namespace Obrotro.Portica.Sdk
                     {
                         // The domain and user name go through the private trace channel rather
                         // than the ordinary log, unlike the session id messages.
-                        trace.Private(FunctionTraceLevel.Production, "About to issue user changed notification to client {0}, with user {1}\\{2}", client.SessionId, user.Domain, user.UserName);
+                        trace.Private(FunctionTraceLevel.Summary, "About to issue user changed notification to client {0}, with user {1}\\{2}", client.SessionId, user.Domain, user.UserName);
                         client.Callback.NotifyUserChanged(user);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
                 }
                 catch(CommunicationException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Timeout when issuing notification for client {0}.", client.SessionId);
+                    trace.Log(FunctionTraceLevel.Short, "Timeout when issuing notification for client {0}.", client.SessionId);
                 }
                 catch (Exception e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     // Rethrowing here skips the clients after the failing one for this user
                     // change.
                     throw;
@@ -436,7 +436,7 @@ namespace Obrotro.Portica.Sdk
         {
             // The queued argument must be the StackControlError passed to NotifyError.
             StackControlError error = ((StackControlError)apcArgs);
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Detection, "Error: {0}", error.Error);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "Error: {0}", error.Error);
 
             ICollection<SdkImplementation> clients = m_server.GetClients();
             foreach (SdkImplementation client in clients)
@@ -445,25 +445,25 @@ namespace Obrotro.Portica.Sdk
                 {
                     if (client.IsRunning)
                     {
-                        trace.Log(FunctionTraceLevel.Production, "About to issue error notification to client {0}, with error {1}", client.SessionId, error.Error);
+                        trace.Log(FunctionTraceLevel.Summary, "About to issue error notification to client {0}, with error {1}", client.SessionId, error.Error);
                         client.Callback.NotifyError(error);
                     }
                 }
                 catch (ObjectDisposedException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "ObjectDisposedException when issuing notification for client {0}. The connection probably just dropped, detail: {1}", client.SessionId, e.Message);
                 }
                 catch(CommunicationException e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Comms error when issuing notification for client {0}. Error type {1}, detail: {2}", client.SessionId, e.GetType(), e.Message);
                 }
                 catch (TimeoutException)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Timeout when issuing notification for client {0}.", client.SessionId);
+                    trace.Log(FunctionTraceLevel.Short, "Timeout when issuing notification for client {0}.", client.SessionId);
                 }
                 catch (Exception e)
                 {
-                    trace.Log(FunctionTraceLevel.Detection, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
+                    trace.Log(FunctionTraceLevel.Short, "Unexpected exception, type: {0}, message: {1} ", e.GetType(), e.Message);
                     // Rethrowing here skips the clients after the failing one for this error
                     // notice.
                     throw;

@@ -46,7 +46,7 @@ namespace Obrotro.Portica.Sdk
 
         public SdkImplementation()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
 
             // Setup all the local variables
             m_sessionId = OperationContext.Current.SessionId;
@@ -63,10 +63,10 @@ namespace Obrotro.Portica.Sdk
             // that closes or faults right after registering is then still unregistered. If
             // RegisterConnection refuses, the channel is aborted inside the constructor and the
             // instance is never used for calls.
-            if (!SdkServer.instance.RegisterConnection(m_sessionId, this))
+            if (!Single<SdkServer>.instance.RegisterConnection(m_sessionId, this))
             {
                 // We are closing down; reject all new connections.
-                trace.Log(FunctionTraceLevel.Normal, "Server closing, so aborting the new client connection {0}", m_sessionId);
+                trace.Log(FunctionTraceLevel.Summary, "Server closing, so aborting the new client connection {0}", m_sessionId);
                 // Abort rather than Close, so a rejected client is dropped at once instead of
                 // waiting on a graceful close handshake while the server shuts down.
                 m_channel.Abort();
@@ -77,7 +77,7 @@ namespace Obrotro.Portica.Sdk
 
         void Channel_Closed(object sender, EventArgs e)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal, "Session ID: {0}", m_sessionId);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary, "Session ID: {0}", m_sessionId);
             trace.Exit();
         }
 
@@ -87,13 +87,13 @@ namespace Obrotro.Portica.Sdk
             // Unregistering on Closing as well as on Faulted covers both the orderly and the
             // failed path. Either event may arrive for the same session, so UnregisterConnection
             // is reached more than once for one session id.
-            SdkServer.instance.UnregisterConnection(m_sessionId);
+            Single<SdkServer>.instance.UnregisterConnection(m_sessionId);
         }
 
         void Channel_Faulted(object sender, EventArgs e)
         {
             Trace.WriteLine(string.Format("Channel to client session {0} faulted.", m_sessionId), "Trace1");
-            SdkServer.instance.UnregisterConnection(m_sessionId);
+            Single<SdkServer>.instance.UnregisterConnection(m_sessionId);
         }
 
         /// <summary>
@@ -104,7 +104,7 @@ namespace Obrotro.Portica.Sdk
         {
             get
             {
-                FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.VeryVerbose);
+                FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
                 bool retVal = false;
                 try
                 {
@@ -132,28 +132,28 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public void SetIcaConfig(IcaConfig icaConfig)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
-                ICA.PicaSessionParametersAccessors pspAccessors = new ICA.PicaSessionParametersAccessors(GroupPolicy.Accessors.LockSetting.DefaultOnly, GroupPolicy.Accessors.CacheSetting.RefreshFromRegistry);
+                Obrotro.ICA.PicaSessionParametersAccessors pspAccessors = new Obrotro.ICA.PicaSessionParametersAccessors(GroupPolicy.Accessors.LockSetting.Automatic, GroupPolicy.Accessors.CacheSetting.No);
 
                 // When FullArmorFarm is set, the supplied configuration XML is ignored completely.
                 // Only the local default for FramesPerSecond is written, as 24.
                 if (pspAccessors.FullArmorFarm == false) //Save the ICA config only if it is not a Full Armor farm.
                 {
-                    trace.Log(FunctionTraceLevel.Normal, "NOT in FullArmor farm; DO process Config XML.");
+                    trace.Log(FunctionTraceLevel.Summary, "NOT in FullArmor farm; DO process Config XML.");
                     // Update must run before MapConfiguration so the mapping works from the newly
                     // supplied XML.
-                    Configuration.ConfigurationManager.instance.Update(icaConfig.Xml);
-                    Configuration.ConfigurationManager.instance.MapConfiguration();
+                    Single<Configuration.ConfigurationManager>.instance.Update(icaConfig.Xml);
+                    Single<Configuration.ConfigurationManager>.instance.MapConfiguration();
                 }
                 else //Special handling for Full Armor farms, which push their own settings; only the frame rate default is fixed here.
                 {
-                    trace.Log(FunctionTraceLevel.Normal, "In FullArmor farm; do not process Config XML.");
+                    trace.Log(FunctionTraceLevel.Summary, "In FullArmor farm; do not process Config XML.");
 
-                    ICA.GraphicsPoliciesAccessors graphicsPoliciesAccessors = new ICA.GraphicsPoliciesAccessors(GroupPolicy.Accessors.LockSetting.DefaultOnly, GroupPolicy.Accessors.CacheSetting.RefreshFromRegistry);
+                    Obrotro.ICA.GraphicsPoliciesAccessors graphicsPoliciesAccessors = new Obrotro.ICA.GraphicsPoliciesAccessors(GroupPolicy.Accessors.LockSetting.Automatic, GroupPolicy.Accessors.CacheSetting.No);
                     GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(graphicsPoliciesAccessors, "FramesPerSecond", 24);
-                    trace.Log(FunctionTraceLevel.VeryVerbose, "graphicsPoliciesAccessors.FramesPerSecond {0} ", graphicsPoliciesAccessors.FramesPerSecond);
+                    trace.Log(FunctionTraceLevel.Full, "graphicsPoliciesAccessors.FramesPerSecond {0} ", graphicsPoliciesAccessors.FramesPerSecond);
                 }
             }
             catch (Portica.Configuration.ConfigurationException ce)
@@ -173,7 +173,7 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public bool SetListening(bool isListening)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal, "Enable listener={0}", isListening);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary, "Enable listener={0}", isListening);
             try
             {
                 // true maps to StartListener and false to StopListener. The boolean returned is
@@ -226,14 +226,14 @@ namespace Obrotro.Portica.Sdk
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
             bool retSuccess = true;
-            StackManager.StackState stackState = StackManager.instance.State;
+            StackManager.StackState stackState = Single<StackManager>.instance.State;
 
             if (stackState == StackManager.StackState.Idle)  //SDK manages startup in READY state
             {
                 //the stack manager always returns to the READY state after stopping or failure
-                StackManager.instance.Start();  
+                Single<StackManager>.instance.Start();  
                 
-                SdkStateManager stateManager = SdkServer.instance.StateManager;
+                SdkStateManager stateManager = Single<SdkServer>.instance.StateManager;
                 // WaitForStackState takes the expected state by reference, so expected can hold a
                 // different value once the call returns.
                 StackManager.StackState expected = StackManager.StackState.Listening;
@@ -251,7 +251,7 @@ namespace Obrotro.Portica.Sdk
                         // On timeout the half-started listener is aborted so the stack does not
                         // stay stuck between idle and listening. A failure that is not a timeout
                         // returns false without aborting.
-                        StackManager.instance.AbortListener();
+                        Single<StackManager>.instance.AbortListener();
                     }
                 }
             }
@@ -264,7 +264,7 @@ namespace Obrotro.Portica.Sdk
                 // starting anything, because retSuccess keeps its initial value.
                 if (stackState == StackManager.StackState.Shutdown)
                 {
-                    SdkStateManager stateManager = SdkServer.instance.StateManager;
+                    SdkStateManager stateManager = Single<SdkServer>.instance.StateManager;
 
                     //wait for stack to idle, since we're supposed to be READY when in SHUTDOWN stackState
                     StackManager.StackState expected = StackManager.StackState.Listening;
@@ -279,7 +279,7 @@ namespace Obrotro.Portica.Sdk
                         // Start is only reached after the idle wait succeeds. If the stack never
                         // idles within the timeout, the method returns false without calling
                         // Start.
-                        StackManager.instance.Start();
+                        Single<StackManager>.instance.Start();
                         bool timedOut;
                         retSuccess = stateManager.WaitForStackState((SdkStateManager.Substates.StackListening),
                                     ListenChangeResponseTimeout, ref expected, out timedOut);
@@ -291,7 +291,7 @@ namespace Obrotro.Portica.Sdk
                             if (timedOut)
                             {
                                 trace.Log(FunctionTraceLevel.Error, "SetListener failed due to timeout.");
-                                StackManager.instance.AbortListener();
+                                Single<StackManager>.instance.AbortListener();
                             }
                         }
                         
@@ -306,21 +306,21 @@ namespace Obrotro.Portica.Sdk
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
             bool retSuccess = true;
-            StackManager.StackState stackState = StackManager.instance.State;
+            StackManager.StackState stackState = Single<StackManager>.instance.State;
 
             if (stackState == StackManager.StackState.Listening)
             {
-                StackManager.instance.Stop();
+                Single<StackManager>.instance.Stop();
 
                 // The ACR cookie is cleared straight after Stop so no stale cookie remains once
                 // the stack closes.
-                StackManager.instance.Acr.ClearAcrCookie(); //clear out ACR since we're closing the stack
+                Single<StackManager>.instance.Acr.ClearAcrCookie(); //clear out ACR since we're closing the stack
                                     
                 // After a stop, the stack being idle, connected or shut down all count as success.
                 // A client that is connected at the moment listening stops therefore does not make
                 // the call fail.
                 SdkStateManager.Substates expected = (SdkStateManager.Substates.StackIdle | SdkStateManager.Substates.StackConnected | SdkStateManager.Substates.StackShutdown);
-                SdkStateManager stateManager = SdkServer.instance.StateManager;
+                SdkStateManager stateManager = Single<SdkServer>.instance.StateManager;
                 StackManager.StackState preState = StackManager.StackState.Listening;
                 retSuccess = stateManager.WaitForStackState(expected, ListenChangeResponseTimeout, ref preState);
                 
@@ -329,7 +329,7 @@ namespace Obrotro.Portica.Sdk
             {
                 // Stopping when not listening is a no-op that reports success, so repeated stop
                 // requests are harmless.
-                trace.Log(FunctionTraceLevel.Verbose, "Stack manager already not listening: {0}", stackState);
+                trace.Log(FunctionTraceLevel.Full, "Stack manager already not listening: {0}", stackState);
             }
 
             trace.Exit();
@@ -339,12 +339,12 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public void LogoffUser()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
                 // A false result from LogoffUser is reported to the client as a LogoffError fault,
                 // so a void return means the logoff succeeded.
-                if (SessionManager.instance.LogoffUser() == false)
+                if (Single<SessionManager>.instance.LogoffUser() == false)
                 {
                     LogoffError error = new LogoffError();
                     throw new FaultException<LogoffError>(error);
@@ -359,10 +359,10 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public void DisconnectIcaUser()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
-                SessionManager.instance.DisconnectIcaUser();
+                Single<SessionManager>.instance.DisconnectIcaUser();
 
                 // Portica should not start listening once
                 // the disconnect request is received.
@@ -378,10 +378,10 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public void SendMessage(MessageDetails message)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
-                if (HotCache.instance.GetIsIcaSessionRunning())
+                if (Single<HotCache>.instance.GetIsIcaSessionRunning())
                 {
                     // An Icon value outside the four handled cases leaves styleFlags at 0, so the
                     // message is shown without an icon.
@@ -389,16 +389,16 @@ namespace Obrotro.Portica.Sdk
                     switch (message.Icon)
                     {
                         case MessageDetails.IconType.Error:
-                            styleFlags = Constants.MB_ICONERROR;
+                            styleFlags = MessageBoxStyles.MB_ICONERROR;
                             break;
                         case MessageDetails.IconType.Information:
-                            styleFlags = Constants.MB_ICONINFORMATION;
+                            styleFlags = MessageBoxStyles.MB_ICONINFORMATION;
                             break;
                         case MessageDetails.IconType.Question:
-                            styleFlags = Constants.MB_ICONQUESTION;
+                            styleFlags = MessageBoxStyles.MB_ICONQUESTION;
                             break;
                         case MessageDetails.IconType.Warning:
-                            styleFlags = Constants.MB_ICONWARNING;
+                            styleFlags = MessageBoxStyles.MB_ICONWARNING;
                             break;
                     }
 
@@ -407,7 +407,7 @@ namespace Obrotro.Portica.Sdk
                     // The message goes to the session id held in HotCache. Any nonzero errorCode
                     // becomes a GenericFailure fault. The response value is not passed back to the
                     // client.
-                    uint errorCode = PicaWsAPI.PICASendMessage(IntPtr.Zero, (uint)HotCache.instance.GetIcaSessionId(),
+                    uint errorCode = PicaWsAPI.PICASendMessage(IntPtr.Zero, (uint)Single<HotCache>.instance.GetIcaSessionId(),
                         message.MessageTitle, 0, message.MessageText, 0, styleFlags, message.Timeout,
                         ref response, false);
 
@@ -436,10 +436,10 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public void ResetIcaStack()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
-                StackManager.instance.Reset();
+                Single<StackManager>.instance.Reset();
             }
             finally
             {
@@ -450,14 +450,14 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public void RestoreDefaultIcaConfig()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
                 try
                 {
                     // Only ConfigurationException is converted to a typed fault. Any other
                     // exception propagates as is, and the trace still exits through finally.
-                    Configuration.ConfigurationManager.instance.RestoreDefaultIcaConfig();
+                    Single<Configuration.ConfigurationManager>.instance.RestoreDefaultIcaConfig();
                 }
                 catch (Portica.Configuration.ConfigurationException ce)
                 {
@@ -474,12 +474,12 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public void SetPolicyConfigMode(PolicyConfigModeEnum mode)
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal, "Mode={0}", mode);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary, "Mode={0}", mode);
             try
             {
                 // The mode is stored on the shared SdkServer instance, so it applies to every
                 // client session and not only to the caller's.
-                SdkServer.instance.PolicyConfigMode = mode;
+                Single<SdkServer>.instance.PolicyConfigMode = mode;
             }
             finally
             {
@@ -490,12 +490,12 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public IcaStackStateEnum GetCurrentStackState()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
                 // The state is read from SdkStateManager, not from StackManager, so it is the
                 // state as tracked for SDK clients.
-                IcaStackStateEnum state = SdkServer.instance.StateManager.State;
+                IcaStackStateEnum state = Single<SdkServer>.instance.StateManager.State;
                 trace.Exit("Return={0}", state);
                 return state;
             }
@@ -511,11 +511,11 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public User GetCurrentUser()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
                 String domain, userName;
-                SessionManager.instance.GetUser(out domain, out userName);
+                Single<SessionManager>.instance.GetUser(out domain, out userName);
                 trace.Exit("Return={0}\\{1}", domain, userName);
                 return new User(domain, userName);
             }
@@ -529,7 +529,7 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public string GetIcaClientName()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
                 string retval = string.Empty;
@@ -537,7 +537,7 @@ namespace Obrotro.Portica.Sdk
                 // using block ends. With no active session the result is an empty string, not
                 // null.
                 using (LockedItem<IcaSession> activeSession
-                    = LockedContainer<IcaSession>.instance.GetLockedItem())
+                    = Single<LockedContainer<IcaSession>>.instance.GetLockedItem())
                 {
                     if (activeSession != null)
                     {
@@ -558,10 +558,10 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public string GetConfigSchema()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
-                string retval = Configuration.ConfigurationManager.instance.GetConfigSchema();
+                string retval = Single<Configuration.ConfigurationManager>.instance.GetConfigSchema();
                 // The length is logged instead of the content to keep large XML out of the trace.
                 trace.Exit("Return schema of length={0}", retval.Length);
                 return retval;
@@ -583,10 +583,10 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public string GetDefaultConfiguration()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
-                string retval = Configuration.ConfigurationManager.instance.GetDefaultConfiguration();
+                string retval = Single<Configuration.ConfigurationManager>.instance.GetDefaultConfiguration();
                 trace.Exit("Return config of length={0}", retval.Length);
                 return retval;
             }
@@ -605,10 +605,10 @@ namespace Obrotro.Portica.Sdk
         [PrincipalPermission(SecurityAction.Demand, Role = SdkRoleName)]
         public string GetCurrentConfiguration()
         {
-            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Normal);
+            FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Summary);
             try
             {
-                string retval = Configuration.ConfigurationManager.instance.GetCurrentConfiguration();
+                string retval = Single<Configuration.ConfigurationManager>.instance.GetCurrentConfiguration();
                 trace.Exit("Return config of length={0}", retval.Length);
                 return retval;
             }

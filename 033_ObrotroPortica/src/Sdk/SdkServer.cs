@@ -17,7 +17,7 @@ namespace Obrotro.Portica.Sdk
         public SdkServer()
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), 
-                                                   FunctionTraceLevel.Moderate);
+                                                   FunctionTraceLevel.Short);
 
             // Each protocol gets its own state manager, so logon and stack state are tracked
             // separately for the two endpoints.
@@ -88,7 +88,7 @@ namespace Obrotro.Portica.Sdk
         public void Start()
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(),
-                                                   FunctionTraceLevel.Minimal);
+                                                   FunctionTraceLevel.Summary);
             // A second call to Start leaves a host that is already open alone. Each host is
             // checked on its own, so a missing one can be opened without touching the other.
             if (m_host == null)
@@ -150,7 +150,7 @@ namespace Obrotro.Portica.Sdk
         public void Stop()
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(),
-                                                   FunctionTraceLevel.Minimal);
+                                                   FunctionTraceLevel.Summary);
             // Only the first host is checked here, but both are closed below. The RDP host is
             // assumed to have been started together with it.
             if (m_host != null)
@@ -201,13 +201,13 @@ namespace Obrotro.Portica.Sdk
                 // client is still registered.
                 if (nActiveConnections == 0)
                 {
-                    ft.Log(FunctionTraceLevel.Verbose, "No current client connections, so closing normally.");
+                    ft.Log(FunctionTraceLevel.Full, "No current client connections, so closing normally.");
                     m_host.Close();
                     m_rdpHost.Close();
                 }
                 else
                 {
-                    ft.Log(FunctionTraceLevel.Moderate, "There are still {0} client connections, so aborting the SDK server.", nActiveConnections);
+                    ft.Log(FunctionTraceLevel.Short, "There are still {0} client connections, so aborting the SDK server.", nActiveConnections);
                     m_host.Abort();
                     m_rdpHost.Abort();
                 }
@@ -225,7 +225,7 @@ namespace Obrotro.Portica.Sdk
         public void Abort()
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(),
-                                                   FunctionTraceLevel.Minimal);
+                                                   FunctionTraceLevel.Summary);
             if (m_host != null)
             {
                 // Only the first host is aborted here. The RDP host and both running flags are

@@ -8,7 +8,6 @@ using Obrotro.Utils.Diagnostics; // FunctionTrace, FunctionTraceLevel
 
 // It's difficult or impossible to add a reference to this assembly from within a WCF assembly,
 // so I'm having to put this one into the PicaSvc.exe-hosted server framework.
-using ICAPolicies;
 
 
 namespace Obrotro.Portica.Sdk
@@ -162,7 +161,7 @@ namespace Obrotro.Portica.Sdk
         public bool WaitOnLoggedInState(Substates subStates, int timeoutMs, ref bool newState)
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(),
-                                                   FunctionTraceLevel.Verbose);
+                                                   FunctionTraceLevel.Full);
 
             // An empty selection, or one with only stack bits set, returns false at once without
             // waiting.
@@ -202,7 +201,7 @@ namespace Obrotro.Portica.Sdk
                                       out bool bWaitTimedOut)
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(),
-                                                   FunctionTraceLevel.Verbose);
+                                                   FunctionTraceLevel.Full);
 
             bWaitTimedOut = false;
             List<StackManager.StackState> stackStates = new List<StackManager.StackState>();
@@ -244,7 +243,7 @@ namespace Obrotro.Portica.Sdk
             // The states are read for tracing before the lock is taken, so the logged values may
             // be stale.
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), 
-                                                   FunctionTraceLevel.Moderate,
+                                                   FunctionTraceLevel.Short,
                                                    "Current logon state={0}, stack state={1}",
                                                    m_bLoggedOn.State, m_stackState.State);
             lock (m_stateLock)
@@ -292,7 +291,7 @@ namespace Obrotro.Portica.Sdk
         public void NotifyLogoff()
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(),
-                                                   FunctionTraceLevel.Moderate,
+                                                   FunctionTraceLevel.Short,
                                                    "Current logon state={0}", m_bLoggedOn.State);
 
             // For RDP, a logoff puts the stack back into the Idle state before the logon state is cleared.
@@ -321,7 +320,7 @@ namespace Obrotro.Portica.Sdk
         public void NotifyUnlock()
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), 
-                                                   FunctionTraceLevel.Moderate,
+                                                   FunctionTraceLevel.Short,
                                                    "Current logon state={0}, session type={1}, stack state={2}",
                                                    m_bLoggedOn.State, m_sessionType.State, m_stackState.State);
             lock (m_stateLock)
@@ -344,7 +343,7 @@ namespace Obrotro.Portica.Sdk
         public void SetStackState(StackManager.StackState stackState, StackManager.ListenSubstate listenSubstate)
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(),
-                                                   FunctionTraceLevel.Moderate,
+                                                   FunctionTraceLevel.Short,
                                                    "New stack state={0}, curr state={1}, curr logon state={2}",
                                                    stackState, m_stackState.State, m_bLoggedOn.State);
             lock (m_stateLock)
@@ -375,7 +374,7 @@ namespace Obrotro.Portica.Sdk
         private void RecalculateResultantState()
         {
             FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(),
-                                                   FunctionTraceLevel.Moderate,
+                                                   FunctionTraceLevel.Short,
                                                    "Current state={0}", m_resultant);
             
             IcaStackStateEnum oldState = m_resultant;
@@ -461,7 +460,7 @@ namespace Obrotro.Portica.Sdk
         /// </summary>
         private void NotifyNewState()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Verbose);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             lock (m_stateQueueLock)
             {
                 while (m_stateChanges.Count > 0)

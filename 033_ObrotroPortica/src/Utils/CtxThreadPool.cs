@@ -30,7 +30,7 @@ namespace Obrotro.Portica.Utils
 
             public CtxThread()
             {
-                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
                 m_workItemEvent = new AutoResetEvent(false);
 
@@ -58,7 +58,7 @@ namespace Obrotro.Portica.Utils
             /// <param name="callbackContext">Callback parameter.</param>
             public void RegisterWorkItemCompletedCallback(WorkItemCompletedCallback callback, object callbackContext)
             {
-                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
                 m_workItemCompleteCallback = callback;
                 m_workItemCompleteContext = callbackContext;
@@ -87,7 +87,7 @@ namespace Obrotro.Portica.Utils
             /// </summary>
             public void Shutdown()
             {
-                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
                 
                 m_shutdownEvent.Set();
 
@@ -100,7 +100,7 @@ namespace Obrotro.Portica.Utils
             /// <param name="eventArg">Generic argument for thread start.</param>
             private void ThreadMain(Object eventArg)
             {
-                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
                 //Thread has started and is now idle.  Wait for any event.
                 WaitHandle[] events = new WaitHandle[2];
@@ -121,7 +121,7 @@ namespace Obrotro.Portica.Utils
                             // Idle again.
                             if (m_execute == null)
                             {
-                                ft.Log(FunctionTraceLevel.Fatal, "WorkItem not set");
+                                ft.Log(FunctionTraceLevel.Error, "WorkItem not set");
 
                                 //Thread is currently idle.  Signaling complete workitem callback to set state to idle.
                                 if (m_workItemCompleteCallback != null)
@@ -148,7 +148,7 @@ namespace Obrotro.Portica.Utils
                             break;
 
                         default:
-                            ft.Log(FunctionTraceLevel.Fatal, "Unknown wait event triggered. WaitIndex = {0}", eventIndex);
+                            ft.Log(FunctionTraceLevel.Error, "Unknown wait event triggered. WaitIndex = {0}", eventIndex);
                             break;
                     }
                 }
@@ -167,7 +167,7 @@ namespace Obrotro.Portica.Utils
             /// <param name="parameter">Workitem parameter.</param>
             public void ExecuteWorkItem(WaitCallback execute, Object parameter)
             {
-                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+                FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
                 
                 // The delegate and parameter are plain fields written before the event is set. A
                 // second call before the worker reads them overwrites the first item, because the
@@ -263,7 +263,7 @@ namespace Obrotro.Portica.Utils
 
         public CtxThreadPool()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             
             //Initialize members.
             m_maxThreads = c_defaultMaxThreads;
@@ -333,7 +333,7 @@ namespace Obrotro.Portica.Utils
         /// <returns>true: max thread set successful.  false:  operation fail.</returns>
         public bool SetMaxThreads(int maxWorkerThread)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             
             // Compared against the current minimum only. The value takes effect when the manager
             // runs AdjustMinMaxThreadCount, which removes threads from the end of the list whether
@@ -360,7 +360,7 @@ namespace Obrotro.Portica.Utils
         /// <returns>true: min thread set successful.  false:  operation fail.</returns>
         public bool SetMinThreads(int minWorkerThread)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
             
             // A lower minimum does not remove threads here; surplus idle threads are retired later
             // by the moving-average timer.
@@ -386,7 +386,7 @@ namespace Obrotro.Portica.Utils
         /// <returns>true: Queue successful.  false:  Queue fail.</returns>
         public bool QueueUserWorkItem(WaitCallback workItem)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             CtxWorkItem item = new CtxWorkItem();
             item.ExecuteMethod = workItem;
@@ -413,7 +413,7 @@ namespace Obrotro.Portica.Utils
         /// <returns>true: Queue successful.  false:  Queue fail.</returns>
         public bool QueueUserWorkItem(WaitCallback workItem, Object state)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             CtxWorkItem item = new CtxWorkItem();
             item.ExecuteMethod = workItem;
@@ -437,7 +437,7 @@ namespace Obrotro.Portica.Utils
         /// </summary>
         public void Shutdown()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             //Signal managment thread to shutdown and wait for thread completion.
             m_shutdownEvent.Set();
@@ -455,7 +455,7 @@ namespace Obrotro.Portica.Utils
         /// <param name="context"></param>
         private void WorkItemComplete(object context)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             CtxPoolThread thread = (CtxPoolThread)context;
             CtxWorkItem workItem = null;
@@ -498,7 +498,7 @@ namespace Obrotro.Portica.Utils
         /// <returns>CtxPoolThread instance.  Contains the new CtxThread instance and ThreadState marker.</returns>
         private CtxPoolThread CreatePoolThread()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             CtxPoolThread poolThread = new CtxPoolThread();
             poolThread.CtxThread = new CtxThread();
@@ -519,7 +519,7 @@ namespace Obrotro.Portica.Utils
         /// <param name="parameter">Signaling event. Simple signalling due to thread start is required.</param>
         private void ThreadMain(Object parameter)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             AutoResetEvent threadStartEvent = (AutoResetEvent)parameter;
 
@@ -604,7 +604,7 @@ namespace Obrotro.Portica.Utils
         /// <param name="parameter">Timer callback parameter.  Not used.</param>
         private void CalculateMovingAverage(Object parameter)
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             //Get the thread count and busy thread count.
             int threadCount = 0;
@@ -693,7 +693,7 @@ namespace Obrotro.Portica.Utils
         /// </summary>
         private void DispatchWorkitem()
         {
-            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Trace9);
+            FunctionTrace ft = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full);
 
             //We need to dequeue workitem prior to taking the lock.  Otherwise interlock counter will deadlock.
             CtxWorkItem workItem = null;
