@@ -295,11 +295,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                                 {
                                     if (row.dwLocalPort == port)
                                     {
-                                        // Add throws when a second established client appears on
-                                        // the same port, and the exception leaves the handler.
-                                        // Example: two clients both on port 3389 cause a throw
-                                        // instead of a match.
-                                        portConnectionMap.Add(port, remote);
+                                        // A second established client on the same port replaces the first.
+                                        portConnectionMap[port] = remote;
                                     }
                                 }
                             }
@@ -369,7 +366,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                                 {
                                     if (row.dwLocalPort == port)
                                     {
-                                        portConnectionMap.Add(port, remote);
+                                        portConnectionMap[port] = remote;
                                     }
                                 }
                             }

@@ -220,8 +220,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     // setting the period has no effect, so need to destroy and create the timer
                     StopHeartbeat();
                     // StartHeartbeat throws while a timer exists, so StopHeartbeat must run first.
-                    // From now on each ping carries the connection ID as its argument.
-                    StartHeartbeat( newPeriod, m_connectionId );
+                    // The pings keep the id the heartbeat was started with.
+                    StartHeartbeat( newPeriod, (string)state );
                     Log.TraceMsg( "SendHeartbeat: Heartbeat interval changed to {0}", newPeriod );
                 }
             }

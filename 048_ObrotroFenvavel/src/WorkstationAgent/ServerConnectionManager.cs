@@ -197,6 +197,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     m_connection = connection;
                 }
                 m_cache.ServerConnectionWorkerId = workerId;
+                // The desktop is known to the controller by its worker id (Launcher.Validate sends it).
+                m_cache.SetData(KeyName.DesktopId, workerId);
                 m_cache.RegisteredDdcFqdn = controller.ControllerDns;
                 Log.TraceMsg("ServerConnectionManager: registered with {0}, heartbeat every {1} ms", registrar.Address, reply.HeartbeatPeriod / 2);
                 return true;

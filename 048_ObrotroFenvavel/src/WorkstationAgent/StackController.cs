@@ -1498,13 +1498,13 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                         try
                         {
                             Log.TraceMsg("Invoking Third Party Protocol ProtocolStart method");
-                            // net.tcp on localhost in place of named pipes, which Mono cannot host.
-                            bool isStarted = (bool)method.Invoke(null, new object[] { "net.tcp://localhost:8085/ObrotroIStackManagerEndPoint",
-                                                                                  "net.tcp://localhost:8086/ObrotroProtocolEndPoint" + protocolName });
+                            // net.tcp on localhost in place of named pipes, which Mono cannot host; a port of its own for RDP.
+                            string protocolAddress = "net.tcp://localhost:" + (protocolName == "RDP" ? 8086 : 8087) + "/ObrotroProtocolEndPoint" + protocolName;
+                            bool isStarted = (bool)method.Invoke(null, new object[] { "net.tcp://localhost:8085/ObrotroIStackManagerEndPoint", protocolAddress });
 
                             if (isStarted)
                             {
-                                stack = new ProtocolStackClient(new NetTcpBinding(SecurityMode.None), new EndpointAddress("net.tcp://localhost:8086/ObrotroProtocolEndPoint" + protocolName));
+                                stack = new ProtocolStackClient(new NetTcpBinding(SecurityMode.None), new EndpointAddress(protocolAddress));
                                 Log.TraceMsg("Third Party Protocol {0} loaded and started", protocolName);
                                 break; //finish
                             }

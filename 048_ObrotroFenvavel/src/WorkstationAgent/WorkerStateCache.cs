@@ -247,13 +247,12 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             get { return ReadInt(RegistryNames.DesktopOuTimerInterval, DefaultDesktopOuTimerIntervalMs); }
         }
 
+        /// <summary>
+        /// Null when the value is absent: the stack controller then loads RDP and ICA as active.
+        /// </summary>
         public ReadOnlyCollection<string> GetInstalledProtocols
         {
-            get
-            {
-                return ReadList(RegistryNames.ProtocolsKey + "\\" + RegistryNames.ProtocolsInUse)
-                    ?? new ReadOnlyCollection<string>(new string[0]);
-            }
+            get { return ReadList(RegistryNames.ProtocolsKey + "\\" + RegistryNames.ProtocolsInUse); }
         }
 
         public string GetProtocolAssemblyFile(string protocolName)
