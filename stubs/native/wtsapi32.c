@@ -3,6 +3,10 @@
  * session: the console session 1 ("Console", active), whose client is this machine itself
  * (client name = host name, address 127.0.0.1, user = $USER). Strings are UTF-16 (the W calls).
  * Callers: 007 (Session), 033, 036/042 (session lists and client data).
+ * WTS_WINSTATION (environment) renames the console session's window station, e.g. "RDP-Tcp#0" when this
+ * machine's session is to count as a remote desktop session (the RDP plug-in looks for "RDP-Tcp").
+ * WTS_CONSOLE_SESSION (environment) gives the console session another id, e.g. 0 as on a machine before
+ * session 0 isolation (PicaSvc builds the XP state machines on Mono, which look for the console as session 0).
  */
 #include <errno.h>
 #include <stdio.h>
@@ -11,7 +15,7 @@
 #include <string.h>
 #include <unistd.h>
 
-#define CONSOLE_SESSION 1
+#define CONSOLE_SESSION console_session()
 #define WTSActive 0
 #define WTSConnected 1
 #define WTSDisconnected 4
@@ -24,6 +28,13 @@ enum { WTSInitialProgram, WTSApplicationName, WTSWorkingDirectory, WTSOEMId, WTS
 
 /* The console session's connect state, changed by WTSDisconnectSession and WTSLogoffSession. */
 static int32_t console_state = WTSActive;
+
+/* The console session's id: 1, or the number in WTS_CONSOLE_SESSION. */
+static int32_t console_session(void)
+{
+    const char *id = getenv("WTS_CONSOLE_SESSION");
+    return id && *id ? atoi(id) : 1;
+}
 
 typedef struct { uint32_t SessionId; uint16_t *pWinStationName; int32_t State; } WTS_SESSION_INFOW;
 
@@ -53,6 +64,13 @@ static const char *host_name(void)
     return name;
 }
 
+/* The console session's window station: "Console", or the name in WTS_WINSTATION. */
+static const char *station_name(void)
+{
+    const char *station = getenv("WTS_WINSTATION");
+    return station && *station ? station : "Console";
+}
+
 static const char *user_name(void)
 {
     const char *user = getenv("USER");
@@ -63,7 +81,7 @@ static const char *user_name(void)
    PWTS_SESSION_INFOW *ppSessionInfo, DWORD *pCount): one block, freed with WTSFreeMemory. */
 int WTSEnumerateSessionsW(void *server, uint32_t reserved, uint32_t version, WTS_SESSION_INFOW **sessions, uint32_t *count)
 {
-    const char *station = "Console";
+    const char *station = station_name();
     WTS_SESSION_INFOW *info;
     if (!sessions || !count) {
         errno = ERROR_INVALID_PARAMETER_;
@@ -112,7 +130,7 @@ int WTSQuerySessionInformationW(void *server, uint32_t sessionId, int infoClass,
     case WTSWinStationName:
     case WTSDomainName:
     case WTSClientName: {
-        const char *s = infoClass == WTSUserName ? user_name() : infoClass == WTSWinStationName ? "Console"
+        const char *s = infoClass == WTSUserName ? user_name() : infoClass == WTSWinStationName ? station_name()
                       : infoClass == WTSDomainName ? "" : host_name();
         out = wide_string(s);
         size = (uint32_t)((strlen(s) + 1) * sizeof(uint16_t));

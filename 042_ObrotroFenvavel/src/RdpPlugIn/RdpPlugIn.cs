@@ -1069,14 +1069,14 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                                 // Get underlying WCF channel to add event handlers
                                 _wcfChannel = _rdpProxy as IClientChannel;
 
-                                // The handlers are attached before Open so that Opened is raised
-                                // into WcfChannelOpened during this Open call. WcfChannelOpened
-                                // reads _rdpProxy, which was assigned just above.
-                                _wcfChannel.Opened += WcfChannelOpened;
+                                // WcfChannelOpened reads _rdpProxy, which was assigned just above.
+                                // It runs once Open has returned: Mono raises Opened before the
+                                // duplex channel reads replies, so its call would time out there.
                                 _wcfChannel.Faulted += WcfChannelFaulted;
                                 _wcfChannel.Closed += WcfChannelClosed;
 
                                 _wcfChannel.Open();
+                                WcfChannelOpened(_wcfChannel, EventArgs.Empty);
 
                                 // The flag is set only after Open returns without an exception. A
                                 // failed Open leaves it false, and the next pass closes the

@@ -180,9 +180,8 @@ namespace Obrotro.Fenvavel.RdpPlugIn
 
             if (retval)
             {
-                // The buffer holds a null-terminated string; PtrToStringAuto reads it as Unicode
-                // on Windows to match the W entry point.
-                Name = Marshal.PtrToStringAuto(buf);
+                // The buffer holds a null-terminated Unicode string, from the W entry point.
+                Name = Marshal.PtrToStringUni(buf);
                 lastError = 0;
                 if (buf != IntPtr.Zero)
                 {

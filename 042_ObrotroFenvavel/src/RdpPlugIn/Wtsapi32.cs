@@ -111,7 +111,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
             /// Marshalled as a copied Unicode string, which means the native buffer can be freed
             /// after every element has been read.
             /// </summary>
-            [MarshalAs(UnmanagedType.LPTStr)]
+            [MarshalAs(UnmanagedType.LPWStr)]
             public String pWinStationName;
 
             public WTS_CONNECTSTATE_CLASS State;
