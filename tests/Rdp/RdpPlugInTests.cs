@@ -15,10 +15,11 @@ using Obrotro.Fenvavel.Protocol.Worker;
 using Obrotro.Fenvavel.WorkstationAgent;
 using Obrotro.Portica.Sdk;
 using Xunit;
-using Controller = Obrotro.Fenvavel.Protocol.Controller;
 
 namespace Tests.Rdp
 {
+    using Controller = Obrotro.Fenvavel.Protocol.Controller;
+
     /// <summary>
     /// The RDP plug-in (042) as the agent loads it: the agent runs in its own application domain with its
     /// configuration file plus the plug-in's "NetPipeRDPPicaSvc" client endpoint, which points at a stand-in of
