@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -19,8 +21,6 @@ namespace Obrotro.Utils.Kernel32
 
         internal const uint GENERIC_READ = 0x80000000;
         internal const uint GENERIC_WRITE = 0x40000000;
-        internal const int ERROR_PIPE_CONNECTED = 535;
-        internal const string PipePrefix = @"\\.\pipe\";
         internal static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
         [DllImport("kernel32", SetLastError = true)]
@@ -30,16 +30,23 @@ namespace Obrotro.Utils.Kernel32
         [DllImport("kernel32", EntryPoint = "RtlMoveMemory")]
         public static extern void CopyMemory(IntPtr destination, IntPtr source, uint length);
 
-        /// <summary>
-        /// ReadFile into unmanaged memory, optionally overlapped (see SafeOverlapped.Native).
-        /// </summary>
         [DllImport("kernel32", EntryPoint = "ReadFile", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool ReadPtr(IntPtr hFile, IntPtr buffer, uint numberOfBytesToRead, ref uint numberOfBytesRead, IntPtr overlapped);
+        internal static extern bool ReadFile(IntPtr hFile, IntPtr buffer, uint numberOfBytesToRead, ref uint numberOfBytesRead, IntPtr overlapped);
 
-        [DllImport("kernel32", EntryPoint = "WriteFile", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        internal static extern bool WritePtr(IntPtr hFile, IntPtr buffer, uint numberOfBytesToWrite, ref uint numberOfBytesWritten, IntPtr overlapped);
+        /// <summary>
+        /// ReadFile into unmanaged memory, optionally overlapped (see SafeOverlapped.Native). Off
+        /// Windows the kernel32 stand-in reads only synchronously: an overlapped read then runs on
+        /// a thread of its SafeOverlapped and is pending (false) until its event is signalled.
+        /// </summary>
+        public static bool ReadPtr(IntPtr hFile, IntPtr buffer, uint numberOfBytesToRead, ref uint numberOfBytesRead, IntPtr overlapped)
+        {
+            if (overlapped != IntPtr.Zero && !NamedPipeServer.OnWindows && SafeOverlapped.ReadOnThread(hFile, buffer, numberOfBytesToRead, overlapped))
+            {
+                return false;
+            }
+            return ReadFile(hFile, buffer, numberOfBytesToRead, ref numberOfBytesRead, overlapped);
+        }
 
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)]
         public static extern IntPtr OpenFileMapping(uint desiredAccess, [MarshalAs(UnmanagedType.Bool)] bool inheritHandle, string name);
@@ -60,101 +67,102 @@ namespace Obrotro.Utils.Kernel32
         internal static extern IntPtr CreateFile(string fileName, uint desiredAccess, uint shareMode, IntPtr securityAttributes,
             CREATE_MODE creationDisposition, uint flagsAndAttributes, IntPtr templateFile);
 
-        [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)]
-        internal static extern IntPtr CreateNamedPipe(string name, OPEN_MODE openMode, PIPE_MODE pipeMode, uint maxInstances,
-            uint outBufferSize, uint inBufferSize, uint defaultTimeOut, ref SECURITY_ATTRIBUTES securityAttributes);
-
-        [DllImport("kernel32", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        internal static extern bool ConnectNamedPipe(IntPtr namedPipe, IntPtr overlapped);
-
-        [DllImport("kernel32", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        internal static extern bool DisconnectNamedPipe(IntPtr namedPipe);
-
-        [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        internal static extern bool WaitNamedPipe(string name, uint timeOut);
-
-        [DllImport("kernel32", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        internal static extern bool SetNamedPipeHandleState(IntPtr namedPipe, ref PIPE_MODE mode, IntPtr maxCollectionCount, IntPtr collectDataTimeout);
-
         [DllImport("kernel32", SetLastError = true)]
         [return: MarshalAs(UnmanagedType.Bool)]
         internal static extern bool GetOverlappedResult(IntPtr file, IntPtr overlapped, ref uint numberOfBytesTransferred, [MarshalAs(UnmanagedType.Bool)] bool wait);
 
-        [DllImport("kernel32", SetLastError = true)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        internal static extern bool CancelIo(IntPtr file);
-
-        [StructLayout(LayoutKind.Sequential)]
-        internal struct SECURITY_ATTRIBUTES
-        {
-            public uint Length;
-            public IntPtr SecurityDescriptor;
-            [MarshalAs(UnmanagedType.Bool)]
-            public bool InheritHandle;
-        }
-
         /// <summary>
-        /// Waits for an overlapped operation that ReadFile/WriteFile/ConnectNamedPipe started on
-        /// handle: true once it completed within timeout (ms) and before cancel was signalled;
-        /// otherwise the I/O is cancelled and false returned.
+        /// Waits for an I/O that was started on pipe: true once it completed within timeout (ms)
+        /// and before cancel was signalled; otherwise the I/O is abandoned (a server drops its
+        /// client, a client closes) and false returned.
         /// </summary>
-        internal static bool Complete(IntPtr handle, bool started, SafeOverlapped overlapped, ref uint actual, int timeout, WaitHandle cancel)
+        internal static bool Complete(PipeStream pipe, IAsyncResult pending, int timeout, WaitHandle cancel)
         {
-            if (started)
-            {
-                return overlapped.GetResult(handle, true, ref actual);
-            }
-            if (Marshal.GetLastWin32Error() != Error.ERROR_IO_PENDING)
-            {
-                return false;
-            }
             WaitHandle[] handles = cancel == null
-                ? new WaitHandle[] { overlapped.Event }
-                : new WaitHandle[] { overlapped.Event, cancel };
+                ? new WaitHandle[] { pending.AsyncWaitHandle }
+                : new WaitHandle[] { pending.AsyncWaitHandle, cancel };
             if (WaitHandle.WaitAny(handles, timeout) == 0)
             {
-                return overlapped.GetResult(handle, false, ref actual);
+                return true;
             }
-            CancelIo(handle);
-            overlapped.GetResult(handle, true, ref actual);
+            if (pipe is NamedPipeServerStream server && server.IsConnected)
+            {
+                server.Disconnect();
+            }
+            else if (!(pipe is NamedPipeServerStream))
+            {
+                pipe.Dispose();
+            }
             return false;
         }
 
         /// <summary>
         /// Writes the whole buffer (Length bytes, or Size when Length was never set) as one message.
         /// </summary>
-        internal static bool Write(IntPtr handle, UnmanagedBuffer data, int timeout)
+        internal static bool Write(PipeStream pipe, UnmanagedBuffer data, int timeout)
         {
-            uint length = data.Length > 0 ? data.Length : data.Size;
-            uint actual = 0;
-            using (SafeOverlapped overlapped = new SafeOverlapped())
+            byte[] bytes = new byte[data.Length > 0 ? data.Length : data.Size];
+            Marshal.Copy(data.Address, bytes, 0, bytes.Length);
+            try
             {
-                bool started = WritePtr(handle, data.Address, length, ref actual, overlapped.Native);
-                return Complete(handle, started, overlapped, ref actual, timeout, null) && actual == length;
+                IAsyncResult writing = pipe.BeginWrite(bytes, 0, bytes.Length, null, null);
+                if (!Complete(pipe, writing, timeout, null))
+                {
+                    return false;
+                }
+                pipe.EndWrite(writing);
+                return true;
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+            {
+                return false;
+            }
+            finally
+            {
+                Array.Clear(bytes, 0, bytes.Length);
             }
         }
 
         /// <summary>
-        /// Reads one structure of type T.
+        /// Reads one structure of type T: one message of a message-mode pipe, or as many bytes as
+        /// T has from a byte-mode pipe (Mono has no message mode).
         /// </summary>
-        internal static bool Read<T>(IntPtr handle, ref T msg, int timeout, WaitHandle cancel)
+        internal static bool Read<T>(PipeStream pipe, ref T msg, int timeout, WaitHandle cancel)
             where T : struct
         {
-            uint actual = 0;
-            using (SafeOverlapped overlapped = new SafeOverlapped())
-            using (UnmanagedBuffer buffer = new UnmanagedBuffer((uint)Marshal.SizeOf(typeof(T)), System.Reflection.MethodBase.GetCurrentMethod()))
+            byte[] bytes = new byte[Marshal.SizeOf(typeof(T))];
+            int actual = 0;
+            try
             {
-                bool started = ReadPtr(handle, buffer.Address, buffer.Size, ref actual, overlapped.Native);
-                if (!Complete(handle, started, overlapped, ref actual, timeout, cancel))
+                while (actual < bytes.Length)
                 {
-                    return false;
+                    IAsyncResult reading = pipe.BeginRead(bytes, actual, bytes.Length - actual, null, null);
+                    if (!Complete(pipe, reading, timeout, cancel))
+                    {
+                        return false;
+                    }
+                    int got = pipe.EndRead(reading);
+                    if (got == 0)
+                    {
+                        break;
+                    }
+                    actual += got;
+                    if (pipe.ReadMode == PipeTransmissionMode.Message && pipe.IsMessageComplete)
+                    {
+                        break;
+                    }
                 }
-                buffer.Length = actual;
-                return buffer.ToStructure<T>(0, ref msg);
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+            {
+                return false;
+            }
+            using (UnmanagedBuffer buffer = new UnmanagedBuffer((uint)bytes.Length, System.Reflection.MethodBase.GetCurrentMethod()))
+            {
+                Marshal.Copy(bytes, 0, buffer.Address, actual);
+                Array.Clear(bytes, 0, bytes.Length);
+                buffer.Length = (uint)actual;
+                return actual > 0 && buffer.ToStructure<T>(0, ref msg);
             }
         }
     }

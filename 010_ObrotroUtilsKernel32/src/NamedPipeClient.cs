@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.IO.Pipes;
 using System.Reflection;
 using System.Threading;
 using Obrotro.Utils.Diagnostics;
@@ -6,15 +8,15 @@ using Obrotro.Utils.Diagnostics;
 namespace Obrotro.Utils.Kernel32
 {
     /// <summary>
-    /// Client end of a local named pipe (\\.\pipe\name).
+    /// Client end of a local named pipe (\\.\pipe\name); see NamedPipeServer for its modes.
     /// </summary>
     public class NamedPipeClient : SafeDispose
     {
-        private IntPtr m_handle;
+        private readonly NamedPipeClientStream m_pipe;
 
-        private NamedPipeClient(IntPtr handle)
+        private NamedPipeClient(NamedPipeClientStream pipe)
         {
-            m_handle = handle;
+            m_pipe = pipe;
         }
 
         /// <summary>
@@ -25,27 +27,21 @@ namespace Obrotro.Utils.Kernel32
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
             NamedPipeClient client = null;
-            string path = Kernel32.PipePrefix + name;
-            if (Kernel32.WaitNamedPipe(path, unchecked((uint)timeout)))
+            NamedPipeClientStream pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+            try
             {
-                IntPtr handle = Kernel32.CreateFile(path, Kernel32.GENERIC_READ | Kernel32.GENERIC_WRITE, 0, IntPtr.Zero,
-                    CREATE_MODE.OPEN_EXISTING, (uint)flags, IntPtr.Zero);
-                if (handle != Kernel32.INVALID_HANDLE_VALUE && handle != IntPtr.Zero)
+                pipe.Connect(timeout);
+                // A client sets only the read mode; the pipe type belongs to the server.
+                if (NamedPipeServer.OnWindows && (mode & PIPE_MODE.PIPE_READMODE_MESSAGE) != 0)
                 {
-                    client = new NamedPipeClient(handle);
-                    // A client sets only the read mode; the pipe type belongs to the server.
-                    PIPE_MODE readMode = mode & PIPE_MODE.PIPE_READMODE_MESSAGE;
-                    if (!Kernel32.SetNamedPipeHandleState(handle, ref readMode, IntPtr.Zero, IntPtr.Zero))
-                    {
-                        client.Dispose();
-                        client = null;
-                    }
+                    pipe.ReadMode = PipeTransmissionMode.Message;
                 }
+                client = new NamedPipeClient(pipe);
             }
-            if (client == null)
+            catch (Exception e) when (e is IOException || e is TimeoutException || e is UnauthorizedAccessException)
             {
-                Error error = Error.Last;
-                trace.Log(FunctionTraceLevel.Error, "Open pipe {0} failed: {1} {2}", name, error.Code, error.Text);
+                trace.Log(FunctionTraceLevel.Error, "Open pipe {0} failed: {1}", name, e.Message);
+                pipe.Dispose();
             }
             trace.Exit();
             return client;
@@ -54,7 +50,7 @@ namespace Obrotro.Utils.Kernel32
         public bool Read<T>(ref T msg, int timeout)
             where T : struct
         {
-            return Kernel32.Read<T>(m_handle, ref msg, timeout, null);
+            return Kernel32.Read<T>(m_pipe, ref msg, timeout, null);
         }
 
         public bool Write<T>(T msg, int timeout)
@@ -62,19 +58,18 @@ namespace Obrotro.Utils.Kernel32
         {
             using (UnmanagedBuffer data = UnmanagedBuffer.AllocCopy(msg, MethodBase.GetCurrentMethod()))
             {
-                return Kernel32.Write(m_handle, data, timeout);
+                return Kernel32.Write(m_pipe, data, timeout);
             }
         }
 
         public bool Write(UnmanagedBuffer data, int timeout)
         {
-            return Kernel32.Write(m_handle, data, timeout);
+            return Kernel32.Write(m_pipe, data, timeout);
         }
 
         protected override void SafeDisposeObj(bool disposing)
         {
-            Kernel32.CloseHandle(m_handle);
-            m_handle = IntPtr.Zero;
+            m_pipe.Dispose();
         }
     }
 }

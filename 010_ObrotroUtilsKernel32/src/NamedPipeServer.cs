@@ -1,6 +1,7 @@
 using System;
+using System.IO;
+using System.IO.Pipes;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Threading;
 using Obrotro.Utils.Diagnostics;
@@ -8,81 +9,93 @@ using Obrotro.Utils.Diagnostics;
 namespace Obrotro.Utils.Kernel32
 {
     /// <summary>
-    /// Server end of a local named pipe (\\.\pipe\name), one instance, used with overlapped I/O.
+    /// Server end of a local named pipe (\\.\pipe\name), one instance, used with asynchronous I/O.
+    /// Message mode and pipe ACLs exist only on Windows: elsewhere (Mono) the pipe is byte mode
+    /// and each message is one fixed-size structure.
     /// </summary>
     public class NamedPipeServer : SafeDispose
     {
-        private IntPtr m_handle;
+        private readonly NamedPipeServerStream m_pipe;
+        private IAsyncResult m_connecting;
 
-        private NamedPipeServer(IntPtr handle)
+        private NamedPipeServer(NamedPipeServerStream pipe)
         {
-            m_handle = handle;
+            m_pipe = pipe;
         }
+
+        internal static bool OnWindows => Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         /// <summary>
         /// Creates the pipe with the given modes, in/out buffers of size bytes and the security of
-        /// security; null when the pipe cannot be created.
+        /// security; null when the pipe cannot be created (one instance only: also when it exists).
         /// </summary>
         public static NamedPipeServer Create(string name, OPEN_MODE openMode, PIPE_MODE pipeMode, uint size, FileSecurity security)
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
             NamedPipeServer server = null;
-            byte[] descriptor = security.GetSecurityDescriptorBinaryForm();
-            GCHandle pinned = GCHandle.Alloc(descriptor, GCHandleType.Pinned);
             try
             {
-                Kernel32.SECURITY_ATTRIBUTES attributes = new Kernel32.SECURITY_ATTRIBUTES();
-                attributes.Length = (uint)Marshal.SizeOf(attributes);
-                attributes.SecurityDescriptor = pinned.AddrOfPinnedObject();
-                IntPtr handle = Kernel32.CreateNamedPipe(Kernel32.PipePrefix + name, openMode, pipeMode, 1, size, size, 0, ref attributes);
-                if (handle == Kernel32.INVALID_HANDLE_VALUE || handle == IntPtr.Zero)
+                PipeSecurity pipeSecurity = null;
+                if (OnWindows)
                 {
-                    Error error = Error.Last;
-                    trace.Log(FunctionTraceLevel.Error, "CreateNamedPipe {0} failed: {1} {2}", name, error.Code, error.Text);
+                    pipeSecurity = new PipeSecurity();
+                    pipeSecurity.SetSecurityDescriptorBinaryForm(security.GetSecurityDescriptorBinaryForm());
                 }
-                else
-                {
-                    server = new NamedPipeServer(handle);
-                }
+                PipeTransmissionMode mode = OnWindows && (pipeMode & PIPE_MODE.PIPE_TYPE_MESSAGE) != 0 ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte;
+                server = new NamedPipeServer(new NamedPipeServerStream(name, PipeDirection.InOut, 1, mode, PipeOptions.Asynchronous, (int)size, (int)size, pipeSecurity));
             }
-            finally
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
-                pinned.Free();
+                trace.Log(FunctionTraceLevel.Error, "Create pipe {0} failed: {1}", name, e.Message);
             }
             trace.Exit();
             return server;
         }
 
         /// <summary>
-        /// Waits up to timeout ms for a client; false on timeout, failure or when cancel is signalled.
+        /// Waits up to timeout ms for a client; false on timeout, failure or when cancel is signalled
+        /// (a wait that ends so stays pending for the next Connect).
         /// </summary>
         public bool Connect(int timeout, WaitHandle cancel)
         {
-            uint actual = 0;
-            using (SafeOverlapped overlapped = new SafeOverlapped())
+            try
             {
-                if (Kernel32.ConnectNamedPipe(m_handle, overlapped.Native))
+                if (m_pipe.IsConnected)
                 {
                     return true;
                 }
-                if (Marshal.GetLastWin32Error() == Kernel32.ERROR_PIPE_CONNECTED)
+                if (m_connecting == null)
                 {
-                    return true;
+                    m_connecting = m_pipe.BeginWaitForConnection(null, null);
                 }
-                return Kernel32.Complete(m_handle, false, overlapped, ref actual, timeout, cancel);
+                WaitHandle[] handles = cancel == null
+                    ? new WaitHandle[] { m_connecting.AsyncWaitHandle }
+                    : new WaitHandle[] { m_connecting.AsyncWaitHandle, cancel };
+                if (WaitHandle.WaitAny(handles, timeout) != 0)
+                {
+                    return false;
+                }
+                IAsyncResult connected = m_connecting;
+                m_connecting = null;
+                m_pipe.EndWaitForConnection(connected);
+                return true;
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+            {
+                return false;
             }
         }
 
         public bool Read<T>(ref T msg, int timeout, WaitHandle cancel)
             where T : struct
         {
-            return Kernel32.Read<T>(m_handle, ref msg, timeout, cancel);
+            return Kernel32.Read<T>(m_pipe, ref msg, timeout, cancel);
         }
 
         public bool Read<T>(ref T msg, int timeout)
             where T : struct
         {
-            return Kernel32.Read<T>(m_handle, ref msg, timeout, null);
+            return Kernel32.Read<T>(m_pipe, ref msg, timeout, null);
         }
 
         public bool Write<T>(T msg, int timeout)
@@ -90,7 +103,7 @@ namespace Obrotro.Utils.Kernel32
         {
             using (UnmanagedBuffer data = UnmanagedBuffer.AllocCopy(msg, MethodBase.GetCurrentMethod()))
             {
-                return Kernel32.Write(m_handle, data, timeout);
+                return Kernel32.Write(m_pipe, data, timeout);
             }
         }
 
@@ -99,13 +112,20 @@ namespace Obrotro.Utils.Kernel32
         /// </summary>
         public bool Disconnect()
         {
-            return Kernel32.DisconnectNamedPipe(m_handle);
+            try
+            {
+                m_pipe.Disconnect();
+                return true;
+            }
+            catch (Exception e) when (e is IOException || e is InvalidOperationException)
+            {
+                return false;
+            }
         }
 
         protected override void SafeDisposeObj(bool disposing)
         {
-            Kernel32.CloseHandle(m_handle);
-            m_handle = IntPtr.Zero;
+            m_pipe.Dispose();
         }
     }
 }

@@ -100,6 +100,11 @@ namespace Obrotro.Portica
                 // service name.
                 trace.Log(FunctionTraceLevel.Full, "AudioRedirector not installed");
             }
+            catch (NotImplementedException)
+            {
+                // Mono has no service control manager to ask (ServiceController.Status): no such service.
+                trace.Log(FunctionTraceLevel.Full, "AudioRedirector not installed");
+            }
 
             trace.Exit("Result:{0}", available);
             return available;

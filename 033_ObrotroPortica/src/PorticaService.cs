@@ -77,6 +77,12 @@ namespace Obrotro.Portica
         }
 
 
+        // Mono lacks ServiceBase.RequestAdditionalTime (NotImplementedException); there is no start timeout there.
+        private new void RequestAdditionalTime(int milliseconds)
+        {
+            try { base.RequestAdditionalTime(milliseconds); } catch (NotImplementedException) { }
+        }
+
         // The main entry point for the service. 
         protected override void
             OnStart(string[] args)

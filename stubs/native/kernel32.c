@@ -141,7 +141,28 @@ int CloseHandle(intptr_t handle)
 /* BOOL DeviceIoControl(HANDLE hDevice, DWORD dwIoControlCode, LPVOID lpInBuffer, DWORD nInBufferSize,
    LPVOID lpOutBuffer, DWORD nOutBufferSize, LPDWORD lpBytesReturned, LPOVERLAPPED lpOverlapped):
    the output is the start of the device file; a request with an output buffer fails when the
-   device has no answer. */
+   device has no answer. When the file <device file>.requests exists, each request is appended to
+   it as its code, its input size and its input (what a driver was told, for whoever checks). */
+static void record_request(intptr_t device, uint32_t code, const void *in, uint32_t inSize)
+{
+    char link[64], path[300];
+    ssize_t length;
+    int fd;
+    snprintf(link, sizeof link, "/proc/self/fd/%d", (int)device);
+    length = readlink(link, path, sizeof path - sizeof ".requests");
+    if (length <= 0)
+        return;
+    strcpy(path + length, ".requests");
+    fd = open(path, O_WRONLY | O_APPEND);
+    if (fd < 0)
+        return;
+    if (!in)
+        inSize = 0;
+    if (write(fd, &code, 4) != 4 || write(fd, &inSize, 4) != 4 || (inSize && write(fd, in, inSize) != (ssize_t)inSize))
+        errno = 0;
+    close(fd);
+}
+
 int DeviceIoControl(intptr_t device, uint32_t code, void *in, uint32_t inSize, void *out, uint32_t outSize,
                     uint32_t *bytesReturned, void *overlapped)
 {
@@ -150,6 +171,7 @@ int DeviceIoControl(intptr_t device, uint32_t code, void *in, uint32_t inSize, v
         errno = ERROR_INVALID_HANDLE_;
         return 0;
     }
+    record_request(device, code, in, inSize);
     if (out && outSize > 0) {
         got = pread((int)device, out, outSize, 0);
         if (got <= 0) {
@@ -165,12 +187,11 @@ int DeviceIoControl(intptr_t device, uint32_t code, void *in, uint32_t inSize, v
 /* ---- 010 Obrotro.Utils.Kernel32 (PicaSvc 033): memory, files, devices, pipes ----
    Files and devices are file descriptors as above: "\\.\<name>" is the device file
    /dev/shm/<name>. I/O is synchronous: a call given an OVERLAPPED completes before it returns and
-   leaves the byte count in OVERLAPPED.InternalHigh for GetOverlappedResult. Named pipes are not
-   supported here (no Windows logon side exists to talk to), so no pipe server ever exists. */
+   leaves the byte count in OVERLAPPED.InternalHigh for GetOverlappedResult. Named pipes go through
+   System.IO.Pipes (010 NamedPipeServer/NamedPipeClient), not through here. */
 #include <stddef.h>
 
 typedef struct { uintptr_t Internal; uintptr_t InternalHigh; uint32_t Offset; uint32_t OffsetHigh; intptr_t hEvent; } OVERLAPPED_;
-#define ERROR_PIPE_NOT_SUPPORTED_ 50
 #define GENERIC_WRITE_ 0x40000000u
 
 /* VOID RtlMoveMemory(PVOID Destination, const VOID *Source, SIZE_T Length) (CopyMemory) */
@@ -265,23 +286,50 @@ int GetOverlappedResult(intptr_t file, OVERLAPPED_ *overlapped, uint32_t *transf
     return overlapped->Internal == 0;
 }
 
-/* BOOL CancelIo(HANDLE hFile): nothing is ever pending. */
-int CancelIo(intptr_t file)
+
+/* Loading a native library by path and finding its exports (the agent's VdaEnvironment DLL and
+   FullArmor CSE DLL): dlopen/dlsym/dlclose. */
+#include <dlfcn.h>
+
+/* HMODULE LoadLibrary(LPCSTR fileName): NULL when it cannot be loaded. */
+void *LoadLibrary(const char *fileName)
 {
+    return fileName ? dlopen(fileName, RTLD_NOW | RTLD_LOCAL) : NULL;
+}
+
+/* FARPROC GetProcAddress(HMODULE, LPCSTR procName) */
+void *GetProcAddress(void *module, const char *procName)
+{
+    return module && procName ? dlsym(module, procName) : NULL;
+}
+
+/* BOOL FreeLibrary(HMODULE) */
+int FreeLibrary(void *module)
+{
+    return module && dlclose(module) == 0;
+}
+
+/* Sessions: every process of this machine runs in its one console session, 1, or the id in
+   WTS_CONSOLE_SESSION (as the wtsapi32 stand-in lists it). */
+#include <stdlib.h>
+
+static uint32_t console_session_id(void)
+{
+    const char *id = getenv("WTS_CONSOLE_SESSION");
+    return id && *id ? (uint32_t)atoi(id) : 1;
+}
+
+/* DWORD WTSGetActiveConsoleSessionId(void) */
+uint32_t WTSGetActiveConsoleSessionId(void)
+{
+    return console_session_id();
+}
+
+/* BOOL ProcessIdToSessionId(DWORD processId, DWORD *sessionId) */
+int ProcessIdToSessionId(uint32_t processId, uint32_t *sessionId)
+{
+    if (!sessionId)
+        return 0;
+    *sessionId = console_session_id();
     return 1;
-}
-
-/* HANDLE CreateNamedPipeW(...): not supported here; INVALID_HANDLE_VALUE. */
-intptr_t CreateNamedPipeW(const uint16_t *name, uint32_t openMode, uint32_t pipeMode, uint32_t maxInstances,
-                          uint32_t outBufferSize, uint32_t inBufferSize, uint32_t defaultTimeOut, void *securityAttributes)
-{
-    errno = ERROR_PIPE_NOT_SUPPORTED_;
-    return -1;
-}
-
-/* BOOL WaitNamedPipeW(LPCWSTR lpNamedPipeName, DWORD nTimeOut): no pipe server exists. */
-int WaitNamedPipeW(const uint16_t *name, uint32_t timeOut)
-{
-    errno = ERROR_FILE_NOT_FOUND_;
-    return 0;
 }

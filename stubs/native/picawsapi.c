@@ -60,3 +60,25 @@ intptr_t PICAVirtualOpen(void *server, uint32_t sessionId, const char *virtualNa
     fd = open(path, O_RDWR);
     return fd < 0 ? 0 : fd;
 }
+
+/* DWORD PICASendMessage(HANDLE, DWORD sessionId, LPWSTR title, DWORD titleBytes, LPWSTR message, DWORD messageBytes,
+   DWORD style, DWORD timeout, DWORD *response, BOOL wait): 0 on success. The message box of the session is
+   this service's standard error; the answer is IDOK (1) when waited for, else IDASYNC (32001). */
+uint32_t PICASendMessage(void *server, uint32_t sessionId, const uint16_t *title, uint32_t titleBytes,
+                         const uint16_t *message, uint32_t messageBytes, uint32_t style, uint32_t timeout,
+                         uint32_t *response, int wait)
+{
+    const uint16_t *parts[2] = { title, message };
+    int i, j;
+    if (!response)
+        return 87; /* ERROR_INVALID_PARAMETER */
+    fprintf(stderr, "picawsapi: message to session %u:", sessionId);
+    for (i = 0; i < 2; i++) {
+        fputc(' ', stderr);
+        for (j = 0; parts[i] && parts[i][j]; j++)
+            fputc(parts[i][j] < 128 ? (int)parts[i][j] : '?', stderr);
+    }
+    fputc('\n', stderr);
+    *response = wait ? 1 : 32001;
+    return 0;
+}

@@ -12,7 +12,7 @@ namespace Obrotro.Portica.Sdk
     /// This contract provides a client with common commands to affect control over
     /// WCS's ICA stack.
     /// </remarks>
-    [ServiceContract(Namespace = "http://www.obrotro.example/PortICA",
+    [ServiceContract(Namespace = "http://www.obrotro.com/PortICA",
                 SessionMode = SessionMode.Required,
                 CallbackContract = typeof(IStackControlCallback))]
     [CLSCompliant(false)]
@@ -146,21 +146,23 @@ namespace Obrotro.Portica.Sdk
         /// Informs the client that the ICA stack's state changed
         /// </summary>
         /// <param name="state">The new stack state</param>
-        [OperationContract]
+        // The three notifications are one-way (as in the client's copy, 043): Mono does not hand a
+        // callback's reply back to the waiting service thread, so a two-way notification fails.
+        [OperationContract(IsOneWay=true)]
         void NotifyNewState(IcaStackStateEnum state);
 
         /// <summary>
         /// Informs the client that the user (or dis-user) was logged in.
         /// </summary>
         /// <param name="user">A user object or null</param>
-        [OperationContract]
+        [OperationContract(IsOneWay=true)]
         void NotifyUserChanged(User user);
 
         /// <summary>
         /// Informs the client that an error has occurred in the ICA stack.
         /// </summary>
         /// <param name="errorReason">A reason code containing the error</param>
-        [OperationContract]
+        [OperationContract(IsOneWay=true)]
         void NotifyError(StackControlError errorReason);
 
         /// <summary>

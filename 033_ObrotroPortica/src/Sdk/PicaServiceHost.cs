@@ -24,9 +24,9 @@ namespace Obrotro.Portica.Sdk
         private static readonly TimeSpan TcpInactivityTimeout = new TimeSpan(0, 0, 30);
 
         /// <summary>
-        /// Named-pipe address, reachable only from processes on the same machine.
+        /// TCP address on localhost (Mono cannot host net.pipe).
         /// </summary>
-        public const string BaseAddress = @"net.pipe://localhost/Obrotro/PorticaSdk";
+        public const string BaseAddress = @"net.tcp://localhost:11167/Obrotro/PorticaSdk";
         private const string TcpEndpointAddress = @"net.tcp://localhost:11167/Obrotro/PorticaSdk/Remote";
         /// <summary>
         /// 131072 = 128 * 1024; strings longer than this in an incoming message make the read fail.
@@ -76,8 +76,10 @@ namespace Obrotro.Portica.Sdk
 
             // Callers are mapped to Windows group membership, so role checks on operations use the
             // caller's Windows identity.
-            Authorization.PrincipalPermissionMode = System.ServiceModel.Description.PrincipalPermissionMode.UseWindowsGroups;
-            NetNamedPipeBinding binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport);
+            // Mono: Authorization is not yet set while ApplyConfiguration runs, and it has no Windows groups.
+            if (Authorization != null) Authorization.PrincipalPermissionMode = System.ServiceModel.Description.PrincipalPermissionMode.UseWindowsGroups;
+            // Mono cannot host net.pipe: TCP on localhost, without transport security.
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
             binding.OpenTimeout = PicaServiceHost.PipeOpenTimeout;
             binding.CloseTimeout = PicaServiceHost.PipeCloseTimeout;
             // MaxValue means an idle pipe connection never times out on receive.
@@ -86,7 +88,7 @@ namespace Obrotro.Portica.Sdk
             binding.Security.Transport.ProtectionLevel = System.Net.Security.ProtectionLevel.EncryptAndSign;
             binding.ReaderQuotas.MaxStringContentLength = PicaServiceHost.MaxStringContentLength; // 128KB.
 
-            // Only the named-pipe endpoint is added here; the TCP endpoint comes only from
+            // Only the localhost endpoint is added here; the TCP endpoint comes only from
             // InitTcpListenerConfig.
             AddServiceEndpoint(typeof(IStackControl), binding, BaseAddress);
 

@@ -15,9 +15,9 @@ namespace Obrotro.Portica.Sdk
     class RdpServiceHost : ServiceHost
     {
         /// <summary>
-        /// Pipe address clients connect to, public so other code can refer to it.
+        /// Address clients connect to (TCP on localhost: Mono cannot host net.pipe), public so other code can refer to it.
         /// </summary>
-        public const string BaseAddress = @"net.pipe://localhost/Obrotro/PicaSvcRdpSdk";
+        public const string BaseAddress = @"net.tcp://localhost:11168/Obrotro/PicaSvcRdpSdk";
         private const string TcpEndpointAddress = @"net.tcp://localhost:11167/Obrotro/PicaSvcRdpSdk/Remote";
         private static readonly TimeSpan PipeOpenTimeout = new TimeSpan(0, 0, 20);
         private static readonly TimeSpan PipeSendTimeout = new TimeSpan(0, 0, 60);
@@ -66,11 +66,12 @@ namespace Obrotro.Portica.Sdk
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
             // Configure service authorization behavior.
-            this.Authorization.PrincipalPermissionMode = PrincipalPermissionMode.UseWindowsGroups;
+            // Mono: Authorization is not yet set while ApplyConfiguration runs, and it has no Windows groups.
+            if (this.Authorization != null) this.Authorization.PrincipalPermissionMode = PrincipalPermissionMode.UseWindowsGroups;
 
-            // We want the SDK clients to be able to communicate via named pipes -- the fastest way 
-            // to communicate between processes on the same machine 
-            NetNamedPipeBinding pipeBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport);
+            // We want the SDK clients on this machine to communicate over TCP on localhost (Mono
+            // cannot host named pipes), without transport security.
+            NetTcpBinding pipeBinding = new NetTcpBinding(SecurityMode.None);
             pipeBinding.OpenTimeout = PipeOpenTimeout;
             pipeBinding.CloseTimeout = PipeCloseTimeout;
             // With an infinite receive timeout, an idle client session is never closed for
@@ -81,8 +82,7 @@ namespace Obrotro.Portica.Sdk
             // 131072 characters is 128 K, the longest string field a message may carry.
             pipeBinding.ReaderQuotas.MaxStringContentLength = MaxStringContentLength;
 
-            // The endpoint is reachable only through a named pipe on the local machine, with
-            // transport security that encrypts and signs each message.
+            // The endpoint is on localhost.
             AddServiceEndpoint(typeof(IStackControl), pipeBinding, BaseAddress);
 
             trace.Exit();

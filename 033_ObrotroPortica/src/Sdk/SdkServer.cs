@@ -93,7 +93,7 @@ namespace Obrotro.Portica.Sdk
             // checked on its own, so a missing one can be opened without touching the other.
             if (m_host == null)
             {
-                Uri baseAddress = new Uri(@"net.pipe://localhost/Obrotro/PorticaSdk");
+                Uri baseAddress = new Uri(@"net.tcp://localhost:11167/Obrotro/PorticaSdk");
 
                 m_host = new PicaServiceHost(typeof(SdkImplementation),
                                              new Uri[] { baseAddress });
@@ -122,7 +122,7 @@ namespace Obrotro.Portica.Sdk
 
             if (m_rdpHost == null)
             {
-                Uri baseAddress = new Uri(@"net.pipe://localhost/Obrotro/PicaSvcRdpSdk");
+                Uri baseAddress = new Uri(@"net.tcp://localhost:11168/Obrotro/PicaSvcRdpSdk");
 
                 m_rdpHost = new RdpServiceHost(typeof(RdpSdkImplementation),
                                              new Uri[] { baseAddress });
@@ -166,12 +166,13 @@ namespace Obrotro.Portica.Sdk
                     foreach (SdkImplementation sdkInstance in m_controllers.Values)
                     {
                         // Asks each client to disconnect. Clients that do so are expected to
-                        // unregister, which lets the count below reach zero.
-                        sdkInstance.Callback.ServiceShutdown();
+                        // unregister, which lets the count below reach zero. Mono raises no Closing
+                        // when a client closes its session, so a gone client may still be listed.
+                        try { sdkInstance.Callback.ServiceShutdown(); } catch (ObjectDisposedException) { }
                     }
                     foreach (RdpSdkImplementation sdkInstance in m_rdpControllers.Values)
                     {
-                        sdkInstance.Callback.ServiceShutdown();
+                        try { sdkInstance.Callback.ServiceShutdown(); } catch (ObjectDisposedException) { }
                     }
                 }
 

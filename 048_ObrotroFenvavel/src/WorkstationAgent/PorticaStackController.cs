@@ -241,23 +241,23 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                             // Consider impersonation only as all communication is one-way, so identity is not required
                             channelFactory.Credentials.Windows.AllowedImpersonationLevel = TokenImpersonationLevel.Impersonation;
 
-                            // The proxy is stored before Open because WcfChannelOpened, raised
-                            // from inside Open, reads m_picaProxy to fetch the current state and
+                            // The proxy is stored before Open because WcfChannelOpened, run
+                            // after Open, reads m_picaProxy to fetch the current state and
                             // user.
                             m_picaProxy = channelFactory.CreateChannel();
                             m_wcfChannel = m_picaProxy as IClientChannel;
-                            // Handlers are attached before Open so the Opened event of this
-                            // channel is not missed.
-                            m_wcfChannel.Opened += WcfChannelOpened;
+                            // Handlers are attached before Open. Mono: a call made inside the Opened
+                            // event never gets its reply, so WcfChannelOpened runs once Open returns.
                             m_wcfChannel.Faulted += WcfChannelFaulted;
                             m_wcfChannel.Closed += WcfChannelClosed;
 
-                            // Blocks until the pipe is up. WcfChannelOpened runs synchronously
-                            // inside this call, on this thread, with the monitor held and
+                            // Blocks until the pipe is up. WcfChannelOpened then runs synchronously
+                            // on this thread, with the monitor held and
                             // m_hasSuccessfullyConnected still false. If Open throws, the flag
                             // stays false and the next pass after the interval retries with a
                             // fresh factory.
                             m_wcfChannel.Open();
+                            WcfChannelOpened(m_wcfChannel, EventArgs.Empty);
 
                             // Set only after Open returns, so a channel that fails while opening
                             // never signals the reconnection event from its Closed handler.

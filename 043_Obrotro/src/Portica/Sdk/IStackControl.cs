@@ -99,13 +99,14 @@ namespace Obrotro.Portica.Sdk {
         [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://www.obrotro.com/PortICA/IStackControl/ServiceShutdown")]
         void ServiceShutdown();
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://www.obrotro.com/PortICA/IStackControl/NotifyNewState", ReplyAction="http://www.obrotro.com/PortICA/IStackControl/NotifyNewStateResponse")]
+        // NotifyNewState, NotifyUserChanged, NotifyError one-way, as in PicaSvc (033): see there.
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://www.obrotro.com/PortICA/IStackControl/NotifyNewState")]
         void NotifyNewState(Obrotro.Portica.Sdk.IcaStackStateEnum state);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://www.obrotro.com/PortICA/IStackControl/NotifyUserChanged", ReplyAction="http://www.obrotro.com/PortICA/IStackControl/NotifyUserChangedResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://www.obrotro.com/PortICA/IStackControl/NotifyUserChanged")]
         void NotifyUserChanged(Obrotro.Portica.Sdk.User user);
         
-        [System.ServiceModel.OperationContractAttribute(Action="http://www.obrotro.com/PortICA/IStackControl/NotifyError", ReplyAction="http://www.obrotro.com/PortICA/IStackControl/NotifyErrorResponse")]
+        [System.ServiceModel.OperationContractAttribute(IsOneWay=true, Action="http://www.obrotro.com/PortICA/IStackControl/NotifyError")]
         void NotifyError(Obrotro.Portica.Sdk.StackControlError errorReason);
         
         [System.ServiceModel.OperationContractAttribute(Action="http://www.obrotro.com/PortICA/IStackControl/PresentPrelogonData", ReplyAction="http://www.obrotro.com/PortICA/IStackControl/PresentPrelogonDataResponse")]
