@@ -230,6 +230,7 @@ namespace Tests.Agent
             {
                 m_service.StopService();
                 m_service.Dispose();
+                Tests.Rdp.RdpPlugInTests.DisposeLoadedPlugIn();
             }
         }
 

@@ -285,6 +285,7 @@ namespace Tests.Controller
             {
                 m_service.StopService();
                 m_service.Dispose();
+                Tests.Rdp.RdpPlugInTests.DisposeLoadedPlugIn();
             }
         }
 

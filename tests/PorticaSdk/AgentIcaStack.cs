@@ -225,6 +225,7 @@ namespace Tests.PorticaSdk
         {
             m_service.StopService();
             m_service.Dispose();
+            Tests.Rdp.RdpPlugInTests.DisposeLoadedPlugIn();
         }
 
         private sealed class TestAgentService : AgentService

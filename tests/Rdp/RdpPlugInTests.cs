@@ -334,8 +334,21 @@ namespace Tests.Rdp
             {
                 m_service.StopService();
                 m_service.Dispose();
-                Type plugIn = AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "VdaRdpPlugin").GetType("Obrotro.Fenvavel.RdpPlugIn.RdpPlugIn");
-                ((IDisposable)plugIn.GetField("s_RdpPlugIn", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Dispose();
+                DisposeLoadedPlugIn();
+            }
+        }
+
+        /// <summary>
+        /// The agent leaves the plug-in's host (:8086) open when it stops, until its process ends: an agent
+        /// started in this test process closes it at stop, so that the next agent can load the plug-in.
+        /// </summary>
+        public static void DisposeLoadedPlugIn()
+        {
+            Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(a => a.GetName().Name == "VdaRdpPlugin");
+            var plugIn = assembly == null ? null : (IDisposable)assembly.GetType("Obrotro.Fenvavel.RdpPlugIn.RdpPlugIn").GetField("s_RdpPlugIn", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            if (plugIn != null)
+            {
+                plugIn.Dispose();
             }
         }
 

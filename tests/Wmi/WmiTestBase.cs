@@ -25,7 +25,7 @@ namespace Tests.Wmi
 
         protected static List<WmiInstance> Query(string wmiClass)
         {
-            return Host.Query(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Obrotro.HDX.WMI.Provider.dll"), wmiClass);
+            return Host.Query(Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "Obrotro.HDX.WMI.Provider.dll"), wmiClass);
         }
 
         /// <summary>Opens the channel in the session; data is the driver's answer to a query.</summary>
