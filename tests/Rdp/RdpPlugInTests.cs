@@ -340,15 +340,17 @@ namespace Tests.Rdp
 
         /// <summary>
         /// The agent leaves the plug-in's host (:8086) open when it stops, until its process ends: an agent
-        /// started in this test process closes it at stop, so that the next agent can load the plug-in.
+        /// started in this test process closes that host at stop, so that the next agent can load the plug-in.
         /// </summary>
         public static void DisposeLoadedPlugIn()
         {
             Assembly assembly = AppDomain.CurrentDomain.GetAssemblies().SingleOrDefault(a => a.GetName().Name == "VdaRdpPlugin");
-            var plugIn = assembly == null ? null : (IDisposable)assembly.GetType("Obrotro.Fenvavel.RdpPlugIn.RdpPlugIn").GetField("s_RdpPlugIn", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            if (plugIn != null)
+            Type type = assembly == null ? null : assembly.GetType("Obrotro.Fenvavel.RdpPlugIn.RdpPlugIn");
+            object plugIn = type == null ? null : type.GetField("s_RdpPlugIn", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var host = plugIn == null ? null : (ServiceHost)type.GetField("m_rdpProtocolService", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(plugIn);
+            if (host != null)
             {
-                plugIn.Dispose();
+                host.Abort();
             }
         }
 
