@@ -67,6 +67,8 @@ namespace Tests.Tracing
             string name = "tracetest" + Guid.NewGuid().ToString("N");
             var listener = new FileTraceListener(name + ".txt", 5);
             Trace.Listeners.Add(listener);
+            FunctionTraceLevel maxLevel = FunctionTrace.MaxLevel;
+            FunctionTrace.MaxLevel = FunctionTraceLevel.Full;
             try
             {
                 var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short, "arg {0}", 42);
@@ -76,14 +78,16 @@ namespace Tests.Tracing
             }
             finally
             {
+                FunctionTrace.MaxLevel = maxLevel;
                 Trace.Listeners.Remove(listener);
                 listener.Close();
             }
 
             string file = Directory.GetFiles(Path.GetTempPath(), name + "_*.txt").Single();
-            string[] lines = File.ReadAllLines(file);
-            File.Delete(file);
             string method = typeof(FunctionTraceTests).FullName + ".FileTraceListenerWritesEntryAndExitLinesUpToItsLevel";
+            // Threads that earlier tests left running may trace too; only this method's lines count.
+            string[] lines = File.ReadAllLines(file).Where(line => line.Contains(method)).ToArray();
+            File.Delete(file);
             Assert.Equal(3, lines.Length);
             Assert.EndsWith("  Entry5: " + method + " arg 42", lines[0]);
             Assert.EndsWith("  Trace1: " + method + " summary line", lines[1]);
