@@ -40,6 +40,8 @@ namespace Tests.PorticaIca
         public void MasterPipeInboundAndOutboundMessages()
         {
             Assert.True(Single<ConfigurationManager>.instance.Initialize());
+            // A PicaSvc that ran in this process before (the PicaSvc collection) left its master pipe and event open.
+            CloseMasterPipeAndEvent(Single<GinaManager>.instance);
             GinaManager master = new GinaManager();
             using (FakeGina gina = new FakeGina(0))
             {
@@ -93,9 +95,19 @@ namespace Tests.PorticaIca
                     if (fsm != null)
                         fsm.Shutdown();
                     master.Shutdown();
-                    // The master pipe stays open after Shutdown: close it for the service's own GinaManager.
-                    ((System.IDisposable)typeof(GinaManager).GetField("m_pipeFromGina", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(master)).Dispose();
+                    // The master pipe and its event stay open after Shutdown: close them for the service's own GinaManager.
+                    CloseMasterPipeAndEvent(master);
                 }
+            }
+        }
+
+        private static void CloseMasterPipeAndEvent(GinaManager manager)
+        {
+            foreach (string name in new[] { "m_pipeFromGina", "m_eventPipeControl" })
+            {
+                var handle = (IDisposable)typeof(GinaManager).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+                if (handle != null)
+                    handle.Dispose();
             }
         }
 

@@ -34,7 +34,11 @@ namespace Tests.PorticaIca
                     stream.Write(hello, 0, hello.Length);
                     stream.ReadTimeout = 60000;
                     Assert.Equal("ACCEPTED", new StreamReader(stream).ReadLine());
+                    Assert.Equal("ValidateConnection ICA 127.0.0.1 WS01 00000000 STA ticket-1", agent.WaitForCall("ValidateConnection"));
                     Assert.True(PicaSvcInProcess.WaitFor(() => display.Received.Exists(m => m.Length > 8 && BitConverter.ToUInt32(m, 4) == 3), 30));
+                    // The agent's answer reaches PicaSvc: the session logs on with the redeemed credentials.
+                    byte[] logon = gina.WaitFor(0, 30000);
+                    Assert.Equal("bob", FakeGina.Text(logon, 12));
                     using (RegistryKey session = Registry.LocalMachine.OpenSubKey(@"Software\Obrotro\ICA\0\Connection\Session"))
                     {
                         Assert.Equal("WS01", session.GetValue("ClientName"));

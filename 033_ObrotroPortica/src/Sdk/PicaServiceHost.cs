@@ -90,7 +90,7 @@ namespace Obrotro.Portica.Sdk
 
             // Only the localhost endpoint is added here; the TCP endpoint comes only from
             // InitTcpListenerConfig.
-            AddServiceEndpoint(typeof(IStackControl), binding, BaseAddress);
+            AddServiceEndpoint(typeof(IStackControl), CallbackReplyBindingElement.Bind(binding), BaseAddress);
 
             FTL.Exit();
         }

@@ -83,7 +83,7 @@ namespace Obrotro.Portica.Sdk
             pipeBinding.ReaderQuotas.MaxStringContentLength = MaxStringContentLength;
 
             // The endpoint is on localhost.
-            AddServiceEndpoint(typeof(IStackControl), pipeBinding, BaseAddress);
+            AddServiceEndpoint(typeof(IStackControl), CallbackReplyBindingElement.Bind(pipeBinding), BaseAddress);
 
             trace.Exit();
         }
