@@ -292,7 +292,8 @@ namespace ControllerStandIn
         /// </summary>
         public PrepareReply PrepareSession(string protocol, out string ticket)
         {
-            ticket = Guid.NewGuid().ToString("N");
+            // 30 characters: the longest ticket that an ICA client's credentials carry.
+            ticket = Guid.NewGuid().ToString("N").Substring(0, 30);
             PrepareRequest request = new PrepareRequest
             {
                 LaunchToken = ticket,

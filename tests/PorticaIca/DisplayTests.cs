@@ -2,6 +2,7 @@ extern alias portica;
 using System;
 using portica::Obrotro.Portica;
 using portica::Obrotro.Portica.Configuration;
+using GinaHost;
 using Xunit;
 
 namespace Tests.PorticaIca
@@ -16,7 +17,7 @@ namespace Tests.PorticaIca
         public void SwitchToLocalGoesToTheDisplayPipeAndItsReplyDecides()
         {
             Assert.True(Single<ConfigurationManager>.instance.Initialize());
-            using (FakeDisplay driver = new FakeDisplay(5))
+            using (Display driver = new Display(5))
             {
                 DisplayManager display = new DisplayManager(5);
                 Assert.True(display.SwitchDisplayToLocal(true));

@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using portica::Obrotro.Portica;
 using portica::Obrotro.Portica.Configuration;
+using GinaHost;
 using Xunit;
 
 namespace Tests.PorticaIca
@@ -43,13 +44,13 @@ namespace Tests.PorticaIca
             // A PicaSvc that ran in this process before (the PicaSvc collection) left its master pipe and event open.
             CloseMasterPipeAndEvent(Single<GinaManager>.instance);
             GinaManager master = new GinaManager();
-            using (FakeGina gina = new FakeGina(0))
+            using (Gina gina = new Gina(0))
             {
                 Assert.True(master.Initialize());
                 try
                 {
                     // Initialize (0) for session 0 on the console (protocol 0).
-                    byte[] reply = FakeGina.Exchange("CTX_MASTER_GINA_TO_SVC", @"Global\CTX_MASTER_GINA_TO_SVC_MSG", new byte[12]);
+                    byte[] reply = Gina.Exchange("CTX_MASTER_GINA_TO_SVC", @"Global\CTX_MASTER_GINA_TO_SVC_MSG", new byte[12]);
                     Assert.NotNull(reply);
                     Assert.NotNull(gina.WaitFor(7)); // the state query; the answer: logged out
                     Assert.Equal("ConLoggedOut", State(0));
@@ -76,8 +77,8 @@ namespace Tests.PorticaIca
                     Assert.True(server.SendAutoLogonMessage(9, creds));
                     byte[] logon = gina.WaitFor(0);
                     Assert.Equal(9u, BitConverter.ToUInt32(logon, 4));
-                    Assert.Equal("bob", FakeGina.Text(logon, 12));
-                    Assert.Equal("LAB", FakeGina.Text(logon, 12 + 514));
+                    Assert.Equal("bob", Gina.Text(logon, 12));
+                    Assert.Equal("LAB", Gina.Text(logon, 12 + 514));
                     byte[] secret = new byte[528];
                     Array.Copy(logon, 12 + 514 + 514, secret, 0, 528);
                     Assert.NotEqual("s3cret", Encoding.Unicode.GetString(secret, 0, 12));

@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using Microsoft.Win32;
 using Tests.PorticaSdk;
+using GinaHost;
 using Xunit;
 
 namespace Tests.PorticaIca
@@ -21,8 +22,8 @@ namespace Tests.PorticaIca
         [Fact]
         public void ClientConnectionIsAcceptedIntoAnIcaSession()
         {
-            using (FakeGina gina = new FakeGina(0))
-            using (FakeDisplay display = new FakeDisplay(0))
+            using (Gina gina = new Gina(0))
+            using (Display display = new Display(0))
             using (AgentIcaStack agent = AgentIcaStack.Create())
             {
                 Assert.Equal("StackStateChanged ICA NotListening", agent.WaitForCall("StackStateChanged"));
@@ -38,7 +39,7 @@ namespace Tests.PorticaIca
                     Assert.True(PicaSvcInProcess.WaitFor(() => display.Received.Exists(m => m.Length > 8 && BitConverter.ToUInt32(m, 4) == 3), 30));
                     // The agent's answer reaches PicaSvc: the session logs on with the redeemed credentials.
                     byte[] logon = gina.WaitFor(0, 30000);
-                    Assert.Equal("bob", FakeGina.Text(logon, 12));
+                    Assert.Equal("bob", Gina.Text(logon, 12));
                     using (RegistryKey session = Registry.LocalMachine.OpenSubKey(@"Software\Obrotro\ICA\0\Connection\Session"))
                     {
                         Assert.Equal("WS01", session.GetValue("ClientName"));

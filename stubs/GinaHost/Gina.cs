@@ -5,15 +5,15 @@ using System.IO.Pipes;
 using System.Text;
 using System.Threading;
 
-namespace Tests.PorticaIca
+namespace GinaHost
 {
     /// <summary>
-    /// The logon component's side of PicaSvc's GINA pipes for one session, as the test plays it:
-    /// it owns the service-to-GINA event and pipe (answers each message with the reply flags that
-    /// Replies gives for its type, QueryState: logged out), and sends GINA-to-service messages.
-    /// Messages are GINA_MSG structures (UTF-16 names of 257 characters), read and written whole.
+    /// The logon component's side of PicaSvc's GINA pipes for one session: it owns the
+    /// service-to-GINA event and pipe (answers each message with the reply flags that Replies gives
+    /// for its type, QueryState: logged out), and sends GINA-to-service messages. Messages are
+    /// GINA_MSG structures (UTF-16 names of 257 characters), read and written whole.
     /// </summary>
-    internal sealed class FakeGina : IDisposable
+    public sealed class Gina : IDisposable
     {
         public const int IncomingSize = 16 + 514 + 514;      // GINA to service
         public const int OutgoingSize = 12 + 514 + 514 + 528; // service to GINA
@@ -26,8 +26,10 @@ namespace Tests.PorticaIca
 
         public readonly Dictionary<uint, uint> Replies = new Dictionary<uint, uint> { { 7, 1 } };
         public readonly List<byte[]> Received = new List<byte[]>();
+        /// <summary>Where each message from the service is printed (none: not printed).</summary>
+        public TextWriter Output;
 
-        public FakeGina(uint sessionId)
+        public Gina(uint sessionId)
         {
             m_sessionId = sessionId;
             m_notify = new EventWaitHandle(false, EventResetMode.AutoReset, @"Global\CTX_PICA_SVC_TO_GINA_MSG_" + sessionId);
@@ -50,6 +52,8 @@ namespace Tests.PorticaIca
                     lock (Received)
                         Received.Add(msg);
                     uint type = BitConverter.ToUInt32(msg, 0), flags;
+                    if (Output != null)
+                        Output.WriteLine("GINA {0} <- message {1}, user {2}\\{3}", m_sessionId, type, Text(msg, 12 + 514), Text(msg, 12));
                     byte[] reply = new byte[OutgoingSize];
                     if (Replies.TryGetValue(type, out flags))
                         BitConverter.GetBytes(flags).CopyTo(reply, 8);

@@ -1,25 +1,27 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.IO.Pipes;
 using System.Threading;
 
-namespace Tests.PorticaIca
+namespace GinaHost
 {
     /// <summary>
-    /// The display driver's side of a session's display pipe CTX_PORTICA_DISPLAY_{id}, as the test
-    /// plays it: each message is its size (4 bytes) and its payload; a switch to local (command 0)
-    /// or a redraw of the whole screen (command 3, the switch to the ICA display) is answered with
-    /// Reply (0: success).
+    /// The display driver's side of a session's display pipe CTX_PORTICA_DISPLAY_{id}: each message
+    /// is its size (4 bytes) and its payload; a switch to local (command 0) or a redraw of the whole
+    /// screen (command 3, the switch to the ICA display) is answered with Reply (0: success).
     /// </summary>
-    internal sealed class FakeDisplay : IDisposable
+    public sealed class Display : IDisposable
     {
         private readonly NamedPipeServerStream m_pipe;
         private readonly Thread m_thread;
         private readonly ManualResetEvent m_stop = new ManualResetEvent(false);
         public readonly List<byte[]> Received = new List<byte[]>();
         public uint Reply;
+        /// <summary>Where each command is printed (none: not printed).</summary>
+        public TextWriter Output;
 
-        public FakeDisplay(uint sessionId)
+        public Display(uint sessionId)
         {
             m_pipe = new NamedPipeServerStream("CTX_PORTICA_DISPLAY_" + sessionId, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             m_thread = new Thread(Serve) { IsBackground = true };
@@ -35,15 +37,17 @@ namespace Tests.PorticaIca
                     return;
                 m_pipe.EndWaitForConnection(connecting);
                 byte[] size;
-                while ((size = FakeGina.ReadWhole(m_pipe, 4)) != null)
+                while ((size = Gina.ReadWhole(m_pipe, 4)) != null)
                 {
-                    byte[] msg = FakeGina.ReadWhole(m_pipe, (int)BitConverter.ToUInt32(size, 0));
+                    byte[] msg = Gina.ReadWhole(m_pipe, (int)BitConverter.ToUInt32(size, 0));
                     if (msg == null)
                         break;
                     lock (Received)
                         Received.Add(msg);
                     // A redraw of the screen starts with its length, then its command.
                     uint cmd = BitConverter.ToUInt32(msg, msg.Length > 8 && BitConverter.ToUInt32(msg, 0) == msg.Length ? 4 : 0);
+                    if (Output != null)
+                        Output.WriteLine("display <- command {0}", cmd);
                     if (cmd == 0 || cmd == 3)
                         m_pipe.Write(BitConverter.GetBytes(Reply), 0, 4);
                 }
