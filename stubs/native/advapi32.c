@@ -111,3 +111,79 @@ int CloseServiceHandle(intptr_t handle)
     errno = ERROR_INVALID_HANDLE_;
     return 0;
 }
+
+/* ---- Registry (033 Configuration/NativeRegistryMethods: PicaSvc's start and the re-creation of the
+   policy defaults) over Mono's store, the one that Microsoft.Win32.Registry uses: HKEY_LOCAL_MACHINE is
+   the folder LocalMachine under $MONO_REGISTRY_PATH (else /etc/mono/registry), a key is a folder named
+   in lower case. A key handle is its folder's path (malloc'd); shlwapi's SHDeleteKey takes it too. ---- */
+#include <ctype.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <sys/stat.h>
+
+#define HKEY_LOCAL_MACHINE_ ((intptr_t)(int32_t)0x80000002u)
+#define ERROR_FILE_NOT_FOUND_ 2
+#define REG_CREATED_NEW_KEY_ 1
+#define REG_OPENED_EXISTING_KEY_ 2
+
+static char *key_folder(intptr_t parent, const uint16_t *subKey)
+{
+    const char *store = getenv("MONO_REGISTRY_PATH");
+    char *path = malloc(4096);
+    size_t n = parent == HKEY_LOCAL_MACHINE_
+        ? (size_t)snprintf(path, 4096, "%s/LocalMachine", store ? store : "/etc/mono/registry")
+        : (size_t)snprintf(path, 4096, "%s", (const char *)parent);
+    if (subKey && *subKey && n < 4095)
+        path[n++] = '/';
+    for (; subKey && *subKey && n < 4095; subKey++)
+        path[n++] = *subKey == '\\' ? '/' : (char)tolower(*subKey & 0x7F);
+    path[n] = 0;
+    return path;
+}
+
+/* LSTATUS RegOpenKeyExW(HKEY hKey, LPCWSTR lpSubKey, DWORD ulOptions, REGSAM samDesired, PHKEY phkResult) */
+int32_t RegOpenKeyExW(intptr_t key, const uint16_t *subKey, uint32_t options, uint32_t sam, intptr_t *result)
+{
+    struct stat st;
+    char *path = key_folder(key, subKey);
+    if (stat(path, &st) != 0 || !S_ISDIR(st.st_mode)) {
+        free(path);
+        *result = 0;
+        return ERROR_FILE_NOT_FOUND_;
+    }
+    *result = (intptr_t)path;
+    return 0;
+}
+
+/* LSTATUS RegCreateKeyExW(HKEY hKey, LPCWSTR lpSubKey, DWORD Reserved, LPWSTR lpClass, DWORD dwOptions,
+   REGSAM samDesired, LPSECURITY_ATTRIBUTES, PHKEY phkResult, LPDWORD lpdwDisposition): creates the key and
+   the keys above it that are missing. */
+int32_t RegCreateKeyExW(intptr_t key, const uint16_t *subKey, uint32_t reserved, const uint16_t *keyClass, uint32_t options,
+                        uint32_t sam, void *security, intptr_t *result, uint32_t *disposition)
+{
+    struct stat st;
+    char *path = key_folder(key, subKey), *slash;
+    *disposition = stat(path, &st) == 0 ? REG_OPENED_EXISTING_KEY_ : REG_CREATED_NEW_KEY_;
+    for (slash = strchr(path + 1, '/'); ; slash = strchr(slash + 1, '/')) {
+        if (slash)
+            *slash = 0;
+        if (mkdir(path, 0755) != 0 && errno != EEXIST) {
+            free(path);
+            *result = 0;
+            return ERROR_FILE_NOT_FOUND_;
+        }
+        if (!slash)
+            break;
+        *slash = '/';
+    }
+    *result = (intptr_t)path;
+    return 0;
+}
+
+/* LSTATUS RegCloseKey(HKEY hKey) */
+int32_t RegCloseKey(intptr_t key)
+{
+    if (key != HKEY_LOCAL_MACHINE_)
+        free((void *)key);
+    return 0;
+}

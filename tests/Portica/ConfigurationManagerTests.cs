@@ -1,4 +1,7 @@
 extern alias portica;
+using System;
+using System.IO;
+using Microsoft.Win32;
 using portica::Obrotro.Portica;
 using portica::Obrotro.Portica.Configuration;
 using Xunit;
@@ -25,6 +28,23 @@ namespace Tests.Portica
             uint value = 0;
             Assert.Equal(Status.Success, manager.GetNumberValue(name, ref value));
             return value;
+        }
+
+        [Fact]
+        public void MappingTheConfigurationClearsStaleLocalDefaults()
+        {
+            // A local default that an earlier run left (in Mono's registry store, which the native calls share).
+            using (RegistryKey stale = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Obrotro\GroupPolicy\Defaults\Stale"))
+            {
+                stale.SetValue("Old", 1);
+                stale.Flush();
+            }
+            string defaults = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), "LocalMachine", "software", "obrotro", "grouppolicy", "defaults");
+            Assert.True(Directory.Exists(Path.Combine(defaults, "stale")));
+
+            Loaded().MapConfiguration();
+            Assert.False(Directory.Exists(Path.Combine(defaults, "stale")));
+            Assert.True(Directory.Exists(defaults));
         }
 
         [Fact]
