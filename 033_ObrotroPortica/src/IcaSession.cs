@@ -1435,6 +1435,11 @@ namespace Obrotro.Portica
                 {
                     ft.Log("Unauthorized access to named event: {0}", e.Message);
                 }
+                catch (IdentityNotMappedException e)
+                {
+                    // Mono: no Windows account database maps the user's name to a SID.
+                    ft.Log("User account not mapped: {0}", e.Message);
+                }
                 catch (WaitHandleCannotBeOpenedException e)
                 {
                     ft.Log("Named event cannot be created: {0}", e.Message);

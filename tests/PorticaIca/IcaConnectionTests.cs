@@ -45,6 +45,11 @@ namespace Tests.PorticaIca
                         Assert.Equal("WS01", session.GetValue("ClientName"));
                         Assert.Equal("127.0.0.1", session.GetValue("ClientAddress"));
                     }
+                    // The logon component reports the user's logon: PicaSvc asks the agent for a licence and,
+                    // refused, ends the session.
+                    Assert.NotNull(gina.Send(0, "bob", "LAB"));
+                    Assert.StartsWith("LicenseRequest ICA ", agent.WaitForCall("LicenseRequest"));
+                    Assert.StartsWith("StackErrorOccurred ICA LicensingRequestFailed", agent.WaitForCall("StackErrorOccurred"));
                 }
             }
         }
