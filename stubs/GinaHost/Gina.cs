@@ -28,6 +28,8 @@ namespace GinaHost
         public readonly List<byte[]> Received = new List<byte[]>();
         /// <summary>Where each message from the service is printed (none: not printed).</summary>
         public TextWriter Output;
+        /// <summary>Whether an auto logon (message 0) is carried out: the user's logon is then reported (NotifyLogon).</summary>
+        public bool LogsOn;
 
         public Gina(uint sessionId)
         {
@@ -58,6 +60,13 @@ namespace GinaHost
                     if (Replies.TryGetValue(type, out flags))
                         BitConverter.GetBytes(flags).CopyTo(reply, 8);
                     m_pipe.Write(reply, 0, reply.Length);
+                    if (LogsOn && type == 0)
+                        ThreadPool.QueueUserWorkItem(delegate
+                        {
+                            Send(0, Text(msg, 12), Text(msg, 12 + 514));
+                            if (Output != null)
+                                Output.WriteLine("GINA {0} -> logon of {1}\\{2} reported", m_sessionId, Text(msg, 12 + 514), Text(msg, 12));
+                        });
                 }
                 m_pipe.Disconnect();
             }

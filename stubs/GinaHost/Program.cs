@@ -2,7 +2,8 @@
 // parts that PicaSvc (033) talks to through named pipes and named events. Mono's named events are
 // local to a process, so this host runs PicaSvc's service (PorticaService's OnStart and OnStop) in its
 // own process and plays the other ends there: Gina answers the session's GINA messages (state query:
-// logged out) and Display the display driver's commands; both print what arrives.
+// logged out; an auto logon is carried out and reported) and Display the display driver's commands;
+// both print what arrives.
 namespace GinaHost
 {
     using System;
@@ -17,7 +18,7 @@ namespace GinaHost
             string directory = Path.GetDirectoryName(typeof(Program).Assembly.Location);
             Type service = Assembly.LoadFrom(Path.Combine(directory, "PicaSvc.exe")).GetType("Obrotro.Portica.PorticaService");
             object instance = Activator.CreateInstance(service);
-            using (Gina gina = new Gina(session) { Output = Console.Out })
+            using (Gina gina = new Gina(session) { Output = Console.Out, LogsOn = true })
             using (Display display = new Display(session) { Output = Console.Out })
             {
                 service.GetMethod("OnStart", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(instance, new object[] { args });

@@ -25,9 +25,9 @@ namespace Tests.PorticaSdk
         public const string IcaPolicyKey = @"Software\Policies\Obrotro\ICAPolicies";
         private readonly TestPorticaService m_service = new TestPorticaService();
         private readonly string m_consoleSession = Environment.GetEnvironmentVariable("WTS_CONSOLE_SESSION");
-        // Keys that PicaSvc and the agent write as they run (policy defaults, session parameters): removed
-        // afterwards unless they were there before.
-        private readonly string[] m_writtenKeys = new[] { @"Software\Obrotro\GroupPolicy\Defaults", @"Software\Obrotro\ICA" }
+        // Keys that PicaSvc and the agent write as they run (policy defaults, session parameters, those of the
+        // console session 0, which an agent would read): removed afterwards unless they were there before.
+        private readonly string[] m_writtenKeys = new[] { @"Software\Obrotro\GroupPolicy\Defaults", @"Software\Obrotro\ICA", @"Software\Obrotro\ICA\0" }
             .Where(name => { using (RegistryKey key = Registry.LocalMachine.OpenSubKey(name)) { return key == null; } }).ToArray();
 
         public PicaSvcInProcess()
@@ -82,6 +82,8 @@ namespace Tests.PorticaSdk
             }
             finally
             {
+                // Mono's registry writes a changed key about 3 s later, which would bring back a key removed now.
+                Thread.Sleep(4000);
                 Registry.LocalMachine.DeleteSubKeyTree(IcaPolicyKey, false);
                 foreach (string name in m_writtenKeys)
                 {
