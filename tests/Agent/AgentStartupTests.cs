@@ -234,19 +234,6 @@ namespace Tests.Agent
             }
         }
 
-        private sealed class TestAgentService : AgentService
-        {
-            public void Start()
-            {
-                OnStart(new string[0]);
-            }
-
-            public void StopService()
-            {
-                OnStop();
-            }
-        }
-
         /// <summary>
         /// The controller's registrar: refuses the first registrations it is told to, then accepts
         /// with a short heartbeat, and records what it receives.

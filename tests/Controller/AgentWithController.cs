@@ -13,6 +13,7 @@ using Obrotro.Fenvavel.ProtocolStack;
 using Obrotro.Fenvavel.StackManager;
 using Obrotro.Fenvavel.WorkstationAgent;
 using Xunit;
+using Tests.Agent;
 
 namespace Tests.Controller
 {
@@ -286,19 +287,6 @@ namespace Tests.Controller
                 m_service.StopService();
                 m_service.Dispose();
                 Tests.Rdp.RdpPlugInTests.DisposeLoadedPlugIn();
-            }
-        }
-
-        private sealed class TestAgentService : AgentService
-        {
-            public void Start()
-            {
-                OnStart(new string[0]);
-            }
-
-            public void StopService()
-            {
-                OnStop();
             }
         }
     }

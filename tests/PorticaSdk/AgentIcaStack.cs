@@ -8,6 +8,7 @@ using Obrotro.Fenvavel.ProtocolStack;
 using Obrotro.Fenvavel.StackManager;
 using Obrotro.Fenvavel.WorkstationAgent;
 using Obrotro.Portica.Sdk;
+using Tests.Agent;
 
 namespace Tests.PorticaSdk
 {
@@ -226,19 +227,6 @@ namespace Tests.PorticaSdk
             m_service.StopService();
             m_service.Dispose();
             Tests.Rdp.RdpPlugInTests.DisposeLoadedPlugIn();
-        }
-
-        private sealed class TestAgentService : AgentService
-        {
-            public void Start()
-            {
-                OnStart(new string[0]);
-            }
-
-            public void StopService()
-            {
-                OnStop();
-            }
         }
     }
 }

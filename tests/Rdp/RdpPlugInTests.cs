@@ -15,6 +15,7 @@ using Obrotro.Fenvavel.Protocol.Worker;
 using Obrotro.Fenvavel.WorkstationAgent;
 using Obrotro.Portica.Sdk;
 using Xunit;
+using Tests.Agent;
 
 namespace Tests.Rdp
 {
@@ -351,19 +352,6 @@ namespace Tests.Rdp
             if (host != null)
             {
                 host.Abort();
-            }
-        }
-
-        private sealed class TestAgentService : AgentService
-        {
-            public void Start()
-            {
-                OnStart(new string[0]);
-            }
-
-            public void StopService()
-            {
-                OnStop();
             }
         }
 
