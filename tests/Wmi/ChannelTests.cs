@@ -92,6 +92,8 @@ namespace Tests.Wmi
         [Fact]
         public void Network_SeesASessionReliabilityConnection()
         {
+            // The policy itself, so that no local default that PicaSvc wrote while another test ran counts.
+            Values(Registry.LocalMachine, @"Software\Policies\Obrotro\ICAPolicies", "AcceptSessionReliabilityConnections", 1, "SessionReliabilityPort", 2598);
             Assert.False((bool)Query("Obrotro_Network").Single()["IsSessionReliabilityActive"]);
 
             TcpListener listener = new TcpListener(IPAddress.Loopback, 2598);
