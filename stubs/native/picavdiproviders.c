@@ -1,6 +1,8 @@
 /*
  * Stand-in for PicaVDIProviders.dll, the ICA stack's VDI provider library (built as
- * libpicavdiproviders.so). It tells whether this machine is a Xen, VMware or Hyper-V guest,
+ * libpicavdiproviders.so). It tells whether this machine is a Xen, VMware or Hyper-V guest.
+ * Where the environment variable VDI_HYPERVISOR is set to Xen, VMware or HyperV, that is the
+ * hypervisor (its check answers true, the other two false); where it is unset, the answer comes
  * from what the machine itself reports:
  *   1. the DMI strings /sys/class/dmi/id/sys_vendor and product_name,
  *   2. /sys/hypervisor/type (Xen guests),
@@ -9,6 +11,7 @@
  * Callers: 045 VDIProvider.IsVM, 033 RestoreConsolePolicy.
  */
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #if defined(__x86_64__) || defined(__i386__)
 #include <cpuid.h>
@@ -53,9 +56,18 @@ static int cpuid_vendor_is(const char *vendor)
 #endif
 }
 
+/* -1 where VDI_HYPERVISOR is unset, else whether it names the given hypervisor. */
+static int given_hypervisor_is(const char *name)
+{
+    const char *v = getenv("VDI_HYPERVISOR");
+    return v == NULL ? -1 : strcmp(v, name) == 0;
+}
+
 int IsXenHostedVM(void)
 {
     char buf[32];
+    if (given_hypervisor_is("Xen") >= 0)
+        return given_hypervisor_is("Xen");
     return dmi_has("sys_vendor", "Xen") || dmi_has("product_name", "HVM domU") ||
            (read_line("/sys/hypervisor/type", buf, sizeof buf) && strcmp(buf, "xen") == 0) ||
            cpuid_vendor_is("XenVMMXenVMM");
@@ -63,12 +75,16 @@ int IsXenHostedVM(void)
 
 int IsVMWareHostedVM(void)
 {
+    if (given_hypervisor_is("VMware") >= 0)
+        return given_hypervisor_is("VMware");
     return dmi_has("sys_vendor", "VMware") || dmi_has("product_name", "VMware") ||
            cpuid_vendor_is("VMwareVMware");
 }
 
 int IsHyperVHostedVM(void)
 {
+    if (given_hypervisor_is("HyperV") >= 0)
+        return given_hypervisor_is("HyperV");
     return (dmi_has("sys_vendor", "Microsoft Corporation") && dmi_has("product_name", "Virtual Machine")) ||
            cpuid_vendor_is("Microsoft Hv");
 }

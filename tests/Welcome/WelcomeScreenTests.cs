@@ -84,6 +84,7 @@ namespace Tests.Welcome
             Trace.Listeners.Remove(listener);
             Thread.CurrentThread.CurrentUICulture = uiCulture;
             Session(false, null, null);
+            Environment.SetEnvironmentVariable("VDI_HYPERVISOR", null);
             Set(Registry.LocalMachine, IeKey, "Version", ieVersion);
             Registry.LocalMachine.DeleteSubKeyTree(PolicyKey, false);
             Registry.LocalMachine.DeleteSubKeyTree(ConfigKey, false);
@@ -133,12 +134,14 @@ namespace Tests.Welcome
         }
 
         [Fact]
-        public void Display_AdminLockoutShowsNothing()
+        public void Main_OnAXenGuestShowsNothingUnderAdminLockout()
         {
+            Environment.SetEnvironmentVariable("VDI_HYPERVISOR", "Xen");
+            Set(Registry.LocalMachine, IeKey, "Version", "7.0");
             Set(Registry.LocalMachine, PolicyKey, "DisableSplashScreen", 1);
             Set(Registry.LocalMachine, ConfigKey, "URL", "http://localhost/welcome.htm");
 
-            CallPrivate("Display");
+            RunMain();
 
             Assert.Contains("Locale=1031", Traced);
             Assert.DoesNotContain("URL=", Traced);
