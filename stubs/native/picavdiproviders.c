@@ -66,8 +66,9 @@ static int given_hypervisor_is(const char *name)
 int IsXenHostedVM(void)
 {
     char buf[32];
-    if (given_hypervisor_is("Xen") >= 0)
-        return given_hypervisor_is("Xen");
+    int given = given_hypervisor_is("Xen");
+    if (given >= 0)
+        return given;
     return dmi_has("sys_vendor", "Xen") || dmi_has("product_name", "HVM domU") ||
            (read_line("/sys/hypervisor/type", buf, sizeof buf) && strcmp(buf, "xen") == 0) ||
            cpuid_vendor_is("XenVMMXenVMM");
@@ -75,16 +76,18 @@ int IsXenHostedVM(void)
 
 int IsVMWareHostedVM(void)
 {
-    if (given_hypervisor_is("VMware") >= 0)
-        return given_hypervisor_is("VMware");
+    int given = given_hypervisor_is("VMware");
+    if (given >= 0)
+        return given;
     return dmi_has("sys_vendor", "VMware") || dmi_has("product_name", "VMware") ||
            cpuid_vendor_is("VMwareVMware");
 }
 
 int IsHyperVHostedVM(void)
 {
-    if (given_hypervisor_is("HyperV") >= 0)
-        return given_hypervisor_is("HyperV");
+    int given = given_hypervisor_is("HyperV");
+    if (given >= 0)
+        return given;
     return (dmi_has("sys_vendor", "Microsoft Corporation") && dmi_has("product_name", "Virtual Machine")) ||
            cpuid_vendor_is("Microsoft Hv");
 }
