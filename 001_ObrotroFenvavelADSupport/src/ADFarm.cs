@@ -343,7 +343,8 @@ namespace Obrotro.Fenvavel.ADSupport
                     + DDC_SERVICE_CONNECTION_POINT_KEYWORDS + ")(keywords=" + DDC_KEYWORD_1 + ")(keywords=" + farmScpKeyword + "))";
                 searcher.SearchScope = SearchScope.Subtree;
 
-                SearchResultCollection searchColl = searcher.FindAll();
+                using(SearchResultCollection searchColl = searcher.FindAll())
+                {
 
                 Log.TraceMsg("Found {0} controller SCPs for farm {1}", searchColl.Count, m_farmFriendlyName);
 
@@ -383,6 +384,7 @@ namespace Obrotro.Fenvavel.ADSupport
                     {
                         Log.TraceMsg("The controller for SCP {0} cannot be found\n{1}", searchResult.Properties["name"][0], e);
                     } // end try/catch
+                }
                 }
             }
             Log.TraceEntryExit("FindControllers found {0} controllers exiting", controllers.Count);
