@@ -79,12 +79,12 @@ namespace Obrotro.Fenvavel.ADSupport
                     // The default entry has no SID or NetBIOS name; it only supplies the forest
                     // for lookups that match no known domain.
                     DefaultDomainInfo = new DomainInfo(null, null, domain.Forest.Name, domain.Forest);
+                    DomainInfoRefreshThread = new Thread(MaintainDomainInfo) { Name = "AD DomainInfo Maintenance", IsBackground = true };
                     // The configured domain is recorded synchronously on the caller's thread, so
                     // it is in the map before this method returns.
                     RecordDomainInfo(domain);
 
                     Log.TraceMsg("Starting DomainInfo Maintenance thread...");
-                    DomainInfoRefreshThread = new Thread(MaintainDomainInfo) { Name = "AD DomainInfo Maintenance", IsBackground = true };
                     DomainInfoRefreshThread.Start();
                 }
             }
@@ -468,6 +468,7 @@ namespace Obrotro.Fenvavel.ADSupport
                             // A failed NetBIOS lookup never erases a name already known.
                             if (netBIOSName != null)
                                 info.NetBIOSName = netBIOSName;
+                            Dispose(forest);
                         }
                         else
                             info = null;
@@ -482,8 +483,8 @@ namespace Obrotro.Fenvavel.ADSupport
             }
             catch (Exception ex)
             {
-                // The forest is disposed only on failure; after success it is kept by the stored
-                // DomainInfo.
+                // On failure the forest is disposed here. After success it is kept by a new
+                // DomainInfo, or disposed above when an entry in the same forest already exists.
                 Dispose(forest);
                 // Cancellation is expected during shutdown and is not logged.
                 if (!(ex is OperationCanceledException))
