@@ -450,7 +450,7 @@ namespace Obrotro.Fenvavel.ADSupport
                             // A cn match alone is not enough: the configured name must equal
                             // dNSHostName, ignoring case. A bare host name such as ddc1 never
                             // matches a record whose dNSHostName is a full DNS name.
-                            string dnsName = searchResult.Properties["dNSHostName"][0].ToString();
+                            string dnsName = searchResult.Properties["dNSHostName"].Count > 0 ? searchResult.Properties["dNSHostName"][0].ToString() : null;
                             if (string.Equals(dnsName, controller, StringComparison.OrdinalIgnoreCase))	//Both machine controller name and DNS name __should be__ case-insensitive
                             {
                                 try
