@@ -16,8 +16,8 @@ namespace Interop.NetFwTypeLib {
     public interface INetFwServices : IEnumerable {
         
         [DispId(2)]
-        [return: MarshalAs(UnmanagedType.BStr)]
-        string get_Type(NET_FW_SERVICE_TYPE_ type);
+        [return: MarshalAs(UnmanagedType.IDispatch)]
+        object get_Type(NET_FW_SERVICE_TYPE_ type);
         
         [DispId(1)]
         int Count {
