@@ -153,13 +153,15 @@ namespace Obrotro.Fenvavel.DorraZo.Config
             Initialize();
 
             var existingUrls = EnumerateUrlReservations();
+            var removedUrls = new HashSet<string>();
             foreach (var componentUrl in inputUrls)
             {
                 // Matching is by substring: any reserved URL whose text contains the component's
                 // Path is removed, together with the SDDL it was registered under.
                 foreach (var existingUrl in existingUrls)
                 {
-                    if (existingUrl.Key.Contains(componentUrl.Path))
+                    if (existingUrl.Key.Contains(componentUrl.Path)
+                        && removedUrls.Add(existingUrl.Key))
                     {
                         RemoveUrlReservation(existingUrl.Key, existingUrl.Value);
                     }
@@ -178,8 +180,8 @@ namespace Obrotro.Fenvavel.DorraZo.Config
                 inputUrls.Count, sddl);
             Initialize();
 
-            // The reservation list is read once. Removals and reservations made in the loops below
-            // are not reflected in existingUrls or existingUrlsSet.
+            // The reservation list is read once. Removals made in the loops below are dropped from
+            // existingUrlsSet; reservations are not added to it, and existingUrls is not updated.
             var existingUrls = EnumerateUrlReservations();
             var existingUrlsSet = new HashSet<string>();
             foreach (var existingUrl in existingUrls)
@@ -210,7 +212,8 @@ namespace Obrotro.Fenvavel.DorraZo.Config
                     // different SDDL would silently stay in place.
                     foreach (var existingUrl in existingUrls)
                     {
-                        if (existingUrl.Key.Contains(componentUrl.Path))
+                        if (existingUrl.Key.Contains(componentUrl.Path)
+                            && existingUrlsSet.Remove(existingUrl.Key + "|" + existingUrl.Value))
                         {
                             RemoveUrlReservation(
                                  existingUrl.Key, existingUrl.Value);
