@@ -156,8 +156,9 @@ namespace Obrotro.Fenvavel.DorraZo.EventLogManagement
 
         void LogEventOccurrence(EventDetails detectedEvent)
         {
-            // Reads the flag without the lock; other mutations of the history in this method are
-            // also unlocked.
+            // Reads the flag and mutates the history under the state lock.
+            lock (m_stateLock)
+            {
             if (m_isThrottled)
             {
                 // coming into this condition means that suppression occured and then idle reset period ended - to restart the
@@ -167,6 +168,7 @@ namespace Obrotro.Fenvavel.DorraZo.EventLogManagement
             // Every event is recorded, including suppressed ones, so the window counts all
             // occurrences, not only logged ones.
             m_occurrenceHistory.Add(detectedEvent.Time);
+            }
         }
 
         /// <summary>
