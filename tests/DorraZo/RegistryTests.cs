@@ -90,15 +90,39 @@ namespace Tests.DorraZo
             using (var keys = new TestKeys())
             {
                 keys.Set(keys.Root, "Marker", 1, RegistryValueKind.DWord);
+                keys.Set(keys.Policy, "Marker", 1, RegistryValueKind.DWord);
                 using (var access = new RegistryAccess(RegistryHive.LocalMachine))
                 {
                     access.Initialise(keys.Local, keys.Policy);
                     Assert.Null(access.ReadValue("Name", RegistryAccessCacheSetting.Automatic));
+                    Assert.Equal("dflt", access.ReadValue("Other", RegistryAccessCacheSetting.Automatic, "dflt"));
                     Assert.Throws<ArgumentException>(() => access.WriteValue("Name", "x", RegistryValueKind.String));
 
                     Thread.Sleep(500);
                     keys.Set(keys.Local, "Name", "late");
+                    keys.Set(keys.Local, "Other", "set");
                     Assert.True(Wait.Until(() => "late".Equals(access.ReadValue("Name", RegistryAccessCacheSetting.Automatic))));
+                    // A default read while only an ancestor existed is not kept once the key is there.
+                    Assert.Equal("set", access.ReadValue("Other", RegistryAccessCacheSetting.Automatic, "dflt"));
+                }
+            }
+        }
+
+        [Fact]
+        public void KeyDeletedAndCreatedAgainIsReadAgain()
+        {
+            using (var keys = new TestKeys())
+            {
+                keys.Set(keys.Local, "Name", "one");
+                using (var access = new RegistryAccess(RegistryHive.LocalMachine))
+                {
+                    access.Initialise(keys.Local, keys.Policy);
+                    Assert.Equal("one", access.ReadValue("Name", RegistryAccessCacheSetting.Automatic));
+
+                    new Win32Registry().LocalMachine.DeleteSubkeyTree(keys.Local);
+                    Thread.Sleep(1000);
+                    keys.Set(keys.Local, "Name", "two");
+                    Assert.True(Wait.Until(() => "two".Equals(access.ReadValue("Name", RegistryAccessCacheSetting.Automatic))));
                 }
             }
         }

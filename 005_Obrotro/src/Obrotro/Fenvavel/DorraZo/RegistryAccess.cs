@@ -221,6 +221,7 @@ namespace Obrotro.Fenvavel.DorraZo
                                             if (rootKey != parent.registryHiveRoot)
                                                 rootKey.Close();    //close the old root key
                                             rootKey = newKey;
+                                            parent.ClearCache();    //values cached while on the old key may be stale
 
                                             // The exact key now exists, so this thread stops. The
                                             // next CheckForRoot that asks for a watcher finds
@@ -241,6 +242,12 @@ namespace Obrotro.Fenvavel.DorraZo
                             parent.ClearCache();    //cache should have been cleared, but let's clear it to be sure
                             // Once the root key is deleted, this watcher stops. watcher is reset
                             // in finally so a later check can start another one.
+                            lock (lockObject)
+                            {
+                                if (rootKey != null && rootKey != parent.registryHiveRoot)
+                                    rootKey.Close();    //release the deleted key
+                                rootKey = null;         //a later check reopens the nearest key
+                            }
                             exitThread = true;      //exit thread, as the root has been deleted
                         }
                         catch (ObjectDisposedException)
@@ -263,12 +270,11 @@ namespace Obrotro.Fenvavel.DorraZo
                     lock (lockObject)
                     {
                         // The Pulse has to happen while holding lockObject; it releases Dispose
-                        // from Monitor.Wait. watcher is reset only when the thread ends by itself
-                        // (exact key reached or key deleted), so a later CheckForRoot can start a
-                        // fresh watcher. On dispose, Dispose resets it instead.
+                        // from Monitor.Wait. watcher is reset whenever the thread ends, so a later
+                        // CheckForRoot can start a fresh watcher and Dispose does not wait for a
+                        // thread that has already finished.
                         Monitor.Pulse(lockObject);     //container can be disposed - lockObject has been released here
-                        if (exitThread)
-                            watcher = null;
+                        watcher = null;
                     }
                 }
 
