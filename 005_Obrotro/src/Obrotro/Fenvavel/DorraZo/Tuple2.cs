@@ -34,9 +34,8 @@ namespace Obrotro.Fenvavel.DorraZo
 
         public override Int32 GetHashCode()
         {
-            // Throws NullReferenceException when Item1 is null, even though Equals accepts null
-            // items.
-            return Item1.GetHashCode();
+            // A null Item1 hashes to zero, matching Equals, which accepts null items.
+            return Object.ReferenceEquals(Item1, null) ? 0 : Item1.GetHashCode();
         }
 
         #endregion
@@ -61,7 +60,7 @@ namespace Obrotro.Fenvavel.DorraZo
         {
             // The exact type check stops a subclass from comparing equal to its base through
             // Equals(object).
-            return (Object.ReferenceEquals(this, value) || (value != null && typeof(TSelf) == value.GetType() && Equals(value as TSelf)));
+            return (Object.ReferenceEquals(this, value) || (value != null && typeof(TSelf) == value.GetType() && ((IEquatable<TSelf>)this).Equals(value as TSelf)));
         }
 
         protected bool Equals<TSelf>(TSelf other, Func<TSelf, bool> compare)
@@ -108,7 +107,7 @@ namespace Obrotro.Fenvavel.DorraZo
         {
             //Multiplies the hash code of the second element by a 16-bit prime, adds the base
             //hash code and folds the upper and lower 32 bits of the result together with an xor.
-            long multiplyHash = (Item2.GetHashCode() * 65521) + base.GetHashCode();
+            long multiplyHash = ((Object.ReferenceEquals(Item2, null) ? 0 : Item2.GetHashCode()) * 65521) + base.GetHashCode();
             // Combines the upper and lower 32 bits with XOR, so both halves of the long affect the
             // result.
             return (int)((multiplyHash >> 32) ^ (multiplyHash & 0xFFFFFFFF)); 
@@ -146,7 +145,7 @@ namespace Obrotro.Fenvavel.DorraZo
         public override Int32 GetHashCode()
         {
             //Same as base class just the hash code of the third element is mixed in as well
-            long multiplyHash = (Item3.GetHashCode() * 65521) + base.GetHashCode();
+            long multiplyHash = ((Object.ReferenceEquals(Item3, null) ? 0 : Item3.GetHashCode()) * 65521) + base.GetHashCode();
             return (int)((multiplyHash >> 32) ^ (multiplyHash & 0xFFFFFFFF));
         }
 
