@@ -747,7 +747,14 @@ namespace Obrotro.GroupPolicy.Accessors
             {
                 if (_exitHandle != null)
                 {
-                    _exitHandle.Set();
+                    try
+                    {
+                        _exitHandle.Set();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // The update thread has already ended and closed the exit event.
+                    }
                 }
 
                 if (_updateThread != null)

@@ -173,6 +173,8 @@ namespace Tests.Policy
                 {
                     var batches = new List<string[]>();
                     graphics.PropertyChangeCompleted += (s, e) => { batches.Add(e.PropertiesChanged.ToArray()); done.Set(); };
+                    // A failing listener ends the update thread, which closes its exit event before Dispose.
+                    graphics.PropertyChangeCompleted += (s, e) => { throw new InvalidOperationException("listener fails"); };
                     Assert.Equal(32768, graphics.MaxDisplayMemory);
 
                     PolicyWriter.SetSetting(graphics, "MaxDisplayMemory", 2048);
@@ -183,6 +185,7 @@ namespace Tests.Policy
                     Assert.True(done.IsSet);
                     Assert.Equal(new[] { "MaxDisplayMemory" }, batches.Single());
                     Assert.Equal(2048, graphics.MaxDisplayMemory);
+                    Thread.Sleep(500);
                 }
             }
             finally
