@@ -80,6 +80,7 @@ uint32_t QueryDosDevice(const char *lpDeviceName, char *lpTargetPath, uint32_t u
 #define ERROR_FILE_NOT_FOUND_ 2
 #define ERROR_INVALID_HANDLE_ 6
 #define ERROR_NOT_SUPPORTED_ 50
+#define ERROR_INVALID_ADDRESS_ 487
 
 /* HANDLE OpenFileMappingW(DWORD dwDesiredAccess, BOOL bInheritHandle, LPCWSTR lpName): NULL when
    the section does not exist. */
@@ -107,6 +108,12 @@ intptr_t OpenFileMappingW(uint32_t desiredAccess, int inheritHandle, const uint1
     return fd;
 }
 
+/* The views that MapViewOfFile handed out, with their sizes, which munmap needs. */
+#include <pthread.h>
+#define MAX_VIEWS_ 256
+static struct { void *view; size_t bytes; } views_[MAX_VIEWS_];
+static pthread_mutex_t views_lock_ = PTHREAD_MUTEX_INITIALIZER;
+
 /* LPVOID MapViewOfFile(HANDLE hFileMappingObject, DWORD dwDesiredAccess, DWORD dwFileOffsetHigh,
    DWORD dwFileOffsetLow, SIZE_T dwNumberOfBytesToMap): 0 bytes maps to the end of the section. */
 void *MapViewOfFile(intptr_t mapping, uint32_t desiredAccess, uint32_t offsetHigh, uint32_t offsetLow, uint32_t bytes)
@@ -125,7 +132,28 @@ void *MapViewOfFile(intptr_t mapping, uint32_t desiredAccess, uint32_t offsetHig
         return NULL;
     }
     view = mmap(NULL, bytes, (desiredAccess & FILE_MAP_WRITE_) ? PROT_READ | PROT_WRITE : PROT_READ, MAP_SHARED, (int)mapping, offset);
-    return view == MAP_FAILED ? NULL : view;
+    if (view == MAP_FAILED)
+        return NULL;
+    pthread_mutex_lock(&views_lock_);
+    for (int i = 0; i < MAX_VIEWS_; i++)
+        if (!views_[i].view) { views_[i].view = view; views_[i].bytes = bytes; break; }
+    pthread_mutex_unlock(&views_lock_);
+    return view;
+}
+
+/* BOOL UnmapViewOfFile(LPCVOID lpBaseAddress): a view that MapViewOfFile returned. */
+int UnmapViewOfFile(void *view)
+{
+    size_t bytes = 0;
+    pthread_mutex_lock(&views_lock_);
+    for (int i = 0; view && i < MAX_VIEWS_; i++)
+        if (views_[i].view == view) { bytes = views_[i].bytes; views_[i].view = NULL; break; }
+    pthread_mutex_unlock(&views_lock_);
+    if (!bytes || munmap(view, bytes) != 0) {
+        errno = ERROR_INVALID_ADDRESS_;
+        return 0;
+    }
+    return 1;
 }
 
 /* BOOL CloseHandle(HANDLE hObject) */

@@ -159,7 +159,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
            // Wire Format is a comma-separated list of name=value pairs, e.g. "nChannels=2,
            // nSamplesPerSec=44100, CAM Subformat=0x10". Names not matched below are ignored;
            // fields not listed stay 0.
-           var wireFormats = wireFormata.Split(',');
+           var wireFormats = string.IsNullOrEmpty(wireFormata) ? new string[0] : wireFormata.Split(',');
            foreach (var paz in wireFormats)
            {
                string[] wirepair = paz.Split('=');
@@ -590,7 +590,9 @@ namespace Obrotro.HDX.WMI.Provider.VC
                 Kernel32.CloseHandle(hHandle);
                 hHandle = IntPtr.Zero;
             }
-            // The mapped view itself is not unmapped here, only the handle is closed.
+            // The mapped view is unmapped as well as the handle being closed.
+            if (IntPtr.Zero != pBuffer)
+                Kernel32.UnmapViewOfFile(pBuffer);
             pBuffer = IntPtr.Zero;
         }
 
