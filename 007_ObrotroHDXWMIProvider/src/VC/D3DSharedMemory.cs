@@ -62,6 +62,11 @@ namespace Obrotro.HDX.WMI.Provider.VC
 
         public void Detach()
         {
+            if (IntPtr.Zero != this.pBuffer)
+            {
+                Kernel32.UnmapViewOfFile(this.pBuffer);
+            }
+
             if (IntPtr.Zero != this.hHandle)
             {
                 Kernel32.CloseHandle(hHandle);

@@ -71,6 +71,10 @@ namespace Obrotro.HDX.WMI.Provider.VC
 
         public void Detach()
         {
+            if (this.pBuffer != IntPtr.Zero)
+            {
+                Kernel32.UnmapViewOfFile(this.pBuffer);
+            }
             if (this.hHandle != IntPtr.Zero)
             {
                 Kernel32.CloseHandle(hHandle);

@@ -137,6 +137,10 @@ namespace Obrotro.HDX.WMI.Provider.VC
 
         protected void Close()
         {
+            if (IntPtr.Zero != this.pBuffer)
+            {
+                Obrotro.Utils.Kernel32.Kernel32.UnmapViewOfFile(this.pBuffer);
+            }
             if (IntPtr.Zero != this.hHandle)
             {
                 Obrotro.Utils.Kernel32.Kernel32.CloseHandle(this.hHandle);
