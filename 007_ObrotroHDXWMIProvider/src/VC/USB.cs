@@ -27,11 +27,12 @@ namespace Obrotro.HDX.WMI.Provider.VC
         /// </summary>
         public USB(uint sessionID)
         {
+            //Get the last log message
+            try { GetLastEventLogEntry(); }
+            catch (Exception ex) { LastError = ex.Message; }
+
             try
             {
-                //Get the last log message
-                GetLastEventLogEntry();
-
                 // Only xd sessions pass a third channel name to Init; other session types pass
                 // null.
                 if (Session.Instance.CurrentSessionType == SessionType.xd)
