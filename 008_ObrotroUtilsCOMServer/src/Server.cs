@@ -75,21 +75,21 @@ namespace Obrotro.Utils.COMServer
                 pAppId = gcAppId.AddrOfPinnedObject();
             }
             // This uses packet-level authentication and identify-level impersonation, and -1 lets
-            // COM choose the authentication services. On failure CoInitializeEx is skipped and
+            // COM choose the authentication services. On failure CoInitializeSecurity is skipped and
             // false is returned.
-            int hr = Ole32.CoInitializeSecurity(pAppId, -1, IntPtr.Zero, IntPtr.Zero,
-                RPC_C_AUTHN_LEVEL.RPC_C_AUTHN_LEVEL_PKT, RPC_C_IMP_LEVEL.RPC_C_IMP_LEVEL_IDENTIFY, IntPtr.Zero, eac, IntPtr.Zero);
+            // Only a negative HRESULT counts as failure, so S_FALSE still yields true.
+            int hr = Ole32.CoInitializeEx(IntPtr.Zero, (uint)COINIT.COINIT_MULTITHREADED);
             if (hr < 0)
             {
-                System.Diagnostics.Trace.WriteLine(String.Format("Server CoInitializeSecurity:{0:x}", hr), "Error");
+                System.Diagnostics.Trace.WriteLine(String.Format("Server CoInitializeEx:{0:x}", hr), "Error");
             }
             else
             {
-                // Only a negative HRESULT counts as failure, so S_FALSE still yields true.
-                hr = Ole32.CoInitializeEx(IntPtr.Zero, (uint)COINIT.COINIT_MULTITHREADED);
+                hr = Ole32.CoInitializeSecurity(pAppId, -1, IntPtr.Zero, IntPtr.Zero,
+                    RPC_C_AUTHN_LEVEL.RPC_C_AUTHN_LEVEL_PKT, RPC_C_IMP_LEVEL.RPC_C_IMP_LEVEL_IDENTIFY, IntPtr.Zero, eac, IntPtr.Zero);
                 if (hr < 0)
                 {
-                    System.Diagnostics.Trace.WriteLine(String.Format("Server CoInitializeEx:{0:x}", hr), "Error");
+                    System.Diagnostics.Trace.WriteLine(String.Format("Server CoInitializeSecurity:{0:x}", hr), "Error");
                 }
                 else
                 {
@@ -194,16 +194,10 @@ namespace Obrotro.Utils.COMServer
                         if (hr != 0)
                         {
                             ft.Log(Diagnostics.FunctionTraceLevel.Short, "Error:{0:x} Interface:{1:x}", hr, pUnknown);
-                            // A failed disconnect clears the pointer so the release loop below is
-                            // skipped.
+                            // A failed disconnect is logged and the pointer cleared.
                             pUnknown = IntPtr.Zero;
                         }
                     }
-                }
-
-                if (IntPtr.Zero != pUnknown)
-                {
-                    while (Marshal.Release(pUnknown) > 0) ;
                 }
             }
             ft.Exit();
@@ -227,7 +221,7 @@ namespace Obrotro.Utils.COMServer
         {
             get
             {
-                return System.Threading.Interlocked.Exchange(ref m_ServerLocks, m_ServerLocks);
+                return System.Threading.Interlocked.CompareExchange(ref m_ServerLocks, 0, 0);
             }
         }
 
