@@ -520,7 +520,7 @@ namespace Obrotro.Utils.Diagnostics
 
         /// <summary>
         /// Runs on the thread calling Exit. An instance moved to another thread joins that thread's
-        /// pool, and that pool must already exist.
+        /// pool, which is created there if it does not exist yet.
         /// </summary>
         private static void SaveTracer(FunctionTrace trace)
         {
@@ -528,6 +528,10 @@ namespace Obrotro.Utils.Diagnostics
             trace.m_function = null;
             // The pool is never trimmed, so it grows to the deepest number of nested tracers seen
             // on the thread.
+            if (m_tracers == null)
+            {
+                m_tracers = new List<FunctionTrace>();
+            }
             m_tracers.Add(trace);
         }
     }

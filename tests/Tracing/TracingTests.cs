@@ -93,5 +93,16 @@ namespace Tests.Tracing
             Assert.EndsWith("  Trace1: " + method + " summary line", lines[1]);
             Assert.EndsWith("   Exit5: " + method, lines[2]);
         }
+
+        [Fact]
+        public void ExitOnAThreadThatEnteredNothing()
+        {
+            var trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod());
+            Exception error = null;
+            var thread = new System.Threading.Thread(() => { try { trace.Exit(); } catch (Exception e) { error = e; } });
+            thread.Start();
+            thread.Join();
+            Assert.Null(error);
+        }
     }
 }
