@@ -125,6 +125,7 @@ namespace Obrotro.Utils.Kernel32
                 catch (OutOfMemoryException e)
                 {
                     trace.Except(e);
+                    throw;
                 }
             }
             trace.Exit("Pointer={0:X}, threadID={1}", m_ptr.ToString(), Thread.CurrentThread.ManagedThreadId);
@@ -236,9 +237,9 @@ namespace Obrotro.Utils.Kernel32
             {
                 Int64 nPtr = m_ptr.ToInt64() + (Int64)index;
                 Marshal.StructureToPtr(msg, (IntPtr)nPtr, false);
-                // The length becomes the end of this write even if an earlier write reached
-                // further, so a write at a lower offset shortens the readable range.
-                m_length = index + nSize;
+                // The length grows to the end of this write but never shrinks, so a write at a
+                // lower offset keeps the readable range of earlier writes.
+                m_length = Math.Max(m_length, index + nSize);
 
                 bResult = true;
             }
