@@ -290,7 +290,10 @@ namespace Obrotro.Fenvavel.FenvavelController.DynamicDataStore
         {
             get
             {
-                return (ICollection<EventEntry>)this.m_pendingEvents;
+                lock (((ICollection)m_pendingEvents).SyncRoot)
+                {
+                    return new List<EventEntry>(this.m_pendingEvents);
+                }
             }
         }
 
