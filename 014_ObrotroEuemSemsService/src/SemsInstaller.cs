@@ -153,7 +153,7 @@ namespace Obrotro.Euem.Sems.Service
 
             // Removes the whole tree, including LoggedEvents and any settings changed after
             // install.
-            Registry.LocalMachine.DeleteSubKeyTree("Software\\Obrotro\\EUEM");
+            Registry.LocalMachine.DeleteSubKeyTree("Software\\Obrotro\\EUEM", false);
         }
 
         /// <summary>
