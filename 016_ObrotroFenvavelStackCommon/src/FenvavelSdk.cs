@@ -139,7 +139,8 @@ namespace Obrotro.Fenvavel.StackCommon {
             {
                 itemType = (MessageDetails.IconType)Enum.Parse(
                     typeof(MessageDetails.IconType),
-                    style,
+                    String.Equals(style, MessageStyleCritical, StringComparison.OrdinalIgnoreCase) ? MessageDetails.IconType.Error.ToString() :
+                    String.Equals(style, MessageStyleExclamation, StringComparison.OrdinalIgnoreCase) ? MessageDetails.IconType.Warning.ToString() : style,
                     true);
             }
             catch (ArgumentException)
