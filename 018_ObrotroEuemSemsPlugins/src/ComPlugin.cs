@@ -171,13 +171,16 @@ namespace Obrotro.Euem.Sems.Plugins
         private void RemoveReceiver(SemsComPluginTypes.ISemsDataSink receiver)
         {
             this.trace.Trace("Removing receiver {0} from the list of active COM data recievers", receiver);
-            dataRecievers.Remove(receiver);
-            
-            //are we finished?
-            if (dataRecievers.Count == 0)
+            lock (dataRecievers)
             {
-                //stop the timer
-                this.keepAliveTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                dataRecievers.Remove(receiver);
+
+                //are we finished?
+                if (dataRecievers.Count == 0)
+                {
+                    //stop the timer
+                    this.keepAliveTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                }
             }
         }
 
@@ -189,7 +192,12 @@ namespace Obrotro.Euem.Sems.Plugins
         private void KeepAliveTimerHandler(object state)
         {
             List<ReceiverRecord> stalePlugins = new List<ReceiverRecord>();
-            foreach (ReceiverRecord record in dataRecievers.Values)
+            List<ReceiverRecord> records;
+            lock (dataRecievers)
+            {
+                records = new List<ReceiverRecord>(dataRecievers.Values);
+            }
+            foreach (ReceiverRecord record in records)
             {
                 try
                 {
@@ -321,7 +329,12 @@ namespace Obrotro.Euem.Sems.Plugins
             // Unlike the keep-alive path, any exception from a sink removes it, not only a
             // COMException.
             List<ReceiverRecord> stalePlugins = new List<ReceiverRecord>();
-            foreach (ReceiverRecord record in this.dataRecievers.Values)
+            List<ReceiverRecord> records;
+            lock (dataRecievers)
+            {
+                records = new List<ReceiverRecord>(this.dataRecievers.Values);
+            }
+            foreach (ReceiverRecord record in records)
             {
                 try
                 {
@@ -391,15 +404,29 @@ namespace Obrotro.Euem.Sems.Plugins
             if (dataRecievers.Count > 0)
             {
                 // send termination notification to all
-                ReceiverRecord[] allRemainingReceivers = new ReceiverRecord[dataRecievers.Count];
-                dataRecievers.Values.CopyTo(allRemainingReceivers, 0);
+                ReceiverRecord[] allRemainingReceivers;
+                lock (dataRecievers)
+                {
+                    allRemainingReceivers = new ReceiverRecord[dataRecievers.Count];
+                    dataRecievers.Values.CopyTo(allRemainingReceivers, 0);
+                }
 
                 foreach (ReceiverRecord receiver in allRemainingReceivers)
                 {
-                    receiver.receiver.SemsTerminationNotification();
+                    try
+                    {
+                        receiver.receiver.SemsTerminationNotification();
+                    }
+                    catch (System.Exception problem)
+                    {
+                        trace.Trace("COM Plugin failed to send termination notification to data sink : {0}", problem);
+                    }
                 }
 
-                dataRecievers.Clear();
+                lock (dataRecievers)
+                {
+                    dataRecievers.Clear();
+                }
             }
 
             // This block runs only after a completed Initialize. Clearing publisher makes a second
@@ -436,15 +463,18 @@ namespace Obrotro.Euem.Sems.Plugins
                 throw new System.InvalidOperationException("Already Registered");
             }
             
-            // Enough to start listening?
-            if (dataRecievers.Count == 0)
+            lock (dataRecievers)
             {
-                // Make sure the timers are started
-                this.keepAliveTimer.Change(this.keepAlivePeriodMS, this.keepAlivePeriodMS);
-            }
+                // Enough to start listening?
+                if (dataRecievers.Count == 0)
+                {
+                    // Make sure the timers are started
+                    this.keepAliveTimer.Change(this.keepAlivePeriodMS, this.keepAlivePeriodMS);
+                }
 
-            // Record the new object
-            dataRecievers.Add(dataSinkCallback, new ReceiverRecord(dataSinkCallback));
+                // Record the new object
+                dataRecievers.Add(dataSinkCallback, new ReceiverRecord(dataSinkCallback));
+            }
         }
 
         /// <summary>
