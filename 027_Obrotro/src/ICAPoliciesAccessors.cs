@@ -104,7 +104,7 @@ namespace Obrotro
             Phase = PolicySettingsBase.Phase.Machine,
             Path  = "ICAPolicies",
             Value = "PromptForPassword",
-            Default = false
+            Default = true
         )]
         public bool PromptForPassword
         {
