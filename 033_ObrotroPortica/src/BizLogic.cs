@@ -1460,7 +1460,7 @@ namespace Obrotro.Portica
 
             CleanupSession(owner, caps, true);
 
-            arg.TransitionResult = true;
+            if (null != arg) arg.TransitionResult = true;
             ft.Exit();
         }
 
@@ -1851,7 +1851,7 @@ namespace Obrotro.Portica
 
             CleanupSession(owner, caps, true);
 
-            arg.TransitionResult = true;
+            if (null != arg) arg.TransitionResult = true;
             ft.Exit();
         }
 
