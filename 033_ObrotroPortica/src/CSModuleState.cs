@@ -14,7 +14,7 @@ namespace Obrotro.Portica
     class CSModuleState
     {
         private bool m_DisconnectOnLocalAppClose;
-        private Single<PicaSessionConfigController> m_controller = Single<PicaSessionConfigController>.instance;
+        private PicaSessionConfigController m_controller = Single<PicaSessionConfigController>.instance;
 
         /// <summary>
         /// Virtual Channel stops/shutdown
