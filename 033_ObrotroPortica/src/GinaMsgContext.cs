@@ -105,6 +105,8 @@ namespace Obrotro.Portica
                         ret = m_pipe.Read<T>(ref m_msg, m_ioTimeout, m_cancelEvent);
                         // A message counts as active only if the read succeeded.
                         m_active = ret;
+                        if (!ret)
+                            m_pipe.Disconnect();
                     }
                 }
                 else

@@ -49,9 +49,12 @@ namespace Tests.PorticaIca
                 Assert.True(master.Initialize());
                 try
                 {
+                    // A GINA that goes away before a whole message leaves the pipe free for the next one.
+                    Gina.Exchange("CTX_MASTER_GINA_TO_SVC", @"Global\CTX_MASTER_GINA_TO_SVC_MSG", new byte[0]);
                     // Initialize (0) for session 0 on the console (protocol 0).
-                    byte[] reply = Gina.Exchange("CTX_MASTER_GINA_TO_SVC", @"Global\CTX_MASTER_GINA_TO_SVC_MSG", new byte[12]);
-                    Assert.NotNull(reply);
+                    var initialize = System.Threading.Tasks.Task.Run(() => Gina.Exchange("CTX_MASTER_GINA_TO_SVC", @"Global\CTX_MASTER_GINA_TO_SVC_MSG", new byte[12]));
+                    Assert.True(initialize.Wait(20000), "the master pipe does not answer");
+                    Assert.NotNull(initialize.Result);
                     Assert.NotNull(gina.WaitFor(7)); // the state query; the answer: logged out
                     Assert.Equal("ConLoggedOut", State(0));
 
@@ -88,6 +91,11 @@ namespace Tests.PorticaIca
                     // NotifyLogoff (1) is handled after the reply.
                     Assert.NotNull(gina.Send(1));
                     Assert.Equal("ConLoggedOut", StateBecomes(0, "ConLoggedOut"));
+
+                    // A logon for a session that has no state machine is refused.
+                    bool active;
+                    Single<SessionManager>.instance.NotifyLogon(4242, "carol", "LAB", 1, false, out active);
+                    Assert.False(active);
                 }
                 finally
                 {
