@@ -34,6 +34,7 @@ namespace Obrotro.Portica.ICA
         WSCONFIGW m_config;
         ICA_ENDPOINT m_endpoint;
         uint m_endpointLength;
+        uint m_endpointBufferLength;
         System.Threading.EventWaitHandle m_IcaListenerStartEvent;
 
         public IcaListener()
@@ -192,6 +193,7 @@ namespace Obrotro.Portica.ICA
             // Endpoint size =
             // Sizeof (UINT) * 3 + Address * 2 = 140
             m_endpointLength = 12 + 64 + 64;
+            m_endpointBufferLength = m_endpointLength;
 
 
             bool bReturn = false;
@@ -226,7 +228,7 @@ namespace Obrotro.Portica.ICA
             uint actualEndpointLength;
             uint status = Pica.StackConnectionWait2(m_StackHandle,
                                                         ref m_endpoint,
-                                                        m_endpointLength,
+                                                        m_endpointBufferLength,
                                                         out actualEndpointLength);
             if (status == (uint)STATUS.SUCCESS)
             {
