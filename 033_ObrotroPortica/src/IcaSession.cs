@@ -781,10 +781,15 @@ namespace Obrotro.Portica
 
                         m_eventLogger.WriteEvent(9035L, null, EventLogEntryType.Information);
                     }
+                    else if (!m_idleTimerEnabled)
+                    {
+                        //activate the timer for another timeout value
+                        m_sessionTimer.Start();
+                    }
                 }
 
-                // When only the connection timer is enabled, nothing below restarts the timer, so
-                // the connection check runs once after 60 seconds.
+                // When only the connection timer is enabled, the branch above restarts the timer
+                // every 60 seconds until the connection limit passes.
                 if (m_idleTimerEnabled)
                 {
                     ulong timeSinceLastInput = 0;
@@ -946,7 +951,7 @@ namespace Obrotro.Portica
             if (m_idleTimerEnabled || m_connectionTimerEnabled)
             {
                 // This is a one-shot timer with a 60-second interval. TimerHandler restarts it
-                // only while the idle check finds input inside the limit. Once a timeout fires,
+                // while no enabled limit has been reached. Once a timeout fires,
                 // the timer stays stopped.
                 m_sessionTimer = new System.Timers.Timer();
                 m_sessionTimer.Enabled = false; // We want to manually invoke. We do not want it to be periodic.  This eliminates the need for a Stop() call in the timer handler.
