@@ -115,7 +115,25 @@ namespace Obrotro.Portica
             // Any failure releases whatever was already created so Initialize can be retried from
             // a clean state.
             if (!bResult)
-                Close();
+            {
+                if (m_SASEvent != null)
+                {
+                    m_SASEvent.Close();
+                    m_SASEvent = null;
+                }
+
+                if (m_mouseAttachedEvent != null)
+                {
+                    m_mouseAttachedEvent.Close();
+                    m_mouseAttachedEvent = null;
+                }
+
+                if (m_keyboardAttachedEvent != null)
+                {
+                    m_keyboardAttachedEvent.Close();
+                    m_keyboardAttachedEvent = null;
+                }
+            }
 
             trace.Exit("Return:{0}", bResult);
             return bResult;
