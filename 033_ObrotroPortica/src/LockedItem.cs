@@ -33,11 +33,14 @@ namespace Obrotro.Portica
         }
         public LockedItem<T> GetLockedItem()
         {
-            // Read without the lock; returns null rather than a holder when empty, so callers must
+            // Read under the lock; returns null rather than a holder when empty, so callers must
             // check for null before using it.
-            if (m_item == null)
-                return null;
-            return new LockedItem<T>(m_item, m_lock);
+            lock (m_lock)
+            {
+                if (m_item == null)
+                    return null;
+                return new LockedItem<T>(m_item, m_lock);
+            }
         }
         public bool IsEmpty()
         {
@@ -65,8 +68,8 @@ namespace Obrotro.Portica
         #region Dispose/Finalize
         ~LockedItem()
         {
-            // Monitor.Exit from the finalizer thread throws, because that thread does not own the
-            // lock; only an explicit Dispose on the locking thread releases it properly.
+            // Monitor.Exit from the finalizer thread would throw, because that thread does not own the
+            // lock, so it is skipped here; only an explicit Dispose on the locking thread releases it.
             Dispose(false);
         }
 
@@ -80,7 +83,8 @@ namespace Obrotro.Portica
         {
             if (!m_disposed)
             {
-                System.Threading.Monitor.Exit(m_lockObj);
+                if (disposing)
+                    System.Threading.Monitor.Exit(m_lockObj);
                 m_disposed = true;
             }
         }
