@@ -149,7 +149,7 @@ namespace Obrotro.Utils.Xml
 
             // If the Read() succeeded and the schema type of the node being read is
             // the one to skip, read past this node and all of its children
-            if (fSucceeded && strSchemaName == m_strTypeToSkip)
+            while (fSucceeded && strSchemaName == m_strTypeToSkip)
             {
                 Trace.WriteLine(String.Format("Obrotro.Utils.Xml.SkipUnknownElementsReader.Read - Filtering out: [{0}] and all children. Depth: [{1}], node type: [{2}], value: [{3}], schema type: [{4}]",
                                                     Name,
@@ -179,7 +179,7 @@ namespace Obrotro.Utils.Xml
                     }
 
                     // The node read after the end of the section is the node this call returns to
-                    // the caller.
+                    // the caller, unless it too has the type to skip.
                     fSucceeded = base.Read();
                 }
 
@@ -192,6 +192,7 @@ namespace Obrotro.Utils.Xml
                 m_strElementBeingSkipped = String.Empty;
                 // -1 and an empty name mark that no skip is in progress.
                 m_skipElementDepth = -1;
+                strSchemaName = (fSucceeded && SchemaInfo.SchemaType != null) ? SchemaInfo.SchemaType.Name : null;
             }
 
             return fSucceeded;
