@@ -69,9 +69,16 @@ namespace Obrotro.Portica.Sdk
                 while (m_callbacks.Count > 0)
                 {
                     KeyValuePair<WaitCallback, object> callbackEntry = m_callbacks.Dequeue();
-                    // An exception rethrown here escapes on a thread-pool thread, which ends the
-                    // process, and any entries still queued are not run.
-                    callbackEntry.Key(callbackEntry.Value);
+                    // An exception rethrown by a handler is caught here. It ends the drain, and any
+                    // entries still queued wait for the next pushed item.
+                    try
+                    {
+                        callbackEntry.Key(callbackEntry.Value);
+                    }
+                    catch (Exception)
+                    {
+                        break;
+                    }
                 }
             }
         }

@@ -71,9 +71,16 @@ namespace Obrotro.Portica.Sdk
                 while (m_callbacks.Count > 0)
                 {
                     KeyValuePair<WaitCallback, object> callback = m_callbacks.Dequeue();
-                    // Exceptions rethrown by the handlers are not caught here. They end the drain,
+                    // Exceptions rethrown by the handlers are caught here. They end the drain,
                     // and any items left in the queue wait for the next pushed item.
-                    callback.Key(callback.Value);
+                    try
+                    {
+                        callback.Key(callback.Value);
+                    }
+                    catch (Exception)
+                    {
+                        break;
+                    }
                 }
             }
         }
