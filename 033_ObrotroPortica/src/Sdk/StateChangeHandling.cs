@@ -91,7 +91,7 @@ namespace Obrotro.Portica.Sdk
             // Registering a state twice keeps the existing event.
             if (!m_events.ContainsKey(state))
             {
-                m_events[state] = new EventWaitHandle(false, EventResetMode.ManualReset);
+                m_events[state] = new EventWaitHandle(EqualityComparer<T>.Default.Equals(state, m_state), EventResetMode.ManualReset);
             }
         }
 
@@ -142,7 +142,7 @@ namespace Obrotro.Portica.Sdk
                 {
                     // If several events are already set, WaitAny returns the lowest index. It
                     // throws NotSupportedException for more than 64 handles.
-                    int i = System.Threading.WaitHandle.WaitAny(handles.ToArray(), timeoutMs, true);
+                    int i = System.Threading.WaitHandle.WaitAny(handles.ToArray(), timeoutMs == 0 ? Timeout.Infinite : timeoutMs, true);
 
                     if (i != System.Threading.WaitHandle.WaitTimeout)
                     {
