@@ -263,7 +263,7 @@ namespace Obrotro.Portica
                         // The result is true only when every FSM reports Initialized. The loop
                         // stops at the first one that does not. This overrides the KVMControl
                         // result from above.
-                        bInitialized = fsm.Initialized;
+                        bInitialized = fsm != null && fsm.Initialized;
                         if (!bInitialized)
                         {
                             trace.Log(fsm + " failed to Initialized.");
@@ -566,6 +566,9 @@ namespace Obrotro.Portica
             if (!bFound)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                bHasActiveSession = false;
+                trace.Exit();
+                return;
             }
 
             string rdpAdminTakeoverUser;
@@ -632,6 +635,8 @@ namespace Obrotro.Portica
             	}
             	
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Deliver logoff to FSM corresponding to sessionId
@@ -661,6 +666,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Deliver event to FSM corresponding to sessionId
@@ -688,6 +695,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Deliver event to FSM corresponding to sessionId
@@ -715,6 +724,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Deliver event to FSM corresponding to sessionId
@@ -742,6 +753,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Deliver event to FSM corresponding to sessionId
@@ -772,6 +785,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Deliver event to FSM corresponding to sessionId
@@ -802,6 +817,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Deliver event to FSM corresponding to sessionId
@@ -832,6 +849,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Deliver event to FSM corresponding to sessionId
@@ -862,6 +881,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Deliver event to FSM corresponding to sessionId
@@ -890,6 +911,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             // Log RDP disconnect
@@ -1081,6 +1104,8 @@ namespace Obrotro.Portica
             if (!bResult)
             {
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             fsm.Fsm.ProcessEvent(this, Events.Instance.VistaPreLogon, null);
@@ -1117,6 +1142,8 @@ namespace Obrotro.Portica
             	}
             	
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             fsm.Fsm.ProcessEvent(this, Events.Instance.WinstationConnect, null);
@@ -1415,6 +1442,8 @@ namespace Obrotro.Portica
             	}
             	
                 trace.Log("State machine does not exist for the specified session ID!! Critical error occurred. sessionId = {0}", sessionId);
+                trace.Exit();
+                return;
             }
 
             fsm.Fsm.ProcessEvent(this, evt, arg);
