@@ -22,7 +22,8 @@ namespace Obrotro.Portica
 				
 				// The check outside the lock lets every access after creation return without
 				// taking the lock.
-				if (m_instance == null)
+				T result = m_instance;
+				if (result == null)
 				{
 					// If we haven't constructed it yet, lock the singleton
 					lock (m_lock)
@@ -35,11 +36,12 @@ namespace Obrotro.Portica
 							// threads racing past the outer check still create only one instance.
 							m_instance = new T();
 						}
+						result = m_instance;
 					}
 				}
 
 				funcLog.Exit();
-				return m_instance;
+				return result;
 			}
 		}
 
