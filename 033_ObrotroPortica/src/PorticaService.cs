@@ -167,8 +167,8 @@ namespace Obrotro.Portica
         }
 
         /// <summary>
-        /// Runs on a CtxThreadPool worker. Only the listed exception types are caught and turned
-        /// into a process exit. Any other exception escapes the worker thread.
+        /// Runs on a CtxThreadPool worker, which catches what a work item throws, so every
+        /// exception is turned into a process exit here.
         /// </summary>
         private static void StartSdk(object context)
         {
@@ -200,6 +200,10 @@ namespace Obrotro.Portica
                 ProcessInitError(LocalizableStrings.SdkInitFailed, e.Message);
             }
             catch (System.ServiceModel.CommunicationObjectFaultedException e)
+            {
+                ProcessInitError(LocalizableStrings.SdkInitFailed, e.Message);
+            }
+            catch (Exception e)
             {
                 ProcessInitError(LocalizableStrings.SdkInitFailed, e.Message);
             }

@@ -131,9 +131,16 @@ namespace Obrotro.Portica.Utils
                                 break;
                             }
 
-                            // Exceptions from the work item are not caught here; one would end
-                            // this worker thread without setting ShutdownComplete.
-                            m_execute(m_parameter);
+                            // Exceptions from the work item are caught and logged so this worker
+                            // thread keeps running and still reports completion.
+                            try
+                            {
+                                m_execute(m_parameter);
+                            }
+                            catch (Exception ex)
+                            {
+                                ft.Log(FunctionTraceLevel.Error, "WorkItem threw an exception: {0}", ex);
+                            }
 
                             //Thread is currently idle.  Signaling complete workitem callback to set state to idle.
                             if (m_workItemCompleteCallback != null)
@@ -467,6 +474,10 @@ namespace Obrotro.Portica.Utils
                 {
                     workItem = m_backlog.Dequeue();
                 }
+                else
+                {
+                    Interlocked.Exchange(ref thread.ThreadState, (int)ThreadState.Idle);
+                }
             }
 
             // Taking a backlog item keeps this thread Busy and leaves the busy count unchanged, so
@@ -485,7 +496,6 @@ namespace Obrotro.Portica.Utils
                 // The state is set back to Idle before the busy count is decremented. This
                 // callback runs on the worker thread, while the dispatcher reads ThreadState under
                 // the m_threads lock.
-                Interlocked.Exchange(ref thread.ThreadState, (int)ThreadState.Idle);
                 Interlocked.Decrement(ref m_busyThreadCount);
             }
 
@@ -583,7 +593,11 @@ namespace Obrotro.Portica.Utils
                     ft.Log("Wait for all thread to shutdown.");
                     // Workers still running an item stop only after that item ends; after 10
                     // seconds the list is cleared anyway.
-                    WaitHandle.WaitAll(waitHandles, c_shutdownTimeout);
+                    Stopwatch shutdownTimer = Stopwatch.StartNew();
+                    foreach (WaitHandle waitHandle in waitHandles)
+                    {
+                        waitHandle.WaitOne(Math.Max(0, c_shutdownTimeout - (int)shutdownTimer.ElapsedMilliseconds));
+                    }
                     ft.Log("Thread shutdown complete.");
                 }
 
@@ -768,9 +782,24 @@ namespace Obrotro.Portica.Utils
                 ft.Log("No idle thread and max thread reached.  Queue to backlog.");
                 lock (m_backlog)
                 {
+                    CtxPoolThread idleThread = null;
+                    lock (m_threads)
+                    {
+                        idleThread = m_threads.Find(t => t.ThreadState == (int)ThreadState.Idle);
+                        if (idleThread != null)
+                        {
+                            Interlocked.Exchange(ref idleThread.ThreadState, (int)ThreadState.Busy);
+                            idleThread.CtxThread.ExecuteWorkItem(workItem.ExecuteMethod, workItem.Parameter);
+                            m_previousMovingAverage = Math.Max(Interlocked.Increment(ref m_busyThreadCount), m_previousMovingAverage);
+                        }
+                    }
+
                     // Backlog items are drained only by workers finishing an item, in
                     // WorkItemComplete.
-                    m_backlog.Enqueue(workItem);
+                    if (idleThread == null)
+                    {
+                        m_backlog.Enqueue(workItem);
+                    }
                 }
             }
  
