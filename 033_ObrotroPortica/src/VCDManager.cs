@@ -210,13 +210,12 @@ namespace Obrotro.Portica
 
             foreach (IVirtualChannelControl d in m_drivers)
             {
-                // Every driver is bound even after a failure. bReturn is overwritten each time, so
-                // the result reflects only the last driver, and earlier failures appear only in
-                // the trace.
-                bReturn = d.Bind(ref bind);
+                // Every driver is bound even after a failure. Any failing driver makes the result
+                // false, and each failure is traced.
                 // If Bind failed, trace it.
-                if( ! bReturn)
+                if( ! d.Bind(ref bind))
                 {
+                    bReturn = false;
                     funct.Log("Return:{0}", bReturn);
                 }
             }
