@@ -89,7 +89,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                     
                     s_rdpPlugIn.m_rdpProtocolService.Open();
                     
-                    // Reported by GetStackState as its number, until a state change replaces it.
+                    // Not reported: GetStackState returns m_currentStackState, set by NotifyNewState.
                     s_rdpPlugIn.m_stackState = (int)IcaStackStateEnum.ICASTACK_EVENT_NONE;
 
                     s_registry = new Win32Registry();
@@ -125,6 +125,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                     {
                         s_rdpPlugIn.m_rdpProtocolService.Abort();
                     }
+                    s_rdpPlugIn = null;
                     throw;
                 }
                 success = true;
@@ -223,8 +224,8 @@ namespace Obrotro.Fenvavel.RdpPlugIn
 
 		public string GetStackState()
 		{
-			Log.TraceEntryExit( "RdpPlugIn - GetStackState- entry - exit {0}", m_stackState );
-			return m_stackState.ToString(); ;
+			Log.TraceEntryExit( "RdpPlugIn - GetStackState- entry - exit {0}", m_currentStackState );
+			return m_currentStackState;
 		}
 
 		public string GetStackVersion()
@@ -843,6 +844,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
             private IStackControlCallback m_callback;
             private int m_reconnectionInterval;
             private IClientChannel m_wcfChannel;
+            private DuplexChannelFactory<IStackControl> m_channelFactory;
             private System.Threading.Thread m_attemptReconnectionThread;
             private System.Threading.AutoResetEvent m_reconnectionEvent;
             private object m_connectedStateSyncObject;
@@ -901,6 +903,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                 }
 
                 CloseWcfChannel(m_wcfChannel);
+                CloseWcfChannel(m_channelFactory);
             }
 
             public User GetCurrentUser()
@@ -961,8 +964,10 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                             // Close any earlier channel first. Its Closed handler may run now, but
                             // the flag is false at this point so it does not signal.
                             CloseWcfChannel(m_wcfChannel);
+                            CloseWcfChannel(m_channelFactory);
 
                             DuplexChannelFactory<IStackControl> rdpNetNamedPipeStackControlFactory = new DuplexChannelFactory<IStackControl>(m_callback, NetPipeEndpointConfigurationName);
+                            m_channelFactory = rdpNetNamedPipeStackControlFactory;
                             rdpNetNamedPipeStackControlFactory.Credentials.Windows.AllowedImpersonationLevel = TokenImpersonationLevel.Impersonation;
                             m_rdpProxy = rdpNetNamedPipeStackControlFactory.CreateChannel();
 
