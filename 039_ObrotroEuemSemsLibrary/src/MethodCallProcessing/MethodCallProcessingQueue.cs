@@ -392,8 +392,7 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
                         Type type = callInfo.Obj.GetType();
                         // Only public instance methods are matched, by name and argument types. A
                         // binding failure such as MissingMethodException is not a
-                        // TargetInvocationException, so it escapes this handler and ends the
-                        // worker thread.
+                        // TargetInvocationException, so it is traced by its own handler below.
                         type.InvokeMember(callInfo.MethodName,
                                           BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance,
                                           null,
@@ -407,6 +406,12 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
                         // failing call does not stop the processing of the rest.
                         this.trace.WriteLine(SemsTraceComponent.MethodCallQueueProcessing, SemsTraceMetric.NotMetricRelated,
                             "{0} has resulted in exception:\n{1}.", callInfo.ToString(), ex.InnerException.ToString());
+                    }
+                    catch (MissingMethodException ex)
+                    {
+                        // A call that matches no public instance method is traced and dropped.
+                        this.trace.WriteLine(SemsTraceComponent.MethodCallQueueProcessing, SemsTraceMetric.NotMetricRelated,
+                            "{0} has resulted in exception:\n{1}.", callInfo.ToString(), ex.ToString());
                     }
 
                     lock (this.queueProcessing)
