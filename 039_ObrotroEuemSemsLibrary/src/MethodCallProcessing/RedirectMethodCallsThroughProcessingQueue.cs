@@ -105,10 +105,8 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
             // handle a specific method call ourselves, and not have it queued on the queue...
             if (methodIsDeclaredOnInterface)
             {
-                // The lookup is by name only, so an overloaded method name on T makes GetMethod
-                // throw AmbiguousMatchException. Attributes are also read from T's method rather
-                // than from the interface member that was called.
-                var method = typeof(T).GetMethod(methodCallMsg.MethodName);
+                // Attributes are read from T's implementation of the exact member that was called.
+                var method = FindImplementation(methodCallMsg.MethodBase);
                 var attributes = method.GetCustomAttributes(typeof(QueuedMethodAttribute), true);
                 if (attributes.Length > 0)
                 {
@@ -161,6 +159,35 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
             return new ReturnMessage(returnValue, null, 0, null, methodCallMsg);
         }
         #endregion
+
+        /// <summary>
+        /// Finds the method on T that implements the given called member.
+        /// </summary>
+        /// <param name="called">The member that was called through the proxy.</param>
+        /// <returns>The implementing method, or the called member if none is found.</returns>
+        private static MethodBase FindImplementation(MethodBase called)
+        {
+            var declaring = called.DeclaringType;
+            if (declaring.IsInterface)
+            {
+                var map = typeof(T).GetInterfaceMap(declaring);
+                for (int i = 0; i < map.InterfaceMethods.Length; i++)
+                {
+                    if (map.InterfaceMethods[i].MethodHandle == called.MethodHandle)
+                    {
+                        return map.TargetMethods[i];
+                    }
+                }
+
+                return called;
+            }
+
+            var parameterTypes = Array.ConvertAll(called.GetParameters(), p => p.ParameterType);
+            var method = typeof(T).GetMethod(called.Name,
+                                             BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static,
+                                             null, parameterTypes, null);
+            return (MethodBase)method ?? called;
+        }
 
     }
 }
