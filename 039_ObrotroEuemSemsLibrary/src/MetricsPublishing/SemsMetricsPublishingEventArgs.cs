@@ -183,9 +183,8 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
                 {
                     return false;
                 }
-                // This throws NullReferenceException if list2 contains a null item, while a null
-                // in list1 only compares as unequal.
-                if (!item.Equals(list1Enumerator.Current))
+                // A null item in either list compares equal only to a null item in the other.
+                if (!object.Equals(item, list1Enumerator.Current))
                 {
                     return false;
                 }
