@@ -158,7 +158,7 @@ namespace Obrotro.Euem.Sems.Library
                 try
                 {
                     // If OpenSubKey throws, configAccessor stays null, and the cleanup loop below
-                    // would then throw a NullReferenceException when disposing it.
+                    // then skips disposing it.
                     newPRec.configAccessor = pluginsRegistry.OpenSubKey(pluginName);
                     LoadAssembly(newPRec);
                 }
@@ -190,7 +190,10 @@ namespace Obrotro.Euem.Sems.Library
             {
                 // The record is dropped without disposing pluginInstance. LoadAssembly creates the
                 // instance last, so a failed load has none to dispose.
-                f.configAccessor.Dispose();
+                if (f.configAccessor != null)
+                {
+                    f.configAccessor.Dispose();
+                }
                 this.plugins.Remove(f);
             }
 
@@ -368,9 +371,9 @@ namespace Obrotro.Euem.Sems.Library
             // exception counts as a load failure of the whole plugin.
             foreach (Type candidateClass in assembly.GetTypes())
             {
-                // IsAssignableFrom also matches interfaces and abstract classes. Such a type would
-                // fail in CreatePluginInstance and take the plugin down with it.
-                if (typeof(ISemsPublishPlugin).IsAssignableFrom(candidateClass))
+                // IsAssignableFrom also matches interfaces and abstract classes. Such types are
+                // skipped, as they cannot be instantiated.
+                if (typeof(ISemsPublishPlugin).IsAssignableFrom(candidateClass) && !candidateClass.IsAbstract)
                 {
                     // found a plugin
 
