@@ -80,7 +80,7 @@ namespace Obrotro.Euem.Sems.Library
                 {
                     // A child inherits the notify flag at creation, so a subtree registered before
                     // this node existed still reports it; registration later re-marks existing
-                    // live descendants.
+                    // descendants, dead links included.
                     this.toBeNotified = parent.toBeNotified;
 
                     // initialise the session with our parent's session -
@@ -110,16 +110,17 @@ namespace Obrotro.Euem.Sems.Library
                     ProcessTreeNode thisNode = this;
                     ProcessTreeNode parent = this.parent;
                     // Prunes upward through dead ancestors, e.g. dead A -> dead B -> this: this is
-                    // removed from B, B from A, and so on until a live ancestor or the root.
+                    // removed from B, B from A, and so on until a live ancestor, an ancestor with
+                    // other children, or the root.
                     while (parent != null)
                     {
                         // This only detaches from the tree; removal from the id dictionary is done
                         // by ProcessDied.
                         parent.directChildren.Remove(thisNode);
 
-                        // if parent is alive, then do not
+                        // if parent is alive, or still has children, then do not
                         // go further up the tree
-                        if (parent.processId.HasValue == true)
+                        if (parent.processId.HasValue == true || parent.HasChildren)
                         {
                             // A live ancestor keeps its place even with no remaining children.
                             break;
@@ -533,14 +534,14 @@ namespace Obrotro.Euem.Sems.Library
                 currentProcessNode.VisitAllChildren(
                     delegate(ProcessTreeNode childNode)
                     {
-                        // Dead nodes keep their flag, so walks from their descendants above a dead
-                        // link stop there unless it was already set.
+                        // Dead nodes are marked as well, so walks from their descendants pass
+                        // through a dead link up to the registering root.
+                        // The registering root is marked too, which lets AddProcess start its
+                        // walk from it.
+                        childNode.toBeNotified = true;
+
                         if (childNode.processId.HasValue == true) // don't want to call back for dead ones
                         {
-                            // The registering root is marked too, which lets AddProcess start its
-                            // walk from it.
-                            childNode.toBeNotified = true;
-
                             if (childNode != currentProcessNode) // don't want to call back for registering root
                             {
                                 // Live descendants that already exist are reported at once as if

@@ -85,8 +85,18 @@ namespace Tests.Sems
                 tree.AddProcess(202, 201, @"\Device\HarddiskVolume1\Apps\helper.exe");
                 tree.AddProcess(300, 101, @"\Device\HarddiskVolume1\Apps\other.exe");
 
+                // A launch registered after its stub died still hears of the stub's remaining children.
+                tree.AddProcess(500, 101, @"\Device\HarddiskVolume1\Apps\launcher.exe");
+                tree.AddProcess(501, 500, @"\Device\HarddiskVolume1\Apps\stub.exe");
+                tree.AddProcess(502, 501, @"\Device\HarddiskVolume1\Apps\app.exe");
+                tree.AddProcess(503, 501, @"\Device\HarddiskVolume1\Apps\app.exe");
+                tree.ProcessDied(501);
+                tree.ProcessDied(502);
+                tree.RegisterForNewChildProcessNotification(8, 500, (s, e) => children.Add(e.Cookie + "/" + e.ChildProcessId));
+                tree.AddProcess(504, 503, @"\Device\HarddiskVolume1\Apps\helper.exe");
+
                 Assert.Equal(new[] { "3/101" }, explorers);
-                Assert.Equal(new[] { "7/201", "7/202" }, children);
+                Assert.Equal(new[] { "7/201", "7/202", "8/503", "8/504" }, children);
             }
         }
     }
