@@ -178,6 +178,8 @@ namespace Obrotro.Euem.Sems.Library
 
         private SemsServerStartupTimesEventArgs storedEvent = null;
 
+        private readonly Object storedEventLock = new Object(); // Guards storedEvent and reconnectionInProgress across threads.
+
         private Dictionary<uint, LaunchInProgress> currentActiveLaunches;
 
 
@@ -249,19 +251,25 @@ namespace Obrotro.Euem.Sems.Library
             trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup, "ClientDisconnectionHandler: called for session {0}", SessionId);
             // A disconnect after a heavyweight reconnect drops the held event, because the
             // reconnect brings its own new startup times.
-            if (reconnectionInProgress)
+            lock (storedEventLock)
             {
-                trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup, "ClientDisconnectionHandler: discarding saved event due to reconnect status");
-                storedEvent = null;
-            }
+                if (reconnectionInProgress)
+                {
+                    trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup, "ClientDisconnectionHandler: discarding saved event due to reconnect status");
+                    storedEvent = null;
+                }
 
-            reconnectionInProgress = false;
+                reconnectionInProgress = false;
+            }
         }
 
         internal void SessionReconnectedHandler(object sender, EventArgs e)
         {
             trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup, "SessionReconnectedHandler: Startup collection notified that a heavyweight reconnection is occuring.");
-            reconnectionInProgress = true;
+            lock (storedEventLock)
+            {
+                reconnectionInProgress = true;
+            }
         }
 
         internal void SessionTerminatedHandler(object sender, EventArgs e)
@@ -285,16 +293,21 @@ namespace Obrotro.Euem.Sems.Library
         {
             get
             {
-                if (storedEvent == null)
+                lock (storedEventLock)
                 {
-                    storedEvent = new SemsServerStartupTimesEventArgs(sessionId, semsSessionId);
+                    if (storedEvent == null)
+                    {
+                        storedEvent = new SemsServerStartupTimesEventArgs(sessionId, semsSessionId);
+                    }
+                    return storedEvent;
                 }
-                return storedEvent;
             }
         }
 
         private void publishEvent()
         {
+            lock (storedEventLock)
+            {
             trace.WriteLine(SemsTraceComponent.MetricProcessing, SemsTraceMetric.Startup, "publishEvent: stored event = {0}, reconnection = {1}", storedEvent, reconnectionInProgress);
             // The event is never published while a reconnect is pending, but it is cleared either
             // way so later metrics start a new event.
@@ -305,6 +318,7 @@ namespace Obrotro.Euem.Sems.Library
             }
 
             storedEvent = null;
+            }
         }
 
         /// <summary>
@@ -487,13 +501,20 @@ namespace Obrotro.Euem.Sems.Library
                         uint delayInMs = minServerStartupMS - (uint)startupTimesEvent.Sssd;
                         trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup, "Delaying publishing of server startup event for {0}ms in case reconnecting", delayInMs);
 
-                        // The delayed publish runs on a pool thread with no lock, so it can race
-                        // with handlers and metrics arriving on other threads.
+                        // The delayed publish runs on a pool thread; it publishes only if the
+                        // held event is still the one stored when the delay began.
+                        SemsServerStartupTimesEventArgs pendingEvent = startupTimesEvent;
                         ThreadPool.QueueUserWorkItem(
                             delegate(object ignore)
                             {
                                 Thread.Sleep((int)delayInMs);
-                                publishEvent();
+                                lock (storedEventLock)
+                                {
+                                    if (storedEvent == pendingEvent)
+                                    {
+                                        publishEvent();
+                                    }
+                                }
                             }
                         );
                     }
