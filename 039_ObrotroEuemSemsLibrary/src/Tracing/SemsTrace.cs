@@ -68,7 +68,7 @@ namespace Obrotro.Euem.Sems.Library.Tracing
         public void WriteLine(SemsTraceComponent component, SemsTraceMetric metric, string msg)
         {
             // Passing null args places component and metric at indexes 0 and 1.
-            InternalWriteLine(component, metric, msg, null);
+            InternalWriteLine(component, metric, null == msg ? null : msg.Replace("{", "{{").Replace("}", "}}"), null);
         }
 
         /// <summary>WriteLine writes the specified string to the trace with tab padding.</summary>
