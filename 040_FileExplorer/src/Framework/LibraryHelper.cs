@@ -38,7 +38,11 @@ namespace FileExplorer.Framework
             {
                 // A url naming a known folder is turned into a real path; a known folder that
                 // cannot be resolved gives an empty path here.
-                paths.Add(new FileInfo(ResolveLibraryPath(node.InnerText)));
+                string resolved = ResolveLibraryPath(node.InnerText);
+                if (!String.IsNullOrEmpty(resolved))
+                {
+                    paths.Add(new FileInfo(resolved));
+                }
             }
             return paths;
         }
