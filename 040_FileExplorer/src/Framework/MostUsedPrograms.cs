@@ -127,8 +127,10 @@ namespace FileExplorer.Framework
                             if (itemcounter >= limitint)
                                 break;
 
-                            // Entries without a usable file keep a null Path, so the FileInfo
-                            // constructor throws here.
+                            // Entries without a usable file keep a null Path, so they are
+                            // skipped here.
+                            if (mostused.Second.Path == null)
+                                continue;
                             DirInfo x = new DirInfo(new System.IO.FileInfo(mostused.Second.Path));        // shortcut to File, compressed, makes it look prettier
                             if (!programlist.Contains(x.DisplayName.ToLower()))
                             {
