@@ -289,7 +289,7 @@ namespace FileExplorer.Model
         public int TotalPages
         {
             get { return _totalPages; }
-            set { _totalPages = value; OnPropertyChanged("TotalPages"); }
+            set { _totalPages = value; OnPropertyChanged("TotalPages"); UpdatePageIndicators(); }
         }
 
         public int CurrentPage
@@ -403,15 +403,12 @@ namespace FileExplorer.Model
             }
             set
             {
-                // Assigning a new collection starts another BeginQuery, which calls
-                // ShowCurrentPage and assigns again. Changes to this path can make the two calls
-                // feed each other.
+                // Assigning a new collection only stores it and raises a change notification.
+                // It does not start a query, since BeginQuery itself assigns through here.
                 if (_currentPageItems == null || !_currentPageItems.Equals(value))
                 {
                     _currentPageItems = value;
                     OnPropertyChanged("CurrentPageItems");
-
-                    BeginQuery();
                 }
             }
         }
