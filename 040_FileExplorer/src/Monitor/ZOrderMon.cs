@@ -47,7 +47,14 @@ namespace FileExplorer.Monitor
                     if (!child.name.Equals(taskBarName))
                     {
                         Trace.WriteLine("ZOrder---Taskbar IS NOT on the TOP", AppComponents.ZOrder, Level.Information);
-                        Win32.SetWindowPos(child.handle, Win32.HWND_TOPMOST, 0, 0, 0, 0, 0u);
+                        foreach (WindowInfo bar in WinLst)
+                        {
+                            if (bar.name.Equals(taskBarName))
+                            {
+                                // 0x0003 = SWP_NOSIZE | SWP_NOMOVE
+                                Win32.SetWindowPos(bar.handle, Win32.HWND_TOPMOST, 0, 0, 0, 0, 0x0003u);
+                            }
+                        }
                     }
                     else
                     {
@@ -59,7 +66,8 @@ namespace FileExplorer.Monitor
                     if (!child.name.Equals(desktopName))
                     {
                         Trace.WriteLine("ZOrder---Desktop IS NOT on the Bottom", AppComponents.ZOrder, Level.Information);
-                        Win32.SetWindowPos(child.handle, Win32.HWND_BOTTOM, 0, 0, 0, 0, 0u);
+                        // 0x0003 = SWP_NOSIZE | SWP_NOMOVE
+                        Win32.SetWindowPos(child.handle, Win32.HWND_BOTTOM, 0, 0, 0, 0, 0x0003u);
                     }
                     else
                     {
