@@ -389,7 +389,12 @@ namespace FileExplorer.ViewModel
                 else
                 {
                     // Desktop Mode is in effect
-                    return !System.IO.Path.GetDirectoryName(this.CurrentDirectory.Path).Equals(
+                    if (this.CurrentDirectory == null)
+                    {
+                        return false;
+                    }
+                    string parentPath = System.IO.Path.GetDirectoryName(this.CurrentDirectory.Path);
+                    return parentPath != null && !parentPath.Equals(
                             System.Environment.GetFolderPath(System.Environment.SpecialFolder.Desktop));
                 }
             }
