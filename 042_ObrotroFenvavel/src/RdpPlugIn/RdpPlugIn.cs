@@ -115,8 +115,8 @@ namespace Obrotro.Fenvavel.RdpPlugIn
 
         public string GetStackState()
         {
-            Log.TraceEntryExit("RdpPlugIn - GetStackState- entry - exit {0}", m_StackState);
-            return m_StackState.ToString();
+            Log.TraceEntryExit("RdpPlugIn - GetStackState- entry - exit {0}", m_CurrentStackState);
+            return m_CurrentStackState;
         }
 
         public string GetStackVersion()
@@ -765,12 +765,22 @@ namespace Obrotro.Fenvavel.RdpPlugIn
         {
             if (disposing)
             {
-                s_Registry.Dispose();
+                if (s_Registry != null)
+                {
+                    s_Registry.Dispose();
+                    s_Registry = null;
+                }
 
                 // Explicitly dispose the service and registry key
-                m_rdpProtocolService.Close();
+                if (m_rdpProtocolService != null)
+                {
+                    m_rdpProtocolService.Close();
+                }
 
-                m_rdpRegistryEntry.Close();
+                if (m_rdpRegistryEntry != null)
+                {
+                    m_rdpRegistryEntry.Close();
+                }
 
                 if (m_disconnectedEvent != null)
                 {
@@ -913,6 +923,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
             private IStackControlCallback _callback;
             private int _reconnectionInterval;
             private IClientChannel _wcfChannel;
+            private DuplexChannelFactory<IStackControl> _channelFactory;
             private Thread _attemptReconnectionThread;
             private AutoResetEvent _reconnectionEvent;
             private object _connectedStateSyncObject;
@@ -984,6 +995,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                 // This runs after the thread has stopped, so no new channel can be created after
                 // this close.
                 CloseWcfChannel(_wcfChannel);
+                CloseWcfChannel(_channelFactory);
             }
 
             /// <summary>
@@ -1057,10 +1069,12 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                                 // If our previous attempt opened a communication channel close that channel
                                 // before handling the exception.
                                 CloseWcfChannel(_wcfChannel);
+                                CloseWcfChannel(_channelFactory);
 
                                 // The binding and address come from the named client endpoint in
                                 // the application configuration.
                                 DuplexChannelFactory<IStackControl> channelFactory = new DuplexChannelFactory<IStackControl>(_callback, NetPipeEndpointConfigurationName);
+                                _channelFactory = channelFactory;
                                 // The service is allowed to impersonate the Windows identity of
                                 // the caller on the pipe.
                                 channelFactory.Credentials.Windows.AllowedImpersonationLevel = TokenImpersonationLevel.Impersonation;
