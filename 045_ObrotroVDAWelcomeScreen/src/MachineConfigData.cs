@@ -6,11 +6,13 @@ namespace Obrotro.VDA.WelcomeScreen
     {
         public static object GetValue(string str, object defaultValue)
         {
-            // CreateSubKey creates the key if absent, so a missing key reads as the default rather
+            // OpenSubKey returns null if the key is absent, so a missing key reads as the default rather
             // than failing.
-            RegistryKey rk = Registry.LocalMachine.CreateSubKey(
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(
                    @"Software\Obrotro\WelcomeScreen",
                     RegistryKeyPermissionCheck.ReadSubTree);
+            if (rk == null)
+                return defaultValue;
             object o = rk.GetValue(str);
             rk.Close();
 

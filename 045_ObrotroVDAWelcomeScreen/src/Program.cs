@@ -22,7 +22,7 @@ namespace Obrotro.VDA.WelcomeScreen
 
         static bool IsIEVersionUptodate()
         {
-            RegistryKey rk = Registry.LocalMachine.CreateSubKey(
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(
                       @"Software\Microsoft\Internet Explorer",
                        RegistryKeyPermissionCheck.ReadSubTree);
 
