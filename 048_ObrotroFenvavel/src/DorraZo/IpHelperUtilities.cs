@@ -161,16 +161,17 @@ namespace Obrotro.Fenvavel.DorraZo
             internal ushort sa_family;
 
             /// <summary>
-            /// The size is fixed at 14 bytes so the marshalled struct has the native sockaddr size.
+            /// The size is fixed at 26 bytes so the marshalled struct is large enough for the native
+            /// IPv6 sockaddr.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 14)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 26)]
             internal byte[] sa_data;           
 
             public Sockaddr(AddressFamily addressFamily, byte[] ipAddress)
             {
                 this.sa_family = (ushort)addressFamily;
-                sa_data = new byte[14];
-                Array.Copy(ipAddress, sa_data, ipAddress.Length);
+                sa_data = new byte[26];
+                Array.Copy(ipAddress, 0, sa_data, addressFamily == AddressFamily.InterNetworkV6 ? 6 : 2, ipAddress.Length);
             }
         }
 

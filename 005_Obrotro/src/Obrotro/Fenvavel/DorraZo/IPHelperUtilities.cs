@@ -30,8 +30,7 @@ namespace Obrotro.Fenvavel.DorraZo
 
             PhysicalAddress myPhysAddr = null;
 
-            // The address bytes go into the 14-byte sa_data buffer, so only addresses that fit are
-            // accepted; a 16-byte IPv6 address makes the copy throw.
+            // The address bytes go into sa_data at the sockaddr_in / sockaddr_in6 offset.
             Sockaddr sockAddr = new Sockaddr(destinationIPAddress.AddressFamily, destinationIPAddress.GetAddressBytes());
             uint dwRetVal = 0;
             uint IfIndex;

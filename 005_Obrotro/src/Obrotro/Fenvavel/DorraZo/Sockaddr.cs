@@ -15,9 +15,9 @@ namespace Obrotro.Fenvavel.DorraZo
     {
         internal ushort sa_family;
         /// <summary>
-        /// Fixed at 14 bytes to match the native sockaddr layout for marshalling.
+        /// Fixed at 26 bytes so the marshalled struct is large enough for the native IPv6 sockaddr.
         /// </summary>
-        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 14)]
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 26)]
         internal byte[] sa_data;
 
         /// <summary>
@@ -30,10 +30,9 @@ namespace Obrotro.Fenvavel.DorraZo
             // Converting from one enum to another and explicitly casting is needed in various cases since the
             // .NET enum and MSDN enum's are not in sync.
             sa_family = (ushort)addressFamily;
-            sa_data = new byte[14];
-            // Throws ArgumentException when the address is longer than 14 bytes; shorter addresses
-            // leave the remaining bytes zero.
-            Array.Copy(ipAddress, sa_data, ipAddress.Length);
+            sa_data = new byte[26];
+            // The address goes after the port (IPv4) or after port and flow info (IPv6).
+            Array.Copy(ipAddress, 0, sa_data, addressFamily == AddressFamily.InterNetworkV6 ? 6 : 2, ipAddress.Length);
         }
     }
 }
