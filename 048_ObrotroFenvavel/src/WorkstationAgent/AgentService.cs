@@ -481,20 +481,22 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                         try
                         {
                             StackControllerServiceHost.Close();
-                            // This reference is cleared only after a successful Close. After Abort
-                            // it stays set, so InitAndStartStackControlWcfService will not create
-                            // a new host on the next pass.
+                            // This reference is cleared after Close or Abort, so
+                            // InitAndStartStackControlWcfService creates a new host on the next
+                            // pass.
                             StackControllerServiceHost = null;
                         }
                         catch (CommunicationException e)
                         {
                             Log.TraceMsg("Failed to close Stack Controller WCF service, aborting the WCF service: {0}", e);
                             StackControllerServiceHost.Abort();
+                            StackControllerServiceHost = null;
                         }
                         catch (System.TimeoutException e)
                         {
                             Log.TraceMsg("Timeout while closing Stack Controller WCF service, aborting the WCF service: {0}", e);
                             StackControllerServiceHost.Abort();
+                            StackControllerServiceHost = null;
                         }
                     }
 
