@@ -38,8 +38,10 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             // Every activation hands out the same object passed at construction rather than a new
             // one.
             object rcw = this.CreateInstance();
-            ppvObject = Marshal.GetIUnknownForObject(rcw);
-            return 0;
+            IntPtr unk = Marshal.GetIUnknownForObject(rcw);
+            int hr = Marshal.QueryInterface(unk, ref riid, out ppvObject);
+            Marshal.Release(unk);
+            return hr;
         }
 
         [MethodImpl(MethodImplOptions.PreserveSig)]
