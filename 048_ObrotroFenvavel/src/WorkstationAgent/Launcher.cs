@@ -173,7 +173,10 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             Log.TraceEntryExit(
                   "Launcher:SessionDeletedEventHandler- entry, deleted session = {0}",
                   deletedSessionInfo.sessionId);
-            m_deleteSessionQueue.Enqueue(deletedSessionInfo);
+            lock (m_deleteSessionQueue)
+            {
+                m_deleteSessionQueue.Enqueue(deletedSessionInfo);
+            }
             // Launch state is cleared on a thread-pool thread, not on the thread that raised the
             // notification.
             ThreadPool.QueueUserWorkItem(new WaitCallback(ActualLauncSessionDeletedHandler));
@@ -192,9 +195,17 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 Log.TraceMsg("Launcher:ActualLauncSessionDeletedHandler - After lock");
                 // The whole queue is drained under lockInstance. One work item may handle several
                 // notifications, and later work items then find the queue empty.
-                while (m_deleteSessionQueue.Count > 0)
+                while (true)
                 {
-                    deleteSessionInfo = m_deleteSessionQueue.Dequeue();
+                    lock (m_deleteSessionQueue)
+                    {
+                        if (m_deleteSessionQueue.Count == 0)
+                        {
+                            break;
+                        }
+
+                        deleteSessionInfo = m_deleteSessionQueue.Dequeue();
+                    }
 
                     if (this.currentlaunchSession != null)
                     {
@@ -921,11 +932,12 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                                 XmlElement ssEl = ssDoc.DocumentElement;
                                 this.stateCache.AddPolicyConfiguration(session, ssEl);
                             }
+
+                            // After a successful move into SessionSettings, this returns to Settings
+                            // so PolicyInputValues is found as a sibling.
+                            navigator.MoveToParent();
                         }
 
-                        // After a successful move into SessionSettings, this returns to Settings
-                        // so PolicyInputValues is found as a sibling.
-                        navigator.MoveToParent();
                         if (navigator.MoveToChild("PolicyInputValues", navigator.NamespaceURI))
                         {
                             XmlDocument pivDoc = new XmlDocument();
