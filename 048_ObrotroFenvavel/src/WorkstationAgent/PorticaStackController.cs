@@ -72,6 +72,11 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             private IClientChannel m_wcfChannel;
 
             /// <summary>
+            /// WCF channel factory that created m_wcfChannel
+            /// </summary>
+            private DuplexChannelFactory<IStackControl> m_channelFactory;
+
+            /// <summary>
             /// This thread tries to reconnect to Portica in case the service is killed for reasons outside
             /// of the StackManager's control.
             /// </summary>
@@ -178,6 +183,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 // Closing a connected channel raises Closed, which reports Disconnected and a
                 // blank user to m_callback during shutdown.
                 CloseWcfChannel(m_wcfChannel);
+                CloseWcfChannel(m_channelFactory);
             }
 
             /// <summary>
@@ -232,11 +238,13 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                             // connection prior. We need to close the risk that we could potentially be waiting for
                             // a response from a service endpoint for a different instance of the service
                             CloseWcfChannel(m_wcfChannel);
+                            CloseWcfChannel(m_channelFactory);
 
                             // A new factory is built on every attempt from the NetPipePortICA
                             // endpoint in the application configuration, with m_callback as the
                             // object that receives PortICA's callbacks.
                             DuplexChannelFactory<IStackControl> channelFactory = new DuplexChannelFactory<IStackControl>(m_callback, NetPipeEndpointConfigurationName);
+                            m_channelFactory = channelFactory;
 
                             // Consider impersonation only as all communication is one-way, so identity is not required
                             channelFactory.Credentials.Windows.AllowedImpersonationLevel = TokenImpersonationLevel.Impersonation;
