@@ -1084,6 +1084,10 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                                 exception.Detail.Reason);
                             retryMessage = true;
                         }
+                        catch (Exception exception)
+                        {
+                            Log.TraceErr("Error while displaying annoyance message: {0}", exception);
+                        }
 
                         // After a timeout or a stack fault the message is retried every 5000 ms. A
                         // periodic profile with a positive Interval repeats every Interval
@@ -1568,8 +1572,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 protocalMember.ProtocolStackToken = protocolName;
                 protocalMember.ProtocolActive = makeProtocolActive;
                 // The member is registered before Initialize, so a callback made during Initialize
-                // already finds its token. It is removed again only when Initialize raises a
-                // ProtocolStackFault.
+                // already finds its token. It is removed again when Initialize (or reading the
+                // stack's name and version) throws.
                 m_protocolStacks[stackToken] = protocalMember;
 
                 try
@@ -1601,6 +1605,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 }
                 catch (Exception exception)
                 {
+                    m_protocolStacks.Remove(stackToken);
                     Log.TraceMsg("Plugin {0} threw exception. - {1}, {2}", protocolName, exception.GetType().ToString(), exception.ToString());
                     throw;
                 }
