@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using Obrotro.Fenvavel.DorraZo;
 using Obrotro.Fenvavel.FenvavelController.DynamicDataStore;
 using Obrotro.Fenvavel.Protocol;
+using Obrotro.Fenvavel.Protocol.Worker;
 using Obrotro.Fenvavel.WorkstationAgent;
 using Xunit;
 
@@ -59,6 +60,24 @@ namespace Tests.Agent
                     cache.RemoveDataChangedListener(sessionStates, onSession, 1, null);
                     cache.RemoveDataChangedListener(KeyName.WorkstationState, onStack);
                 }
+            }
+        }
+
+        [Fact]
+        public void AQueryWithAnUnpublishedPropertyIsReplacedAndRemoved()
+        {
+            using (var cache = new WorkerStateCache(null, null))
+            using (var monitor = new WorkerMonitor(cache))
+            {
+                var request = new GetRequest
+                {
+                    QueryId = "q",
+                    SinkServices = new List<ServiceReference> { new ServiceReference { Endpoints = new List<EndpointReference> { new EndpointReference() } } },
+                    Query = new QueryExpression { Properties = new List<string> { null, KeyName.WorkstationState } },
+                };
+                monitor.AddDataToBeMonitored(request);
+                monitor.AddDataToBeMonitored(request);
+                monitor.RemoveDataToBeMonitored("q");
             }
         }
 

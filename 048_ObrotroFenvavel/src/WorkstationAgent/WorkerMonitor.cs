@@ -260,6 +260,11 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 {
                     Log.TraceMsg("remove watch on property '{0}'", property);
 
+                    if (property == null)
+                    {
+                        continue;
+                    }
+
                     // A listener that is not registered is logged and skipped, so the remaining
                     // properties are still unregistered.
                     try
