@@ -202,14 +202,14 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 {
                     foreach (MonitorData monitorData in sessionMonitorList)
                     {
-                        // An empty id matches every monitor. Either way, Clear below empties the
-                        // whole list.
+                        // An empty id matches every monitor. RemoveAll below drops the same ones
+                        // that were disposed.
                         if (sessionId == "" | monitorData.SessionId == sessionId)
                         {
                             monitorData.Dispose();
                         }
                     }
-                    sessionMonitorList.Clear();
+                    sessionMonitorList.RemoveAll(m => sessionId == "" | m.SessionId == sessionId);
                 }
             }
         }
