@@ -66,8 +66,8 @@ namespace Obrotro.Portica {
 
             lock (m_lock)
             {
-                // PRS 370768: stackState != shutdown means logon processed.
-                // continued fix for "Both PICA and PrintNotify hang if XPe is logged on when server connection begins"
+                // A stack state other than Shutdown means the logon was processed. Ending the session here keeps PICA and
+                // PrintNotify from hanging when XPe is logged on as a server connection begins.
                 if (m_stackState != StackManager.StackState.Shutdown)
                 {
                     EndSession();

@@ -153,7 +153,7 @@ namespace Obrotro.Portica
             IcaLockState.AddTransitionFn(Events.Instance.IcaDisconnect, this.IcaLocked_OnIcaDisconnect, ConLockState);
             IcaLockState.AddTransitionFn(Events.Instance.SwitchRdp, this.IcaLocked_OnSwitchRdp, RdpLoggedInSwitchTransitionState);
             IcaLockState.AddTransitionFn(Events.Instance.CtrlAltDel, this.IcaLocked_OnCtrlAltDel, ConLockState);
-            //PQ389: if transmit to shadow failed, the endpoint conn will fail. return to the locked state,
+            //If transmit to shadow failed, the endpoint conn will fail. return to the locked state,
             //but let launch ic client show the unlock dlg, let user retry.
             IcaLockState.AddTransitionFn(Events.Instance.IcaShellFailure, this.IcaLocked_OnIcaShellFailure, ConLockState);
             IcaLockState.AddTransitionFn(Events.Instance.IcaCancel, this.IcaLocked_OnIcaCancel, ConLockState);

@@ -113,7 +113,7 @@ namespace Obrotro.Euem.Sems.Library
             }
             catch(Exception ex)
             {
-                //VPX-120646: Rather than displaying this sensitive info to the UI, displaying the GenericeStartupFailureMessage.
+                // Rather than showing this sensitive information in the UI, only the generic start-up failure event is logged.
                 try
                 {
                     trace.WriteLine(SemsTraceComponent.SemsController, SemsTraceMetric.NotMetricRelated, "Failed to start with exception: {0}", ex.ToString());

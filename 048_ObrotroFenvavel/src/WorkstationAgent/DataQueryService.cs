@@ -269,7 +269,6 @@ namespace Obrotro.Fenvavel.WorkstationAgent
         /// <param name="request"></param>
         private static void ReplaceWildcard(GetRequest request)
         {
-            // InvalidOperationException - caught by BVT 95
             IList<string> properties = new List<string>(request.Query.Properties);
 
             // The loop runs over the original list and edits the copy, because removing from the

@@ -124,7 +124,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
         /// </summary>
         void AddDeletedSessionEventHandler(DeleteSessionEventHandler callersDeletedSessionEventHandler);
 
-        // For BVT Purposes
+        /// <summary>The session state of the named protocol stack: Unknown when no stack has that name, null when that stack has not reported one.</summary>
         ProtocolSessionState? ReturnProtocolSessionState(string returnThisProtocolsSessionState);
     }
 }

@@ -1248,7 +1248,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 }
                 catch (KeyNotFoundException)
                 {
-                    // Fix for Defect 403762. Requested session was already removed - not serious so trap this exception
+                    // Requested session was already removed - not serious so trap this exception
                     // and allow normal processing to continue.
 
                     // avoids a "catch and do nothing" FXCop and StyleCop warning
@@ -1281,7 +1281,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             }
             catch (KeyNotFoundException)
             {
-                // Fix for Defect 403762. Requested session was already removed - not serious so trap this exception
+                // Requested session was already removed - not serious so trap this exception
                 // and allow normal processing to continue.
                 // avoids a "catch and do nothing" FXCop and StyleCop warning
             }
@@ -2060,7 +2060,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             if (change.Reason == SessionChangeReason.SessionLogoff)
             {
                 //
-                // Fix for 528354: Need to remove the stale session if there are no
+                // Remove the stale session if there are no
                 // access connection in to the alternate protocol stack.
                 //
                 if (m_activeProtocolStack != null && m_activeProtocolStack.ProtocolsStackState == ProtocolStackState.Unavailable)

@@ -81,7 +81,7 @@ namespace Obrotro.Fenvavel.DorraZo
             // overrides values set by an earlier one under Replace.
             foreach (XmlElement xmlElem in xmlElemList)
             {
-                //MD-6152. Ignore null elements. Fixes Nullreference exception(Ref MD-6020 comments)
+                // Null or empty elements are skipped.
                 if (xmlElem == null || xmlElem.IsEmpty)
                 {
                     continue;
@@ -90,7 +90,7 @@ namespace Obrotro.Fenvavel.DorraZo
                 // document element, so lookups see the tree as it was before this element's
                 // changes.
                 XmlNode baseDocumentElement = baseXmlElement.CloneNode(true);
-                //MD-6269 Itterate over all child nodes, so that we can get arrary elements of child nodes(eg: ProtectedApplications or Order)
+                // Iterate over all child nodes, so that we can get arrary elements of child nodes(eg: ProtectedApplications or Order)
                 LoopThruChildNodes(baseXmlElement, xmlElem, baseDocumentElement, merge);
             }
         }
@@ -108,7 +108,7 @@ namespace Obrotro.Fenvavel.DorraZo
         /// <param name="baseNodeToSearch">Xml element of a base's child, that we need to search.</param>
         /// <param name="mergeType">Ignored in Pool Management.Includes MergeType type,options for merging i.e Replace,Append,Prepend</param>
         /// <remarks>
-        /// MD-6152. Ignore null elements. Null elements are skipped as we should not process child nodes of a null node.  
+        /// Ignore null elements. Null elements are skipped as we should not process child nodes of a null node.  
         /// Fixes Null reference exception for null nodes. 
         /// </remarks>
         private void LoopThruChildNodes(XmlElement baseXmlElement, XmlNode nodeToRead, XmlNode baseNodeToSearch, MergeType mergeType)
@@ -221,7 +221,7 @@ namespace Obrotro.Fenvavel.DorraZo
             XmlNode baseChildNode = baseXmlElement.SelectSingleNode(searchXPath, m_namespaceManager);
             //we need to check for destination document values that are empty, and not override thoses with empty values from the source.
             //also, preserve the first child node type within the base child node. Asume that a new servicee adding new elements 
-            //the node type will be null, but subsequent services added will have non value child nodes (Defect-6020)
+            //the node type will be null, but subsequent services added will have non value child nodes
             //for subsequent services, we can only update a node, whose inner text is not empty, or is not blank.             
             if (baseChildNode.InnerText != childXmlNode.InnerText)
             {
@@ -231,7 +231,7 @@ namespace Obrotro.Fenvavel.DorraZo
                 {
                     baseChildNode.InnerText = childXmlNode.InnerText;
                     //remove any element type child nodes from base, as we are overriding the child node with a  text node type.
-                    //also cater for adding services, where child node is type value already: Defect-6006                  
+                    //also cater for adding services, where child node is type value already                  
                     if (baseChildNode.HasChildNodes && baseChildNode.FirstChild.NodeType == XmlNodeType.Element)
                     {
                         // Setting InnerText already replaces the children with one text node, so
@@ -341,7 +341,6 @@ namespace Obrotro.Fenvavel.DorraZo
         /// </summary>
         /// <param name="parentNode">Node in the document where the new nodes are to be created.</param>
         /// <param name="path">Path specifying the new nodes to be created.</param>
-        /// <remarks>MD-7789: Ported fix from CAP09 release that adds the inner text from the instance to the newly created child node.</remarks>
         /// <returns>Deepest level element in the constructed tree.</returns>
         [SuppressMessage("Microsoft.Design", "CA1059:MembersShouldNotExposeCertainConcreteTypes", MessageId = "System.Xml.XmlNode", Justification = "IXPathNavigable cannot be used here")]
         [SuppressMessage("Microsoft.Globalization", "CA1303:DoNotPassLiteralsAsLocalizedParameters", MessageId = "System.ArgumentException.#ctor(System.String,System.String)", Justification = "Exception message")]
