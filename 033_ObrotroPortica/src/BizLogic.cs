@@ -3565,14 +3565,14 @@ namespace Obrotro.Portica
                         Environment.MachineName
                     );
 
-                    bool bSetPolicyConfigFailed;
+                    bool bConfigSetSuccessfully;
                     // The call result and the out flag are checked separately. A failed call fails
-                    // the logon. A successful call fails it too unless bSetPolicyConfigFailed
+                    // the logon. A successful call fails it too unless bConfigSetSuccessfully
                     // comes back true, and only that second case raises FailedToSetPolicyConfig to
                     // the SDK.
-                    if (Single<SdkServer>.instance.Callback.GetIcaPolicyConfig(args, out bSetPolicyConfigFailed))
+                    if (Single<SdkServer>.instance.Callback.GetIcaPolicyConfig(args, out bConfigSetSuccessfully))
                     {
-                        if (false == bSetPolicyConfigFailed)
+                        if (false == bConfigSetSuccessfully)
                         {
                             bRetVal = false;
                             Single<SdkServer>.instance.Callback.NotifyError(

@@ -27,7 +27,7 @@ namespace Obrotro.Portica
 
             m_sessionId = sessionId;
             // The pipe name is per session, e.g. session 3 gives CTX_PORTICA_DISPLAY_3.
-            m_displayPipeName = string.Format(c_DisplaPipeNameTemplate, m_sessionId); ;
+            m_displayPipeName = string.Format(c_DisplayPipeNameTemplate, m_sessionId); ;
             m_displayLock = new object();
 
             // Settings are read uncached and without promoting the lock, so each new
@@ -302,7 +302,7 @@ namespace Obrotro.Portica
         /// </summary>
         private const int c_pipeOpenInterval = 400; // milliseconds
 
-        private const string c_DisplaPipeNameTemplate = @"CTX_PORTICA_DISPLAY_{0}";
+        private const string c_DisplayPipeNameTemplate = @"CTX_PORTICA_DISPLAY_{0}";
 
         // Synchronization 
         private object m_displayLock;

@@ -48,13 +48,13 @@ namespace Obrotro.Portica
             int launchRights = COM_RIGHTS_EXECUTE_LOCAL | COM_RIGHTS_EXECUTE | COM_RIGHTS_ACTIVATE_LOCAL;
             int accessRights = COM_RIGHTS_EXECUTE_LOCAL | COM_RIGHTS_EXECUTE;
             // Administrators
-            SecurityIdentifier localSystemSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            SecurityIdentifier administratorsSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
             // Interactive Users
             SecurityIdentifier interactiveSid = new SecurityIdentifier(WellKnownSidType.InteractiveSid, null);
             // Services
             SecurityIdentifier serviceSid = new SecurityIdentifier(WellKnownSidType.ServiceSid, null);
             // LocalSystem
-            SecurityIdentifier interactiveUsersSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+            SecurityIdentifier localSystemSid = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
 
             // Principal Self
             SecurityIdentifier selfSid = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
@@ -64,10 +64,10 @@ namespace Obrotro.Portica
             DiscretionaryAcl dacl = new DiscretionaryAcl(false, false, 3);
 
             // The order of operations in the DACL definition is important!  The following makes the DACL look right in regedit/dcomcnfg/smithers
-            dacl.AddAccess(AccessControlType.Allow, localSystemSid, launchRights, InheritanceFlags.None, PropagationFlags.None);
+            dacl.AddAccess(AccessControlType.Allow, administratorsSid, launchRights, InheritanceFlags.None, PropagationFlags.None);
             dacl.AddAccess(AccessControlType.Allow, interactiveSid, launchRights, InheritanceFlags.None, PropagationFlags.None);
             dacl.AddAccess(AccessControlType.Allow, serviceSid, launchRights, InheritanceFlags.None, PropagationFlags.None);
-            dacl.AddAccess(AccessControlType.Allow, interactiveUsersSid, launchRights, InheritanceFlags.None, PropagationFlags.None);
+            dacl.AddAccess(AccessControlType.Allow, localSystemSid, launchRights, InheritanceFlags.None, PropagationFlags.None);
 
             // For the access permission we only give execute rights to self and local system.
             // nobody else may access the key.
@@ -76,16 +76,16 @@ namespace Obrotro.Portica
             // interactive users and services can launch the server but are not given call access
             // by this DACL.
             localDacl.AddAccess(AccessControlType.Allow, selfSid, accessRights, InheritanceFlags.None, PropagationFlags.None);
-            localDacl.AddAccess(AccessControlType.Allow, interactiveUsersSid, accessRights, InheritanceFlags.None, PropagationFlags.None);
+            localDacl.AddAccess(AccessControlType.Allow, localSystemSid, accessRights, InheritanceFlags.None, PropagationFlags.None);
 
-            // The owner and group are both BUILTIN\Administrators, the SID held in localSystemSid,
+            // The owner and group are both BUILTIN\Administrators, the SID held in administratorsSid,
             // and no SACL is set.
             CommonSecurityDescriptor launchDescriptor = new CommonSecurityDescriptor(false,
                                                                                      false,
                                                                                      ControlFlags.SelfRelative |
                                                                                      ControlFlags.DiscretionaryAclPresent,
-                                                                                     localSystemSid,
-                                                                                     localSystemSid,
+                                                                                     administratorsSid,
+                                                                                     administratorsSid,
                                                                                      null,
                                                                                      dacl);
             // Local only
@@ -93,8 +93,8 @@ namespace Obrotro.Portica
                                                                                      false,
                                                                                      ControlFlags.SelfRelative |
                                                                                      ControlFlags.DiscretionaryAclPresent,
-                localSystemSid,
-                localSystemSid,
+                administratorsSid,
+                administratorsSid,
                 null,
                 localDacl);
 

@@ -293,8 +293,8 @@ namespace Obrotro.Portica
                     // With credprov, we need to handle log off in the LAS, which lives in PicaSvc, since we don't
                     // get any notification in the session 0 GINA where Winlogon informs Obrotro GINA. With this
                     // notification the LAS will sign out the apps in user-session for SSPR
-                    uint openPtcId = Single<BizLogic>.instance.GetSequenceId();
-                    Single<SessionManager>.instance.NotifyLogoff((uint)changeDescription.SessionId, openPtcId, true);
+                    uint sequenceId = Single<BizLogic>.instance.GetSequenceId();
+                    Single<SessionManager>.instance.NotifyLogoff((uint)changeDescription.SessionId, sequenceId, true);
                 }
             }
 

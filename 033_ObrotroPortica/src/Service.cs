@@ -59,21 +59,21 @@ namespace Obrotro.Portica
             {   // Set current directory to the installation directory.  This will normally equal  
                 // %ProgramFiles%/Obrotro/Portica but it's possible that the Portica installation 
                 // bits have been copied to a random location.  This allows that to happen successfully.
-                string installlLocation = (string)regKey.GetValue("Location");
+                string installLocation = (string)regKey.GetValue("Location");
 
-                if (installlLocation != null)
+                if (installLocation != null)
                 {
-                    ft.Log("Current directory:{0}", installlLocation);
+                    ft.Log("Current directory:{0}", installLocation);
                     // Relative paths used later resolve against this folder, so this must happen
                     // before the service or installer runs.
-                    Environment.CurrentDirectory = installlLocation;
+                    Environment.CurrentDirectory = installLocation;
                 }
             }
 
             // Keep TRACE output visible, since the dll's use it for error logging
             Trace.AutoFlush = true; 
 
-            int eval = 0;
+            int exitCode = 0;
             PorticaService service = new PorticaService();
             int iServiceUserIndex = 0;
             // Switches are checked in this order, and only the first match is acted on. For
@@ -81,13 +81,13 @@ namespace Obrotro.Portica
             if (Array.IndexOf(args, "-install") >= 0)
             {
                 if (!Install())
-                    eval = 1;
+                    exitCode = 1;
             }
                 
             else if (Array.IndexOf(args, "-uninstall") >= 0)
             {
                 if (!Uninstall())
-                    eval = 1;
+                    exitCode = 1;
             }
 
             else if ((iServiceUserIndex = Array.IndexOf(args, "-addservice")) >= 0)
@@ -109,7 +109,7 @@ namespace Obrotro.Portica
                 catch (PorticaInstallException pe)
                 {
                     ft.Except(pe);
-                    eval = 1;
+                    exitCode = 1;
                 }
             }
             else
@@ -122,7 +122,7 @@ namespace Obrotro.Portica
             }
             // Still here : Service has been stopped, since OnStop has returned
             ft.Exit();
-            return eval;
+            return exitCode;
         }
 
         /// <summary>

@@ -117,7 +117,7 @@ namespace Obrotro.Portica.Sdk
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short);
 
-            bool entitled = false;
+            bool successfulSend = false;
             // The out value is set before any call so that every failure path returns a usable
             // default along with false.
             result = new Sdk.PrelogonResult();
@@ -136,7 +136,7 @@ namespace Obrotro.Portica.Sdk
                         result = client.Callback.PresentPrelogonData(clientData, ticket, launchRef);
                         // Here true means only that the client call completed. It does not
                         // describe what the client returned in the result.
-                        entitled = true;
+                        successfulSend = true;
                     }
                     else
                     {
@@ -170,7 +170,7 @@ namespace Obrotro.Portica.Sdk
 
             trace.Exit();
 
-            return entitled;
+            return successfulSend;
         }
 
 
@@ -266,7 +266,7 @@ namespace Obrotro.Portica.Sdk
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Short);
 
-            bool entitled = false;
+            bool successfulSend = false;
             configSetSuccessfully = false;
 
             SdkImplementation client = m_server.GetClient();
@@ -282,7 +282,7 @@ namespace Obrotro.Portica.Sdk
                         IcaConfig policyResult = client.Callback.GetIcaPolicyConfig(policyArgs);
                         // This is set before the configuration is applied. If the XML is rejected,
                         // the method still returns true but configSetSuccessfully stays false.
-                        entitled = true;
+                        successfulSend = true;
                         
                         // A null or empty XML leaves the current configuration untouched and is
                         // still reported as set successfully.
@@ -334,7 +334,7 @@ namespace Obrotro.Portica.Sdk
 
             trace.Exit();
 
-            return entitled;
+            return successfulSend;
         }
 
         /// <summary>
