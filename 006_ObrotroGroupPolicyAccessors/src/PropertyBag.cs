@@ -30,12 +30,12 @@ namespace Obrotro.GroupPolicy.Accessors
         internal void Set<T>(string name, T value, bool emitChangeEvent)
         {
             var oldValue = _propertyCollection[name];
-            var nullableOldValue = oldValue == null;
+            var oldValueIsNull = oldValue == null;
             var valueIsNull = value == null;
             // A missing key reads as null, so null to null counts as no change: setting null on an
             // absent name stores nothing and ContainsKey stays false. Equals is tried both ways so
             // that either side may be null.
-            if ((!nullableOldValue && !oldValue.Equals(value)) || (!valueIsNull && !value.Equals(oldValue)))
+            if ((!oldValueIsNull && !oldValue.Equals(value)) || (!valueIsNull && !value.Equals(oldValue)))
             {
                 _propertyCollection[name] = value;
                 if (emitChangeEvent)

@@ -197,7 +197,7 @@ namespace Obrotro.HDX.WMI.Provider.Classes
             // it is possible that _sessions will be empty or null depending on 
             // whether or not there are smart cards attached, but the instances
             // need to be created with whatever information is available
-            bool noSessionFound = false;
+            bool deviceFound = false;
             SessionInfo[] sessions = Session.Instance.GetSessions();
             // Sessions are only walked when the device snapshot exists; otherwise the code drops
             // straight to the fallback.
@@ -214,16 +214,16 @@ namespace Obrotro.HDX.WMI.Provider.Classes
                         {
                             yield return new Obrotro_VirtualChannel_SmartCard_Enum(session.SessionID, deviceName);
                         }
-                        // Despite its name, this flag becomes true once any session has returned a
+                        // This flag becomes true once any session has returned a
                         // device; it stops the fallback instance from being added.
-                        noSessionFound = true;
+                        deviceFound = true;
                     }
                 }
             }
             
             // Exactly one instance with a null reader name is returned when no devices were found,
             // so the query still produces a result.
-            if(!noSessionFound)
+            if(!deviceFound)
             {
                 // there are no smart cards, but still need to return an instance in order to get 
                 // the SmartCard version

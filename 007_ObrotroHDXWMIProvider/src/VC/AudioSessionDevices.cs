@@ -102,7 +102,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
                         {
                             try
                             {
-                                SetUpSDeviceProperties(deviceKeyName, deviceKey, device);
+                                SetUpDeviceProperties(deviceKeyName, deviceKey, device);
                             }
                             finally
                             {
@@ -135,7 +135,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
             session.Session_MaxSupportedFormat = RegistryHelper.GetStringValue(sessionKey, "Max Supported Format");
         }
 
-        private void SetUpSDeviceProperties(string deviceKeyName, RegistryKey deviceKey, AudioSessionDeviceInfo device)
+        private void SetUpDeviceProperties(string deviceKeyName, RegistryKey deviceKey, AudioSessionDeviceInfo device)
         {
             if (deviceKey == null)
                 return;
@@ -152,17 +152,17 @@ namespace Obrotro.HDX.WMI.Provider.VC
             device.MaxPackets = RegistryHelper.GetIntValue(deviceKey, "Max Packets");
             device.Opened = RegistryHelper.GetBooleanValue(deviceKey, "Opened");
 
-           var wireFormata = RegistryHelper.GetStringValue(deviceKey, "Wire Format"); 
+           var wireFormatText = RegistryHelper.GetStringValue(deviceKey, "Wire Format"); 
           
            WindowsMM.WAVEFORMATEXTENSIBLE DriverFormat = new WindowsMM.WAVEFORMATEXTENSIBLE();
            vdcam.FORMAT_ID WireFormat = new vdcam.FORMAT_ID(); 
            // Wire Format is a comma-separated list of name=value pairs, e.g. "nChannels=2,
            // nSamplesPerSec=44100, CAM Subformat=0x10". Names not matched below are ignored;
            // fields not listed stay 0.
-           var wireFormats = string.IsNullOrEmpty(wireFormata) ? new string[0] : wireFormata.Split(',');
-           foreach (var paz in wireFormats)
+           var wireFormats = string.IsNullOrEmpty(wireFormatText) ? new string[0] : wireFormatText.Split(',');
+           foreach (var pair in wireFormats)
            {
-               string[] wirepair = paz.Split('=');
+               string[] wirepair = pair.Split('=');
                // A pair with no '=' throws here, and so does a non-numeric value in Parse below;
                // either one aborts the whole session in LoadSessionXA.
                var wireValue = wirepair[1].Trim();

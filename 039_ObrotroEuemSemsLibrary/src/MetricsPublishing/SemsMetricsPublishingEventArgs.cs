@@ -241,19 +241,19 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
                 else if (!pair2.Value.Equals(pair1.Value))
                 {
                     // if they aren't the same dig into them deeper if they are IEnumerable
-                    object thing1 = pair1.Value;
-                    object thing2 = pair2.Value;
-                    if (thing1.GetType() != thing2.GetType())
+                    object value1 = pair1.Value;
+                    object value2 = pair2.Value;
+                    if (value1.GetType() != value2.GetType())
                     {
                         return false;
                     }
-                    else if (typeof(IEnumerable).IsAssignableFrom(thing1.GetType()) && !typeof(string).IsAssignableFrom(thing1.GetType()))
+                    else if (typeof(IEnumerable).IsAssignableFrom(value1.GetType()) && !typeof(string).IsAssignableFrom(value1.GetType()))
                     {
                         // if we are dealing with IEnumerables we should compare each item in the collection one
                         // by one to establish equality, which is what the listEquality method does.
                         // The last clause in the if statement means it won't apply to a string, which would cause
                         // the type check passed into the method below to fail
-                        if (!listEquality((IEnumerable)thing1, (IEnumerable)thing2))
+                        if (!listEquality((IEnumerable)value1, (IEnumerable)value2))
                         {
                             return false;
                         }

@@ -143,7 +143,7 @@ namespace Obrotro.Fenvavel.DorraZo
 
             IList<string[]> values = new List<string[]>();
 
-            bool nullValue = true;
+            bool allValuesRead = true;
 
             foreach (RegistryKeyXmlPathStruct regKeyPath in regKeyXmlPathCollection)
             {
@@ -151,16 +151,16 @@ namespace Obrotro.Fenvavel.DorraZo
 
                 if (value == null)
                 {
-                    // Despite its name, nullValue becomes false when any value is missing; the
-                    // document is then left unchanged, giving all-or-nothing behaviour.
-                    nullValue = false;
+                    // Becomes false when any value is missing; the document is then left unchanged
+                    // (all or nothing).
+                    allValuesRead = false;
                     break;
                 }
 
                 values.Add(value);
             }
 
-            if (nullValue)
+            if (allValuesRead)
             {
                 int i = 0;
                 foreach (RegistryKeyXmlPathStruct regKeyPath in regKeyXmlPathCollection)
