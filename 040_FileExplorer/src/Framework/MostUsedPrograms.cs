@@ -115,7 +115,7 @@ namespace FileExplorer.Framework
             IList<Pair<string, BinaryData>> list = SortListHighToLow(countList);
 
             {
-                int limitint = 10; // hack win7.1 taskbar number limit
+                int maxPrograms = 10; // hack win7.1 taskbar number limit
                 {
 
                     int itemcounter = 0;
@@ -124,7 +124,7 @@ namespace FileExplorer.Framework
 
                         foreach (Pair<string, BinaryData> mostused in list)
                         {
-                            if (itemcounter >= limitint)
+                            if (itemcounter >= maxPrograms)
                                 break;
 
                             // Entries without a usable file keep a null Path, so they are
@@ -255,16 +255,16 @@ namespace FileExplorer.Framework
                         //compute the registered folder path into a FileInfo
 
                         
-                        string nu = textdata.First;
+                        string decodedName = textdata.First;
                         // A relative name without a backslash cannot be a folder id plus a path.
-                        if (!nu.Contains("\\"))
+                        if (!decodedName.Contains("\\"))
                             continue;
 
-                        string[] components = nu.Split('\\');
+                        string[] components = decodedName.Split('\\');
                         string front = components[0];
                         // back keeps its leading backslash, so it can be added directly to the
                         // folder path.
-                        string back = nu.Substring(front.Length);
+                        string back = decodedName.Substring(front.Length);
 
                         //front should be a knownfolder id
                         try
@@ -290,11 +290,11 @@ namespace FileExplorer.Framework
                         if (folder.Length <= 0)
                             continue;
 
-                        String sxs = folder + back;
-                        if(!File.Exists(sxs))
+                        String programPath = folder + back;
+                        if(!File.Exists(programPath))
                             continue;
 
-                        textdata.Second.Path = sxs;
+                        textdata.Second.Path = programPath;
                     }
                 }
                 uapairs.Add(textdata);

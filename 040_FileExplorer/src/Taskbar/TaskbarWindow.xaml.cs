@@ -38,9 +38,9 @@ namespace FileExplorer.Taskbar
             // Window_Loaded from XAML is attached inside InitializeComponent, before this handler,
             // so it runs first on Loaded.
             this.Loaded += new RoutedEventHandler(TaskbarWindow_Loaded);
-            // ObjName_SizeChanged goes through App.taskbar, so that must refer to this window
+            // TaskbarWindow_SizeChanged goes through App.taskbar, so that must refer to this window
             // before the first size change.
-            this.SizeChanged += new SizeChangedEventHandler(ObjName_SizeChanged);
+            this.SizeChanged += new SizeChangedEventHandler(TaskbarWindow_SizeChanged);
 
             // Sort descriptions are cleared next so the ListBox shows RunningApps in the order
             // UpdateRunningApps builds. A sort description would override that order. They are
@@ -379,7 +379,7 @@ namespace FileExplorer.Taskbar
         /// </summary>
         /// <param name="sender">The window</param>
         /// <param name="e">The event information</param>
-        private void ObjName_SizeChanged(object sender, SizeChangedEventArgs e)
+        private void TaskbarWindow_SizeChanged(object sender, SizeChangedEventArgs e)
         {
             // UpdateIsScrollable sizes the page from the primary screen width, not from this
             // window's size.

@@ -667,7 +667,7 @@ namespace FileExplorer.ViewModel
                         }
                         catch (Exception e)
                         {
-                            string foo = e.Message;
+                            string message = e.Message;
                         }
                     }
                     else

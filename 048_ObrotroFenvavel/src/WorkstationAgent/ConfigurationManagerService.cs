@@ -391,22 +391,22 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 {
                     if (blob != null)
                     {
-                        using (MemoryStream MarshaledPolicyRulesWriter = new MemoryStream(blob))
-                        using (BinaryReader ms = new BinaryReader(MarshaledPolicyRulesWriter))
+                        using (MemoryStream blobStream = new MemoryStream(blob))
+                        using (BinaryReader reader = new BinaryReader(blobStream))
                         {
-                            int machinePolicyBlobSize = ms.ReadInt32();
-                            int userPolicyBlobSize = ms.ReadInt32();
+                            int machinePolicyBlobSize = reader.ReadInt32();
+                            int userPolicyBlobSize = reader.ReadInt32();
                             if (machinePolicyBlobSize > 0)
                             {
                                 // ReadBytes may return fewer bytes than asked when the blob is
                                 // short; Write with the full size then throws, and the exception
                                 // is logged.
-                                MachineFileStream.Write(ms.ReadBytes(machinePolicyBlobSize), 0, machinePolicyBlobSize);
+                                MachineFileStream.Write(reader.ReadBytes(machinePolicyBlobSize), 0, machinePolicyBlobSize);
                             }
 
                             if (userPolicyBlobSize > 0)
                             {
-                                UserFileStream.Write(ms.ReadBytes(userPolicyBlobSize), 0, userPolicyBlobSize);
+                                UserFileStream.Write(reader.ReadBytes(userPolicyBlobSize), 0, userPolicyBlobSize);
                             }
                         }
                     }

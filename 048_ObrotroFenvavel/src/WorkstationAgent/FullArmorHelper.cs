@@ -42,8 +42,8 @@ namespace Obrotro.Fenvavel.WorkstationAgent
 
         public static unsafe void TriggerPolicyEvaluation()
         {
-            IntPtr hiveRsop = IntPtr.Zero;
-            string arg1 = null;
+            IntPtr cseClientModule = IntPtr.Zero;
+            string cseClientDllPath = null;
 
             Log.TraceMsg("=========>>>>> Entering TriggerPolicyEvaluation");
 
@@ -74,7 +74,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                             key = key.OpenSubkey( keyNames[j] );
                         }
 
-                        arg1 = (String) key.GetValue( regValueName );
+                        cseClientDllPath = (String) key.GetValue( regValueName );
                     }
                     catch
                     {
@@ -82,13 +82,13 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                         throw (new Exception("Failed to get path of Client-side extension DLL"));
                     }
 
-                    Log.TraceMsg("Location of CSE Client DLL is {0}", arg1);
+                    Log.TraceMsg("Location of CSE Client DLL is {0}", cseClientDllPath);
 
                     // From this point the library handle must be released. The finally block frees
                     // it only when LoadLibrary returned non-zero.
-                    hiveRsop = LoadLibrary(arg1);
+                    cseClientModule = LoadLibrary(cseClientDllPath);
 
-                    if ( hiveRsop == IntPtr.Zero )
+                    if ( cseClientModule == IntPtr.Zero )
                     {
                         Log.TraceMsg("LoadLibrary error");
                         throw (new Exception("Failed to load Client-side extension DLL"));
@@ -96,7 +96,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
 
                     Log.TraceMsg("Calling GetProcAddress");
 
-                    IntPtr address = GetProcAddress(hiveRsop, "ObrotroProcessGroupPolicy");
+                    IntPtr address = GetProcAddress(cseClientModule, "ObrotroProcessGroupPolicy");
 
                     Log.TraceMsg("Calling RSOP Trigger procedure.");
 
@@ -124,9 +124,9 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 }
                 finally
                 {
-                    if (hiveRsop != IntPtr.Zero)
+                    if (cseClientModule != IntPtr.Zero)
                     {
-                        FreeLibrary(hiveRsop);
+                        FreeLibrary(cseClientModule);
                     }
                 }
             }

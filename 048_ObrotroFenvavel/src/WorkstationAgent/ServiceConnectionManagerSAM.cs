@@ -27,14 +27,14 @@ namespace Obrotro.Fenvavel.WorkstationAgent
         /// </summary>
         protected override bool CheckAccessCore(OperationContext operationContext)
         {
-            bool isSessionConnectionManagerValid = false;
+            bool accessGranted = false;
 
             if (m_ServiceAuthorizationManager != null)
             {
-                isSessionConnectionManagerValid = m_ServiceAuthorizationManager.CheckAccess(operationContext);
+                accessGranted = m_ServiceAuthorizationManager.CheckAccess(operationContext);
             }
 
-            return isSessionConnectionManagerValid;
+            return accessGranted;
         }
     }
 }

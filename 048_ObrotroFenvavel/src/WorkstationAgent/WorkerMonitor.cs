@@ -662,13 +662,13 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     notifyRequest.Properties = changedProperties.ToArray();
 
                     IDynamicDataSink sink = null;
-                    WindowsImpersonationContext impersonatedUserNoIdeaWho = null;
+                    WindowsImpersonationContext impersonationContext = null;
 
                     // Impersonation spans only channel creation, and finally undoes it even if
                     // creation throws. Notify itself runs under the service's own identity.
                     try // Guarantee impersonation undo
                     {
-                        bool mfe = this.m_cache.SupportMultipleForestEnvironment;
+                        bool supportMultipleForest = this.m_cache.SupportMultipleForestEnvironment;
                         // Do Impersonation with logged-in user creds.
                         if (request.IsSessionUserRequest && userTokenForSessionUserQuery != null)
                         {
@@ -676,10 +676,10 @@ namespace Obrotro.Fenvavel.WorkstationAgent
 
                             // Impersonating forces the multiple forest flag on, whatever the cache
                             // setting is.
-                            impersonatedUserNoIdeaWho = userTokenForSessionUserQuery.Impersonate();
+                            impersonationContext = userTokenForSessionUserQuery.Impersonate();
 
                             // Force re-set the query for MFE support (mostly slower, but needed)
-                            mfe = true;
+                            supportMultipleForest = true;
                         }
 
                         //
@@ -692,7 +692,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                         //
                         sink = this.m_cache.ControllerChannelFactory.CreateControllerChannel<IDynamicDataSink>(
                                                     request.SinkServices,
-                                                    mfe);
+                                                    supportMultipleForest);
 
                         Log.TraceMsg(
                             @"=========>>>>> Created IDynamicDataSink Channel");
@@ -704,9 +704,9 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                         //
                         // Undo the notification impersonation
                         //
-                        if (impersonatedUserNoIdeaWho != null)
+                        if (impersonationContext != null)
                         {
-                            impersonatedUserNoIdeaWho.Undo();
+                            impersonationContext.Undo();
                         }
                     }
 
