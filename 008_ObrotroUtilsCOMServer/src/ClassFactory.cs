@@ -327,12 +327,11 @@ namespace Obrotro.Utils.COMServer
                 }
             }
 
-            // 0x80004002 is E_NOINTERFACE, the code IClassFactory callers expect when the
+            // E_NOINTERFACE is the code IClassFactory callers expect when the
             // requested interface is not supported.
             if (interfaceType == null)
             {
-                // E_NOINTERFACE
-                throw new COMException("No interface", unchecked((int)0x80004002));
+                throw new COMException("No interface", unchecked((int)COM_STATUS.E_NOINTERFACE));
             }
             // A new T is created on every call; pUnkOuter is ignored, so aggregation is never
             // honoured.

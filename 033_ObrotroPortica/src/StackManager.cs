@@ -1057,7 +1057,7 @@ namespace Obrotro.Portica
                         ft.Log(FunctionTraceLevel.Short, "Session Checkpoint: Accepted connection and starting session");
                         nextState = StackState.Connected;
 
-                        CDE.IcaStressEvent.IcaConnect(0xFFFFFFFF);
+                        CDE.IcaStressEvent.IcaConnect(uint.MaxValue);
                         // The state stays Connected only if the session manager takes the
                         // connection.
                         if (!Single<SessionManager>.instance.StackMgrIcaConnect(connection, outStack, remoteIPAddr))
@@ -1344,7 +1344,7 @@ namespace Obrotro.Portica
             //Turn Off the listen timer
             m_listenTimer.Change(Timeout.Infinite, Timeout.Infinite);
             bool success = false;
-            CDE.IcaStressEvent.IcaConnect(0xFFFFFFFF);
+            CDE.IcaStressEvent.IcaConnect(uint.MaxValue);
             success = Single<SessionManager>.instance.SessionIcaConnect(config, endpoint, endpointLength);
 
             if (success)
@@ -1412,7 +1412,7 @@ namespace Obrotro.Portica
 
             WSCONFIGW config = new WSCONFIGW();
             // Ten protocol driver slots are allocated, but only Pd[0] is filled in here.
-            config.Pd = new Obrotro.Portica.ICA.PDCONFIGW[10];
+            config.Pd = new Obrotro.Portica.ICA.PDCONFIGW[ICA_CONST.MAX_PDCONFIG];
             config.Config.OEMId.id = new char[4];
 
             uint thinWireFlags = 0;
@@ -1739,7 +1739,7 @@ namespace Obrotro.Portica
             // The WdFlag value is taken as given; the comment to its right lists the flags it is
             // meant to combine.
             config.Wd.WdFlag = 0x0000006e;      // WDFLAG_NOSHADOW | WDFLAG_NOREMOTEDISC | WDFLAG_TSHARE | WDFLAG_CONNECT | WDFLAG_TSHARE;
-            config.Pd = new Obrotro.Portica.ICA.PDCONFIGW[10];
+            config.Pd = new Obrotro.Portica.ICA.PDCONFIGW[ICA_CONST.MAX_PDCONFIG];
             config.Pd[0].Create.PdName = "tcp";
             config.Pd[0].Create.PdDll = "picatdtcp";
             config.Pd[0].Create.OutBufCount = 6;

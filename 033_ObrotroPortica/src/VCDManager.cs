@@ -70,7 +70,7 @@ namespace Obrotro.Portica
                 bFloppy = !pac.AllowFloppyDrives;
                 if (!bFloppy)
                 {
-                    cdmpolicies ^= 0x00000001;
+                    cdmpolicies ^= (uint)CdmDriveDeviceFlags.CDM_REMOVEABLE;
                 }
                 funct.Log("AllowFloppyDrives = {0}", pac.AllowFloppyDrives);
 
@@ -78,7 +78,7 @@ namespace Obrotro.Portica
                 bHard = !pac.AllowFixedDrives;
                 if (!bHard)
                 {
-                    cdmpolicies ^= 0x00000002;
+                    cdmpolicies ^= (uint)CdmDriveDeviceFlags.CDM_FIXED;
                 }
                 funct.Log("AllowFixedDrives = {0}", pac.AllowFixedDrives);
 
@@ -86,7 +86,7 @@ namespace Obrotro.Portica
                 bNetwork = !pac.AllowNetworkDrives;
                 if (!bNetwork)
                 {
-                    cdmpolicies ^= 0x00000004;
+                    cdmpolicies ^= (uint)CdmDriveDeviceFlags.CDM_REMOTE;
                 }
                 funct.Log("AllowNetworkDrives = {0}", pac.AllowNetworkDrives);
 
@@ -94,7 +94,7 @@ namespace Obrotro.Portica
                 bCd = !pac.AllowCdromDrives;
                 if (!bCd)
                 {
-                    cdmpolicies ^= 0x00000008;
+                    cdmpolicies ^= (uint)CdmDriveDeviceFlags.CDM_CDROM;
                 }
                 funct.Log("AllowCdromDrives = {0}", pac.AllowCdromDrives);
 
@@ -102,7 +102,7 @@ namespace Obrotro.Portica
                 bRem = !pac.AllowRemoveableDrives;
                 if (!bRem)
                 {
-                    cdmpolicies ^= 0x00000040;
+                    cdmpolicies ^= (uint)CdmDriveDeviceFlags.CDM_USB;
                     funct.Log("bDisableUsb: cdmpolicies = {0}", cdmpolicies);
                 }
                 funct.Log("AllowRemoveableDrives = {0}", pac.AllowRemoveableDrives);
@@ -113,7 +113,7 @@ namespace Obrotro.Portica
                 readOnlyMappedDriveSet = pac.ReadOnlyMappedDrive;
                 if (readOnlyMappedDriveSet)
                 {
-                    cdmpolicies ^= 0x00000080;
+                    cdmpolicies ^= (uint)CdmDriveDeviceFlags.CDM_READONLY;
                     funct.Log("bReadOnlyMappedDrive: cdmpolicies = {0}", cdmpolicies);
                 }
                 funct.Log("ReadOnlyMappedDrive = {0}", pac.ReadOnlyMappedDrive);

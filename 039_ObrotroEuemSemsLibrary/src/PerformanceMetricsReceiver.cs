@@ -483,7 +483,7 @@ namespace Obrotro.Euem.Sems.Library
             // empty. Every pending sample is published with roundtrip -1.
             while (this.recentSmcSamples.Count > 0)
             {
-                this.PublishMetrics(-1, null);
+                this.PublishMetrics(SemsRoundtripEventArgs.RoundtripUnavailable, null);
             }
         }
 
@@ -542,7 +542,7 @@ namespace Obrotro.Euem.Sems.Library
             {
                 // publish the data before preparing to store the sample
                 // for the next roundtrip time
-                this.PublishMetrics(-1, null);
+                this.PublishMetrics(SemsRoundtripEventArgs.RoundtripUnavailable, null);
             }
 
             // The sample is queued after any duplicate has been published. This keeps at most one
@@ -578,7 +578,7 @@ namespace Obrotro.Euem.Sems.Library
             {
                 // publish the data before preparing to store the sample
                 // for the next roundtrip time
-                this.PublishMetrics(-1, null);
+                this.PublishMetrics(SemsRoundtripEventArgs.RoundtripUnavailable, null);
             }
 
             // A result with no queued sample, or one older than the head, is rejected. The queue

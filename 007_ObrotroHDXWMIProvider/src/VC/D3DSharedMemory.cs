@@ -93,7 +93,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
                 descriptor = new D3DDescriptor();
                 descriptor.DisplayState = d3dDescriptorProp.DisplayState;
 
-                if (1 == d3dDescriptorProp.DisplayState)
+                if ((uint)D3D.DisplayState.Native == d3dDescriptorProp.DisplayState)
                 {
                     descriptor.ImageCompressionType = d3dDescriptorProp.ImageCompressionType;
                     descriptor.ImageQuality = d3dDescriptorProp.ImageQuality;

@@ -103,7 +103,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
             latestMetricValues.VersionNumber = serverVersion;
 
             // The maximum potential number of VCs is 32.
-            uint MAX_NUM_VC = 32;
+            uint MAX_NUM_VC = SmcServer.MAX_VCS;
             // The buffer holds 32 name records back to back, and its byte size is passed to the
             // native call as its capacity.
             Int32 cbVCDataSize = (Int32)CtxSmcSessionVcName.SizeOf * (int)MAX_NUM_VC;
@@ -201,10 +201,10 @@ namespace Obrotro.Euem.Sems.Service.Smc
                     // The size of four records here must stay equal to the cbData passed in
                     // Refresh and to the four-step loops that read it back.
                     latestMetricValuesV2 = Marshal.AllocHGlobal((int)(CtxSmcSessionDataV2.SizeOf * 4));   // Allocate space for four CtxSmcSessionDataV2s, used by multi-stream ICA
-                    CtxSmcSessionDataV2 _vcMemoryPtrWrite = new CtxSmcSessionDataV2(2);
+                    CtxSmcSessionDataV2 _vcMemoryPtrWrite = new CtxSmcSessionDataV2(smcversion);
                     // The constructor already sets VersionNumber to smcversion (2), so this
                     // assignment leaves the value unchanged.
-                    _vcMemoryPtrWrite.VersionNumber = 2;
+                    _vcMemoryPtrWrite.VersionNumber = smcversion;
                     IntPtr initVcMemoryPtr = latestMetricValuesV2;
 
                     for (int i = 0; i < 4; ++i)
@@ -236,7 +236,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                     // The byte count here must match the cbVCData that Refresh passes for this
                     // buffer.
                     vcMemoryPtrV2 = Marshal.AllocHGlobal((int)(CtxSmcSessionVcDataV2.SizeOf * numVcs));
-                    CtxSmcSessionVcDataV2 _vcMemoryPtrWrite = new CtxSmcSessionVcDataV2(2);
+                    CtxSmcSessionVcDataV2 _vcMemoryPtrWrite = new CtxSmcSessionVcDataV2(smcversion);
                     IntPtr initVcMemoryPtr = vcMemoryPtrV2;
 
                     for (int i = 0; i < numVcs; ++i)
@@ -355,7 +355,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
             IntPtr LatestMetricValuesV2_ = LatestMetricValuesV2;
             for (int i = 0; i < 4; ++i)
             {
-                CtxSmcSessionDataV2 memValue2 = new CtxSmcSessionDataV2(2);
+                CtxSmcSessionDataV2 memValue2 = new CtxSmcSessionDataV2(smcversion);
                 memValue2 = (CtxSmcSessionDataV2)Marshal.PtrToStructure(LatestMetricValuesV2_, typeof(CtxSmcSessionDataV2));
 
                 if (memValue2.IsConnectionActive != 0)
@@ -380,7 +380,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
             IntPtr LatestMetricValuesV2_ = LatestMetricValuesV2;
             for (int i = 0; i < 4; ++i)
             {
-                CtxSmcSessionDataV2 _latestMetricValuesV2 = new CtxSmcSessionDataV2(2);
+                CtxSmcSessionDataV2 _latestMetricValuesV2 = new CtxSmcSessionDataV2(smcversion);
                 _latestMetricValuesV2 = (CtxSmcSessionDataV2)Marshal.PtrToStructure(LatestMetricValuesV2_, typeof(CtxSmcSessionDataV2));
 
                 if (_latestMetricValuesV2.IsPrimaryStream != 0)
@@ -408,7 +408,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                 // The pointer is offset by pos whole records. For example, pos 1 reads the record
                 // that starts one SizeOf past the block start.
                 LatestMetricValuesV2_ = (IntPtr)((long)LatestMetricValuesV2_ + CtxSmcSessionDataV2.SizeOf * pos);
-                CtxSmcSessionDataV2 _latestMetricValuesV2 = new CtxSmcSessionDataV2(2);
+                CtxSmcSessionDataV2 _latestMetricValuesV2 = new CtxSmcSessionDataV2(smcversion);
                 _latestMetricValuesV2 = (CtxSmcSessionDataV2)Marshal.PtrToStructure(LatestMetricValuesV2_, typeof(CtxSmcSessionDataV2));
 
                 latestMetricValues.VersionNumber = _latestMetricValuesV2.VersionNumber;
@@ -461,7 +461,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
                 // before each native call, so a record the call leaves untouched adds nothing.
                 for (int i = 0; i < 4; ++i)
                 {
-                    CtxSmcSessionDataV2 _latestMetricValuesV2 = new CtxSmcSessionDataV2(2);
+                    CtxSmcSessionDataV2 _latestMetricValuesV2 = new CtxSmcSessionDataV2(smcversion);
                     _latestMetricValuesV2 = (CtxSmcSessionDataV2)Marshal.PtrToStructure(LatestMetricValuesV2_, typeof(CtxSmcSessionDataV2));
 
                     // The active count is only the divisor for the averages below; it does not
@@ -525,7 +525,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
             // Walk the per-channel records
             CtxSmcSessionVcData _vcData = new CtxSmcSessionVcData(serverVersion);
             IntPtr vcDataPtr = VcMemoryPtr;
-            CtxSmcSessionVcDataV2 _vcDataV2 = new CtxSmcSessionVcDataV2(2);
+            CtxSmcSessionVcDataV2 _vcDataV2 = new CtxSmcSessionVcDataV2(smcversion);
             IntPtr vcDataPtrV2 = VcMemoryPtrV2;
 
             // Both per-channel buffers are stepped together, one record each per channel, for
@@ -551,7 +551,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
             trace.TraceMsg("SmcSession starting refresh");
 
             // Zero out buffers before using them.
-            CtxSmcSessionVcDataV2 _vcMemoryPtrWriteV2 = new CtxSmcSessionVcDataV2(2);
+            CtxSmcSessionVcDataV2 _vcMemoryPtrWriteV2 = new CtxSmcSessionVcDataV2(smcversion);
             // Reading the property allocates the block if it does not exist yet, so the zeroing
             // below always has memory to write to.
             IntPtr _initVcMemoryPtr = VcMemoryPtrV2;
@@ -569,7 +569,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
             // the count it actually returned.
             uint numberVCs = numVcs;
 
-            CtxSmcSessionDataV2 _latestMetricValuesV2 = new CtxSmcSessionDataV2(2);
+            CtxSmcSessionDataV2 _latestMetricValuesV2 = new CtxSmcSessionDataV2(smcversion);
             _initVcMemoryPtr = LatestMetricValuesV2;
 
             for (x = 0; x < 4; x++)
@@ -1120,7 +1120,7 @@ namespace Obrotro.Euem.Sems.Service.Smc
 
             internal CtxSmcSessionVcDataV2(uint dllVersion)
             {
-                // Callers in this file always pass 2 here.
+                // Callers in this file always pass smcversion here.
                 VersionNumber = dllVersion;
                 idVC = 0;
                 PreReducerBitsPerSecond = 0;

@@ -147,7 +147,7 @@ namespace Obrotro.Portica.ICA
             // Create the connection
             ConnectionType type = ConnectionType.ICA_LISTENER;
             UInt32 Status = Pica.OpenConnection(out m_ConnectionHandle, type);
-            if (0 != Status)
+            if ((uint)STATUS.SUCCESS != Status)
             {
                 m_ConnectionHandle = IntPtr.Zero;
                 trace.Log("Status:{0:x}", Status);
@@ -183,7 +183,7 @@ namespace Obrotro.Portica.ICA
             // Incomming address is initialized to NULL which allows wd's to listen to all network adapters
             ICA_STACK_ADDRESS local = new ICA_STACK_ADDRESS();
             // 128 bytes are zeroed by SetupStackWaitAddress unless the localhost branch runs.
-            local.Address = new byte[16 * 8];
+            local.Address = new byte[ICA_CONST.STACK_ADDRESS_LENGTH];
 
             SetupStackWaitAddress(ref local);
 
@@ -192,7 +192,7 @@ namespace Obrotro.Portica.ICA
 
             // Endpoint size =
             // Sizeof (UINT) * 3 + Address * 2 = 140
-            m_endpointLength = 12 + 64 + 64;
+            m_endpointLength = ICA_CONST.ICA_ENDPOINT_LENGTH;
             m_endpointBufferLength = m_endpointLength;
 
 

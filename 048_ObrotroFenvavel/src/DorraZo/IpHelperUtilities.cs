@@ -185,7 +185,7 @@ namespace Obrotro.Fenvavel.DorraZo
             /// Field order and fixed sizes must match the native MIB_IFROW row, because the whole
             /// struct is marshalled in and out by reference.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NativeMethods.MAX_INTERFACE_NAME_LEN)]
             [SuppressMessage("Microsoft.Naming", "CA1704:IdentifiersShouldBeSpelledCorrectly", MessageId = "wsz")]
             public string wszName;
             public uint dwIndex;
@@ -199,7 +199,7 @@ namespace Obrotro.Fenvavel.DorraZo
             /// Size 8 matches MAXLEN_PHYSADDR. dwPhysAddrLen gives how many of these bytes are
             /// used.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = NativeMethods.MAXLEN_PHYSADDR)]
             [SuppressMessage("Microsoft.Naming", "CA1704:IdentifiersShouldBeSpelledCorrectly", MessageId = "Addr")]
             public byte[] bPhysAddr;
             public uint dwAdminStatus;
@@ -232,7 +232,7 @@ namespace Obrotro.Fenvavel.DorraZo
             /// <summary>
             /// Size 256 matches MAXLEN_IFDESCR. dwDescrLen gives how many of these bytes are used.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = NativeMethods.MAXLEN_IFDESCR)]
             [SuppressMessage("Microsoft.Naming", "CA1704:IdentifiersShouldBeSpelledCorrectly", MessageId = "Descr")]
             public byte[] bDescr;
         }

@@ -33,7 +33,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             // code.
             if (pUnkOuter != IntPtr.Zero)
             {
-                return -2147221232;
+                return ComCallHelpers.HResult.Class_E_NoAggregation;
             }
             // Every activation hands out the same object passed at construction rather than a new
             // one.
@@ -55,7 +55,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
             {
                 this.LockCount--;
             }
-            return 0;
+            return ComCallHelpers.HResult.S_Ok;
         }
 
         public void Dispose()

@@ -1111,7 +1111,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     ipPortDetails.Add(new ProtocolIPPortDetails
                                           {
                                               IPAddress = address,
-                                              IPAddressType = "DottedQuad",
+                                              IPAddressType = StackCommonRoutines.IpAddressTypeDottedQuad,
                                               Ports = port
                                           });
 
@@ -1119,14 +1119,14 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     ipPortDetails.Add(new ProtocolIPPortDetails
                                           {
                                               IPAddress = String.Empty,
-                                              IPAddressType = "DottedQuad",
+                                              IPAddressType = StackCommonRoutines.IpAddressTypeDottedQuad,
                                               Ports = new int[0]
                                           });
 
                     ipPortDetails.Add(new ProtocolIPPortDetails
                                           {
                                               IPAddress = icaPolicies.AcceptSessionReliabilityConnections ? address : String.Empty,
-                                              IPAddressType = "DottedQuad",
+                                              IPAddressType = StackCommonRoutines.IpAddressTypeDottedQuad,
                                               Ports = reliablePort
                                           });
                 }

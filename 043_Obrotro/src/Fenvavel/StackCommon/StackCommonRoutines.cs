@@ -68,7 +68,7 @@ namespace Obrotro.Fenvavel.StackCommon
             // Offline (0) maps to "Unknown", Listening (2) to PreparingNewSession, Reconnecting
             // (7) to Reconnecting, ForensicLogonAcceptInput (8) to Active. A value outside 0..8
             // throws IndexOutOfRangeException, not ArgumentOutOfRangeException.
-            return new[] { "Unknown", SessionStateAvailable, SessionStatePreparingNewSession, SessionStateConnected, SessionStateDisconnected, SessionStateConsoleLoggedIn, SessionStateActive, SessionStateReconnecting, SessionStateActive }[(int)picaState];
+            return new[] { SessionStateUnknown, SessionStateAvailable, SessionStatePreparingNewSession, SessionStateConnected, SessionStateDisconnected, SessionStateConsoleLoggedIn, SessionStateActive, SessionStateReconnecting, SessionStateActive }[(int)picaState];
         }
 
         public static Portica.Sdk.MessageDetails.IconType ConvertMessageStyleToPicaMessageIconType(string style)
