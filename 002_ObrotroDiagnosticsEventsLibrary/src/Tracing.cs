@@ -187,8 +187,7 @@ namespace Obrotro.Diagnostics.Events.Library
                 MethodInfo isEnabled = trace.GetType().GetMethod("IsEnabled", BindingFlags.NonPublic | BindingFlags.Instance);
                 if (isEnabled != null)
                 {
-                    Delegate del = Delegate.CreateDelegate(typeof(TraceIsEnabled), trace, isEnabled);
-                    return ((TraceIsEnabled)del);
+                    return (TraceIsEnabled)Delegate.CreateDelegate(typeof(TraceIsEnabled), trace, isEnabled);
                 }
             }
             catch (Exception e)

@@ -435,18 +435,17 @@ namespace Obrotro.GroupPolicy.Accessors
         /// </summary>
         /// <typeparam name="T">The type we expect the value to be</typeparam>
         /// <param name="name">The setting to retrieve</param>
-        /// <param name="attr">The attribute controling how/where to read</param>
+        /// <param name="attribute">The attribute controling how/where to read</param>
         /// <param name="policyResult">Out param for the source of this setting</param>
         /// <returns>The value to cache</returns>
         [SuppressMessage("Microsoft.Design", "CA1021:AvoidOutParameters")]
         private T ReadFromRegistry<T>(
             string name,
-            PolicySettingAttribute attr,
+            PolicySettingAttribute attribute,
             out PolicyResult policyResult)
         {
             policyResult = PolicyResult.Cache;
 
-            PolicySettingAttribute attribute = attr;
             T defaultValue = DefaultSettings.Get<T>(name);
             // ExplicitSession takes precedence; otherwise the session of the running process is
             // used.

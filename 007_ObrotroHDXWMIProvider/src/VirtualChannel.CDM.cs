@@ -111,7 +111,7 @@ namespace Obrotro.HDX.WMI.Provider
 				
 				case FORMAT_LINEAR_PCM: // PCM
 					// SF: Sample Rate
-					uRate = (UInt32)(format.wSubFormat & SUBFMT_LINEAR_PCM_MASK_RATE);
+					uRate = format.wSubFormat & SUBFMT_LINEAR_PCM_MASK_RATE;
 
 					switch (uRate)
 					{							
@@ -134,7 +134,7 @@ namespace Obrotro.HDX.WMI.Provider
 				case FORMAT_CTX_ADPCM:// Obrotro ADPCM (MS ADPCM + variable header chunk)
 				case FORMAT_CTX_ADPCM_EX:
 					// SF: Sample Rate
-					uRate = (UInt32)(format.wSubFormat & SUBFMT_CTX_ADPCM_MASK_RATE);
+					uRate = format.wSubFormat & SUBFMT_CTX_ADPCM_MASK_RATE;
 
 					switch (uRate)
 					{
@@ -156,9 +156,9 @@ namespace Obrotro.HDX.WMI.Provider
 		
 				case FORMAT_CTX_VORBIS:
 
-					quality = (UInt32)(format.wSubFormat & SUBFMT_CTX_VORBIS_MASK_QUALITY);
+					quality = format.wSubFormat & SUBFMT_CTX_VORBIS_MASK_QUALITY;
 					// Any channel value other than mono counts as stereo.
-					channel = (UInt32)(format.wSubFormat & SUBFMT_CTX_VORBIS_MASK_CHANNELS);
+					channel = format.wSubFormat & SUBFMT_CTX_VORBIS_MASK_CHANNELS;
 					channel = (channel == SUBFMT_CTX_VORBIS_MONO) ? 1u : 2u;
 					// VorbisFormats is ordered as mono/stereo pairs per quality level, so index =
 					// quality*2 + (channels-1). Example: 0x25 gives quality 5, stereo, index 11,
@@ -172,8 +172,8 @@ namespace Obrotro.HDX.WMI.Provider
 
 				case FORMAT_CTX_SPEEX: // Speex
 
-					band = (UInt32)((UInt32)format.wSubFormat & SUBFMT_CTX_SPEEX_MASK_BAND);
-					quality = (UInt32)(format.wSubFormat & SUBFMT_CTX_SPEEX_MASK_QUALITY);
+					band = format.wSubFormat & SUBFMT_CTX_SPEEX_MASK_BAND;
+					quality = format.wSubFormat & SUBFMT_CTX_SPEEX_MASK_QUALITY;
 					// Here "channel" carries the band: narrowband gives 0 and any wider band gives
 					// 1.
 					channel = (band == SUBFMT_CTX_SPEEX_NARROWBAND) ? 0u : 1u;

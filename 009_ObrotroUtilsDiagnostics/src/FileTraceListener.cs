@@ -120,7 +120,7 @@ namespace Obrotro.Utils.Diagnostics
                 if (char.IsDigit(digit))
                 {
                     // Converts the ASCII digit to its value, for example '7' becomes 7.
-                    level = (int)(digit - '0');
+                    level = digit - '0';
                 }
 
                 // A negative int is compared with a uint here, so both operands are widened to
@@ -173,7 +173,7 @@ namespace Obrotro.Utils.Diagnostics
                 char digit = category[category.Length - 1];
                 if (char.IsDigit(digit))
                 {
-                    level = (int)(digit - '0');
+                    level = digit - '0';
                 }
 
                 if (level <= m_maxLevel)

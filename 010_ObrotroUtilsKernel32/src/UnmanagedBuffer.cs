@@ -42,8 +42,7 @@ namespace Obrotro.Utils.Kernel32
         {
             // The length stays zero, so ToStructure fails until data is written through ToPtr or
             // Length is set.
-            UnmanagedBuffer buffer = new UnmanagedBuffer((uint)Marshal.SizeOf(obj), source);
-            return buffer;
+            return new UnmanagedBuffer((uint)Marshal.SizeOf(obj), source);
         }
 
         /// <summary>
@@ -263,7 +262,7 @@ namespace Obrotro.Utils.Kernel32
                 {
                     string szError = string.Format("Invalid front guard of {0:X} @ memory location {1:X}. Expected {2:X}. Source={3}",
                         Marshal.ReadInt64(m_frontGuardPtr),
-                        ((IntPtr)m_frontGuardPtr).ToInt64(),
+                        m_frontGuardPtr.ToInt64(),
                         m_guard,
                         m_source);
 
@@ -277,7 +276,7 @@ namespace Obrotro.Utils.Kernel32
                     string szError =
                         string.Format("Invalid rear guard of {0:X} @ memory location {1:X}. Expected {2:X}. Source={3}",
                         Marshal.ReadInt64(m_rearGuardPtr),
-                        ((IntPtr)m_rearGuardPtr).ToInt64(),
+                        m_rearGuardPtr.ToInt64(),
                         m_guard,
                         m_source);
 
@@ -291,7 +290,7 @@ namespace Obrotro.Utils.Kernel32
         {
             FunctionTrace trace = FunctionTrace.Enter(MethodBase.GetCurrentMethod(), FunctionTraceLevel.Full,
                 "ThreadID={0}, disposing={1}, pointer={2:X}, size={3}",
-                Thread.CurrentThread.ManagedThreadId, disposing, ((IntPtr)m_frontGuardPtr).ToInt64(), m_size);
+                Thread.CurrentThread.ManagedThreadId, disposing, m_frontGuardPtr.ToInt64(), m_size);
 
             if (m_frontGuardPtr != IntPtr.Zero)
             {
@@ -313,7 +312,7 @@ namespace Obrotro.Utils.Kernel32
                 catch (COMException expCOM)
                 {
                     trace.Log(FunctionTraceLevel.Short, "COMException: ThreadID={0}, zero mem={1}, pointer={2:X}, size={3}, source={4}, message={5}",
-                        Thread.CurrentThread.ManagedThreadId, m_bSecureZeroMem, ((IntPtr)m_frontGuardPtr).ToInt64(), m_size, m_source, expCOM.Message);
+                        Thread.CurrentThread.ManagedThreadId, m_bSecureZeroMem, m_frontGuardPtr.ToInt64(), m_size, m_source, expCOM.Message);
                     // Logged with the source and rethrown so the caller still sees the failure.
                     throw;
                 }
@@ -321,7 +320,7 @@ namespace Obrotro.Utils.Kernel32
                 {
                     trace.Except(e);
                     trace.Log(FunctionTraceLevel.Short, "ThreadID={0}, zero mem={1}, pointer={2:X}, size={3}, message={4}",
-                        Thread.CurrentThread.ManagedThreadId, m_bSecureZeroMem, ((IntPtr)m_frontGuardPtr).ToInt64(), m_size, e.Message);
+                        Thread.CurrentThread.ManagedThreadId, m_bSecureZeroMem, m_frontGuardPtr.ToInt64(), m_size, e.Message);
                     throw;
                 }
 

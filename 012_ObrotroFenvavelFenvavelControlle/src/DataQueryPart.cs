@@ -31,8 +31,7 @@ namespace Obrotro.Fenvavel.FenvavelController.DynamicDataStore
                     // and "a|b" without parentheses is a single literal value.
                     if (m_stringRepresentation.StartsWith("(") && m_stringRepresentation.EndsWith(")"))
                     {
-                        string[] parts = m_stringRepresentation.Substring(1, m_stringRepresentation.Length - 2).Split('|');
-                        m_parts = parts;
+                        m_parts = m_stringRepresentation.Substring(1, m_stringRepresentation.Length - 2).Split('|');
                     }
                     else
                     {

@@ -128,8 +128,7 @@ namespace Obrotro.Fenvavel.FenvavelController.DynamicDataStore
             Update(entries, 0, false, eventHandlers.Keys, eventEntries);
             // Returns null when no event query matched, so callers must allow for a null
             // collection.
-            ICollection<EventEntry> completeEventEntries = FillInEventHandlers(eventHandlers, eventEntries);
-            return completeEventEntries;
+            return FillInEventHandlers(eventHandlers, eventEntries);
         }
 
         /// <summary>

@@ -204,7 +204,7 @@ namespace Obrotro.ICA
             get { return ( FindSetting<int>( "MovingImageCompressionConfiguration" ) != 0 ); }
         }
       
-        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "TargetedMinimumFramesPerSecond", Default = ( int )10 )]
+        [PolicySetting( Phase = Phase.User, Path = "GraphicsPolicies", Value = "TargetedMinimumFramesPerSecond", Default = 10 )]
         public int TargetedMinimumFramesPerSecond {
             get { return FindSetting<int>( "TargetedMinimumFramesPerSecond" ); }
         }
@@ -292,7 +292,7 @@ namespace Obrotro.ICA
         /// The default is 24 frames per second. TargetedMinimumFramesPerSecond is read separately
         /// with a default of 10, and nothing here ties the two together.
         /// </summary>
-        [PolicySetting(Phase = Phase.User, Path = "GraphicsPolicies", Value = "FramesPerSecond", Default = ( int )24)]
+        [PolicySetting(Phase = Phase.User, Path = "GraphicsPolicies", Value = "FramesPerSecond", Default = 24)]
         public int FramesPerSecond {
             get { return FindSetting<int>( "FramesPerSecond" ); }
         }

@@ -250,7 +250,7 @@ namespace Obrotro.ICA
         /// Defaults to 2048. The explicit int cast keeps the attribute default the same type that
         /// the getter requests.
         /// </summary>
-        [PolicySetting(Phase = Phase.Session, Path = "Session", Value = "WdInputBufferLength", BasePath = @"Software\Obrotro\Ica", Default = (int)2048)]
+        [PolicySetting(Phase = Phase.Session, Path = "Session", Value = "WdInputBufferLength", BasePath = @"Software\Obrotro\Ica", Default = 2048)]
         public int WdInputBufferLength { get { return FindSetting<int>("WdInputBufferLength"); } }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace Obrotro.ICA
         /// No BasePath is given here, so this value comes from the accessor's default base location
         /// rather than the Ica key. Nonzero means true.
         /// </summary>
-        [PolicySetting(Phase = Phase.Session, Path = "Session", Value = "AutoClientDrives", Default = (bool)true)]
+        [PolicySetting(Phase = Phase.Session, Path = "Session", Value = "AutoClientDrives", Default = true)]
         public bool AutoClientDrives { get { return FindSetting<int>("AutoClientDrives") != 0; } }
 
         /// <summary>
@@ -354,7 +354,7 @@ namespace Obrotro.ICA
         /// Defaults to 300. The cast to int makes the boxed default an int, matching
         /// FindSetting&lt;int&gt;.
         /// </summary>
-        [PolicySetting(Phase = Phase.Session, Path = "Session", Value = "InterConnectionDelay", BasePath = @"Software\Obrotro\Ica", Default = (int)300)]
+        [PolicySetting(Phase = Phase.Session, Path = "Session", Value = "InterConnectionDelay", BasePath = @"Software\Obrotro\Ica", Default = 300)]
         public int InterConnectionDelay { get { return FindSetting<int>("InterConnectionDelay"); } }
 
         /// <summary>

@@ -110,7 +110,7 @@ namespace Obrotro.Portica
             bool setCookie = false;
 
             // Called only while SetupAcrForUser holds m_acrLock, because it writes m_acrCookie.
-            if (Pica.PICAGenerateCookie(ref m_acrCookie) != (uint)Errors.PICA_SUCCESS)
+            if (Pica.PICAGenerateCookie(ref m_acrCookie) != Errors.PICA_SUCCESS)
             {
                 trace.Log(FunctionTraceLevel.Summary, "PICAGenerateCookie failed.");
             }

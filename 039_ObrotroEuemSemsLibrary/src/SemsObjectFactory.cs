@@ -156,9 +156,8 @@ namespace Obrotro.Euem.Sems.Library
         public IServerStartupReceiver CreateServerStartupReceiver(uint sessionId, string semsSessionId, string winstationName, ISessionActivity sessionActivity,
              IProcessNotificationSupport processNotification)
         {
-            var serverStartupReceiver = new ServerStartupTimesReceiver(this, publisher, timestampSource,
+            return new ServerStartupTimesReceiver(this, publisher, timestampSource,
                 sessionActivity, processNotification, sessionId, semsSessionId, winstationName);
-            return serverStartupReceiver;
         }
 
         public IServerStartupMetrics CreateServerStartupQueuingProxy(IServerStartupReceiver obj)
@@ -223,8 +222,7 @@ namespace Obrotro.Euem.Sems.Library
         /// </summary>
         public ISemsPublishPlugin CreatePluginInstance(Type pluginClass)
         {
-            ISemsPublishPlugin plugin = (ISemsPublishPlugin)Activator.CreateInstance(pluginClass);
-            return plugin;
+            return (ISemsPublishPlugin)Activator.CreateInstance(pluginClass);
         }
 
         public ISemsRegistryAccessor RegistryAccess

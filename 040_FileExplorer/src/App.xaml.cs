@@ -465,15 +465,13 @@ namespace FileExplorer
         //hide windows taskbar for the session
         public static bool HideWindowsTaskbar()
         {
-            bool success = NativeMethods.ShowHideTaskbar(true);
-            return success;
+            return NativeMethods.ShowHideTaskbar(true);
         }
 
         //show windows taskbar for the session
         public static bool UnhideWindowsTaskbar()
         {
-            bool success = NativeMethods.ShowHideTaskbar(false);
-            return success;
+            return NativeMethods.ShowHideTaskbar(false);
         }
 
         //main method to switch from chameleon mode to switcher mode

@@ -11,9 +11,6 @@ using System.Globalization;
 using System.IO;
 
 
-using StringBdr = System.Text.StringBuilder;
-
-
 namespace Obrotro.VDA.WelcomeScreen
 {
     static class Program
@@ -54,7 +51,7 @@ namespace Obrotro.VDA.WelcomeScreen
             {
                 using(PICAMethods pica = new PICAMethods())
                 {
-                    StringBdr str = new StringBdr(256);
+                    StringBuilder str = new StringBuilder(256);
                     string p = "/Client/Version";
                     // A zero result means success; anything else keeps the fallback.
                     uint res = pica.GetString(p, str, 256);
@@ -256,9 +253,7 @@ namespace Obrotro.VDA.WelcomeScreen
 
            DataStore DS= new DataStore();
 
-            bool l = DS.AdminLockout;
-
-            if (l)
+            if (DS.AdminLockout)
             {
                return;
             }

@@ -82,7 +82,7 @@ namespace Obrotro.HDX.WMI.Provider.VC
                     {
                         string[] names = key.GetSubKeyNames();
                         for (int i=0;i<names.Length;i++) {
-                            using (RegistryKey subkey = key.OpenSubKey(names[i].ToString()))
+                            using (RegistryKey subkey = key.OpenSubKey(names[i]))
                             {
                                 if (subkey != null)
                                     matchedMapping.Add((string)subkey.GetValue(string.Empty));

@@ -256,7 +256,7 @@ namespace Obrotro.Portica.Configuration
                         // The trailing 0 passes a null last-write-time pointer.
                         result = RegEnumKeyEx(hKey, (uint)i, sbName, ref nameSize, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, 0);
 
-                        if (result != (int)Errors.SUCCESS)
+                        if (result != Errors.SUCCESS)
                         {
                             trace.Log("RegEnumKeyEx returned {0}", result);
 

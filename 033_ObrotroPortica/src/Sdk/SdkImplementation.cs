@@ -161,8 +161,7 @@ namespace Obrotro.Portica.Sdk
                 // ConfigurationException is turned into a typed fault so the client receives a
                 // ConfigurationError detail and not a generic fault. Other exceptions pass through
                 // unchanged.
-                FaultException<ConfigurationError> fe = new FaultException<ConfigurationError>(ce.ConvertToConfigError());
-                throw fe;
+                throw new FaultException<ConfigurationError>(ce.ConvertToConfigError());
             }
             finally 
             {
@@ -461,8 +460,7 @@ namespace Obrotro.Portica.Sdk
                 }
                 catch (Portica.Configuration.ConfigurationException ce)
                 {
-                    FaultException<ConfigurationError> fe = new FaultException<ConfigurationError>(ce.ConvertToConfigError());
-                    throw fe;
+                    throw new FaultException<ConfigurationError>(ce.ConvertToConfigError());
                 }
             }
             finally

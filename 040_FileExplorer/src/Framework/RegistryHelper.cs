@@ -52,8 +52,7 @@ namespace FileExplorer.Framework
                 return defaultBackground;
             }
 
-            SolidColorBrush result = new System.Windows.Media.SolidColorBrush(newbackcolor);
-            return result;
+            return new System.Windows.Media.SolidColorBrush(newbackcolor);
         }
 
         // http://msdn.microsoft.com/en-us/library/windows/desktop/cc144104(v=vs.85).aspx
@@ -106,8 +105,7 @@ namespace FileExplorer.Framework
                 value3 = 0;
             }
 
-            int result = value | value2 | value3;
-            return (result);
+            return value | value2 | value3;
         }
 
         // http://msdn.microsoft.com/en-us/library/windows/desktop/cc144104(v=vs.85).aspx
@@ -146,8 +144,7 @@ namespace FileExplorer.Framework
                 value2 = default_value;
             }
 
-            int result = value | value2;
-            return (result);
+            return value | value2;
         }
 
         // http://msdn.microsoft.com/en-us/library/windows/desktop/dd464660(v=vs.85).aspx

@@ -52,7 +52,7 @@ namespace FileExplorer.View
         {
             // The handle exists only after the window has loaded, so the style is changed here.
             WindowInteropHelper wndHelper = new WindowInteropHelper(this);
-            int exStyle = (int)Win32.GetWindowLong(wndHelper.Handle, Win32.GWL_EXSTYLE);
+            int exStyle = Win32.GetWindowLong(wndHelper.Handle, Win32.GWL_EXSTYLE);
             // WS_EX_TOOLWINDOW keeps the window off the taskbar and out of the Alt+Tab list;
             // OR-ing keeps the existing extended styles.
             exStyle |= (int)Win32.WS_EX_TOOLWINDOW; 

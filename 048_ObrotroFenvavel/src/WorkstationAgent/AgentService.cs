@@ -1251,8 +1251,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                                    };
             querySb.Append(string.Join("|", names));
             querySb.Append(")");
-            var queryString = querySb.ToString();
-            return queryString;
+            return querySb.ToString();
         }
 
         [System.Diagnostics.CodeAnalysis.SuppressMessage(

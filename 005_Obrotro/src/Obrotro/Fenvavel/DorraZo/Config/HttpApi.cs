@@ -539,12 +539,11 @@ namespace Obrotro.Fenvavel.DorraZo.Config
                 queryDesc.KeyDesc = new HTTP_SERVICE_CONFIG_URLACL_KEY("");
                 queryDesc.dwToken = token;
 
-                HTTP_SERVICE_CONFIG_URLACL_QUERY inputConfigInfoQuery = queryDesc;
                 int inputConfigInfoQuerySize =
-                    Marshal.SizeOf(inputConfigInfoQuery);
+                    Marshal.SizeOf(queryDesc);
                 IntPtr pInputConfigInfo =
                     Marshal.AllocCoTaskMem(inputConfigInfoQuerySize);
-                Marshal.StructureToPtr(inputConfigInfoQuery, pInputConfigInfo,
+                Marshal.StructureToPtr(queryDesc, pInputConfigInfo,
                     false);
 
                 IntPtr pOutputConfigInfo = Marshal.AllocCoTaskMem(0);
@@ -570,7 +569,7 @@ namespace Obrotro.Fenvavel.DorraZo.Config
                     {
                         Marshal.FreeCoTaskMem(pOutputConfigInfo);
                         pOutputConfigInfo = Marshal.AllocCoTaskMem(
-                            Convert.ToInt32(returnLength));
+                            returnLength);
                         result = HttpQueryServiceConfiguration(IntPtr.Zero,
                              HTTP_SERVICE_CONFIG_ID.HttpServiceConfigUrlAclInfo,
                              pInputConfigInfo,
