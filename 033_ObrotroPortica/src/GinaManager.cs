@@ -131,13 +131,13 @@ namespace Obrotro.Portica
 
             // Create pipes and events for control of the new picaNode connections
             FileSecurity secAttrPipe = new FileSecurity();
-            FileSystemRights field = FileSystemRights.Synchronize | FileSystemRights.Delete | FileSystemRights.ReadPermissions |
+            FileSystemRights pipeRights = FileSystemRights.Synchronize | FileSystemRights.Delete | FileSystemRights.ReadPermissions |
                                         FileSystemRights.AppendData | FileSystemRights.WriteData | FileSystemRights.ReadData | 
                                         FileSystemRights.ExecuteFile |
                                         FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | 
                                         FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes;
-            secAttrPipe.AddAccessRule(new FileSystemAccessRule(WKLSid, field, AccessControlType.Allow));
-            secAttrPipe.AddAccessRule(new FileSystemAccessRule(WKNSid, field, AccessControlType.Allow));
+            secAttrPipe.AddAccessRule(new FileSystemAccessRule(WKLSid, pipeRights, AccessControlType.Allow));
+            secAttrPipe.AddAccessRule(new FileSystemAccessRule(WKNSid, pipeRights, AccessControlType.Allow));
 
             // Message mode with a 12 byte buffer means each read returns one whole PipeControlMsg.
             m_pipeFromGina = Obrotro.Utils.Kernel32.NamedPipeServer.Create(
@@ -203,7 +203,7 @@ namespace Obrotro.Portica
         {
             Obrotro.Utils.Diagnostics.FunctionTrace trace = Obrotro.Utils.Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod());
 
-            System.Threading.EventWaitHandle[] waitHandles = new System.Threading.EventWaitHandle[2];
+            System.Threading.EventWaitHandle[] waitHandles = new System.Threading.EventWaitHandle[(int)ThreadEvent.ThreadEventCount];
             waitHandles[(int)ThreadEvent.Shutdown] = m_eventShutdown;
             waitHandles[(int)ThreadEvent.PipeControlEvent] = m_eventPipeControl;
 

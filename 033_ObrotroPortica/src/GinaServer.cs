@@ -921,7 +921,7 @@ using Obrotro.Utils.Diagnostics;
                         msgData.SecureZeroMem = true;
 
                         IntPtr passAddress = IntPtr.Zero;
-                        UInt32 writtenOut = 0;
+                        UInt32 replyFlags = 0;
 
                         unsafe
                         {
@@ -946,7 +946,7 @@ using Obrotro.Utils.Diagnostics;
                             // The reply timeout comes from the registry-derived autologon value,
                             // not IOTimeout, because an autologon can take longer than a plain
                             // pipe operation.
-                            returnValue = SendMessageToGina(msgData, GetAutoLogonReplyWaitTimeoutValue(), ref writtenOut);
+                            returnValue = SendMessageToGina(msgData, GetAutoLogonReplyWaitTimeoutValue(), ref replyFlags);
                         }
                         else
                         {
@@ -1199,7 +1199,7 @@ using Obrotro.Utils.Diagnostics;
             {
                 // With timeouts disabled the retries are effectively unlimited, because the
                 // counter only reaches int.MaxValue after more than six years at 100 ms a try.
-                retryCount = 0x7FFFFFFF;
+                retryCount = int.MaxValue;
             }
             
             try
@@ -1365,9 +1365,9 @@ using Obrotro.Utils.Diagnostics;
                 {
                     // This wait has no timeout. Shutdown relies on a queued work item or CancelIo
                     // to wake it.
-                    int evntHandle = WaitHandle.WaitAny(waitArray);
+                    int signalledIndex = WaitHandle.WaitAny(waitArray);
 
-                    ThreadEvent evnt = (ThreadEvent)evntHandle;
+                    ThreadEvent evnt = (ThreadEvent)signalledIndex;
 
                     switch (evnt)
                     {
@@ -1378,7 +1378,7 @@ using Obrotro.Utils.Diagnostics;
                             ProcessGinaMsg();
                             break;
                         default:
-                            trace.Log("Unknown event:{0}", evntHandle);
+                            trace.Log("Unknown event:{0}", signalledIndex);
                             break;
                     }
                 }

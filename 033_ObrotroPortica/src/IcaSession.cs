@@ -572,13 +572,13 @@ namespace Obrotro.Portica
             {
                 string logonUser;
                 string logonDomain;
-                Single<SessionManager>.instance.GetUser(out logonUser, out logonDomain);
+                Single<SessionManager>.instance.GetUser(out logonDomain, out logonUser);
 
-                // The same-user check runs only when a user is logged on locally with a domain and
+                // The same-user check runs only when a user is logged on locally and
                 // the client supplied a user name. Only DIFFERENT_USER rejects the session.
-                if (!string.IsNullOrEmpty(logonDomain) && !string.IsNullOrEmpty(m_credentials.UserName))
+                if (!string.IsNullOrEmpty(logonUser) && !string.IsNullOrEmpty(m_credentials.UserName))
                 {
-                    BizLogic.UserIdentityResult sameUserResult = BizLogic.IsSameUser(logonDomain, logonUser, m_credentials.UserName, m_credentials.DomainName);
+                    BizLogic.UserIdentityResult sameUserResult = BizLogic.IsSameUser(logonUser, logonDomain, m_credentials.UserName, m_credentials.DomainName);
                     if (sameUserResult == BizLogic.UserIdentityResult.DIFFERENT_USER)
                     {
                         result = false;
@@ -587,7 +587,7 @@ namespace Obrotro.Portica
                     if(!result)
                     {
                         ft.Log("Same user check failed.  Logged on user is {0}, {1}. Logging in user is {2}, {3}",
-                            logonDomain, logonUser, m_credentials.UserName, m_credentials.DomainName);
+                            logonUser, logonDomain, m_credentials.UserName, m_credentials.DomainName);
                     }
                 }
             }
@@ -837,7 +837,7 @@ namespace Obrotro.Portica
             ft.Log("Retrieving timer values.  Session ID={0}", sessionID);
 
             //initialize the variables
-            ICAPoliciesAccessors sessionAccessor = new ICAPoliciesAccessors((int)sessionID);
+            ICAPoliciesAccessors sessionAccessor = new ICAPoliciesAccessors(sessionID);
             m_connectionTimerEnabled = sessionAccessor.EnableSessionConnectionTimer;
             ft.Log("Enable Session Connection Timer={0}", m_connectionTimerEnabled);
 
@@ -1030,8 +1030,8 @@ namespace Obrotro.Portica
                         twRegData.TwRegSettings[13] = (uint)gpolicy.FramesPerSecond;
                         ft.Log("MaxFramesPerSecond re-set to: {0}", twRegData.TwRegSettings[13]);
                         // Configure Persistent caching bandwidth threshold
-                        twRegData.TwRegSettings[(uint)THIN16_PERSTCACHE_BANDWIDTH_THRESHOLD_INBITSPS_REGISTRY_SETTING] = DEFAULT_THIN16_PERSTCACHE_BANDWIDTH_THRESHOLD_INBITSPS;
-                        twRegData.TwRegSettings[(uint)THIN16_PERSTCACHE_BANDWIDTH_THRESHOLD_INBITSPS_REGISTRY_SETTING] = (uint)gpolicy.PersistentCache;
+                        twRegData.TwRegSettings[THIN16_PERSTCACHE_BANDWIDTH_THRESHOLD_INBITSPS_REGISTRY_SETTING] = DEFAULT_THIN16_PERSTCACHE_BANDWIDTH_THRESHOLD_INBITSPS;
+                        twRegData.TwRegSettings[THIN16_PERSTCACHE_BANDWIDTH_THRESHOLD_INBITSPS_REGISTRY_SETTING] = (uint)gpolicy.PersistentCache;
 
                         using (Win32.UnmanagedBuffer iData = Win32.UnmanagedBuffer.AllocCopy(twRegData, MethodInfo.GetCurrentMethod()))
                         {
@@ -1049,7 +1049,7 @@ namespace Obrotro.Portica
 
                         ICA.ICA_MAX_COLOR_DEPTH cData;
                         cData.reserved = 0;
-                        cData.MaxColorDepth = 32;
+                        cData.MaxColorDepth = ICA.ICA_CONST.MAXIMUM_COLOR_DEPTH;
                         using (Win32.UnmanagedBuffer iData = Win32.UnmanagedBuffer.AllocCopy(cData, MethodInfo.GetCurrentMethod()))
                         {
                             result = vcThinwire.DeviceIoControl(ICA.Ioctl.IOCTL.ICA_SET_MAX_COLOR_DEPTH, iData, null);
@@ -1902,7 +1902,7 @@ namespace Obrotro.Portica
             Single<HotCache>.instance.IsSmartCard = false;
             // The disconnect stress event is raised before the reason is read, and the
             // broken-connection event is raised after.
-            CDE.IcaStressEvent.IcaDisconnect(0xFFFFFFFF); //send the ICA_DISCONNECT event first
+            CDE.IcaStressEvent.IcaDisconnect(uint.MaxValue); //send the ICA_DISCONNECT event first
 
             ICA.ICA_BROKEN_CONNECTION broken = new ICA.ICA_BROKEN_CONNECTION();
             data.ToStructure(0, ref broken);
@@ -1911,7 +1911,7 @@ namespace Obrotro.Portica
 
             if (m_brokenReason == ICA.BROKENCLASS.Unexpected || m_brokenReason == ICA.BROKENCLASS.Unknown)
             {
-                CDE.IcaStressEvent.BrokenConnection(0xFFFFFFFF);
+                CDE.IcaStressEvent.BrokenConnection(uint.MaxValue);
             }
 
             // The reason is stored in m_brokenReason before subscribers are notified, so the

@@ -1076,7 +1076,7 @@ namespace Obrotro.Portica
         {
             FunctionTrace trace = FunctionTrace.Enter(System.Reflection.MethodBase.GetCurrentMethod());
 
-            // 694993: Verify the current user and the user logging on to ensure that we are not 
+            // Verify the current user and the user logging on to ensure that we are not 
             // performing single sign on for multiple users.
             trace.Log("Current user = {0}, domain = {1}", m_username, m_domain);
             trace.Log("Logging in user = {0}, domain = {1}", userName, domain);
@@ -1286,7 +1286,7 @@ namespace Obrotro.Portica
                                 // This overload takes the endpoint by value, unlike the pending
                                 // path below, which passes it by ref so the remote address can be
                                 // read back.
-                                if (stack.ConnectionAccept(config, endpoint, 140))
+                                if (stack.ConnectionAccept(config, endpoint, ICA.ICA_CONST.ICA_ENDPOINT_LENGTH))
                                 {
                                     stack.ConnectionAcceptComplete();
                                 }
@@ -1319,7 +1319,7 @@ namespace Obrotro.Portica
                     if (stack != null)
                     {
                         // This is what we normally expect, this should send a reply to the socket
-                        if (stack.ConnectionAccept(config, ref endpoint, 140))
+                        if (stack.ConnectionAccept(config, ref endpoint, ICA.ICA_CONST.ICA_ENDPOINT_LENGTH))
                         {
                             // A failed address parse does not reject the connection. RemoteIPAddr
                             // then stays null in the FSM argument.
@@ -1767,13 +1767,9 @@ namespace Obrotro.Portica
         // wraps up accessing the Ica Display manager
         public DisplayManager GetIcaDisplayManager()
         {
-            DisplayManager display = null;
-
             // This is read without m_icaDisplayLock. It can run from the exit handler, and a
             // reference read is atomic.
-            display = m_icaDisplay;
-
-            return display;
+            return m_icaDisplay;
         }
 
         // Get Brokered RDP user
