@@ -929,7 +929,7 @@ namespace Obrotro.Fenvavel.ADSupport
                 }
                 catch (DirectoryServicesCOMException ex)
                 {
-                    if (ex.ErrorCode != -2147019886)
+                    if (ex.ErrorCode != ADSupportConstants.ObjectAlreadyExists)
                     {
                         progressCallback(ProgressAction.Failure, string.Empty);
                         throw; // Rethrow all but the already exists error.
@@ -1176,7 +1176,7 @@ namespace Obrotro.Fenvavel.ADSupport
                             // If the name is already taken and i is not 5, the name is replaced
                             // with a generated one and the commit is tried again. Any other error,
                             // or the same error when i is 5, reports Failure and is rethrown.
-                            if (dirEx.ErrorCode == -2147019886 && i != 5) // Name Already exists. Not on last iteration.
+                            if (dirEx.ErrorCode == ADSupportConstants.ObjectAlreadyExists && i != 5) // Name Already exists. Not on last iteration.
                             {
                                 Log.TraceMsg("NETBIOS name already exists - trying again");
                                 // The name is always generated from cleanedValue, not from the
@@ -1334,24 +1334,24 @@ namespace Obrotro.Fenvavel.ADSupport
         /// <returns>The guid of the configured group, or null if no override group is configured.</returns>
         internal static string GetServersGroupGuid()
         {
-            // Look for cmi group setting first
-            using (IRegistryKey cmiRegistryKey = (new Win32Registry()).LocalMachine.OpenSubkey("Software\\Policies\\Obrotro\\ADConfig"))
+            // Look for policy setting first
+            using (IRegistryKey policyKey = (new Win32Registry()).LocalMachine.OpenSubkey("Software\\Policies\\Obrotro\\ADConfig"))
             {
-                if (cmiRegistryKey != null)
+                if (policyKey != null)
                 {
                     // When the policy key exists, its value is returned even if it is null, and
                     // the second key is never read. The cast throws if the value is stored as a
                     // non-string type.
-                    return (string)cmiRegistryKey.GetValue("ControllersGroupGuid");
+                    return (string)policyKey.GetValue("ControllersGroupGuid");
                 }
             }
 
-            // Else look for cr group setting
-            using (IRegistryKey crRegistryKey = new Win32Registry().LocalMachine.OpenSubkey("Software\\Obrotro\\ADConfig"))
+            // Else look for local setting
+            using (IRegistryKey localKey = new Win32Registry().LocalMachine.OpenSubkey("Software\\Obrotro\\ADConfig"))
             {
-                if (crRegistryKey != null)
+                if (localKey != null)
                 {
-                    return (string)crRegistryKey.GetValue("ControllersGroupGuid");
+                    return (string)localKey.GetValue("ControllersGroupGuid");
                 }
             }
 
@@ -1513,15 +1513,15 @@ namespace Obrotro.Fenvavel.ADSupport
 
             // childName is inserted as is and must already be escaped by the caller. Errors count
             // as absence, as in IsOUFarmOU.
-            String friendlyNormalizedScpDN =
+            String childOuPath =
                 "LDAP://OU=" + childName + "," + ouDN;
 
-            Log.TraceMsg("Checking path: {0}...", friendlyNormalizedScpDN);
+            Log.TraceMsg("Checking path: {0}...", childOuPath);
 
             bool result = false;
             try
             {
-                result = DirectoryEntry.Exists(friendlyNormalizedScpDN);
+                result = DirectoryEntry.Exists(childOuPath);
             }
             catch (Exception ex)
             {

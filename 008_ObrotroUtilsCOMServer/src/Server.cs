@@ -191,7 +191,7 @@ namespace Obrotro.Utils.COMServer
                     {
                         ft.Log(Diagnostics.FunctionTraceLevel.Full, "Disconnect object ID:{0} Unknown:{1:x}", key, pUnknown);
                         int hr = Ole32.CoDisconnectObject(pUnknown, 0);
-                        if (hr != 0)
+                        if (hr != Ole32.S_OK)
                         {
                             ft.Log(Diagnostics.FunctionTraceLevel.Short, "Error:{0:x} Interface:{1:x}", hr, pUnknown);
                             // A failed disconnect is logged and the pointer cleared.
@@ -213,8 +213,7 @@ namespace Obrotro.Utils.COMServer
         public int Unlock()
         {
             Diagnostics.FunctionTrace.Enter(MethodBase.GetCurrentMethod(), Diagnostics.FunctionTraceLevel.Full, "Locks:{0}", m_ServerLocks);
-            int result = System.Threading.Interlocked.Decrement(ref m_ServerLocks);         
-            return result;
+            return System.Threading.Interlocked.Decrement(ref m_ServerLocks);
         }
 
         public int ServerLockCount

@@ -239,7 +239,7 @@ namespace Obrotro.Euem.Sems.Library
             bool bRetValue = true;
             // Stays zero and is used as the success code that the registry calls are compared
             // against.
-            UInt32 u32Index = 0;
+            UInt32 errorSuccess = 0;
             string strPublishName = null;
             // Session 3, for example, gives Software\Obrotro\Ica\Session\3\Connection.
             string regKeyPath = "Software\\Obrotro\\Ica\\Session\\" + SessionID.ToString() + "\\Connection";
@@ -249,7 +249,7 @@ namespace Obrotro.Euem.Sems.Library
             // KEY_WOW64_64KEY makes a 32-bit process read the 64-bit hive rather than the
             // redirected one.
             if (ProcessNotificationSupport.RegOpenKeyEx(ProcessNotificationSupport.HKEY_LOCAL_MACHINE, regKeyPath, 0,
-                (int)(ProcessNotificationSupport.KEY_WOW64_64KEY | ProcessNotificationSupport.ReadKey), out hRegKey) != (Int32)u32Index)
+                ProcessNotificationSupport.KEY_WOW64_64KEY | ProcessNotificationSupport.ReadKey, out hRegKey) != (Int32)errorSuccess)
             {
                 bRetValue = false;
             }
@@ -261,7 +261,7 @@ namespace Obrotro.Euem.Sems.Library
                 UInt32 lpDataSize = 0;
                 System.Text.StringBuilder buffer = null;
                 // An empty value, with a size of zero, is treated the same as a missing one.
-                if ((RegQueryValueEx(hRegKey, "PublishedName", 0, out lpType, buffer, ref lpDataSize) != (Int32)u32Index) || (lpDataSize == 0))
+                if ((RegQueryValueEx(hRegKey, "PublishedName", 0, out lpType, buffer, ref lpDataSize) != (Int32)errorSuccess) || (lpDataSize == 0))
                 {
                     // Registry key is not available. Fail with return value false.
                     bRetValue = false;
@@ -272,7 +272,7 @@ namespace Obrotro.Euem.Sems.Library
                     // The capacity is set from the byte count, which is twice the character count,
                     // so the buffer has room to spare.
                     buffer = new StringBuilder((int)lpDataSize);
-                    if (RegQueryValueEx(hRegKey, "PublishedName", 0, out lpType, buffer, ref lpDataSize) == (Int32)u32Index)
+                    if (RegQueryValueEx(hRegKey, "PublishedName", 0, out lpType, buffer, ref lpDataSize) == (Int32)errorSuccess)
                     {
                         strPublishName = buffer.ToString();
                         trace.WriteLine(SemsTraceComponent.ProcessNotification, SemsTraceMetric.NotMetricRelated, strPublishName);
@@ -392,18 +392,18 @@ namespace Obrotro.Euem.Sems.Library
 
                                     byte[] reqData = new byte[DriverBufferSize];
 
-                                    MemoryStream memoryStream1 = new MemoryStream(reqData);
-                                    BinaryReader binaryReader1 = new BinaryReader(memoryStream1, Encoding.Unicode);
-                                    int count1 = deviceSupport.IOControl(stream, CtlCode(RM_PN_DRIVER_ID, IDX_GETPATH_FOR_PID, METHOD_BUFFERED, FILE_ANY_ACCESS), mem.ToArray(), reqData);
+                                    MemoryStream pathStream = new MemoryStream(reqData);
+                                    BinaryReader pathReader = new BinaryReader(pathStream, Encoding.Unicode);
+                                    int pathByteCount = deviceSupport.IOControl(stream, CtlCode(RM_PN_DRIVER_ID, IDX_GETPATH_FOR_PID, METHOD_BUFFERED, FILE_ANY_ACCESS), mem.ToArray(), reqData);
 
                                     // The driver returns UTF-16 text, so the byte count is halved
                                     // to get characters: 40 bytes gives a 20-character path.
-                                    int id = count1 / 2;
-                                    string path = new string(binaryReader1.ReadChars(id), 0, id);
+                                    int pathLength = pathByteCount / 2;
+                                    string path = new string(pathReader.ReadChars(pathLength), 0, pathLength);
 
                                     trace.WriteLine(SemsTraceComponent.ProcessNotification, SemsTraceMetric.NotMetricRelated,
                                                     "Driver notified process {0} started, parent {1}, path {2} (len {3})",
-                                                    processId, parentPid, path, id);
+                                                    processId, parentPid, path, pathLength);
 
                                     try
                                     {
@@ -874,8 +874,7 @@ namespace Obrotro.Euem.Sems.Library
         {
             // Converted to int so a default given as uint round-trips the same way a stored DWord
             // does: 4294967295 becomes -1, then 4294967295 again.
-            int cast = (int) defaultValue;
-            object result = GetRegistryEntry(entryName, RegistryValueKind.DWord, cast);
+            object result = GetRegistryEntry(entryName, RegistryValueKind.DWord, (int)defaultValue);
             return (uint) Convert.ToInt32(result, CultureInfo.CurrentCulture);
         }
 

@@ -30,8 +30,7 @@ namespace Obrotro.Euem.Sems.Library
         #endregion
 
         /// <summary>
-        /// Not referenced here; the effective reconnect delay comes from minServerStartupMS, which
-        /// StartupTimesReconnectTimeoutMS can override.
+        /// Default for minServerStartupMS, which StartupTimesReconnectTimeoutMS can override.
         /// </summary>
         private const uint MinServerStartupMS = 10000;
 
@@ -172,7 +171,7 @@ namespace Obrotro.Euem.Sems.Library
         private Queue<uint> storedLaunchRequestTimes;
 
         private uint connectTime;
-        private uint minServerStartupMS = 10000;
+        private uint minServerStartupMS = MinServerStartupMS;
         private bool reconnectionInProgress;
 
 
@@ -350,7 +349,7 @@ namespace Obrotro.Euem.Sems.Library
                 winstationName, 
                 metricValue, 
                 serverStartupMetric);
-            uint? casdValue;
+            uint? cosdValue;
 
             switch (serverStartupMetric)
             {
@@ -387,19 +386,19 @@ namespace Obrotro.Euem.Sems.Library
                     {
                         // Reported Cosd excludes the CASD time summed during the same span. For
                         // example, start 1000, end 4000 and CASD 500 give Cosd 2500 and Casd 500.
-                        casdValue = metricValue - storedCosd;
+                        cosdValue = metricValue - storedCosd;
                         storedCosd = null;
                         if (storedCasd != null)
                         {
                             startupTimesEvent.Casd = storedCasd;
-                            casdValue -= storedCasd;
+                            cosdValue -= storedCasd;
                             storedCasd = null;
                         }
                         else
                         {
                             trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup, "Couldn't report CASD because it is null. Reported COSD may be invalid.");
                         }
-                        startupTimesEvent.Cosd = casdValue;
+                        startupTimesEvent.Cosd = cosdValue;
                     }
                     else
                     {
