@@ -207,7 +207,7 @@ namespace FileExplorer.Framework
             {
                 Win32.WINDOWPLACEMENT placement = new Win32.WINDOWPLACEMENT();
                 Win32.GetWindowPlacement(handle, ref placement);
-                intstate = (int)placement.showCmd;
+                intstate = placement.showCmd;
             }
             catch{
                 Trace.WriteLine("Native Methods, Win32 exception, function GetWindowState.", AppComponents.NativeMethods, Level.Error);
@@ -248,8 +248,8 @@ namespace FileExplorer.Framework
 
                 // ABM_SETSTATE takes these values from lParam. 1 and 2 are the autohide and
                 // always-on-top state bits.
-                if (hide) msgData.lParam = 1; // autohide
-                else msgData.lParam = 2; // alwaysontop
+                if (hide) msgData.lParam = (int)Win32.APPBARSTATUS.AUTOHIDE;
+                else msgData.lParam = (int)Win32.APPBARSTATUS.ALWAYSONTOP;
 
 
 
@@ -563,8 +563,7 @@ namespace FileExplorer.Framework
             {
                 ushort x;
                 StringBuilder file = new StringBuilder(Path);
-                IntPtr icon = Win32.ExtractAssociatedIcon((IntPtr)0, file, out x);
-                return (icon);
+                return Win32.ExtractAssociatedIcon((IntPtr)0, file, out x);
             }
             catch
             {

@@ -255,18 +255,14 @@ namespace FileExplorer.Model
         {
             Path = directory;
 
-            ObservableDirInfoCollection files = new ObservableDirInfoCollection ();
-
-            return files;
+            return new ObservableDirInfoCollection ();
         }
 
         public ObservableDirInfoCollection GetChildFiles ( string directory, bool recursive )
         {
             Path = directory;
 
-            ObservableDirInfoCollection files = new ObservableDirInfoCollection ();
-
-            return files;
+            return new ObservableDirInfoCollection ();
         }
 
         public int ItemsThatCanFit
@@ -423,19 +419,19 @@ namespace FileExplorer.Model
                 return;
             }
 
-            IEnumerator ee = _files.GetEnumerator();
+            IEnumerator enumerator = _files.GetEnumerator();
 
             // Skips CurrentPage × ItemsThatCanFit entries. With page 2 and 10 items per page, it
             // skips 20 entries and starts at the 21st.
             for (int i = 0; i < CurrentPage; ++i)
                 for (int j = 0; j < ItemsThatCanFit; ++j)
-                    ee.MoveNext();
+                    enumerator.MoveNext();
 
-            for (int i = 0; ee.MoveNext() && i < ItemsThatCanFit; ++i)
+            for (int i = 0; enumerator.MoveNext() && i < ItemsThatCanFit; ++i)
             {
                 try
                 {
-                    newCurrentPageItems.Add((ObservableDirInfo)ee.Current);
+                    newCurrentPageItems.Add((ObservableDirInfo)enumerator.Current);
                 }
                 catch (Exception ex)
                 {

@@ -152,7 +152,7 @@ namespace FileExplorer.Taskbar
         {
             // b must be a non-null RunningApp; any other object throws InvalidCastException, and
             // null fails once Comparator reads its members.
-            return RunningApp.Comparator((RunningApp)this, (RunningApp)b);
+            return RunningApp.Comparator(this, (RunningApp)b);
         }
 
         /// <summary>
@@ -218,10 +218,10 @@ namespace FileExplorer.Taskbar
         {
             // Ascending by process start time only. Apps with equal start times return 0, and
             // List.Sort is unstable, so their relative order can change between sorts.
-            int titleCompare = x.PsStartTime.CompareTo(y.PsStartTime);
-            if (titleCompare > 0)
+            int startTimeCompare = x.PsStartTime.CompareTo(y.PsStartTime);
+            if (startTimeCompare > 0)
                 return 1;
-            else if (titleCompare < 0)
+            else if (startTimeCompare < 0)
                 return -1;
             return 0;
         }

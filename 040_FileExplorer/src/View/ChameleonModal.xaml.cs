@@ -73,15 +73,15 @@ namespace FileExplorer.View
                 {
                     if (di != null)
                     {
-                        System.Windows.Controls.Label button2 = new System.Windows.Controls.Label();
-                        button2.Foreground = (Brush)new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black);
+                        System.Windows.Controls.Label driveLabel = new System.Windows.Controls.Label();
+                        driveLabel.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Black);
 
                         DirInfo dirInfo = new DirInfo(di);
-                        button2.Content = dirInfo;
-                        button2.Padding = new System.Windows.Thickness(0.0, 0.0, 0.0, 0.0);
-                        button2.Margin = new System.Windows.Thickness(-2, 0, -2, 0);
-                        button2.MouseDown += new System.Windows.Input.MouseButtonEventHandler(bNav_Click);
-                        DriveJumpList.Items.Add(button2);
+                        driveLabel.Content = dirInfo;
+                        driveLabel.Padding = new System.Windows.Thickness(0.0, 0.0, 0.0, 0.0);
+                        driveLabel.Margin = new System.Windows.Thickness(-2, 0, -2, 0);
+                        driveLabel.MouseDown += new System.Windows.Input.MouseButtonEventHandler(bNav_Click);
+                        DriveJumpList.Items.Add(driveLabel);
                     }
                 }
             }
@@ -185,10 +185,10 @@ namespace FileExplorer.View
             // Only the first ScrollViewer under DLV is used. With an empty stack the position is
             // left as it is.
             _viewModel.DirViewVM.OpenParentObject();
-            foreach (ScrollViewer vei in WPFHelper.FindVisualChildren<ScrollViewer>(DLV))
+            foreach (ScrollViewer scrollViewer in WPFHelper.FindVisualChildren<ScrollViewer>(DLV))
             {
                 if (scrollbarOffsets.Count > 0)
-                    vei.ScrollToVerticalOffset(scrollbarOffsets.Pop());
+                    scrollViewer.ScrollToVerticalOffset(scrollbarOffsets.Pop());
                 break;
             }
         }

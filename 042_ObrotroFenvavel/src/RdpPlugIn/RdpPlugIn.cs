@@ -221,7 +221,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                     {
                         ProtocolIPPortDetails ipDetails = new ProtocolIPPortDetails();
                         ipDetails.IPAddress = ipAddr;
-                        ipDetails.IPAddressType = "DottedQuad";
+                        ipDetails.IPAddressType = StackCommonRoutines.IpAddressTypeDottedQuad;
 
                         // Rdp currently only uses one port but the thinwire protocolStack.dll
                         // supports an array so we have an array of size one.
@@ -515,7 +515,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
                 string sessionState = StackCommonRoutines.ConvertPicaStateToSessionState(state);
                 // The event stays set while the session is disconnected, and any other state
                 // resets it.
-                if (sessionState == "Disconnected")
+                if (sessionState == StackCommonRoutines.SessionStateDisconnected)
                 {
                     m_disconnectedEvent.Set();
                 }
@@ -802,7 +802,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
 
         #region protected members
         private int m_StackState;
-        private string m_CurrentStackState = "Unknown";
+        private string m_CurrentStackState = StackCommonRoutines.StackStateUnknown;
         private string m_CurrentSessionId = "0";
         private readonly Version m_OsVersion = Environment.OSVersion.Version;
         private string m_ProtocolStackToken;
@@ -1005,8 +1005,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
             public User GetCurrentUser()
             {
                 Log.TraceMsg("RdlPlugIn: GetCurrentUser");
-                User  user = _rdpProxy.GetCurrentUser();
-                return user;
+                return _rdpProxy.GetCurrentUser();
             }
 
             #endregion

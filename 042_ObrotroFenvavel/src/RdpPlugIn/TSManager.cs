@@ -72,8 +72,8 @@ namespace Obrotro.Fenvavel.RdpPlugIn
 
                     // Only stations whose name contains "RDP-Tcp" count, and only in the Active or
                     // Connected state; the first match found wins.
-                    int rdpSession = si.pWinStationName.IndexOf("RDP-Tcp");
-                    if (rdpSession > -1)
+                    int rdpTcpIndex = si.pWinStationName.IndexOf("RDP-Tcp");
+                    if (rdpTcpIndex > -1)
                     {
                         if (si.State == Wtsapi32.WTS_CONNECTSTATE_CLASS.WTSActive || si.State == Wtsapi32.WTS_CONNECTSTATE_CLASS.WTSConnected)
                         {
@@ -99,15 +99,15 @@ namespace Obrotro.Fenvavel.RdpPlugIn
 
         public static bool SendMessage(int sessionId, string MessageTitle, string MessageBody, int TimeOut, out int lastError)
         {
-            System.Text.Encoding unicoder = System.Text.Encoding.Unicode;
+            System.Text.Encoding unicode = System.Text.Encoding.Unicode;
             int unmanagedResult = 0;
             int Style = 0;
             // Lengths are in bytes, not characters, and bWait is false, so the call returns at
             // once and pResponse carries no user choice.
             bool retval = Wtsapi32.WTSSendMessage(Wtsapi32.WTS_CURRENT_SERVER_HANDLE, 
                 sessionId, 
-                MessageTitle, unicoder.GetByteCount(MessageTitle), 
-                MessageBody, unicoder.GetByteCount(MessageBody), 
+                MessageTitle, unicode.GetByteCount(MessageTitle), 
+                MessageBody, unicode.GetByteCount(MessageBody), 
                 Style, TimeOut, out unmanagedResult, false);
 
             if (retval == false)
@@ -130,7 +130,7 @@ namespace Obrotro.Fenvavel.RdpPlugIn
             string IPAddress = string.Empty;
 
             // -1 == current session, get the rdp session
-            if (sessionId == -1)
+            if (sessionId == Wtsapi32.WTS_CURRENT_SESSION)
             {
                 // An RDP session that is never found leaves sessionId at -1, and the query below
                 // then runs against the current session.
@@ -146,10 +146,10 @@ namespace Obrotro.Fenvavel.RdpPlugIn
 
             if (retval)
             {
-                Wtsapi32.WTS_CLIENT_ADDRESS wALoc;
-                wALoc= new Wtsapi32.WTS_CLIENT_ADDRESS();
-                wALoc = (Wtsapi32.WTS_CLIENT_ADDRESS)Marshal.PtrToStructure(buf, wALoc.GetType());
-                IPAddress = wALoc.Address[2] + "." + wALoc.Address[3] + "." + wALoc.Address[4] + "." + wALoc.Address[5];
+                Wtsapi32.WTS_CLIENT_ADDRESS clientAddress;
+                clientAddress= new Wtsapi32.WTS_CLIENT_ADDRESS();
+                clientAddress = (Wtsapi32.WTS_CLIENT_ADDRESS)Marshal.PtrToStructure(buf, clientAddress.GetType());
+                IPAddress = clientAddress.Address[2] + "." + clientAddress.Address[3] + "." + clientAddress.Address[4] + "." + clientAddress.Address[5];
                 lastError = 0;
                 if (buf != IntPtr.Zero)
                 {

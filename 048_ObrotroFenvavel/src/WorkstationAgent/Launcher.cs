@@ -859,7 +859,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                     
                     if (reply.Credentials != null)
                     {
-                        bool parseDomainUsingLSA = false;
+                        bool lsaLookupFailed = false;
                         
                         if (String.IsNullOrEmpty(reply.Credentials.Domain))
                         {
@@ -880,15 +880,15 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                                 {
                                     // A translated name without a backslash, or any failed
                                     // translation, falls back to splitting on '@'.
-                                    parseDomainUsingLSA = true;
+                                    lsaLookupFailed = true;
                                 }
                             }
                             catch
                             {
-                                parseDomainUsingLSA = true;
+                                lsaLookupFailed = true;
                             }
 
-                            if (parseDomainUsingLSA)
+                            if (lsaLookupFailed)
                             {
                                 //If domain\username resolution (using NTAccount) fails, split a user@domain name.
                                 string[] results = reply.Credentials.Name.Split('@');
@@ -927,10 +927,9 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                             string ssXml = navigator.InnerXml;
                             if (!string.IsNullOrEmpty(ssXml))
                             {
-                                Log.TraceMsg("  - SessionSettings {0}", ssXml.ToString());
+                                Log.TraceMsg("  - SessionSettings {0}", ssXml);
                                 ssDoc.LoadXml(ssXml);
-                                XmlElement ssEl = ssDoc.DocumentElement;
-                                this.stateCache.AddPolicyConfiguration(session, ssEl);
+                                this.stateCache.AddPolicyConfiguration(session, ssDoc.DocumentElement);
                             }
 
                             // After a successful move into SessionSettings, this returns to Settings
@@ -949,7 +948,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                             string pivOuter = navigator.OuterXml;
                             if (!string.IsNullOrEmpty(pivOuter))
                             {
-                                Log.TraceMsg("  - PolicyInputValues {0}", pivOuter.ToString());
+                                Log.TraceMsg("  - PolicyInputValues {0}", pivOuter);
                                 pivDoc.LoadXml(pivOuter);
 
                                 if (this.stateCache.RegistryKey != null)

@@ -56,7 +56,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
         UnmanagedLibrary m_VdaEnvironmentDll = null;
         private ITimer m_StartListeningTimer;
         private IWorkerStateCache m_cache;
-        private delegate void TryListeningDelegate(string protocolName, ProtocolStackState protocolListeningState, ProtocolSessionState? protocolStackState);
+        private delegate void TryListeningDelegate(string protocolName, ProtocolStackState protocolListeningState, ProtocolSessionState? protocolSessionState);
         private ProtocolStackState m_SavedProtocolStackState = ProtocolStackState.NotListening;
         /// <summary>
         /// Together with NotListening above, this is the baseline the first state change is
@@ -474,8 +474,7 @@ namespace Obrotro.Fenvavel.WorkstationAgent
         public bool IsStackListening()
         {
             // This reflects the last recorded report, not a live query of the stack.
-            bool isListening = m_SavedProtocolStackState == ProtocolStackState.Listening;
-            return isListening;
+            return m_SavedProtocolStackState == ProtocolStackState.Listening;
         }
 
         /// <summary>
@@ -565,19 +564,19 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                 Log.TraceMsg("Leaving High Availability Mode {0}", Environment.MachineName);
             }
         }
-        void TryHighAvailabilityListening (string protocolName, ProtocolStackState protocolListeningState, ProtocolSessionState? protocolStackState)
+        void TryHighAvailabilityListening (string protocolName, ProtocolStackState protocolListeningState, ProtocolSessionState? protocolSessionState)
         {
             // Outside HA mode reports are ignored and the saved state is not updated.
             if (m_cache.InHighAvailabilityMode && (protocolName == "ICA"))
             {
-                Log.TraceMsg("TryHighAvailabilityListening: Protocol Name {0}, Listening State {1}, Stack State {2}", protocolName, protocolListeningState, protocolStackState);
+                Log.TraceMsg("TryHighAvailabilityListening: Protocol Name {0}, Listening State {1}, Stack State {2}", protocolName, protocolListeningState, protocolSessionState);
 
-                if ((protocolListeningState != m_SavedProtocolStackState) || (protocolStackState != m_SavedProtocolSessionState))
+                if ((protocolListeningState != m_SavedProtocolStackState) || (protocolSessionState != m_SavedProtocolSessionState))
                 {
                     m_SavedProtocolStackState = protocolListeningState;
-                    m_SavedProtocolSessionState = protocolStackState;
+                    m_SavedProtocolSessionState = protocolSessionState;
 
-                    if ((protocolListeningState == ProtocolStackState.NotListening) && m_IcaAvailableForListeningStates.Contains(protocolStackState))
+                    if ((protocolListeningState == ProtocolStackState.NotListening) && m_IcaAvailableForListeningStates.Contains(protocolSessionState))
                     {
                         // Listening starts only on the machine that entered HA and only before the
                         // HA end time.
