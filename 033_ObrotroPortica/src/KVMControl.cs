@@ -116,27 +116,23 @@ namespace Obrotro.Portica
             // a clean state.
             if (!bResult)
             {
-                if (m_SASEvent != null)
-                {
-                    m_SASEvent.Close();
-                    m_SASEvent = null;
-                }
-
-                if (m_mouseAttachedEvent != null)
-                {
-                    m_mouseAttachedEvent.Close();
-                    m_mouseAttachedEvent = null;
-                }
-
-                if (m_keyboardAttachedEvent != null)
-                {
-                    m_keyboardAttachedEvent.Close();
-                    m_keyboardAttachedEvent = null;
-                }
+                CloseEvent(ref m_SASEvent);
+                CloseEvent(ref m_mouseAttachedEvent);
+                CloseEvent(ref m_keyboardAttachedEvent);
             }
 
             trace.Exit("Return:{0}", bResult);
             return bResult;
+        }
+
+        /// <summary>Closes the event, if there is one, and clears the handle.</summary>
+        private static void CloseEvent(ref EventWaitHandle handle)
+        {
+            if (handle != null)
+            {
+                handle.Close();
+                handle = null;
+            }
         }
 
         /// <summary>
@@ -204,11 +200,7 @@ namespace Obrotro.Portica
         {
             FunctionTrace               trace = FunctionTrace.Enter(System.Reflection.MethodInfo.GetCurrentMethod());
 
-            if (m_SASEvent != null)
-            {
-                m_SASEvent.Close();
-                m_SASEvent = null;
-            }
+            CloseEvent(ref m_SASEvent);
 
             if (m_keyboard != null)
             {
@@ -222,17 +214,8 @@ namespace Obrotro.Portica
                 m_mouse = null;
             }
 
-            if (m_mouseAttachedEvent != null)
-            {
-                m_mouseAttachedEvent.Close();
-                m_mouseAttachedEvent = null;
-            }
-
-            if (m_keyboardAttachedEvent != null)
-            {
-                m_keyboardAttachedEvent.Close();
-                m_keyboardAttachedEvent = null;
-            }
+            CloseEvent(ref m_mouseAttachedEvent);
+            CloseEvent(ref m_keyboardAttachedEvent);
 
             // Unregister builds a new delegate for the same method and target; delegates compare
             // equal by those two, so the earlier registration matches.
