@@ -733,26 +733,7 @@ namespace Obrotro.Portica.Utils
             }
 
             //Search for idle thread and dispatch work item.
-            bool queueWorkItem = false;
-            lock (m_threads)
-            {
-                foreach (CtxPoolThread poolThread in m_threads)
-                {
-                    //Check for idle thread condition.
-                    if (poolThread.ThreadState == (int)ThreadState.Idle)
-                    {
-                        ft.Log("Found idle thread.  Queue workitem.");
-                        Interlocked.Exchange(ref poolThread.ThreadState, (int)ThreadState.Busy);
-                        poolThread.CtxThread.ExecuteWorkItem(workItem.ExecuteMethod, workItem.Parameter);
-                        // The running average is raised to at least the new busy count at once, so
-                        // a burst of work is never under-counted until the next timer tick; only
-                        // the timer lets it decay.
-                        m_previousMovingAverage = Math.Max(Interlocked.Increment(ref m_busyThreadCount), m_previousMovingAverage);
-                        queueWorkItem = true;
-                        break;
-                    }
-                }
-            }
+            bool queueWorkItem = DispatchToIdleThread(workItem, ft);
 
             if (!queueWorkItem)
             {
@@ -782,21 +763,10 @@ namespace Obrotro.Portica.Utils
                 ft.Log("No idle thread and max thread reached.  Queue to backlog.");
                 lock (m_backlog)
                 {
-                    CtxPoolThread idleThread = null;
-                    lock (m_threads)
-                    {
-                        idleThread = m_threads.Find(t => t.ThreadState == (int)ThreadState.Idle);
-                        if (idleThread != null)
-                        {
-                            Interlocked.Exchange(ref idleThread.ThreadState, (int)ThreadState.Busy);
-                            idleThread.CtxThread.ExecuteWorkItem(workItem.ExecuteMethod, workItem.Parameter);
-                            m_previousMovingAverage = Math.Max(Interlocked.Increment(ref m_busyThreadCount), m_previousMovingAverage);
-                        }
-                    }
-
-                    // Backlog items are drained only by workers finishing an item, in
-                    // WorkItemComplete.
-                    if (idleThread == null)
+                    // A worker may have gone idle since the search above; it sets Idle only under
+                    // m_backlog, so this second search cannot miss one. Backlog items are drained
+                    // only by workers finishing an item, in WorkItemComplete.
+                    if (!DispatchToIdleThread(workItem, ft))
                     {
                         m_backlog.Enqueue(workItem);
                     }
@@ -804,6 +774,32 @@ namespace Obrotro.Portica.Utils
             }
  
             ft.Exit();
+        }
+
+        /// <summary>
+        /// Hands the work item to the first idle thread, marking it Busy; false when none is idle.
+        /// </summary>
+        private bool DispatchToIdleThread(CtxWorkItem workItem, FunctionTrace ft)
+        {
+            lock (m_threads)
+            {
+                foreach (CtxPoolThread poolThread in m_threads)
+                {
+                    //Check for idle thread condition.
+                    if (poolThread.ThreadState == (int)ThreadState.Idle)
+                    {
+                        ft.Log("Found idle thread.  Queue workitem.");
+                        Interlocked.Exchange(ref poolThread.ThreadState, (int)ThreadState.Busy);
+                        poolThread.CtxThread.ExecuteWorkItem(workItem.ExecuteMethod, workItem.Parameter);
+                        // The running average is raised to at least the new busy count at once, so
+                        // a burst of work is never under-counted until the next timer tick; only
+                        // the timer lets it decay.
+                        m_previousMovingAverage = Math.Max(Interlocked.Increment(ref m_busyThreadCount), m_previousMovingAverage);
+                        return true;
+                    }
+                }
+            }
+            return false;
         }
 
         /// <summary>
