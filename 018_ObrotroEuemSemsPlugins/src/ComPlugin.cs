@@ -185,6 +185,18 @@ namespace Obrotro.Euem.Sems.Plugins
         }
 
         /// <summary>
+        /// The records, copied under the lock, so sinks can be called while the timer thread or
+        /// another caller changes the dictionary.
+        /// </summary>
+        private List<ReceiverRecord> CopyOfReceivers()
+        {
+            lock (dataRecievers)
+            {
+                return new List<ReceiverRecord>(dataRecievers.Values);
+            }
+        }
+
+        /// <summary>
         /// Timer tick. A sink that received data since the last tick is not pinged. Only a
         /// COMException marks a sink stale. Other exceptions are stored in exceptionCaughtByTimer
         /// and the sink is kept.
@@ -192,12 +204,7 @@ namespace Obrotro.Euem.Sems.Plugins
         private void KeepAliveTimerHandler(object state)
         {
             List<ReceiverRecord> stalePlugins = new List<ReceiverRecord>();
-            List<ReceiverRecord> records;
-            lock (dataRecievers)
-            {
-                records = new List<ReceiverRecord>(dataRecievers.Values);
-            }
-            foreach (ReceiverRecord record in records)
+            foreach (ReceiverRecord record in CopyOfReceivers())
             {
                 try
                 {
@@ -329,12 +336,7 @@ namespace Obrotro.Euem.Sems.Plugins
             // Unlike the keep-alive path, any exception from a sink removes it, not only a
             // COMException.
             List<ReceiverRecord> stalePlugins = new List<ReceiverRecord>();
-            List<ReceiverRecord> records;
-            lock (dataRecievers)
-            {
-                records = new List<ReceiverRecord>(this.dataRecievers.Values);
-            }
-            foreach (ReceiverRecord record in records)
+            foreach (ReceiverRecord record in CopyOfReceivers())
             {
                 try
                 {
@@ -404,14 +406,7 @@ namespace Obrotro.Euem.Sems.Plugins
             if (dataRecievers.Count > 0)
             {
                 // send termination notification to all
-                ReceiverRecord[] allRemainingReceivers;
-                lock (dataRecievers)
-                {
-                    allRemainingReceivers = new ReceiverRecord[dataRecievers.Count];
-                    dataRecievers.Values.CopyTo(allRemainingReceivers, 0);
-                }
-
-                foreach (ReceiverRecord receiver in allRemainingReceivers)
+                foreach (ReceiverRecord receiver in CopyOfReceivers())
                 {
                     try
                     {
