@@ -194,8 +194,6 @@ namespace Obrotro.Utils.COMServer
                         if (hr != Ole32.S_OK)
                         {
                             ft.Log(Diagnostics.FunctionTraceLevel.Short, "Error:{0:x} Interface:{1:x}", hr, pUnknown);
-                            // A failed disconnect is logged and the pointer cleared.
-                            pUnknown = IntPtr.Zero;
                         }
                     }
                 }

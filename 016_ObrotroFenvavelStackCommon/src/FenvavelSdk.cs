@@ -135,12 +135,16 @@ namespace Obrotro.Fenvavel.StackCommon {
         public static MessageDetails.IconType ConvertMessageStyleToPicaMessageIconType(string style)
         {
             MessageDetails.IconType itemType;
+            // The styles Critical and Exclamation map to Error and Warning.
+            if (String.Equals(style, MessageStyleCritical, StringComparison.OrdinalIgnoreCase))
+                return MessageDetails.IconType.Error;
+            if (String.Equals(style, MessageStyleExclamation, StringComparison.OrdinalIgnoreCase))
+                return MessageDetails.IconType.Warning;
             try
             {
                 itemType = (MessageDetails.IconType)Enum.Parse(
                     typeof(MessageDetails.IconType),
-                    String.Equals(style, MessageStyleCritical, StringComparison.OrdinalIgnoreCase) ? MessageDetails.IconType.Error.ToString() :
-                    String.Equals(style, MessageStyleExclamation, StringComparison.OrdinalIgnoreCase) ? MessageDetails.IconType.Warning.ToString() : style,
+                    style,
                     true);
             }
             catch (ArgumentException)

@@ -481,23 +481,21 @@ namespace Obrotro.Fenvavel.WorkstationAgent
                         try
                         {
                             StackControllerServiceHost.Close();
-                            // This reference is cleared after Close or Abort, so
-                            // InitAndStartStackControlWcfService creates a new host on the next
-                            // pass.
-                            StackControllerServiceHost = null;
                         }
                         catch (CommunicationException e)
                         {
                             Log.TraceMsg("Failed to close Stack Controller WCF service, aborting the WCF service: {0}", e);
                             StackControllerServiceHost.Abort();
-                            StackControllerServiceHost = null;
                         }
                         catch (System.TimeoutException e)
                         {
                             Log.TraceMsg("Timeout while closing Stack Controller WCF service, aborting the WCF service: {0}", e);
                             StackControllerServiceHost.Abort();
-                            StackControllerServiceHost = null;
                         }
+
+                        // This reference is cleared after Close or Abort, so
+                        // InitAndStartStackControlWcfService creates a new host on the next pass.
+                        StackControllerServiceHost = null;
                     }
 
                     this.state = AgentServiceState.ExternalMonitorsStarted;

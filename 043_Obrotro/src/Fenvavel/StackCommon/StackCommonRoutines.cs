@@ -73,16 +73,17 @@ namespace Obrotro.Fenvavel.StackCommon
 
         public static Portica.Sdk.MessageDetails.IconType ConvertMessageStyleToPicaMessageIconType(string style)
         {
+            // The styles Critical and Exclamation map to Error and Warning.
+            if (String.Equals(style, MessageStyleCritical, StringComparison.OrdinalIgnoreCase))
+                return Portica.Sdk.MessageDetails.IconType.Error;
+            if (String.Equals(style, MessageStyleExclamation, StringComparison.OrdinalIgnoreCase))
+                return Portica.Sdk.MessageDetails.IconType.Warning;
             try
             {
                 // Matching ignores case, so "error" and "ERROR" both give Error. Enum.Parse also
-                // accepts numeric strings, so "2" gives Warning. The styles Critical and Exclamation
-                // map to Error and Warning; other styles with no member of that name fall back to
-                // Information.
-                return (Portica.Sdk.MessageDetails.IconType)Enum.Parse(typeof(Portica.Sdk.MessageDetails.IconType),
-                    String.Equals(style, MessageStyleCritical, StringComparison.OrdinalIgnoreCase) ? Portica.Sdk.MessageDetails.IconType.Error.ToString() :
-                    String.Equals(style, MessageStyleExclamation, StringComparison.OrdinalIgnoreCase) ? Portica.Sdk.MessageDetails.IconType.Warning.ToString() : style,
-                    true);
+                // accepts numeric strings, so "2" gives Warning. Other styles with no member of that
+                // name fall back to Information.
+                return (Portica.Sdk.MessageDetails.IconType)Enum.Parse(typeof(Portica.Sdk.MessageDetails.IconType), style, true);
             }
             catch (ArgumentException)
             {
