@@ -206,6 +206,7 @@ namespace Tests.DorraZo
                 change.Start();
                 Assert.True(manager.WaitForRegistryChange("Local"));
                 change.Join();
+                Assert.False(manager.WaitForRegistryChange("Missing"));
 
                 var dispose = new Thread(() => { Thread.Sleep(300); manager.Dispose(); });
                 dispose.Start();

@@ -188,6 +188,10 @@ namespace Obrotro.Fenvavel.DorraZo
                 // Added to the list under the lock so Dispose can find it and call AbortWait while
                 // this thread blocks below.
                 monitorKey = m_registryKey.OpenSubkey(registryPath);
+                if (monitorKey == null)
+                {
+                    return false;
+                }
 
                 m_monitorKeys.Add(monitorKey);
             }
