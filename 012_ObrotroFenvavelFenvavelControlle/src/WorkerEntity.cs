@@ -281,9 +281,18 @@ namespace Obrotro.Fenvavel.FenvavelController.DynamicDataStore
 
         public void AppendCompletionEvent(DataStoreEventHandler handler, DataStoreEventArgs args)
         {            
-            // Queue the event for delivery
+            // Queue the event for delivery ahead of the events already pending
             EventEntry[] events = new EventEntry[] { new EventEntry(handler, args) };
-            this.QueueEvents(events);
+            lock (((ICollection)m_pendingEvents).SyncRoot)
+            {
+                EventEntry[] pending = m_pendingEvents.ToArray();
+                m_pendingEvents.Clear();
+                this.QueueEvents(events);
+                foreach (EventEntry eventInfo in pending)
+                {
+                    m_pendingEvents.Enqueue(eventInfo);
+                }
+            }
         }
 
         public ICollection<EventEntry> PendingEvents

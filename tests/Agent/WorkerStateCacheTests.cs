@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
 using Obrotro.Fenvavel.DorraZo;
 using Obrotro.Fenvavel.FenvavelController.DynamicDataStore;
 using Obrotro.Fenvavel.Protocol;
@@ -78,6 +79,44 @@ namespace Tests.Agent
                 monitor.AddDataToBeMonitored(request);
                 monitor.AddDataToBeMonitored(request);
                 monitor.RemoveDataToBeMonitored("q");
+            }
+        }
+
+        [Fact]
+        public void AWorkersCompletionEventRunsBeforeItsPendingEvents()
+        {
+            DataStore store = DataStore.Instance;
+            var order = new BlockingCollection<string>();
+            var delivering = new ManualResetEvent(false);
+            var release = new ManualResetEvent(false);
+            DataStoreEventHandler onOrder = e =>
+            {
+                delivering.Set();
+                release.WaitOne();
+                order.Add(e.Type.ToString());
+            };
+            store.AddWorkerEventListener("CompletionOrder", onOrder, -1, null);
+            try
+            {
+                store.AddWorkerRegistration("completion-worker", null, 0);
+                store.UpdateWorkerData("completion-worker", "CompletionOrder", 1);
+                Assert.True(delivering.WaitOne(TimeSpan.FromSeconds(10)));
+                store.UpdateWorkerData("completion-worker", "CompletionOrder", 2);
+                store.RemoveWorkerRegistration("completion-worker", e => order.Add("Completion"));
+                release.Set();
+
+                string[] expected = { "Add", "Completion", "Update", "Delete" };
+                foreach (string type in expected)
+                {
+                    string next;
+                    Assert.True(order.TryTake(out next, TimeSpan.FromSeconds(10)));
+                    Assert.Equal(type, next);
+                }
+            }
+            finally
+            {
+                release.Set();
+                store.RemoveWorkerEventListener("CompletionOrder", onOrder, -1, null);
             }
         }
 
