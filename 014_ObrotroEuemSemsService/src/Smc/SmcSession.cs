@@ -651,10 +651,11 @@ namespace Obrotro.Euem.Sems.Service.Smc
             if (IntPtr.Zero != handle)
             {
                 SmcErrorCode result = (SmcErrorCode)NativeMethods.CtxSmcCloseSessionHandle(handle);
-                if (result != SmcErrorCode.ERROR_SUCCESS)
+                if (result != SmcErrorCode.ERROR_SUCCESS && disposing)
                 {
-                    // When the close fails, handle keeps its value, so a later Dispose tries to
-                    // close it again.
+                    // When Dispose's close fails, handle keeps its value, so a later Dispose or
+                    // the finalizer tries to close it again. The finalizer does not throw: an
+                    // exception on the finalizer thread would end the process.
                     throw new SmcException("CloseSessionHandle", result);
                 }
 
