@@ -42,9 +42,16 @@ namespace Tests.Portica
             string defaults = Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"), "LocalMachine", "software", "obrotro", "grouppolicy", "defaults");
             Assert.True(Directory.Exists(Path.Combine(defaults, "stale")));
 
-            Loaded().MapConfiguration();
+            ConfigurationManager manager = Loaded();
+            manager.Update("<Config xmlns='" + Ns + "'><System><PICAShell><ShellModules><Clipboard><DLLName>vclipbd.dll</DLLName>"
+                + "<NotifyEvent>PICAShellVclipbdNotifyEvent</NotifyEvent></Clipboard></ShellModules></PICAShell></System></Config>");
+            manager.MapConfiguration();
             Assert.False(Directory.Exists(Path.Combine(defaults, "stale")));
             Assert.True(Directory.Exists(defaults));
+            using (RegistryKey session = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrotro\GroupPolicy\Defaults\Session"))
+            {
+                Assert.Equal(new[] { "vclipbd.dll,PICAShellVclipbdNotifyEvent" }, (string[])session.GetValue("PICAShellModules"));
+            }
         }
 
         [Fact]

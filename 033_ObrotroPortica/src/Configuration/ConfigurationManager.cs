@@ -2327,6 +2327,7 @@ namespace Obrotro.Portica.Configuration
                             count++;
                         }
                         trace.Log(@"AD policy Config string built: {0}", String.Join(@"\0",modulePolicyString)); 
+                        Obrotro.GroupPolicy.Accessors.PolicyWriter.SetSettingLocalDefault(thisEntry.classType, thisEntry.fullArmorId, modulePolicyString);
                     }
 
                 } // completed processing all children of <ShellModules>
